@@ -1,0 +1,117 @@
+using System.Globalization;
+
+namespace MelveVo.Plugin.Misc.ExactOnline.Services;
+
+/// <summary>
+/// Texts we put on Exact invoices and credit notes (line descriptions, totals, notes, pdf titles).
+/// Dutch is the reference, English the fallback: any other store language is rendered as English.
+/// </summary>
+public static partial class ExactDocumentTexts
+{
+    private static readonly Dictionary<string, (string Nl, string En)> Texts =
+        new(StringComparer.InvariantCultureIgnoreCase)
+        {
+            [Shipping] = ("Verzending", Shipping),
+            [PaymentFee] = ("Betaaltoeslag", PaymentFee),
+            [CheckoutAttributes] = ("Checkout attributen", CheckoutAttributes),
+            [Discount] = ("Korting", Discount),
+            [OrderDiscount] = ("Orderkorting", OrderDiscount),
+            [GiftCard] = ("Waardebon", GiftCard),
+            [RewardPoints] = ("Puntenaftrek", RewardPoints),
+            [Rounding] = ("Afronding", Rounding),
+            [Adjustment] = ("Correctie", Adjustment),
+            [ArticleNumber] = ("Artikelnummer", ArticleNumber),
+            [Order] = ("Order", Order),
+            [OrderOf] = ("Order van", OrderOf),
+            [CreditNoteTitle] = ("Creditnota", CreditNoteTitle),
+            [CreditNoteDescription] = ("Creditnota", CreditNoteDescription),
+            [CancellationDescription] = ("Annulering", CancellationDescription),
+            [Refund] = ("Terugbetaling", Refund),
+            [InvoiceNote] = ("Factuur voor order", InvoiceNote),
+            [Customer] = ("Klant", Customer),
+            [ItemProduct] = ("Product", ItemProduct),
+            [ItemShipping] = ("Verzending", ItemShipping),
+            [ItemPaymentFee] = ("Betaaltoeslag", ItemPaymentFee),
+            [ItemDiscount] = ("Korting", ItemDiscount),
+            [ItemGiftCard] = ("Waardebon", ItemGiftCard),
+            [ItemRounding] = ("Afronding", ItemRounding),
+            [InvoicePdf] = ("Factuur", InvoicePdf),
+            [CreditNotePdf] = ("Creditnota", CreditNotePdf)
+        };
+
+    public const string Shipping = nameof(Shipping);
+    public const string PaymentFee = nameof(PaymentFee);
+    public const string CheckoutAttributes = nameof(CheckoutAttributes);
+    public const string Discount = nameof(Discount);
+    public const string OrderDiscount = nameof(OrderDiscount);
+    public const string GiftCard = nameof(GiftCard);
+    public const string RewardPoints = nameof(RewardPoints);
+    public const string Rounding = nameof(Rounding);
+    public const string Adjustment = nameof(Adjustment);
+    public const string ArticleNumber = nameof(ArticleNumber);
+    public const string Order = nameof(Order);
+    public const string OrderOf = nameof(OrderOf);
+    public const string CreditNoteTitle = nameof(CreditNoteTitle);
+    public const string CreditNoteDescription = nameof(CreditNoteDescription);
+    public const string CancellationDescription = nameof(CancellationDescription);
+    public const string Refund = nameof(Refund);
+    public const string InvoiceNote = nameof(InvoiceNote);
+    public const string Customer = nameof(Customer);
+    public const string ItemProduct = nameof(ItemProduct);
+    public const string ItemShipping = nameof(ItemShipping);
+    public const string ItemPaymentFee = nameof(ItemPaymentFee);
+    public const string ItemDiscount = nameof(ItemDiscount);
+    public const string ItemGiftCard = nameof(ItemGiftCard);
+    public const string ItemRounding = nameof(ItemRounding);
+    public const string InvoicePdf = nameof(InvoicePdf);
+    public const string CreditNotePdf = nameof(CreditNotePdf);
+
+    /// <summary>
+    /// Returns the text for the given key and the store language.
+    /// Falls back to English for any language that is not Dutch.
+    /// </summary>
+    public static string Get(string language, string key)
+    {
+        if (!Texts.TryGetValue(key, out var texts))
+            return key;
+
+        return IsDutch(language) ? texts.Nl : texts.En;
+    }
+
+    /// <summary>Returns the text for the given key with placeholders filled in ({0}, {1}, ...).</summary>
+    public static string Format(string language, string key, params object[] args)
+    {
+        return string.Format(GetCulture(language), Get(language, key), args);
+    }
+
+    /// <summary>Date format for the store language.</summary>
+    public static string FormatDate(string language, DateTime date)
+    {
+        return date.ToString(IsDutch(language) ? MonthDateFormat : DefaultDateFormat, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Percentage for the store language.</summary>
+    public static string FormatRate(string language, decimal rate)
+    {
+        return rate.ToString(PlainDateFormat, GetCulture(language)) + Percent;
+    }
+
+    /// <summary>True when the language identifier is empty or means Dutch.</summary>
+    public static bool IsDutch(string language)
+    {
+        return string.IsNullOrWhiteSpace(language) || language.StartsWith(DutchCultureName, StringComparison.InvariantCultureIgnoreCase);
+    }
+
+    /// <summary>Culture for number and date formatting for the store language.</summary>
+    public static CultureInfo GetCulture(string language)
+    {
+        try
+        {
+            return CultureInfo.GetCultureInfo(IsDutch(language) ? DutchCultureName : EnglishCultureName);
+        }
+        catch
+        {
+            return CultureInfo.InvariantCulture;
+        }
+    }
+}

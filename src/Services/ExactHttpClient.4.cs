@@ -1,0 +1,243 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using MelveVo.Plugin.Misc.ExactOnline.Api;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace MelveVo.Plugin.Misc.ExactOnline.Services
+{
+    public partial class ExactHttpClient
+    {
+        public virtual async Task<(ExactResponse<object> Response, byte[] Content, string ContentType)> DownloadAsync(ExactConnection connection, string url)
+        {
+            if (!IsTrustedUrl(connection, url))
+            {
+                return (new ExactResponse<object>
+                {
+                    Method = HttpMethod.Get.Method,
+                    Url = url,
+                    Division = connection?.Division ?? 0,
+                    IsValidationError = true,
+                    Error = "Refusing to send the Exact access token to an untrusted URL. Only URLs originating from " + connection?.BaseUrl + " are permitted.",
+                }, null, null);
+            }
+
+            var declinedToken = null as string;
+            var attempt = 1;
+            while (true)
+            {
+                var result = new ExactResponse<object>
+                {
+                    Method = HttpMethod.Get.Method,
+                    Url = url,
+                    Division = connection?.Division ?? 0,
+                };
+
+                (var token, var error) = await GetAccessTokenAsync(connection, declinedToken);
+                if (string.IsNullOrEmpty(token))
+                {
+                    result.Error = error;
+                    result.IsAuthorizationError = true;
+                    return (result, null, null);
+                }
+
+                if (result.Division > 0)
+                {
+                    await WaitForSlotAsync(result.Division);
+                }
+
+                using (var request = new HttpRequestMessage(HttpMethod.Get, url))
+                {
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                    request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/*+json"));
+                    request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("*/*", 0.5));
+
+                    using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+                    {
+                        byte[] content = null;
+                        var contentType = null as string;
+                        var retry = false;
+
+                        var stopwatch = Stopwatch.StartNew();
+                        try
+                        {
+                            using (var response = await _httpClient.SendAsync(request, requestTimeout.Token))
+                            {
+                                result.StatusCode = (int)response.StatusCode;
+                                result.IsSuccess = response.IsSuccessStatusCode;
+
+                                ReadRateLimits<object>(result, response);
+                                if (response.StatusCode == HttpStatusCode.Unauthorized && declinedToken == null)
+                                {
+                                    declinedToken = token;
+                                    attempt++;
+                                    continue;
+                                }
+
+                                if (result.IsSuccess)
+                                {
+                                    content = await response.Content.ReadAsByteArrayAsync(requestTimeout.Token);
+                                    contentType = response.Content.Headers.ContentType?.MediaType;
+                                    result.Body = content.Length + " bytes (" + contentType;
+                                }
+                                else
+                                {
+                                    result.Body = await response.Content.ReadAsStringAsync(requestTimeout.Token);
+                                    retry = ApplyError(result, response, true);
+                                }
+                            }
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            result.Error = "The call to Exact timed out after " + 60 + " seconds.";
+                            result.IsTimeout = true;
+                            retry = true;
+                        }
+                        catch (HttpRequestException ex)
+                        {
+                            result.Error = "Connection error: " + ex.Message;
+                            retry = true;
+                        }
+                        finally
+                        {
+                            stopwatch.Stop();
+                        }
+
+                        result.DurationMs = (int)stopwatch.ElapsedMilliseconds;
+
+                        await LogMessageAsync($"API GET attempt {attempt} on {url} : {result.StatusCode} in {result.DurationMs} ms with token {Mask(token)}{Environment.NewLine}. {Truncate(result.Body, 2000)}"
+                            + (string.IsNullOrEmpty(result.Error) ? string.Empty : Environment.NewLine + "Error: " + result.Error));
+
+                        if (!retry || attempt >= 3)
+                        {
+                            return (result, content, contentType);
+                        }
+
+                        await Task.Delay(GetRetryDelay(attempt));
+                    }
+                }
+
+                attempt++;
+            }
+        }
+
+        public virtual async Task<ExactResponse<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>> GetMeAsync(ExactConnection connection)
+        {
+            var url = connection.BaseUrl + "/v1/current/Me" + BuildQuery(
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "CurrentDivision") });
+
+            return ToResponse<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>(await SendAsync(connection, HttpMethod.Get, url, null, 0), ReadEntity<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>);
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>>> GetDivisionsAsync(ExactConnection connection, int division)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>(connection,
+                "/v1/{0}/Users/CurrentDivisions",
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "Code,Description,HID") },
+                20, division);
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactJournal>>> GetSalesJournalsAsync(ExactConnection connection)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactJournal>(connection,
+                "/v1/{0}/financial/Journals",
+               [
+                   new KeyValuePair<string, string>("$filter", $"Type eq {20}"),
+                   new KeyValuePair<string, string>("$select", "Code,Description,Type,ReportingSubType")
+               ],
+               10);
+        }
+
+        public virtual async Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>>> GetGLAccountsAsync(ExactConnection connection)
+        {
+            var response = await GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>(connection,
+                "/v1/{0}/financial/GLAccounts",
+               [
+                    new KeyValuePair<string, string>("$select", "Code,Description,Status,CategoryDescription"),
+                    new KeyValuePair<string, string>("$filter", "Status eq 'A'")
+               ],
+               20);
+
+            if (!response.IsSuccess && response.IsValidationError)
+            {
+                response = await GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>(connection,
+                "/v1/{0}/financial/GLAccounts",
+               [
+                    new KeyValuePair<string, string>("$filter", "Status eq 'A'")
+
+               ],
+               20);
+            }
+
+            return response;
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactVatCode>>> GetVatCodesAsync(ExactConnection connection)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactVatCode>(connection,
+                "/v1/{0}/vat/VATCodes",
+               [
+                   new KeyValuePair<string, string>("$select", "Code,Description,Source,Percentage,ValidFrom,ValidTo"),
+               ],
+               20);
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactPaymentCondition>>> GetPaymentConditionsAsync(ExactConnection connection)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactPaymentCondition>(connection,
+                "/v1/{0}/cashflow/PaymentConditions",
+               [
+                   new KeyValuePair<string, string>("$select", "Code,Description,SalesCondition"),
+               ],
+               10);
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactLayout>>> GetLayoutsAsync(ExactConnection connection)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactLayout>(connection,
+                "/v1/{0}/reportsandlayouts/Layouts",
+               [
+                   new KeyValuePair<string, string>("$select", "ID,Name,Type"),
+               ],
+               10);
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDocumentType>>> GetDocumentTypesAsync(ExactConnection connection)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDocumentType>(connection,
+                "/v1/{0}/documents/DocumentTypes",
+                [
+                    new KeyValuePair<string, string>("$select", "ID,Description"),
+                    new KeyValuePair<string, string>("$filter", "Class eq 'S'"),
+                ],
+               10);
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>>> FindAccountsByEmailAsync(ExactConnection connection, string email)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>(connection,
+                "/v1/{0}/crm/Accounts",
+                [
+                    new KeyValuePair<string, string>("$filter", "Email eq '" + EscapeODataString(email) + "'"),
+                    new KeyValuePair<string, string>("$select", "ID,AccountManager,Code,City,Country,Email,Name,PostalCode,Status"),
+                ],
+               2);
+        }
+
+        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>>> GetSalesAccountsAsync(ExactConnection connection)
+        {
+            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>(connection,
+                "/v1/{0}/crm/Accounts",
+                [
+                    new KeyValuePair<string, string>("$filter", "Status eq 'C'"),
+                    new KeyValuePair<string, string>("$select", "ID,InvoiceAccount,Status"),
+                    new KeyValuePair<string, string>("$expand", "Status"),
+                ],
+               5);
+        }
+    }
+}

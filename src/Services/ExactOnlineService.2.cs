@@ -1,0 +1,430 @@
+using System.Text;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Orders;
+using MelveVo.Plugin.Misc.ExactOnline.Api;
+using MelveVo.Plugin.Misc.ExactOnline.Domain;
+using MelveVo.Plugin.Misc.ExactOnline.Infrastructure.Cache;
+
+namespace MelveVo.Plugin.Misc.ExactOnline.Services
+{
+    /// <summary>
+    /// Plugin service for communicating with Exact Online, exporting orders as invoices, downloading PDFs and creating invoice emails.
+    /// </summary>
+    public partial class ExactOnlineService : IExactOnlineService
+    {
+        #region Methods
+
+        /// <summary>
+        /// Validates and saves the selected division, clears the cache and proposes defaults.
+        /// </summary>
+        public virtual async Task<string> SelectDivisionAsync(int storeScope, int division, bool overrideForStore)
+        {
+            var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
+
+            if (division <= 0)
+                return null;
+
+            var (divisions, error) = await GetDivisionsAsync(settings, storeScope);
+            if (!string.IsNullOrEmpty(error))
+                return error;
+
+            var selected = divisions.FirstOrDefault(item => item.Code == division);
+            if (selected == null)
+                return $"Division {division} was not found in Exact";
+
+            await SaveDivisionAsync(storeScope, selected, overrideForStore);
+            await ClearCacheAsync();
+
+            await _logService.LogAsync(settings, storeScope, ExactLogType.DivisionChanged, ExactLogLevel.Information,
+                $"Division {selected.Code} selected ({selected.Description}, {selected.Country}, {selected.Currency})", null, 0, null);
+
+            await ProposeDefaultsAsync(storeScope);
+
+            return null;
+        }
+
+        /// <summary>
+        /// Retrieves the current connection to Exact with a minimal API call.
+        /// </summary>
+        public virtual async Task<(ExactMe Me, ExactDivision Division, long? CurrentDivision, string Error)> TestConnectionAsync(int storeScope)
+        {
+            var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
+
+            // Always use the previously chosen divisioncode for a live test.
+            var (divisions, divisionError) = await GetDivisionsAsync(settings, storeScope);
+            if (!string.IsNullOrWhiteSpace(divisionError) || divisions == null || divisions.Count == 0)
+                return (null, null, null, divisionError);
+
+            var division = settings.Division > 0 ? divisions.FirstOrDefault(item => item.Code == settings.Division) : null;
+            if (division == null)
+                return (null, null, null, ExactOnlineService.GetString("Select a valid division and save the settings first", "Selecteer eerst een geldige divisie en sla de instellingen op"));
+
+            var withDivision = new ExactOnlineSettings
+            {
+                ClientId = settings.ClientId,
+                ClientSecret = settings.ClientSecret,
+                SalesInvoiceSendEnabled = settings.SalesInvoiceSendEnabled,
+                Division = division.Code
+            };
+
+            var result = await _httpClient.GetCurrentConnectionAsync(withDivision);
+
+            SetConnectionState(settings, result.Data?.Me, result.Data?.CurrentDivision ?? division.Code);
+            await _settingService.SaveSettingAsync(settings, storeScope);
+
+            return (result.Data?.Me, division, result.Data?.CurrentDivision ?? division.Code, result.Error);
+        }
+
+        /// <summary>
+        /// Disconnects the current OAuth connection and clears the tokens in the settings.
+        /// </summary>
+        public virtual async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
+        {
+            var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
+            await DisconnectAsync(settings, storeScope);
+
+            return (true, null);
+        }
+
+        /// <summary>
+        /// Gets the sales journals from Exact Online through the cache.
+        /// </summary>
+        public virtual Task<(IList<ExactJournal> Journals, string Error)> GetJournalsAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.JournalsCacheKey, connection => _httpClient.GetSalesJournalsAsync(connection));
+        }
+
+        public virtual Task<(IList<ExactGLAccount> GLAccounts, string Error)> GetGLAccountsAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.GLAccountsCacheKey, connection => _httpClient.GetGLAccountsAsync(connection));
+        }
+
+        public virtual Task<(IList<ExactVatCode> VatCodes, string Error)> GetVatCodesAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.VatCodesCacheKey, connection => _httpClient.GetVatCodesAsync(connection));
+        }
+
+        public virtual Task<(IList<ExactPaymentCondition> PaymentConditions, string Error)> GetPaymentConditionsAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.PaymentConditionsCacheKey, connection => _httpClient.GetPaymentConditionsAsync(connection));
+        }
+
+        public virtual Task<(IList<ExactLayout> Layouts, string Error)> GetLayoutsAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.LayoutsCacheKey, connection => _httpClient.GetLayoutsAsync(connection));
+        }
+
+        public virtual Task<(IList<ExactDocumentType> DocumentTypes, string Error)> GetDocumentTypesAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.DocumentTypesCacheKey, connection => _httpClient.GetDocumentTypesAsync(connection));
+        }
+
+        public virtual Task<(IList<ExactItem> Items, string Error)> GetSalesItemsAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.StandardItemsCacheKey, connection => _httpClient.GetSalesItemsAsync(connection));
+        }
+
+        public virtual Task<(IList<ExactAccount> Accounts, string Error)> GetSalesAccountsAsync(ExactOnlineSettings settings, int storeId)
+        {
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.SalesAccountsCacheKey, connection => _httpClient.GetSalesAccountsAsync(connection));
+        }
+
+        /// <summary>
+        /// Proposes defaults for nog-niet-gekozen Exact-configuratiewaarden and stores them directly. Used after
+        /// connection and at upload time; the admin has set up Exact the way they want but may not have
+        /// filled in every setting. Existing values are not overwritten.
+        /// </summary>
+        public virtual async Task<IList<string>> ProposeDefaultsAsync(int storeScope)
+        {
+            var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
+            var changed = new List<string>();
+
+            if (settings.Journal <= 0)
+            {
+                var journals = (await GetJournalsAsync(settings, storeScope)).Journals;
+                var journal = journals?.FirstOrDefault(item => ExactOnlineService.IsSalesJournal(item.Type) && (settings.UseShops ? item.Shop : !item.Shop))
+                    ?? journals?.FirstOrDefault(item => ExactOnlineService.IsSalesJournal(item.Type));
+                if (journal != null)
+                {
+                    settings.Journal = journal.Code;
+                    changed.Add(ExactOnlineService.GetString("Journal", "Journaal"));
+                }
+            }
+
+            if (settings.Layout <= 0)
+            {
+                var layouts = (await GetLayoutsAsync(settings, storeScope)).Layouts;
+                var layout = layouts == null ? null : ExactOnlineService.PropLayoutHint is { Length: > 0 } hint && layouts.FirstOrDefault(item => ExactJsonHelper.ContainsText(item.Description, hint)) is { } hinted
+                    ? hinted
+                    : layouts.FirstOrDefault(item => ExactOnlineService.IsInvoiceLayout(item.Description));
+                if (layout != null)
+                {
+                    settings.Layout = layout.Code;
+                    changed.Add(ExactOnlineService.GetString("Layout", "Lay-out"));
+                }
+            }
+
+            bool? sales = null;
+            async Task<bool> IsSalesAsync()
+            {
+                sales ??= (await GetDocumentTypesAsync(settings, storeScope)).DocumentTypes?.FirstOrDefault(item => item.Code == settings.DocumentType)?.Sales == true;
+                return sales.Value;
+            }
+
+            // GridType and accounts only apply to sales invoices; a credit note (purchase) does
+            // not handle them and rejects them.
+            if (settings.GridType <= 0 && await IsSalesAsync())
+            {
+                var grids = (await GetGridsAsync(settings, storeScope)).Grids;
+                var grid = FindGrid(settings, grids);
+                if (grid != null)
+                {
+                    settings.GridType = grid.Code;
+                    changed.Add(ExactOnlineService.GetString("BTW-grid", "BTW-grid"));
+                }
+            }
+
+            if (await IsSalesAsync() && string.IsNullOrWhiteSpace(settings.SalesAccount))
+            {
+                var accounts = (await GetSalesAccountsAsync(settings, storeScope)).Accounts;
+                var account = accounts?.FirstOrDefault(item => ExactJsonHelper.ContainsText(item.AccountType, ExactOnlineService.AccountTypeSales));
+                if (account != null)
+                {
+                    settings.SalesAccount = account.ID;
+                    changed.Add(ExactOnlineService.GetString("Sales account", "Verkooprekening"));
+                }
+            }
+
+            if (changed.Count > 0)
+                await _settingService.SaveSettingAsync(settings, storeScope);
+
+            return changed;
+        }
+
+        /// <summary>
+        /// Creates in Exact Online the standard items for the different tax categories.
+        /// Asks Exact which item codes already exist and only creates the missing ones.
+        /// </summary>
+        public virtual async Task<(bool Success, string Error)> CreateStandardItemsAsync(int storeScope)
+        {
+            var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
+
+            var (items, error) = await _httpClient.GetSalesItemsAsync(await CreateConnectionAsync(settings, storeScope));
+            if (error != null)
+                return (false, error);
+
+            var existing = (items ?? new List<ExactItem>()).Select(item => item.Code).ToHashSet();
+            var missing = System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(ExactOnlineDefaults))
+                .DeclaredFields
+                .Where(field => field.Name.StartsWith("StandardItemsKey"))
+                .Select(field => field.GetRawConstantValue() as string)
+                .Where(key => !existing.Contains(Language.GetTextValue(settings, key)))
+                .ToList();
+
+            foreach (var key in missing)
+            {
+                var reference = Language.GetTextValue(settings, key);
+                var itemError = await EnsureStandardItemAsync(settings, storeScope, reference);
+                if (itemError != null)
+                    return (false, itemError);
+            }
+
+            if (missing.Count > 0)
+                return (false, string.Format(ExactOnlineService.GetString("Added {0} items in Exact Online.", "{0} artikel/artikelen aangemaakt in Exact Online."), missing.Count));
+
+            return (true, ExactOnlineService.GetString("All items are present in Exact Online.", "Alle wareartikelen staan al in Exact Online."));
+        }
+
+        /// <summary>
+        /// Clears the cache for Exact Online.
+        /// </summary>
+        public virtual async Task ClearCacheAsync()
+        {
+            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.Prefix);
+        }
+
+        #endregion
+
+        #region Support methods
+
+        protected static string GetPdfFileName(string prefix, string number, int orderId)
+        {
+            var value = (string.IsNullOrWhiteSpace(number) ? orderId.ToString() : number.Trim());
+
+            return string.Concat((prefix + "_" + value).Split(Path.GetInvalidFileNameChars())) + ".pdf";
+        }
+
+        /// <summary>
+        /// Builds the local file path for the invoice PDF; removes invalid file name characters from the document id.
+        /// </summary>
+        protected virtual string GetPdfPath(string documentId, string fileName)
+        {
+            var folder = _fileProvider.MapPath(ExactOnlineDefaults.PdfDirectory);
+            if (!_fileProvider.DirectoryExists(folder))
+                _fileProvider.CreateDirectory(folder);
+
+            var safeDocumentId = string.Concat((documentId ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
+
+            return _fileProvider.Combine(folder, safeDocumentId + ".pdf_" + fileName);
+        }
+
+        /// <summary>
+        /// Determines whether the bytes are a PDF document.
+        /// </summary>
+        protected static bool IsPdf(byte[] content) => content != null && content.Length > 4 && Encoding.ASCII.GetString(content, 0, 4) == "%PDF";
+
+        /// <summary>
+        /// Determines the document language based on the checkout language of the order.
+        /// </summary>
+        protected virtual async Task<string> GetDocumentLanguageAsync(int orderId, ExactOnlineSettings settings)
+        {
+            var order = await _orderService.GetOrderByIdAsync(orderId);
+            if (order == null)
+                return settings.DocumentLanguage == DocumentLanguage.English ? "en" : "nl";
+
+            return await _invoiceBuilder.GetDocumentLanguageAsync(order, settings);
+        }
+
+        /// <summary>
+        /// Get the attachment of Exact; first as attachment, otherwise via the URL with authentication.
+        /// </summary>
+        protected virtual async Task<PdfFile> DownloadDocumentAsync(ExactConnection connection, string documentId)
+        {
+            var result = new PdfFile();
+            var attachments = await _httpClient.GetDocumentAttachmentsAsync(connection, documentId);
+            if (!attachments.IsSuccess)
+            {
+                result.Error = attachments.Error;
+                result.StopRun = attachments.IsConnectionProblem;
+                result.RetryAtUtc = attachments.RetryAtUtc;
+
+                return result;
+            }
+
+            var items = attachments.Data ?? new List<ExactDocumentAttachment>();
+            var attachment = items.FirstOrDefault(item => item.FileName?.EndsWith(".pdf", StringComparison.InvariantCultureIgnoreCase) == true)
+                ?? items.FirstOrDefault();
+            if (attachment == null)
+            {
+                result.Error = "No PDF found in Exact";
+                return result;
+            }
+
+            byte[] content = null;
+            if (!string.IsNullOrWhiteSpace(attachment.Attachment))
+            {
+                try
+                {
+                    content = Convert.FromBase64String(attachment.Attachment);
+                }
+                catch
+                {
+                    content = null;
+                }
+            }
+
+            if (!IsPdf(content) && !string.IsNullOrWhiteSpace(attachment.Url))
+            {
+                var requestUrl = attachment.Url.Trim();
+                requestUrl += requestUrl.Contains('?') ? "&" : "?";
+                requestUrl += "$select=FileName,Attachment";
+
+                var (response, downloadContent, contentType) = await _httpClient.DownloadAsync(connection, requestUrl);
+                if (!response.IsSuccess)
+                {
+                    result.Error = response.Error;
+                    result.StopRun = response.IsConnectionProblem;
+                    result.RetryAtUtc = response.RetryAtUtc;
+
+                    return result;
+                }
+
+                content = downloadContent;
+                if (!IsPdf(content))
+                {
+                    result.Error = $"No PDF content: {contentType}, {content?.Length ?? 0}";
+                    return result;
+                }
+            }
+
+            if (!IsPdf(content))
+            {
+                result.Error = "Attachment does not contain PDF content";
+                return result;
+            }
+
+            result.Content = content;
+
+            return result;
+        }
+
+        /// <summary>
+        /// Gets the invoice PDF; uses the local file when it already exists, otherwise downloads and stores the document.
+        /// </summary>
+        protected virtual async Task<PdfFile> GetInvoicePdfAsync(ExactOrderSync record, ExactConnection connection, string language)
+        {
+            var fileName = GetPdfFileName(ExactDocumentTexts.Get(language, ExactDocumentTexts.Invoice), record.InvoiceNumber, record.OrderId);
+
+            if (record.ExactStatusId != 50)
+            {
+                // Invoice not yet processed in Exact: not an error, try again later.
+                return new PdfFile { FileName = fileName, NotProcessed = true, Error = "Invoice not yet processed in Exact" };
+            }
+
+            if (string.IsNullOrWhiteSpace(record.DocumentId))
+            {
+                var invoice = await _httpClient.GetSalesInvoiceAsync(connection, record.InvoiceId);
+                if (!invoice.IsSuccess)
+                    return new PdfFile { FileName = fileName, Error = invoice.Error, StopRun = invoice.IsConnectionProblem, RetryAtUtc = invoice.RetryAtUtc };
+
+                ApplyInvoice(record, invoice.Data);
+                await _syncService.UpdateAsync(record);
+
+                if (string.IsNullOrWhiteSpace(record.DocumentId))
+                    return new PdfFile { FileName = fileName, Error = "No document found in Exact" };
+            }
+
+            var path = GetPdfPath(record.DocumentId, fileName);
+            if (_fileProvider.FileExists(path))
+                return new PdfFile { Content = await _fileProvider.ReadAllBytesAsync(path), Path = path, FileName = fileName };
+
+            var pdf = await DownloadDocumentAsync(connection, record.DocumentId);
+            pdf.FileName = fileName;
+            if (pdf.Content == null)
+                return pdf;
+
+            await _fileProvider.WriteAllBytesAsync(path, pdf.Content);
+            pdf.Path = path;
+
+            return pdf;
+        }
+
+        /// <summary>
+        /// Saves the failure count and, after the maximum number of attempts, ends the status as error.
+        /// </summary>
+        protected virtual async Task FailDocumentAsync(ExactOrderSync record, Order order, ExactOnlineSettings settings, string error, string details, bool retryable = true)
+        {
+            if (string.IsNullOrWhiteSpace(error))
+                error = "No error description received";
+
+            var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
+            var finalError = RegisterFailedAttempt(record, settings, error, retryable);
+            record.DocumentStatus = finalError ? ExactDocumentStatus.Error : ExactDocumentStatus.ErrorPending;
+
+            await _syncService.UpdateAsync(record);
+            await _logService.LogAsync(settings, record.StoreId, ExactLogType.Error, ExactLogLevel.Error,
+                $"Document {record.InvoiceNumber} for order {GetOrderNumber(order, record)} rejected ({record.Attempts}/{maxAttempts}): {error}",
+                details, record.OrderId, null);
+        }
+
+        /// <summary>
+        /// Creates the email message with the invoice PDF attachment and the email message record.
+        /// </summary>
+        protected virtual async Task<(string Error, bool SenderError)> QueueInvoiceEmailAsync(Order order, ExactOrderSync record, string pdfPath, string fileName)
+        {
+            return await _emailService.QueueInvoiceEmailAsync(order, record, pdfPath, fileName);
+        }
+
+        #endregion
+    }
+}
