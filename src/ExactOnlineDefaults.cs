@@ -8,6 +8,15 @@ namespace MelveVo.Plugin.Misc.ExactOnline;
 /// </summary>
 public static class ExactOnlineDefaults
 {
+    #region Plugin
+
+    /// <summary>
+    /// The plugin's system name (plugin.json), also its folder under Plugins/
+    /// </summary>
+    public const string PluginSystemName = "MelveVo.Misc.ExactOnline";
+
+    #endregion
+
     #region Task
 
     /// <summary>

@@ -19,6 +19,8 @@ public class ExactOrderSyncBuilder : NopEntityBuilder<Domain.ExactOrderSync>
             .WithColumn("JournalCode").AsString(100).Nullable()
             .WithColumn("JournalDescription").AsString(50).Nullable()
             .WithColumn("ExactInvoiceId").AsString(100).Nullable()
-            .WithColumn("ExactInvoiceNumber").AsDecimal(18, 4);
+            .WithColumn("ExactInvoiceNumber").AsDecimal(18, 4).Nullable()
+            .WithColumn("InvoiceId").AsString(100).Nullable()
+            .WithColumn("InvoiceNumber").AsString(100).Nullable();
     }
 }

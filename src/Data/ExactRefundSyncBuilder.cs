@@ -14,6 +14,7 @@ public class ExactRefundSyncBuilder : NopEntityBuilder<Domain.ExactRefundSync>
             .WithColumn("RefundNumber").AsString(100).Nullable()
             .WithColumn("RefundStatus").AsString(50).Nullable()
             .WithColumn("ExactCreditNoteID").AsString(100).Nullable()
-            .WithColumn("ExactCreditNoteNumber").AsDecimal(18, 4);
+            .WithColumn("ExactCreditNoteNumber").AsDecimal(18, 4).Nullable()
+            .WithColumn("CreditNoteId").AsString(100).Nullable();
     }
 }

@@ -32,9 +32,9 @@ public class ExactOnlineStateService : IExactOnlineStateService
     {
         return
         [
-            NormalizeName(ExactOnlineDefaults.RefreshTokenSettingName),
-            NormalizeName(ExactOnlineDefaults.AccessTokenSettingName),
-            NormalizeName(ExactOnlineDefaults.AccessTokenExpiresOnSettingName)
+            NormalizeName(ExactOnlineDefaults.RefreshTokenStateName),
+            NormalizeName(ExactOnlineDefaults.AccessTokenStateName),
+            NormalizeName(ExactOnlineDefaults.AccessTokenExpiresOnUtcStateName)
         ];
     }
 
@@ -157,7 +157,7 @@ public class ExactOnlineStateService : IExactOnlineStateService
             if (_legacyImported)
                 return;
 
-            var markerName = NormalizeName(ExactOnlineDefaults.LegacySettingsImportedSettingName);
+            var markerName = NormalizeName(ExactOnlineDefaults.LegacySettingsImportedStateName);
             var markerImported = await _stateRepository.Table.AnyAsync(state =>
                 state.Name == markerName &&
                 state.StoreId == 0);
@@ -168,8 +168,8 @@ public class ExactOnlineStateService : IExactOnlineStateService
             }
 
             var tokenNames = GetTokenNames();
-            var syncPrefix = NormalizeName(ExactOnlineDefaults.LastSyncUtcSettingNamePrefix);
-            var limitPrefix = NormalizeName(ExactOnlineDefaults.LastOrderLimitReachedUtcSettingNamePrefix);
+            var syncPrefix = NormalizeName(ExactOnlineDefaults.SyncTimestampSettingPrefix);
+            var limitPrefix = NormalizeName(ExactOnlineDefaults.DailyLimitSettingPrefix);
 
             var settings = await _settingRepository.Table
                 .Where(setting =>
@@ -251,12 +251,12 @@ public class ExactOnlineStateService : IExactOnlineStateService
         if (storeId <= 0)
             return 0;
 
-        return await ExistsAsync(ExactOnlineDefaults.RefreshTokenSettingName, storeId)
+        return await ExistsAsync(ExactOnlineDefaults.RefreshTokenStateName, storeId)
             ? storeId
             : 0;
     }
 
-    public virtual async Task<(string RefreshToken, string AccessToken, DateTime? ExpiresOn)> GetTokensAsync(int storeId)
+    public virtual async Task<(string RefreshToken, string AccessToken, DateTime? ExpiresOnUtc)> GetTokensAsync(int storeId)
     {
         await EnsureLegacySettingsImportedAsync();
 
@@ -264,7 +264,7 @@ public class ExactOnlineStateService : IExactOnlineStateService
         var rows = await _stateRepository.Table
             .Where(state => tokenNames.Contains(state.Name) && (state.StoreId == storeId || state.StoreId == 0))
             .ToListAsync();
-        var refreshName = NormalizeName(ExactOnlineDefaults.RefreshTokenSettingName);
+        var refreshName = NormalizeName(ExactOnlineDefaults.RefreshTokenStateName);
         var tokenStoreId = storeId > 0 && rows.Any(row => row.StoreId == storeId && string.Equals(row.Name, refreshName, StringComparison.OrdinalIgnoreCase))
             ? storeId
             : 0;
@@ -276,18 +276,18 @@ public class ExactOnlineStateService : IExactOnlineStateService
         }
 
         return (
-            Get(ExactOnlineDefaults.RefreshTokenSettingName),
-            Get(ExactOnlineDefaults.AccessTokenSettingName),
-            ToUtcDate(Get(ExactOnlineDefaults.AccessTokenExpiresOnSettingName)));
+            Get(ExactOnlineDefaults.RefreshTokenStateName),
+            Get(ExactOnlineDefaults.AccessTokenStateName),
+            ToUtcDate(Get(ExactOnlineDefaults.AccessTokenExpiresOnUtcStateName)));
     }
 
     public virtual async Task SaveTokensAsync(int tokenStoreId, string refreshToken, string accessToken, DateTime? expiresOnUtc)
     {
         await EnsureLegacySettingsImportedAsync();
 
-        await WriteAsync(NormalizeName(ExactOnlineDefaults.RefreshTokenSettingName), refreshToken ?? string.Empty, tokenStoreId);
-        await WriteAsync(NormalizeName(ExactOnlineDefaults.AccessTokenSettingName), accessToken ?? string.Empty, tokenStoreId);
-        await WriteAsync(NormalizeName(ExactOnlineDefaults.AccessTokenExpiresOnSettingName), ToText(expiresOnUtc), tokenStoreId);
+        await WriteAsync(NormalizeName(ExactOnlineDefaults.RefreshTokenStateName), refreshToken ?? string.Empty, tokenStoreId);
+        await WriteAsync(NormalizeName(ExactOnlineDefaults.AccessTokenStateName), accessToken ?? string.Empty, tokenStoreId);
+        await WriteAsync(NormalizeName(ExactOnlineDefaults.AccessTokenExpiresOnUtcStateName), ToText(expiresOnUtc), tokenStoreId);
     }
 
     public virtual async Task DeleteTokensAsync(int storeId)

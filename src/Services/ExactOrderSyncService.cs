@@ -92,7 +92,7 @@ public class ExactOrderSyncService(
     /// <inheritdoc />
     public virtual async Task<IList<ExactOrderSync>> GetDueAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        const int pending = (int)ExactSyncStatus.PendingUpload;
+        const int pending = (int)ExactSyncStatus.Pending;
         const int failed = (int)ExactSyncStatus.Failed;
 
         return await _orderSyncRepository.Table
@@ -108,10 +108,10 @@ public class ExactOrderSyncService(
     public virtual async Task<IList<ExactOrderSync>> GetDueDocumentsAsync(int storeId, DateTime utcNow, int batchSize)
     {
         const int uploaded = (int)ExactSyncStatus.Uploaded;
-        const int invoice = (int)ExactDocumentType.Invoice;
+        const int invoice = (int)DocumentType.SalesInvoice;
         const int processed = 50;
-        const int pending = (int)ExactDocumentStatus.FetchPending;
-        const int failed = (int)ExactDocumentStatus.FetchFailed;
+        const int pending = (int)ExactDocumentStatus.Pending;
+        const int failed = (int)ExactDocumentStatus.Failed;
 
         return await _orderSyncRepository.Table
             .Where(record => record.StoreId == storeId &&
@@ -128,7 +128,7 @@ public class ExactOrderSyncService(
     public virtual async Task<IList<ExactOrderSync>> GetUnfinishedAsync(int storeId, DateTime utcNow, int batchSize)
     {
         const int uploaded = (int)ExactSyncStatus.Uploaded;
-        const int invoice = (int)ExactDocumentType.Invoice;
+        const int invoice = (int)DocumentType.SalesInvoice;
         const int open = 20;
 
         return await _orderSyncRepository.Table
@@ -166,7 +166,7 @@ public class ExactOrderSyncService(
                 order => order.Id, (record, order) => new { record, order })
             .Where(pair => pair.record.StoreId == storeId && pair.record.StatusId == uploaded &&
                 pair.record.PaymentStatusId == paid && !pair.record.MarkedPaidOnUtc.HasValue &&
-                pair.record.UpdatedOnUtc >= paidFromUtc && !pair.order.Deleted &&
+                pair.record.PaidOnUtc >= paidFromUtc && !pair.order.Deleted &&
                 (pair.order.PaymentStatusId == pending || pair.order.PaymentStatusId == authorized))
             .OrderBy(pair => pair.record.OrderId)
             .Select(pair => pair.record)
@@ -271,7 +271,7 @@ public class ExactOrderSyncService(
     public virtual async Task<IList<ExactRefundSync>> GetDueRefundsAsync(int storeId, DateTime utcNow,
         int batchSize)
     {
-        const int pending = (int)ExactSyncStatus.PendingUpload;
+        const int pending = (int)ExactSyncStatus.Pending;
         const int failed = (int)ExactSyncStatus.Failed;
 
         return await _refundSyncRepository.Table

@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ArgumentNullException.ThrowIfNull(mapping);
 
             await _mappingRepository.InsertAsync(mapping);
-            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.TaxMappingsPrefix);
+            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.TaxMappingPrefix);
         }
 
         public virtual async Task UpdateAsync(ExactTaxMapping mapping)
@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ArgumentNullException.ThrowIfNull(mapping);
 
             await _mappingRepository.UpdateAsync(mapping);
-            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.TaxMappingsPrefix);
+            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.TaxMappingPrefix);
         }
 
         public virtual async Task DeleteAsync(ExactTaxMapping mapping)
@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ArgumentNullException.ThrowIfNull(mapping);
 
             await _mappingRepository.DeleteAsync(mapping);
-            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.TaxMappingsPrefix);
+            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.TaxMappingPrefix);
         }
 
         public virtual async Task<ExactTaxMapping> ResolveAsync(int storeId, int countryId, bool isBusiness)
@@ -76,14 +76,14 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (!mappings.Any())
                 return null;
 
-            var customerType = isBusiness ? CustomerType.Business : CustomerType.Private;
+            var customerType = isBusiness ? CustomerType.Business : CustomerType.Consumer;
 
             // Find best match: mapping must have matching store, country, and customer type (or be a wildcard)
             var matches = mappings
                 .Where(m =>
                     (m.StoreId == 0 || m.StoreId == storeId) &&
                     (m.CountryId == 0 || m.CountryId == countryId) &&
-                    (m.CustomerType == CustomerType.All || m.CustomerType == customerType))
+                    (m.CustomerType == CustomerType.Any || m.CustomerType == customerType))
                 .ToList();
 
             if (!matches.Any())
@@ -92,7 +92,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             // Prefer the most specific match (no wildcards), then lowest display order, then ID
             return matches
                 .OrderByDescending(m => m.CountryId != 0 ? 1 : 0)
-                .ThenByDescending(m => m.CustomerType != CustomerType.All ? 1 : 0)
+                .ThenByDescending(m => m.CustomerType != CustomerType.Any ? 1 : 0)
                 .ThenByDescending(m => m.StoreId != 0 ? 1 : 0)
                 .ThenBy(m => m.DisplayOrder)
                 .ThenBy(m => m.Id)
