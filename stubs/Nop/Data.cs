@@ -102,9 +102,15 @@ namespace Nop.Data
         .UseSQLite(settings.ConnectionString, SQLiteProvider.Microsoft)
         .UseMappingSchema(NopMappingSchema.MapAll()));
 
-    public class NopDataSettings(string dataFile)
+    public class NopDataSettings
     {
-        public string DataFile { get; } = Path.GetFullPath(dataFile);
+        public NopDataSettings(string dataFile)
+        {
+            DataFile = Path.GetFullPath(dataFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(DataFile)!);
+        }
+
+        public string DataFile { get; }
         public string ConnectionString => $"Data Source={DataFile};Default Timeout=30";
     }
 
