@@ -116,6 +116,22 @@ public static class ExactOnlineDefaults
     public static TimeSpan MinRequestInterval => TimeSpan.FromMilliseconds(1100);
 
     /// <summary>
+    /// The HTTP names the client uses
+    /// </summary>
+    public static class Http
+    {
+        public const string UserAgent = ExactOnlineDefaults.UserAgent;
+        public const string APIPath = ApiPath;
+        public const string JsonMediaType = "application/json";
+        public const string MinutelyLimitHeader = "X-RateLimit-Minutely-Limit";
+        public const string MinutelyRemainingHeader = "X-RateLimit-Minutely-Remaining";
+        public const string MinutelyResetHeader = "X-RateLimit-Minutely-Reset";
+        public const string DailyLimitHeader = "X-RateLimit-Limit";
+        public const string DailyRemainingHeader = "X-RateLimit-Remaining";
+        public const string DailyResetHeader = "X-RateLimit-Reset";
+    }
+
+    /// <summary>
     /// The base URL for a given Exact Online region.
     /// </summary>
     public static string GetRegionBaseUrl(Domain.ExactRegion region) => region switch
@@ -293,6 +309,15 @@ public static class ExactOnlineDefaults
 
     public const string OrderNotePrefix = "Exact Online.";
 
+    public const string ReferenceSeparator = "/";
+
+    public const string StoreLockPrefix = "MelveVo.ExactOnline.StoreLock";
+
+    /// <summary>
+    /// The VAT transaction type of a purchase-only VAT code
+    /// </summary>
+    public const string PurchaseVatTransactionType = "P";
+
     public const int SyncTimestampAttempts = 3;
 
     public const int ListCacheMinutes = 60;
@@ -308,6 +333,44 @@ public static class ExactOnlineDefaults
     public const string DocumentsFolder = "~/App_Data/MelveVo.ExactOnline/";
 
     public const int DocumentFileRetentionDays = 7;
+
+    #endregion
+
+    #region Texts
+
+    public static class Resources
+    {
+        public static class Messages
+        {
+            public const string CreditNote = Services.ExactDocumentTexts.CreditNotePdf;
+            public const string CreditNoteNoDocument = "Exact has no document for this credit note.";
+            public const string CreditNoteNotBooked = "The credit note is not booked in Exact yet.";
+            public const string CreditNoteNotFound = "The credit note is not found.";
+            public const string DocumentNotCreditNote = "The refund has no credit note in Exact.";
+            public const string DocumentNotInvoice = "The order has no sales invoice in Exact.";
+            public const string DocumentNotProcessed = "The invoice is not processed in Exact yet.";
+            public const string EmailFailedPrefix = "The invoice e-mail could not be queued: ";
+            public const string EmailQueued = "invoice e-mail queued";
+            public const string InvoiceNotFound = "The order has not been exported to Exact.";
+            public const string NotConnected = "The plugin is not connected to Exact Online.";
+            public const string OrderNoteInvoiceAdded = "invoice added to the order notes";
+            public const string OrderNoteInvoiceFormat = "Invoice {0}";
+            public const string PdfNotProcessed = "The invoice is not processed in Exact yet, so it has no PDF.";
+            public const string PdfRetrieveError = "The invoice PDF could not be retrieved: ";
+            public const string RetrievingCreditNoteError = "The credit note PDF could not be retrieved.";
+            public const string RetrievingCreditNoteStatusError = "The credit note status could not be retrieved.";
+            public const string RunAlreadyStarted = "The orders of this store are being exported, try again in a minute.";
+            public const string StatusCompleted = "document completed:";
+            public const string StatusDeletedManual = "The invoice was deleted in Exact.";
+        }
+
+        public static class Prefixes
+        {
+            public const string InvoicePrefix = "Invoice";
+            public const string OrderIdPrefix = "Order id";
+            public const string OrderNumberPrefix = "order";
+        }
+    }
 
     #endregion
 

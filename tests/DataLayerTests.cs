@@ -2,7 +2,6 @@ using MelveVo.Plugin.Misc.ExactOnline.Domain;
 using MelveVo.Plugin.Misc.ExactOnline.Infrastructure.Cache;
 using MelveVo.Plugin.Misc.ExactOnline.Services;
 using Nop.Core.Caching;
-using Nop.Core.Domain.Configuration;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Data;
@@ -128,10 +127,8 @@ public class DataLayerTests : IDisposable
     [Fact]
     public async Task State_values_and_tokens_are_kept_per_store_with_the_shared_value_as_fallback()
     {
-        await _services.InsertAsync(new Setting { Name = ExactOnlineDefaults.RefreshTokenStateName.ToLowerInvariant(), Value = "legacy", StoreId = 0 });
         var state = _services.Get<IExactOnlineStateService>();
-
-        Assert.Equal("legacy", (await state.GetTokensAsync(0)).RefreshToken);
+        await state.SaveTokensAsync(0, "shared", "access-0", null);
 
         await state.SetValueAsync("Some.Value", 42);
         await state.SetValueAsync("Some.Value", 7, storeId: 2);
@@ -144,7 +141,7 @@ public class DataLayerTests : IDisposable
         Assert.Equal(2, await state.GetTokenStoreIdAsync(2));
         Assert.Equal(0, await state.GetTokenStoreIdAsync(3));
         Assert.Equal(("refresh-2", "access-2", expires), await state.GetTokensAsync(2));
-        Assert.Equal("legacy", (await state.GetTokensAsync(3)).RefreshToken);
+        Assert.Equal("shared", (await state.GetTokensAsync(3)).RefreshToken);
 
         await state.DeleteTokensAsync(2);
         Assert.Equal(0, await state.GetTokenStoreIdAsync(2));

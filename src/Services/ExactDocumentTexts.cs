@@ -78,10 +78,11 @@ public static partial class ExactDocumentTexts
         return IsDutch(language) ? texts.Nl : texts.En;
     }
 
-    /// <summary>Returns the text for the given key with placeholders filled in ({0}, {1}, ...).</summary>
+    /// <summary>Returns the text for the given key with placeholders filled in ({0}, {1}, ... or %1, %2, ...).</summary>
     public static string Format(string language, string key, params object[] args)
     {
-        return string.Format(GetCulture(language), Get(language, key), args);
+        var text = System.Text.RegularExpressions.Regex.Replace(Get(language, key), "%([1-9])", match => "{" + (match.Groups[1].Value[0] - '1') + "}");
+        return string.Format(GetCulture(language), text, args);
     }
 
     /// <summary>Date format for the store language.</summary>

@@ -308,13 +308,13 @@ public partial class ExactHttpClient
     {
         try
         {
-            return TimeZoneInfo.FindSystemTimeZoneById(ExactOnlineDefaults.DefaultTimeZoneId);
+            return TimeZoneInfo.FindSystemTimeZoneById(ExactOnlineDefaults.TimeZoneId);
         }
         catch
         {
             try
             {
-                return TimeZoneInfo.FindSystemTimeZoneById(ExactOnlineDefaults.AlternativeTimeZoneId);
+                return TimeZoneInfo.FindSystemTimeZoneById(ExactOnlineDefaults.WindowsTimeZoneId);
             }
             catch
             {

@@ -133,6 +133,37 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             return ToResponse<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>(await SendAsync(connection, HttpMethod.Get, url, null, 0), ReadEntity<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>);
         }
 
+        /// <summary>The signed-in user and administration, for the settings' app credentials and the shared tokens</summary>
+        public virtual async Task<ExactResponse<ExactCurrentConnection>> GetCurrentConnectionAsync(ExactOnlineSettings settings)
+        {
+            var (refreshToken, accessToken, expiresOnUtc) = await _stateService.GetTokensAsync(0);
+            var connection = new ExactConnection
+            {
+                Region = settings.Region,
+                ClientId = settings.ClientId?.Trim(),
+                ClientSecret = settings.ClientSecret?.Trim(),
+                RefreshToken = refreshToken,
+                AccessToken = accessToken,
+                AccessTokenExpiresOnUtc = expiresOnUtc,
+                Division = settings.Division,
+                SaveTokensAsync = (newRefreshToken, newAccessToken, newExpiresOnUtc) => _stateService.SaveTokensAsync(0, newRefreshToken, newAccessToken, newExpiresOnUtc),
+                ReloadTokensAsync = () => _stateService.GetTokensAsync(0)
+            };
+
+            var me = await GetMeAsync(connection);
+            return new ExactResponse<ExactCurrentConnection>
+            {
+                IsSuccess = me.IsSuccess, StatusCode = me.StatusCode, Method = me.Method, Url = me.Url, Body = me.Body, Error = me.Error,
+                Data = me.Data == null ? null : new ExactCurrentConnection { Me = me.Data, CurrentDivision = me.Data.CurrentDivision }
+            };
+        }
+
+        public class ExactCurrentConnection
+        {
+            public MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe Me { get; set; }
+            public int? CurrentDivision { get; set; }
+        }
+
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>>> GetDivisionsAsync(ExactConnection connection, int division)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>(connection,

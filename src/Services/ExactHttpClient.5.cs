@@ -36,7 +36,7 @@ public partial class ExactHttpClient
                 new("$filter", $"Code eq '{EscapeODataString(code)}'"),
                 new("$select", ExactSelect.Item)
             },
-            top: 1);
+            maxPages: 1);
 
     public virtual Task<ExactResponse<ExactItem?>> GetItemAsync(ExactConnection connection, string itemId) =>
         GetEntityAsync<ExactItem?>(connection,
@@ -51,7 +51,7 @@ public partial class ExactHttpClient
                 new("$select", ExactSelect.Item),
                 new("$orderby", "Code")
             },
-            top: 5);
+            maxPages: 5);
 
     public virtual Task<ExactResponse<ExactItem?>> CreateItemAsync(ExactConnection connection, ExactItem item) =>
         PostAsync<ExactItem?>(connection, ExactApiPaths.Items, item);
@@ -72,7 +72,7 @@ public partial class ExactHttpClient
                 new("$select", ExactSelect.SalesInvoice),
                 new("$orderby", ExactSelect.SalesInvoice)
             },
-            top: 1);
+            maxPages: 1);
 
     public virtual Task<ExactResponse<List<ExactSalesInvoiceLine>?>> GetSalesInvoiceLinesAsync(ExactConnection connection, string invoiceId) =>
         GetListAsync<ExactSalesInvoiceLine>(connection, ExactApiPaths.SalesInvoiceLines,
@@ -81,7 +81,7 @@ public partial class ExactHttpClient
                 new("$filter", $"InvoiceID eq {GuidLiteral(invoiceId)}"),
                 new("$select", ExactSelect.SalesInvoiceLine)
             },
-            top: 10);
+            maxPages: 10);
 
     public virtual Task<ExactResponse<ExactSalesInvoiceLine?>> CreateSalesInvoiceLineAsync(ExactConnection connection, ExactSalesInvoiceLine line) =>
         PostAsync<ExactSalesInvoiceLine?>(connection, ExactApiPaths.SalesInvoiceLines, line);
@@ -109,7 +109,7 @@ public partial class ExactHttpClient
                 new("$select", ExactSelect.SalesEntry),
                 new("$orderby", ExactSelect.SalesEntry)
             },
-            top: 1);
+            maxPages: 1);
 
     #endregion
 }

@@ -31,17 +31,19 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             FloatParseHandling = FloatParseHandling.Decimal
         };
 
-        private static readonly ConcurrentDictionary<string, (string, DateTime)> _accessTokens = new ConcurrentDictionary<string, (string, DateTime)>();
-        private static readonly ConcurrentDictionary<string, string> _refreshTokens = new ConcurrentDictionary<string, string>();
-        private static readonly SemaphoreSlim _tokenLock = new SemaphoreSlim(1, 1);
-        private static readonly ConcurrentDictionary<int, DivisionThrottle> _divisionThrottles = new ConcurrentDictionary<int, DivisionThrottle>();
-        private static readonly ConcurrentDictionary<int, DateTime> _divisionBlockedUntil = new ConcurrentDictionary<int, DateTime>();
-        private static readonly ConcurrentDictionary<int, bool> _divisionFlags = new ConcurrentDictionary<int, bool>();
+        // access tokens, refresh tokens, the token lock, the division throttles, blocked-until and flags
+        private static readonly ConcurrentDictionary<string, (string, DateTime)> wp = new ConcurrentDictionary<string, (string, DateTime)>();
+        private static readonly ConcurrentDictionary<string, string> b = new ConcurrentDictionary<string, string>();
+        private static readonly SemaphoreSlim c = new SemaphoreSlim(1, 1);
+        private static readonly ConcurrentDictionary<int, a> d = new ConcurrentDictionary<int, a>();
+        private static readonly ConcurrentDictionary<int, DateTime> e = new ConcurrentDictionary<int, DateTime>();
+        private static readonly ConcurrentDictionary<int, bool> f = new ConcurrentDictionary<int, bool>();
 
-        private class DivisionThrottle
+        // a division throttle: its lock and the next free request slot
+        private class a
         {
-            public readonly object Lock = new object();
-            public DateTime LastRequestUtc = DateTime.MinValue;
+            public readonly object wq = new object();
+            public DateTime b = DateTime.MinValue;
         }
 
         #endregion
@@ -87,14 +89,14 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ExactConnection connection,
             ExactDocument document)
         {
-            return PostAsync(connection, "Documents", document);
+            return PostAsync<ExactDocument>(connection, "Documents", document);
         }
 
         public virtual Task<ExactResponse<ExactDocumentAttachment>> CreateDocumentAttachmentAsync(
             ExactConnection connection,
             ExactDocumentAttachment attachment)
         {
-            return PostAsync(connection, "DocumentAttachments", attachment);
+            return PostAsync<ExactDocumentAttachment>(connection, "DocumentAttachments", attachment);
         }
 
         public virtual Task<ExactResponse<List<ExactDocumentAttachment>>> GetDocumentAttachmentsAsync(

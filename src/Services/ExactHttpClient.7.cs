@@ -16,6 +16,12 @@ public partial class ExactHttpClient
 {
     #region Private
 
+    protected virtual Task<ExactResponse<JToken>> SendAsync(ExactConnection connection, HttpMethod method, string url,
+        object body = null, int? division = null)
+    {
+        return ExecuteRequestAsync(method, url, body, division, connection);
+    }
+
     private async Task<ExactResponse<JToken>> ExecuteRequestAsync(HttpMethod method, string url, object body,
         int? division, ExactConnection connection)
     {

@@ -10,7 +10,6 @@ using Nop.Services.Logging;
 using Newtonsoft.Json;
 using MelveVo.Plugin.Misc.ExactOnline.Api;
 using MelveVo.Plugin.Misc.ExactOnline.Logger;
-using MelveVo.Plugin.Misc.ExactOnline.Settings;
 
 namespace MelveVo.Plugin.Misc.ExactOnline.Services
 {
@@ -28,8 +27,8 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
         private bool? _debugEnabled;
 
-        private const string SalesInvoiceFields = "InvoiceID,InvoiceNumber,Status,Type,AmountFC,AmountDC,VATAmountFC,Document,DocumentNumber,YourRef,OrderNumber,InvoiceTo,OrderedBy,DeliverTo,Journal,Description,Currency,InvoiceDate,DueDate,PaymentCondition";
-        private const string SalesEntryFields = "EntryID,EntryNumber,InvoiceNumber,Status,Type,AmountFC,AmountDC,VATAmountFC,Customer,Journal,EntryDate,DueDate,YourRef,OrderNumber,Description,Currency,Document";
+        internal const string SalesInvoiceFields = "InvoiceID,InvoiceNumber,Status,Type,AmountFC,AmountDC,VATAmountFC,Document,DocumentNumber,YourRef,OrderNumber,InvoiceTo,OrderedBy,DeliverTo,Journal,Description,Currency,InvoiceDate,DueDate,PaymentCondition";
+        internal const string SalesEntryFields = "EntryID,EntryNumber,InvoiceNumber,Status,Type,AmountFC,AmountDC,VATAmountFC,Customer,Journal,EntryDate,DueDate,YourRef,OrderNumber,Description,Currency,Document";
 
         #endregion
 
@@ -271,7 +270,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// <summary>Requests a token set; returns error information when it fails.</summary>
         protected virtual async Task<(ExactTokenResponse? Token, string? Error, string? ErrorCode)> RequestTokenAsync(string baseUrl, IList<KeyValuePair<string, string>> form)
         {
-            var url = $"{baseUrl}{ExactOnlineDefaults.Http.DivisionsApiPath}";
+            var url = $"{baseUrl}{ExactOnlineDefaults.TokenPath}";
             using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new FormUrlEncodedContent(form) };
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(ExactOnlineDefaults.Http.JsonMediaType));
 

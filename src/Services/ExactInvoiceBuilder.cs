@@ -232,7 +232,7 @@ public class ExactInvoiceBuilder(
     /// <param name="kind">Line kind</param>
     /// <param name="revenueAccountId">Ledger account of the tax profile</param>
     /// <returns>Ledger account</returns>
-    public static string GetLedgerAccount(ExactOnlineSettings settings, ExactLineKind kind, string revenueAccountId)
+    public static string GetLedgerAccount(ExactOnlineSettings settings, ExactLineKind kind, string revenueAccountId = null)
     {
         var profileAccount = string.IsNullOrWhiteSpace(revenueAccountId) ? settings.SalesAccountId?.Trim() : revenueAccountId.Trim();
 
@@ -688,7 +688,7 @@ public class ExactInvoiceBuilder(
             lines.Add(line);
 
             //the item code is only looked up when items are synchronised, and only on a standard invoice
-            if (settings.ItemSyncMode != ItemSyncMode.None && settings.DocumentType == ExactDocumentType.StandardInvoice)
+            if (settings.ItemSyncMode != ItemSyncMode.GenericItem && settings.DocumentType == DocumentType.SalesInvoice)
             {
                 var code = await GetItemCodeAsync(settings, product, item.AttributesXml);
 
@@ -1173,7 +1173,7 @@ public class ExactInvoiceBuilder(
 
             line.GLAccount = GetLedgerAccount(settings, line.Kind, draft.RevenueAccountId);
 
-            if (settings.DocumentType == ExactDocumentType.StandardInvoice)
+            if (settings.DocumentType == DocumentType.SalesInvoice)
             {
                 line.ItemId = GetStandardItem(settings, line.Kind);
 

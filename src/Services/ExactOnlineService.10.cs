@@ -20,7 +20,7 @@ public partial class ExactOnlineService : IExactOnlineService
 {
     #region Bulk/historic queuing
 
-    public virtual async Task<(int Queued, int AlreadyExisting)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
+    public virtual async Task<(int Queued, int AlreadyQueued)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
     {
         int queued = 0;
         int existing = 0;
@@ -116,7 +116,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
         var abandoned = RegisterFailedAttempt(refund, settings, error, retryable);
-        refund.Status = abandoned ? ExactRefundStatus.Error : ExactRefundStatus.Pending;
+        refund.Status = abandoned ? ExactRefundStatus.Abandoned : ExactRefundStatus.Pending;
         await _orderSyncService.UpdateRefundAsync(refund);
 
         var description = DescribeRefund(refund, order);
@@ -133,7 +133,7 @@ public partial class ExactOnlineService : IExactOnlineService
         refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
         await _orderSyncService.UpdateRefundAsync(refund);
 
-        await _exactLogService.LogAsync(settings, refund.StoreId, ExactLogType.Order, ExactLogLevel.Error,
+        await _exactLogService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote, ExactLogLevel.Error,
             $"{error} Postponed until {refund.NextAttemptOnUtc:u}.", null, refund.OrderId);
     }
 
@@ -148,7 +148,7 @@ public partial class ExactOnlineService : IExactOnlineService
         await _orderSyncService.UpdateRefundAsync(refund);
 
         await _exactLogService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote,
-            string.IsNullOrEmpty(warning) ? ExactLogLevel.Information : ExactLogLevel.Warning,
+            string.IsNullOrEmpty(warning) ? ExactLogLevel.Success : ExactLogLevel.Warning,
             message + (string.IsNullOrEmpty(warning) ? string.Empty : $" {warning}"), details, refund.OrderId);
 
         await AddOrderNoteAsync(refund.OrderId, message);

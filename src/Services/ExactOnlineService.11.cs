@@ -53,7 +53,7 @@ public partial class ExactOnlineService : IExactOnlineService
             {
                 InvoiceID = refund.CreditNoteId,
                 Item = ExactInvoiceBuilder.GetStandardItem(settings, ExactLineKind.Rounding),
-                Description = ExactDocumentTexts.Get(language, ExactDocumentTextKeys.RefundAdjustment),
+                Description = ExactDocumentTexts.Get(language, ExactDocumentTexts.Adjustment),
                 Quantity = 1,
                 UnitPrice = difference,
                 VATCode = GetRoundingVatCode(settings, record.TaxType, record.VatCodes),
@@ -96,7 +96,7 @@ public partial class ExactOnlineService : IExactOnlineService
     {
         string warning = null;
         string details = null;
-        if (record.DocumentType == ExactDocumentType.Sales)
+        if (record.DocumentType == DocumentType.SalesInvoice)
         {
             string language = await d.GetDocumentLanguageAsync(order, settings);
             (warning, bool connectionProblem, DateTime? retryAtUtc, details) = await CompleteCreditNoteAsync(

@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// Exact work for the same store.
         /// </summary>
         /// <param name="refundId">The refund tracking identifier.</param>
-        public virtual async Task<(ExactRefundSync Refund, string Error)> SendRefundManuallyAsync(int refundId)
+        public virtual async Task<(ExactRefundSync Record, string Error)> SendRefundManuallyAsync(int refundId)
         {
             var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
             if (refund == null)
@@ -206,7 +206,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             {
                 record.MarkedPaidOnUtc = DateTime.UtcNow;
                 await _orderSyncService.UpdateAsync(record);
-                await _logService.LogAsync(settings, record.StoreId, ExactLogType.Sync, ExactLogLevel.Warning,
+                await _logService.LogAsync(settings, record.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Warning,
                     $"Order '{record.InvoiceNumber}' for '{order.CustomOrderNumber}' is paid in Exact, but the order has refunds" +
                     " so it is left unpaid for manual review.",
                     orderId: order.Id);
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             record.MarkedPaidOnUtc = DateTime.UtcNow;
             await _orderSyncService.UpdateAsync(record);
 
-            await _logService.LogAsync(settings, record.StoreId, ExactLogType.Sync, ExactLogLevel.Information,
+            await _logService.LogAsync(settings, record.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Success,
                 $"Order '{order.CustomOrderNumber}' marked as paid from Exact invoice '{record.InvoiceNumber}'" +
                 (record.PaidOnUtc == null ? "." : $" ({record.PaidOnUtc:o})."), orderId: order.Id);
 

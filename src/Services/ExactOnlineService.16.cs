@@ -17,12 +17,6 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
         private const int ProcessedInvoiceStatusId = 50;
 
-        private readonly ExactHttpClient _httpClient;
-        private readonly ExactInvoiceBuilder _invoiceBuilder;
-        private readonly IExactLogService _logService;
-        private readonly IExactOnlineStateService _stateService;
-        private readonly IExactOrderSyncService _syncService;
-
         private static readonly ConcurrentDictionary<int, SemaphoreSlim> _refundLocks = new();
         private static readonly ConcurrentDictionary<string, int> _timestampRetryCounts = new();
 
@@ -47,9 +41,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 record.NextAttemptOnUtc = null;
                 record.Attempts = 0;
                 record.LastError = null;
-                if (record.DocumentType == ExactDocumentType.Unknown && record.DocumentStatus == ExactDocumentStatus.None && (settings.SendInvoiceEmail || settings.AddInvoiceToOrderNotes))
+                if (record.DocumentType == DocumentType.SalesInvoice && record.DocumentStatus == ExactDocumentStatus.None && (settings.SendInvoiceEmail || settings.AddInvoiceToOrderNotes))
                     record.DocumentStatus = ExactDocumentStatus.Pending;
-                if (record.PaymentStatus == ExactPaymentStatus.Unknown)
+                if (record.PaymentStatus == ExactPaymentStatus.None)
                     record.PaymentStatus = ExactPaymentStatus.Open;
             }
 
@@ -58,7 +52,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (processedNow)
             {
                 await RequeueSkippedRefundsAsync(record.OrderId);
-                await _logService.LogAsync(settings, record.StoreId, ExactLogType.Webhook, ExactLogLevel.Info,
+                await _logService.LogAsync(settings, record.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Success,
                     $"Order #{record.OrderId} processed as invoice {record.InvoiceNumber}.", null, record.OrderId, null);
             }
 

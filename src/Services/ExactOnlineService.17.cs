@@ -25,7 +25,6 @@ using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Seo;
-using Nop.Services.Settings;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
 using Nop.Web.Framework.Models.Extensions;
@@ -39,7 +38,7 @@ public partial class ExactOnlineService : IExactOnlineService
         var division = connection.Division;
         var settingsByStore = new Dictionary<int, ExactOnlineSettings>();
 
-        var invoicesKey = $"{Keys.SyncStatusKey}.Invoices{division}";
+        var invoicesKey = $"{ExactOnlineDefaults.SyncTimestampSettingPrefix}.Invoices{division}";
         var invoicesStart = await GetSyncTimestampAsync(invoicesKey, connection, "invoice");
         if (invoicesStart == null)
             await _logService.LogAsync(settings, connection.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Warning,
@@ -74,7 +73,7 @@ public partial class ExactOnlineService : IExactOnlineService
             var ordersByInvoiceId = await _orderSyncService.GetByInvoiceIdsAsync(ids);
             foreach (var record in ordersByInvoiceId)
             {
-                if (record.DocumentType != ExactDocumentType.Order || record.Status == ExactSyncStatus.Voided)
+                if (record.DocumentType != DocumentType.SalesInvoice || record.Status == ExactSyncStatus.Voided)
                     continue;
 
                 if (!latest.TryGetValue(record.InvoiceId, out var row))
@@ -119,7 +118,7 @@ public partial class ExactOnlineService : IExactOnlineService
             page++;
         }
 
-        var termsKey = $"{Keys.SyncStatusKey}.PaymentTerms{division}";
+        var termsKey = $"{ExactOnlineDefaults.SyncTimestampSettingPrefix}.PaymentTerms{division}";
         var termsStart = await GetSyncTimestampAsync(termsKey, connection, "payment term");
         if (termsStart == null)
             await _logService.LogAsync(settings, connection.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Warning,
@@ -139,7 +138,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 break;
             }
 
-            var rows = (response.Data ?? new()).Where(row => row.LineType is null or ExactPaymentTermLineType.ReceivableLine)
+            var rows = (response.Data ?? new()).Where(row => row.LineType is null or ExactOnlineDefaults.ReceivableLineType)
                 .GroupBy(row => row.ID ?? $"{row.TransactionEntryID}:{row.InvoiceNumber}", StringComparer.InvariantCultureIgnoreCase)
                 .Select(group => group.OrderByDescending(row => row.Timestamp).First())
                 .ToList();

@@ -15,8 +15,8 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// Renders the order invoice as PDF, stores it as an Exact document and links it to the sales entry.
         /// </summary>
         /// <returns>The Exact document id, when created, and an error message, when something failed.</returns>
-        private async Task<(string? DocumentId, string? Error)> AttachInvoicePdfAsync(Order order, string number,
-            ExactConnection connection, ExactOnlineSettings settings, string accountId, DateTime documentDate, string entryId)
+        private async Task<(string? DocumentId, string? Error)> AttachOrderPdfAsync(Order order, ExactOnlineSettings settings,
+            ExactConnection connection, string entryId, string accountId, string number, DateTime documentDate)
         {
             try
             {

@@ -20,9 +20,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 {
     public partial class ExactOnlineService : IExactOnlineService
     {
-        private async Task<(string? Warning, bool StopSync, DateTime? RetryAtUtc, string? Details)> EnsureCheckedItemsAsync(
-            ExactConnection connection,
-            ExactInvoiceDraft draft)
+        private async Task<(string? Warning, bool StopSync, DateTime? RetryAtUtc, string? Details)> CheckStandardItemsAsync(
+            ExactInvoiceDraft draft,
+            ExactConnection connection)
         {
             var version = ExactHttpClient.GetHash(connection.ClientId);
 

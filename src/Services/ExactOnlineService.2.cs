@@ -35,7 +35,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             await SaveDivisionAsync(storeScope, selected, overrideForStore);
             await ClearCacheAsync();
 
-            await _logService.LogAsync(settings, storeScope, ExactLogType.DivisionChanged, ExactLogLevel.Information,
+            await _logService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Success,
                 $"Division {selected.Code} selected ({selected.Description}, {selected.Country}, {selected.Currency})", null, 0, null);
 
             await ProposeDefaultsAsync(storeScope);
@@ -46,7 +46,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// <summary>
         /// Retrieves the current connection to Exact with a minimal API call.
         /// </summary>
-        public virtual async Task<(ExactMe Me, ExactDivision Division, long? CurrentDivision, string Error)> TestConnectionAsync(int storeScope)
+        public virtual async Task<(ExactMe Me, ExactDivision Division, long? CurrentDivision, string Error)> TestCurrentConnectionAsync(int storeScope)
         {
             var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
 
@@ -63,7 +63,6 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             {
                 ClientId = settings.ClientId,
                 ClientSecret = settings.ClientSecret,
-                SalesInvoiceSendEnabled = settings.SalesInvoiceSendEnabled,
                 Division = division.Code
             };
 
@@ -78,10 +77,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// <summary>
         /// Disconnects the current OAuth connection and clears the tokens in the settings.
         /// </summary>
-        public virtual async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
+        public virtual async Task<(bool Success, string Error)> DisconnectStoreAsync(int storeScope)
         {
             var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
-            await DisconnectAsync(settings, storeScope);
+            await DisconnectAsync(storeScope);
 
             return (true, null);
         }
@@ -94,7 +93,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             return GetCachedListAsync(settings, storeId, ExactCacheKeys.JournalsCacheKey, connection => _httpClient.GetSalesJournalsAsync(connection));
         }
 
-        public virtual Task<(IList<ExactGLAccount> GLAccounts, string Error)> GetGLAccountsAsync(ExactOnlineSettings settings, int storeId)
+        public virtual Task<(IList<ExactGLAccount> Accounts, string Error)> GetGLAccountsAsync(ExactOnlineSettings settings, int storeId)
         {
             return GetCachedListAsync(settings, storeId, ExactCacheKeys.GLAccountsCacheKey, connection => _httpClient.GetGLAccountsAsync(connection));
         }
@@ -139,64 +138,21 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
             var changed = new List<string>();
 
-            if (settings.Journal <= 0)
-            {
-                var journals = (await GetJournalsAsync(settings, storeScope)).Journals;
-                var journal = journals?.FirstOrDefault(item => ExactOnlineService.IsSalesJournal(item.Type) && (settings.UseShops ? item.Shop : !item.Shop))
-                    ?? journals?.FirstOrDefault(item => ExactOnlineService.IsSalesJournal(item.Type));
-                if (journal != null)
-                {
-                    settings.Journal = journal.Code;
-                    changed.Add(ExactOnlineService.GetString("Journal", "Journaal"));
-                }
-            }
-
-            if (settings.Layout <= 0)
+            if (string.IsNullOrWhiteSpace(settings.InvoiceLayoutId))
             {
                 var layouts = (await GetLayoutsAsync(settings, storeScope)).Layouts;
-                var layout = layouts == null ? null : ExactOnlineService.PropLayoutHint is { Length: > 0 } hint && layouts.FirstOrDefault(item => ExactJsonHelper.ContainsText(item.Description, hint)) is { } hinted
-                    ? hinted
-                    : layouts.FirstOrDefault(item => ExactOnlineService.IsInvoiceLayout(item.Description));
+                var layout = layouts?.FirstOrDefault(item => item.Description?.Contains("factuur", StringComparison.InvariantCultureIgnoreCase) == true
+                    || item.Description?.Contains("invoice", StringComparison.InvariantCultureIgnoreCase) == true);
                 if (layout != null)
                 {
-                    settings.Layout = layout.Code;
+                    settings.InvoiceLayoutId = layout.ID;
+                    await _settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.InvoiceLayoutId, storeScope > 0, storeScope, false);
                     changed.Add(ExactOnlineService.GetString("Layout", "Lay-out"));
                 }
             }
 
-            bool? sales = null;
-            async Task<bool> IsSalesAsync()
-            {
-                sales ??= (await GetDocumentTypesAsync(settings, storeScope)).DocumentTypes?.FirstOrDefault(item => item.Code == settings.DocumentType)?.Sales == true;
-                return sales.Value;
-            }
-
-            // GridType and accounts only apply to sales invoices; a credit note (purchase) does
-            // not handle them and rejects them.
-            if (settings.GridType <= 0 && await IsSalesAsync())
-            {
-                var grids = (await GetGridsAsync(settings, storeScope)).Grids;
-                var grid = FindGrid(settings, grids);
-                if (grid != null)
-                {
-                    settings.GridType = grid.Code;
-                    changed.Add(ExactOnlineService.GetString("BTW-grid", "BTW-grid"));
-                }
-            }
-
-            if (await IsSalesAsync() && string.IsNullOrWhiteSpace(settings.SalesAccount))
-            {
-                var accounts = (await GetSalesAccountsAsync(settings, storeScope)).Accounts;
-                var account = accounts?.FirstOrDefault(item => ExactJsonHelper.ContainsText(item.AccountType, ExactOnlineService.AccountTypeSales));
-                if (account != null)
-                {
-                    settings.SalesAccount = account.ID;
-                    changed.Add(ExactOnlineService.GetString("Sales account", "Verkooprekening"));
-                }
-            }
-
-            if (changed.Count > 0)
-                await _settingService.SaveSettingAsync(settings, storeScope);
+            // the sales journal, the VAT codes and the payment condition
+            changed.AddRange(await ExecuteVatSetupAsync(storeScope));
 
             return changed;
         }
@@ -205,32 +161,32 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// Creates in Exact Online the standard items for the different tax categories.
         /// Asks Exact which item codes already exist and only creates the missing ones.
         /// </summary>
-        public virtual async Task<(bool Success, string Error)> CreateStandardItemsAsync(int storeScope)
+        public virtual async Task<(bool Success, string Error)> CreateMissingStandardItemsAsync(int storeScope)
         {
             var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
 
-            var (items, error) = await _httpClient.GetSalesItemsAsync(await CreateConnectionAsync(settings, storeScope));
+            var (items, error) = await GetSalesItemsAsync(settings, storeScope);
             if (error != null)
                 return (false, error);
 
             var existing = (items ?? new List<ExactItem>()).Select(item => item.Code).ToHashSet();
             var missing = System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(ExactOnlineDefaults))
                 .DeclaredFields
-                .Where(field => field.Name.StartsWith("StandardItemsKey"))
+                .Where(field => field.Name.EndsWith("ItemCode"))
                 .Select(field => field.GetRawConstantValue() as string)
-                .Where(key => !existing.Contains(Language.GetTextValue(settings, key)))
+                .Where(key => !existing.Contains(key))
                 .ToList();
 
             foreach (var key in missing)
             {
-                var reference = Language.GetTextValue(settings, key);
+                var reference = key;
                 var itemError = await EnsureStandardItemAsync(settings, storeScope, reference);
                 if (itemError != null)
                     return (false, itemError);
             }
 
             if (missing.Count > 0)
-                return (false, string.Format(ExactOnlineService.GetString("Added {0} items in Exact Online.", "{0} artikel/artikelen aangemaakt in Exact Online."), missing.Count));
+                return (true, string.Format(ExactOnlineService.GetString("Added {0} items in Exact Online.", "{0} artikel/artikelen aangemaakt in Exact Online."), missing.Count));
 
             return (true, ExactOnlineService.GetString("All items are present in Exact Online.", "Alle wareartikelen staan al in Exact Online."));
         }
@@ -240,7 +196,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         public virtual async Task ClearCacheAsync()
         {
-            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.Prefix);
+            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.ExactPrefix);
         }
 
         #endregion
@@ -259,7 +215,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         protected virtual string GetPdfPath(string documentId, string fileName)
         {
-            var folder = _fileProvider.MapPath(ExactOnlineDefaults.PdfDirectory);
+            var folder = _fileProvider.MapPath(ExactOnlineDefaults.DocumentsFolder);
             if (!_fileProvider.DirectoryExists(folder))
                 _fileProvider.CreateDirectory(folder);
 
@@ -363,7 +319,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         protected virtual async Task<PdfFile> GetInvoicePdfAsync(ExactOrderSync record, ExactConnection connection, string language)
         {
-            var fileName = GetPdfFileName(ExactDocumentTexts.Get(language, ExactDocumentTexts.Invoice), record.InvoiceNumber, record.OrderId);
+            var fileName = GetPdfFileName(ExactDocumentTexts.Get(language, ExactDocumentTexts.InvoicePdf), record.InvoiceNumber, record.OrderId);
 
             if (record.ExactStatusId != 50)
             {
@@ -402,17 +358,17 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// <summary>
         /// Saves the failure count and, after the maximum number of attempts, ends the status as error.
         /// </summary>
-        protected virtual async Task FailDocumentAsync(ExactOrderSync record, Order order, ExactOnlineSettings settings, string error, string details, bool retryable = true)
+        protected virtual async Task FailDocumentAsync(ExactOrderSync record, Order order, ExactOnlineSettings settings, string error, string details = null, bool retryable = true)
         {
             if (string.IsNullOrWhiteSpace(error))
                 error = "No error description received";
 
             var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
             var finalError = RegisterFailedAttempt(record, settings, error, retryable);
-            record.DocumentStatus = finalError ? ExactDocumentStatus.Error : ExactDocumentStatus.ErrorPending;
+            record.DocumentStatus = finalError ? ExactDocumentStatus.Abandoned : ExactDocumentStatus.Failed;
 
             await _syncService.UpdateAsync(record);
-            await _logService.LogAsync(settings, record.StoreId, ExactLogType.Error, ExactLogLevel.Error,
+            await _logService.LogAsync(settings, record.StoreId, ExactLogType.Document, ExactLogLevel.Error,
                 $"Document {record.InvoiceNumber} for order {GetOrderNumber(order, record)} rejected ({record.Attempts}/{maxAttempts}): {error}",
                 details, record.OrderId, null);
         }
@@ -422,7 +378,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         protected virtual async Task<(string Error, bool SenderError)> QueueInvoiceEmailAsync(Order order, ExactOrderSync record, string pdfPath, string fileName)
         {
-            return await _emailService.QueueInvoiceEmailAsync(order, record, pdfPath, fileName);
+            return await SendOrderConfirmationNotificationAsync(order, record, pdfPath, fileName);
         }
 
         #endregion

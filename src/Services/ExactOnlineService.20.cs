@@ -34,7 +34,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// <param name="code">The authorization code returned by Exact.</param>
     /// <param name="store">The store used to compute the redirect URI.</param>
     /// <returns>A tuple containing a success flag and a notification message.</returns>
-    public async Task<(bool success, string message)> ConnectAsync(int storeScope, string code, Store store)
+    public async Task<(bool Success, string Error)> CompleteAuthorizationAsync(int storeScope, Store store, string code)
     {
         //get saved settings
         var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
@@ -110,7 +110,7 @@ public partial class ExactOnlineService : IExactOnlineService
         await ProposeDefaultsAsync(storeScope);
 
         //log and notify
-        await _logService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Debug, $"[Connect] Account: {settings.ConnectedUserName}, email: {settings.ConnectedUserEmail}, package: {settings.PackageCode}, division: {selected?.Code}, description: {selected?.Description}, count: {active.Count}",
+        await _logService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Success, $"[Connect] Account: {settings.ConnectedUserName}, email: {settings.ConnectedUserEmail}, package: {settings.PackageCode}, division: {selected?.Code}, description: {selected?.Description}, count: {active.Count}",
             divisions.IsSuccess ? null : divisions.FormatDetails());
 
         var connected = await _localizationService.GetResourceAsync("MelveVo.Exact.Connection.Success");

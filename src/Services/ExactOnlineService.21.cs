@@ -5,7 +5,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services;
 
 public partial class ExactOnlineService : IExactOnlineService
 {
-    public async Task<(bool success, string error)> DisconnectAsync(int storeScope)
+    public async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
     {
         // Get a strongly typed settings object based on the current store selected in the administration area
         var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.ExactOnline.Domain;
-using MelveVo.Plugin.Misc.ExactOnline.Services.Models;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
@@ -31,7 +30,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services;
 
 public partial class ExactOnlineService : IExactOnlineService
 {
-    public async Task<(ExactOrderSync orderSync, ExactUploadResult result)> UploadOrderToExactAsync(int orderId, ExactOnlineSettings settings)
+    protected async Task<(ExactOrderSync Record, ExactUploadResult Result)> ExportOrderManuallyCoreAsync(int orderId, ExactOnlineSettings settings)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
         if (order == null || order.Deleted)
@@ -40,7 +39,7 @@ public partial class ExactOnlineService : IExactOnlineService
         var orderSync = await _persistence.GetOrCreateAsync(order, ExactSyncStatus.Pending, UploadSource.Manual);
         if (orderSync.Status == ExactSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(orderSync.InvoiceId))
         {
-            if (orderSync.DocumentType == ExactDocumentType.Invoice
+            if (orderSync.DocumentType == DocumentType.SalesInvoice
                 && orderSync.ExactStatusId == 20
                 && settings.FinalizeInvoices
                 && orderSync.Division == settings.Division)

@@ -27,17 +27,17 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services;
 /// </summary>
 public partial class ExactOnlineService : IExactOnlineService
 {
-        private async Task<ExactUploadResult> UploadOrderInternnal(
+        private async Task<ExactUploadResult> LinkUploadedAsync(
+            ExactOrderSync record,
             Order order,
             ExactOnlineSettings settings,
             ExactConnection connection,
-            ExactOrderSync record,
             string documentId,
-            AccountOutcome? account,
-            ExactInvoiceDraft? draft,
-            ExactSalesEntry? createdEntry,
-            bool alreadyExisted,
-            string? requestDetails)
+            ExactInvoiceDraft? draft = null,
+            AccountOutcome? account = null,
+            string? requestDetails = null,
+            bool alreadyExisted = true,
+            ExactSalesEntry? createdEntry = null)
         {
             var warnings = draft?.Warnings.ToList() ?? new List<string>();
             var details = new List<string>();
@@ -149,7 +149,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
             await _logService.LogAsync(
                 settings, order.StoreId, ExactLogType.OrderUpload,
-                warnings.Any() || alreadyExisted ? ExactLogLevel.Warning : ExactLogLevel.Information,
+                warnings.Any() || alreadyExisted ? ExactLogLevel.Warning : ExactLogLevel.Success,
                 statusMessage + (warnings.Any() ? $". Warnings: {string.Join(" ", warnings)}" : ""),
                 JoinDetails(details.Concat(new[] { draft?.FormatSummary() }).ToArray()),
                 order.Id);

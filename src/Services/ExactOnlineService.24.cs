@@ -22,6 +22,18 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             var overrideStore = storeScope > 0;
 
+            // proposes a VAT code for an empty setting and saves it for the store
+            async Task SelectVatCodeAsync(string current, Func<ExactVatCode> pick, Action<string> assign,
+                System.Linq.Expressions.Expression<Func<ExactOnlineSettings, string>> property, string name)
+            {
+                if (!string.IsNullOrWhiteSpace(current) || pick() is not { } code)
+                    return;
+
+                assign(code.Code.Trim());
+                await _settingService.SaveSettingOverridablePerStoreAsync(settings, property, overrideStore, storeScope, false);
+                proposed.Add($"Tax.{name}={code.Code.Trim()}");
+            }
+
             if (string.IsNullOrWhiteSpace(settings.SalesJournalCode))
             {
                 var journals = await GetJournalsAsync(settings, storeScope);

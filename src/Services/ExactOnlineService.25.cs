@@ -32,7 +32,7 @@ public partial class ExactOnlineService : IExactOnlineService
         SendOrderConfirmationNotificationAsync(Order order, ExactOrderSync record, string pdfPath, string fileName)
     {
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
-        var template = (await _messageTemplateService.GetMessageTemplatesByNameAsync("Order Confirmation past onboarding", order.StoreId)).FirstOrDefault();
+        var template = (await _messageTemplateService.GetMessageTemplatesByNameAsync(ExactOnlineDefaults.InvoiceEmailTemplateName, order.StoreId)).FirstOrDefault();
         if (template is null)
             return ("Notification template 'Order Confirmation past onboarding' not found.", true);
         if (!template.IsActive)

@@ -16,14 +16,12 @@ using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Discounts;
-using Nop.Core.Domain.Documents;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Tax;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
-using Nop.Services.Documents;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Tax;
@@ -36,7 +34,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services;
 public partial class ExactOnlineService : IExactOnlineService
 {
     /// <summary>Queues the given orders for upload again, one order after the other.</summary>
-    public async Task<(int Processed, int Remaining)> ProcessBacklogAsync(IList<int> orderIds, UploadSource source)
+    public async Task<(int Queued, int AlreadyQueued)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
     {
         // A null list counts as empty, and ids of zero or below and duplicates are dropped, so [4,
         // 4, 0, -1, 7] becomes [4, 7]. Remaining is counted against this cleaned array.

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services;
 
 public partial class ExactOnlineService : IExactOnlineService
 {
-    public async Task<(ExactOrderSync, string)> SyncOrderPaymentStatusAsync(int orderId)
+    public async Task<(ExactOrderSync, string)> RefreshStatusManuallyAsync(int orderId)
     {
         var mapping    = await _exactOrderSyncService.GetByOrderIdAsync(orderId);
         var invoiceNum = mapping?.InvoiceId;

@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 {
     public partial class ExactOnlineService : IExactOnlineService
     {
-        public async Task SaveDivisionSelectionAsync(ExactDivision? division, int storeScope, bool overrideForStore)
+        public async Task SaveDivisionAsync(int storeScope, ExactDivision? division, bool overrideForStore = false)
         {
             var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
             settings.Division = division?.Code ?? 0;
@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             await _settingService.ClearCacheAsync();
         }
 
-        public async Task<(ExactOrderSync? sync, string error)> ResendInvoiceInteractiveAsync(int orderId, ExactOnlineSettings settings)
+        protected async Task<(ExactOrderSync? Record, string Error)> SendDocumentManuallyCoreAsync(int orderId, ExactOnlineSettings settings)
         {
             var sync = await _orderSyncRepository.GetByOrderIdAsync(orderId);
             if (sync == null || sync.Status != ExactSyncStatus.Uploaded || string.IsNullOrWhiteSpace(sync.InvoiceId))
@@ -35,11 +35,11 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (sync.Division > 0)
                 connection.Division = sync.Division;
 
-            var (success, _, error) = await SendDocumentAsync(sync, null, settings, connection, forceUpdate: true);
+            var (success, _, error) = await SendDocumentAsync(sync, null, settings, connection, manual: true);
             return (sync, !success || !string.IsNullOrEmpty(error) ? (error ?? "Invoice resend failed.") : null);
         }
 
-        public async Task<(ExactRefundSync? sync, string error)> ResendRefundInteractiveAsync(int refundId, ExactOnlineSettings settings)
+        protected async Task<(ExactRefundSync? Record, string Error)> SendRefundManuallyCoreAsync(int refundId, ExactOnlineSettings settings)
         {
             var sync = await _orderSyncRepository.GetRefundByIdAsync(refundId);
             if (sync == null)

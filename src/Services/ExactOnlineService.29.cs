@@ -16,7 +16,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// </summary>
     /// <param name="storeScope">Store scope</param>
     /// <returns>The asynchronous task whose result contains me, the selected division, daily remaining, and the error message, if any</returns>
-    public async Task<(ExactMe Me, ExactDivision Division, long? DailyRemaining, string ErrorMessage)> AuthenticateAsync(int storeScope)
+    public async Task<(ExactMe Me, ExactDivision SelectedDivision, long? DailyRemaining, string Error)> TestConnectionAsync(int storeScope)
     {
         var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
 
@@ -82,7 +82,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         await _settingService.ClearCacheAsync();
 
-        await _exactLogService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Information,
+        await _exactLogService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Success,
             $"Authentication connected. User: {me.FullName} ({me.UserName}), package: {me.PackageCode}, division: {division.Code} ({division.Description}), country: {division.Country}, currency: {division.Currency}, VAT: {division.VATNumber}, daily API remaining: {divisionsResponse.DailyRemaining?.ToString() ?? "unknown"}",
             divisionsResponse.FormatDetails());
 

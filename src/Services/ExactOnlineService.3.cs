@@ -115,7 +115,7 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             record.DocumentSentOnUtc = DateTime.UtcNow;
 
-            await _exactLogService.LogAsync(settings, record.StoreId, ExactLogType.SendDocument, ExactLogLevel.Information, $"{ExactOnlineDefaults.Resources.Prefixes.InvoicePrefix} {record.InvoiceNumber}, {ExactOnlineDefaults.Resources.Prefixes.OrderNumberPrefix} {order.CustomOrderNumber}: {ExactOnlineDefaults.Resources.Messages.StatusCompleted} {string.Join(", ", messages)}", orderId: order.Id);
+            await _exactLogService.LogAsync(settings, record.StoreId, ExactLogType.Document, ExactLogLevel.Success, $"{ExactOnlineDefaults.Resources.Prefixes.InvoicePrefix} {record.InvoiceNumber}, {ExactOnlineDefaults.Resources.Prefixes.OrderNumberPrefix} {order.CustomOrderNumber}: {ExactOnlineDefaults.Resources.Messages.StatusCompleted} {string.Join(", ", messages)}", orderId: order.Id);
             await AddOrderNoteAsync(order.Id, $"{ExactOnlineDefaults.Resources.Prefixes.InvoicePrefix} {record.InvoiceNumber} {ExactOnlineDefaults.Resources.Messages.StatusCompleted} {string.Join(", ", messages)}");
         }
 
@@ -139,7 +139,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// </summary>
     /// <param name="orderId">Order identifier</param>
     /// <returns>PDF content, file name and error message</returns>
-    public virtual async Task<(byte[] content, string fileName, string error)> GetInvoicePdfAsync(int orderId)
+    public virtual async Task<(byte[] Content, string FileName, string Error)> GetInvoicePdfAsync(int orderId)
     {
         var record = await _exactOrderSyncService.GetByOrderIdAsync(orderId);
         if (record is null || string.IsNullOrWhiteSpace(record.InvoiceId))
@@ -166,7 +166,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// </summary>
     /// <param name="refundId">Refund identifier</param>
     /// <returns>PDF content, file name and error message</returns>
-    public virtual async Task<(byte[] content, string fileName, string error)> GetCreditNotePdfAsync(int refundId)
+    public virtual async Task<(byte[] Content, string FileName, string Error)> GetCreditNotePdfAsync(int refundId)
     {
         var refund = await _exactOrderSyncService.GetRefundByIdAsync(refundId);
         if (refund is null || string.IsNullOrWhiteSpace(refund.CreditNoteId))
@@ -225,7 +225,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// </summary>
     /// <param name="orderId">Order identifier</param>
     /// <returns>Updated sync record and error message</returns>
-    public virtual async Task<(ExactOrderSync record, string error)> SendDocumentManuallyAsync(int orderId)
+    public virtual async Task<(ExactOrderSync Record, string Error)> SendDocumentManuallyAsync(int orderId)
     {
         var record = await _exactOrderSyncService.GetByOrderIdAsync(orderId);
         if (record is null || record.Status != ExactSyncStatus.Uploaded || string.IsNullOrWhiteSpace(record.InvoiceId))

@@ -73,7 +73,7 @@ public interface IExactOnlineService
     Task<string> SelectDivisionAsync(int storeScope, int division, bool overrideForStore);
 
     /// <summary>Test de verbinding en geeft de goedgekeurde gebruiker + geselecteerde administratie terug.</summary>
-    Task<(ExactMe Me, ExactDivision SelectedDivision, long? SystemDivision, string Error)> TestConnectionAsync(
+    Task<(ExactMe Me, ExactDivision SelectedDivision, long? DailyRemaining, string Error)> TestConnectionAsync(
         int storeScope);
 
     /// <summary>Verbreekt de verbinding.</summary>

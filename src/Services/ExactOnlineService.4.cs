@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Misc.ExactOnline.Api;
 using MelveVo.Plugin.Misc.ExactOnline.Domain;
 using MelveVo.Plugin.Misc.ExactOnline.Infrastructure.Cache;
-using MelveVo.Plugin.Misc.ExactOnline.Models.Configuration;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Orders;

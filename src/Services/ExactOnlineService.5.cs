@@ -27,11 +27,6 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
     /// </summary>
     public partial class ExactOnlineService : IExactOnlineService
     {
-        private readonly ExactHttpClient _http;
-        private readonly IExactLogService _log;
-        private readonly IExactOrderSyncService _sync;
-        private readonly IStaticCacheManager _cache;
-
         private static readonly ConcurrentDictionary<int, SemaphoreSlim> _orderLocks = new();
 
         /// <summary>
@@ -86,7 +81,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         {
             // Item resolution is a sales-invoice concern: sales entries carry GL accounts directly, so no
             // Exact Item is needed there.
-            if (settings.ItemSyncMode == ItemSyncMode.Disabled || settings.DocumentType != DocumentType.SalesInvoice)
+            if (settings.ItemSyncMode == ItemSyncMode.GenericItem || settings.DocumentType != DocumentType.SalesInvoice)
             {
                 return;
             }

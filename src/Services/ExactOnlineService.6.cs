@@ -43,7 +43,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         ApplyInvoice(record, invoiceResult.Data);
 
-        if (record.ExactStatusId == (int)ExactStatusType.Paid)
+        if (record.ExactStatusId == ExactOnlineDefaults.InvoiceStatusProcessed)
         {
             outcome.Done = true;
 
@@ -78,7 +78,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     InvoiceID = record.InvoiceId,
                     Item = ExactInvoiceBuilder.GetStandardItem(settings, ExactLineKind.Rounding),
                     Description = ExactDocumentTexts.Get(language,
-                        isSignificant ? ExactTextKey.RoundingSignificant : ExactTextKey.Rounding),
+                        isSignificant ? ExactDocumentTexts.Adjustment : ExactDocumentTexts.Rounding),
                     Quantity = 1,
                     UnitPrice = difference,
                     VATCode = GetRoundingVatCode(settings, record.TaxType, record.VatCodes),
@@ -162,9 +162,9 @@ public partial class ExactOnlineService : IExactOnlineService
             outcome.Warnings.Add($"The printed invoice could not be re-read: {refreshedResult.Error}");
         }
 
-        if (record.ExactStatusId != (int)ExactStatusType.Paid)
+        if (record.ExactStatusId != ExactOnlineDefaults.InvoiceStatusProcessed)
         {
-            record.ExactStatusId = (int)ExactStatusType.Paid;
+            record.ExactStatusId = ExactOnlineDefaults.InvoiceStatusProcessed;
             record.InvoiceStatus = GetStatusText(record.ExactStatusId);
             record.ProcessedOnUtc ??= DateTime.UtcNow;
         }
@@ -187,16 +187,16 @@ public partial class ExactOnlineService : IExactOnlineService
             record.LastError = null;
             record.NextAttemptOnUtc = null;
 
-            if (record.ExactStatusId == (int)ExactStatusType.Paid)
+            if (record.ExactStatusId == ExactOnlineDefaults.InvoiceStatusProcessed)
             {
                 record.DocumentStatus =
                     settings.SendInvoiceEmail || settings.AddInvoiceToOrderNotes
                         ? record.DocumentStatus == ExactDocumentStatus.None
-                            ? ExactDocumentStatus.Open
+                            ? ExactDocumentStatus.Pending
                             : record.DocumentStatus
                         : ExactDocumentStatus.None;
 
-                if (record.PaymentStatus == ExactPaymentStatus.Undetermined)
+                if (record.PaymentStatus == ExactPaymentStatus.None)
                     record.PaymentStatus = ExactPaymentStatus.Open;
             }
 

@@ -37,10 +37,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         if (!string.IsNullOrWhiteSpace(lookup.MatchId))
         {
-            return await LinkUploadedAsync(record, order, settings, connection,
-                externalOrderId: lookup.MatchId,
-                exactOrderNumber: null, exactDocumentId: null, exactSalesInvoiceNumber: null,
-                verify: true);
+            return await LinkUploadedAsync(record, order, settings, connection, lookup.MatchId);
         }
 
         // The document does not exist in Exact.

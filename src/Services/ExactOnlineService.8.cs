@@ -56,7 +56,7 @@ public partial class ExactOnlineService : IExactOnlineService
         store ??= await y.GetStoreByIdAsync(order.StoreId);
         if (store == null)
             return await FailUploadAsync(record, order, settings,
-                $"Order {order.CustomOrderNumber} store {order.StoreId} not found");
+                $"Order {order.CustomOrderNumber} store {order.StoreId} not found", null, ExactLogType.OrderUpload, false);
 
         if (!(connection != null
             ? settings.Enabled && settings.Division > 0 && connection.CanAuthorize
@@ -97,7 +97,7 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             if (string.IsNullOrWhiteSpace(settings.SingleAccountId))
                 return await FailUploadAsync(record, order, settings,
-                    "Single account mode requires a specific account", draft.FormatSummary(), ExactLogType.Contact);
+                    "Single account mode requires a specific account", draft.FormatSummary(), ExactLogType.Contact, false);
 
             account.AccountId = settings.SingleAccountId.Trim();
         }
@@ -141,7 +141,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
             if (!string.IsNullOrEmpty(itemsError))
                 return await FailUploadAsync(record, order, settings, itemsError,
-                    JoinDetails(itemsDetails, draft.FormatSummary()), ExactLogType.Item);
+                    JoinDetails(itemsDetails, draft.FormatSummary()), ExactLogType.Item, true);
         }
 
         string standardName = null;
@@ -282,7 +282,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// <param name="createdToUtc">Creation time upper boundary</param>
     /// <param name="source">Upload source</param>
     /// <returns>Queued and existing counts</returns>
-    protected virtual async Task<(int queued, int existing)> QueueQualifyingOrdersAsync(Store store,
+    protected virtual async Task<(int Queued, int AlreadyExisting)> QueueQualifyingOrdersAsync(Store store,
         ExactOnlineSettings settings, DateTime createdFromUtc, DateTime? createdToUtc, UploadSource source)
     {
         var (orderStatusIds, paymentStatusIds, shippingStatusIds) = GetTriggerFilters(settings);

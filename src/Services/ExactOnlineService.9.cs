@@ -46,7 +46,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (outcome.Done)
             {
                 await _logService.LogAsync(settings, record.StoreId, ExactLogType.OrderUpload,
-                    outcome.Warnings.Any() ? ExactLogLevel.Warning : ExactLogLevel.Information,
+                    outcome.Warnings.Any() ? ExactLogLevel.Warning : ExactLogLevel.Success,
                     $"Exported order \"{order.CustomOrderNumber}\" to Exact as {record.InvoiceNumber ?? record.InvoiceStatus}."
                         + (outcome.Warnings.Any() ? " / " + string.Join(" / ", outcome.Warnings) : string.Empty),
                     JoinDetails(outcome.Details.ToArray()),
@@ -98,7 +98,7 @@ public partial class ExactOnlineService : IExactOnlineService
         var createdFromUtc = settings.ExportFromDateUtc > lastDaysUtc ? settings.ExportFromDateUtc : lastDaysUtc;
 
         //qualifying orders of the last 30 days are queued
-        if (settings.ExportTrigger != ExportTrigger.PerOrder)
+        if (settings.ExportTrigger != ExportTrigger.Manual)
             await QueueQualifyingOrdersAsync(store, settings, createdFromUtc, null, UploadSource.Scheduled);
 
         //detect refunds the export events missed

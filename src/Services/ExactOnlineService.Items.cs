@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.ExactOnline.Api;
 using MelveVo.Plugin.Misc.ExactOnline.Domain;
+using MelveVo.Plugin.Misc.ExactOnline.Infrastructure.Cache;
 
 namespace MelveVo.Plugin.Misc.ExactOnline.Services
 {
@@ -12,7 +13,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
     /// </summary>
     public partial class ExactOnlineService
     {
-        public async Task<(bool success, string message)> SyncItemsAsync(int storeScope)
+        public async Task<(bool Success, string Error)> CreateStandardItemsAsync(int storeScope)
         {
             var settings = await _settings.LoadSettingAsync<ExactOnlineSettings>(storeScope);
 
@@ -33,17 +34,17 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             // (code, description, kind, assign, store property for the id)
             var virtuals = new List<(string Code, string Description, ExactLineKind Kind, Action<string> Assign, System.Linq.Expressions.Expression<Func<ExactOnlineSettings, string>> Property)>
             {
-                (ExactInvoiceBuilder.GenericProductCode, "Exact.Search.Item.Generic", ExactLineKind.Product, id => settings.GenericProductItemId = id,
+                (ExactOnlineDefaults.ProductItemCode, "Exact.Search.Item.Generic", ExactLineKind.Product, id => settings.GenericProductItemId = id,
                     s => s.GenericProductItemId),
-                (ExactInvoiceBuilder.ShippingCode, "Exact.Search.Item.Shipping", ExactLineKind.Shipping, id => settings.ShippingItemId = id,
+                (ExactOnlineDefaults.ShippingItemCode, "Exact.Search.Item.Shipping", ExactLineKind.Shipping, id => settings.ShippingItemId = id,
                     s => s.ShippingItemId),
-                (ExactInvoiceBuilder.PaymentFeeCode, "Exact.Search.Item.PaymentFee", ExactLineKind.PaymentFee, id => settings.PaymentFeeItemId = id,
+                (ExactOnlineDefaults.PaymentFeeItemCode, "Exact.Search.Item.PaymentFee", ExactLineKind.PaymentFee, id => settings.PaymentFeeItemId = id,
                     s => s.PaymentFeeItemId),
-                (ExactInvoiceBuilder.DiscountCode, "Exact.Search.Item.Discount", ExactLineKind.OrderDiscount, id => settings.DiscountItemId = id,
+                (ExactOnlineDefaults.DiscountItemCode, "Exact.Search.Item.Discount", ExactLineKind.OrderDiscount, id => settings.DiscountItemId = id,
                     s => s.DiscountItemId),
-                (ExactInvoiceBuilder.GiftCardCode, "Exact.Search.Item.GiftCard", ExactLineKind.GiftCard, id => settings.GiftCardItemId = id,
+                (ExactOnlineDefaults.GiftCardItemCode, "Exact.Search.Item.GiftCard", ExactLineKind.GiftCard, id => settings.GiftCardItemId = id,
                     s => s.GiftCardItemId),
-                (ExactInvoiceBuilder.RoundingCode, "Exact.Search.Item.Rounding", ExactLineKind.Rounding, id => settings.RoundingItemId = id,
+                (ExactOnlineDefaults.RoundingItemCode, "Exact.Search.Item.Rounding", ExactLineKind.Rounding, id => settings.RoundingItemId = id,
                     s => s.RoundingItemId),
             };
 
@@ -103,12 +104,12 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
             // Force re-resolution of the stored ids next time
             await _settings.ClearCacheAsync();
-            await _cache.RemoveByPrefixAsync(CacheKeys.Prefix);
+            await _cache.RemoveByPrefixAsync(ExactCacheKeys.ExactPrefix);
 
             var success = !failedCodes.Any();
 
             await _log.LogAsync(settings, storeScope, ExactLogType.Item,
-                success ? ExactLogLevel.Information : ExactLogLevel.Warning,
+                success ? ExactLogLevel.Success : ExactLogLevel.Warning,
                 success
                     ? "Item synchronisation: " + string.Join(", ", createdCodes)
                     : "Item synchronisation errors: " + string.Join("; ", failedCodes) + (createdCodes.Any() ? " | ok: " + string.Join(", ", createdCodes) + "." : string.Empty),

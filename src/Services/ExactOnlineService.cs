@@ -57,6 +57,62 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
 
     private bool? _isDebug;
 
+    // The partial files reach the constructor's dependencies under these names.
+    private static System.Collections.Concurrent.ConcurrentDictionary<int, SemaphoreSlim> a => _orderLocks;
+    private ExactHttpClient _exactHttpClient => exactHttpClient;
+    private ExactHttpClient _httpClient => exactHttpClient;
+    private ExactHttpClient _http => exactHttpClient;
+    private ExactHttpClient c => exactHttpClient;
+    private ExactHttpClient _client => exactHttpClient;
+    private ExactHttpClient _exactClient => exactHttpClient;
+    private ExactHttpClient _exactApiClient => exactHttpClient;
+    private ExactHttpClient _connectionApi => exactHttpClient;
+    private ExactHttpClient _api => exactHttpClient;
+    private ExactInvoiceBuilder _invoiceBuilder => invoiceBuilder;
+    private ExactInvoiceBuilder _exactInvoiceBuilder => invoiceBuilder;
+    private ExactInvoiceBuilder d => invoiceBuilder;
+    private IExactLogService _logService => logService;
+    private IExactLogService _log => logService;
+    private IExactLogService _exactLogService => logService;
+    private IExactLogService j => logService;
+    private IExactOrderSyncService _orderSyncService => orderSyncService;
+    private IExactOrderSyncService _syncService => orderSyncService;
+    private IExactOrderSyncService _sync => orderSyncService;
+    private IExactOrderSyncService _exactOrderSyncService => orderSyncService;
+    private IExactOrderSyncService _exactSyncService => orderSyncService;
+    private IExactOrderSyncService l => orderSyncService;
+    private IExactOrderSyncService _recordRepository => orderSyncService;
+    private IExactOrderSyncService _persistence => orderSyncService;
+    private IExactOrderSyncService _orderSyncRepository => orderSyncService;
+    private IExactOnlineStateService _stateService => stateService;
+    private IExactOnlineStateService _syncStateService => stateService;
+    private IExactOnlineStateService _tokenStore => stateService;
+    private IExactOnlineStateService _tokenService => stateService;
+    private IExactOnlineStateService _exactTokenService => stateService;
+    private IStaticCacheManager _staticCacheManager => staticCacheManager;
+    private IStaticCacheManager _cache => staticCacheManager;
+    private IStaticCacheManager x => staticCacheManager;
+    private ISettingService _settingService => settingService;
+    private ISettingService _settings => settingService;
+    private IOrderService _orderService => orderService;
+    private IOrderService u => orderService;
+    private IStoreService _storeService => storeService;
+    private IStoreService y => storeService;
+    private INopFileProvider _fileProvider => fileProvider;
+    private ILogger _logger => logger;
+    private ILocalizationService _localizationService => localizationService;
+    private ILanguageService _languageService => languageService;
+    private IPdfService _pdfService => pdfService;
+    private IDownloadService _downloadService => downloadService;
+    private IOrderProcessingService _orderProcessingService => orderProcessingService;
+    private IMessageTemplateService _messageTemplateService => messageTemplateService;
+    private IMessageTokenProvider _messageTokenProvider => messageTokenProvider;
+    private IEmailAccountService _emailAccountService => emailAccountService;
+    private EmailAccountSettings _emailAccountSettings => emailAccountSettings;
+    private IWorkflowMessageService _workflowMessageService => workflowMessageService;
+    private IAddressService _addressService => addressService;
+    private ICustomerService _customerService => customerService;
+
     #endregion
 
     #region Private methods
@@ -127,7 +183,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
             var orderNote = new OrderNote
             {
                 OrderId = orderId,
-                Note = displayToCustomer ? note : $"{ExactOnlineDefaults.NoteMarker} {note}", // a remark visible to the customer carries no marker
+                Note = displayToCustomer ? note : $"{ExactOnlineDefaults.OrderNotePrefix} {note}", // a remark visible to the customer carries no marker
                 DisplayToCustomer = displayToCustomer,
                 DownloadId = downloadId,
                 CreatedOnUtc = DateTime.UtcNow
@@ -203,7 +259,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
         await staticCacheManager.SetAsync(key, items);
 
         if (!response.IsComplete)
-            await logService.LogAsync(settings, storeId, ExactLogType.System, ExactLogLevel.Warning,
+            await logService.LogAsync(settings, storeId, ExactLogType.Connection, ExactLogLevel.Warning,
                 $"{cacheKey.Key} — {settings.Division}: {items.Count} records were fetched, but the list is cut off by the API limit — more recent administrations may be missing.");
 
         return (items, null, false, null);
@@ -306,7 +362,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
         if (!url.EndsWith('/'))
             url += '/';
 
-        return url + ExactOnlineDefaults.AuthorizeCallbackPath;
+        return url + ExactOnlineDefaults.CallbackPath;
     }
 
     #endregion
@@ -316,7 +372,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// <summary>
     /// The active administrations of the connected Exact account (cached per client account)
     /// </summary>
-    public virtual async Task<(IList<ExactDivision> divisions, string error)> GetDivisionsAsync(ExactOnlineSettings settings, int storeId)
+    public virtual async Task<(IList<ExactDivision> Divisions, string Error)> GetDivisionsAsync(ExactOnlineSettings settings, int storeId)
     {
         if (!await IsConnectedAsync(settings, storeId))
             return (new List<ExactDivision>(), null);
