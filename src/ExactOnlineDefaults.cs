@@ -132,9 +132,14 @@ public static class ExactOnlineDefaults
     }
 
     /// <summary>
+    /// The base URL of Exact Online for every region, when the host's configuration sets one
+    /// </summary>
+    public static string BaseUrlOverride { get; set; }
+
+    /// <summary>
     /// The base URL for a given Exact Online region.
     /// </summary>
-    public static string GetRegionBaseUrl(Domain.ExactRegion region) => region switch
+    public static string GetRegionBaseUrl(Domain.ExactRegion region) => !string.IsNullOrWhiteSpace(BaseUrlOverride) ? BaseUrlOverride.TrimEnd('/') : region switch
     {
         Domain.ExactRegion.Belgium => "https://start.exactonline.be",
         Domain.ExactRegion.Germany => "https://start.exactonline.de",
@@ -328,6 +333,12 @@ public static class ExactOnlineDefaults
 
     public const int StatusCheckInitialDays = 30;
 
+    public const string ViewsPath = "~/Plugins/" + PluginSystemName + "/Views/";
+
+    public const string LogListViewName = "Log.List.cshtml";
+
+    public const string LogViewName = "Log.View.cshtml";
+
     public const string InvoiceEmailTemplateName = "MelveVo.ExactOnline.InvoiceCustomerNotification";
 
     public const string DocumentsFolder = "~/App_Data/MelveVo.ExactOnline/";
@@ -340,6 +351,19 @@ public static class ExactOnlineDefaults
 
     public static class Resources
     {
+        public const string ValidationDivisionRequired = "Plugins.MelveVo.ExactOnline.Configuration.Validation.DivisionRequired";
+        public const string ValidationSalesJournalRequired = "Plugins.MelveVo.ExactOnline.Configuration.Validation.SalesJournalRequired";
+        public const string ValidationSalesAccountRequired = "Plugins.MelveVo.ExactOnline.Configuration.Validation.SalesAccountRequired";
+        public const string ValidationVatCodesRequired = "Plugins.MelveVo.ExactOnline.Configuration.Validation.VatCodesRequired";
+        public const string ValidationGenericProductItemRequired = "Plugins.MelveVo.ExactOnline.Configuration.Validation.GenericProductItemRequired";
+        public const string SmallBusinessSchemeNote = "Plugins.MelveVo.ExactOnline.Configuration.Validation.SmallBusinessSchemeNote";
+        public const string FinalizeInvoicesSalesWarning = "Plugins.MelveVo.ExactOnline.Configuration.Validation.FinalizeInvoicesSalesWarning";
+        public const string ValidationDuplicateEmail = "Plugins.MelveVo.ExactOnline.Configuration.Validation.DuplicateEmail";
+        public const string ValidationCurrencyMismatch = "Plugins.MelveVo.ExactOnline.Configuration.Validation.CurrencyMismatch";
+        public const string ValidationDailyLimit = "Plugins.MelveVo.ExactOnline.Configuration.Validation.DailyLimit";
+        public const string ValidationCredentialsChanged = "Plugins.MelveVo.ExactOnline.Configuration.Validation.CredentialsChanged";
+        public const string InvoiceEmailDisabled = "Plugins.MelveVo.ExactOnline.Configuration.Validation.InvoiceEmailDisabled";
+
         public static class Messages
         {
             public const string CreditNote = Services.ExactDocumentTexts.CreditNotePdf;

@@ -49,19 +49,19 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
 
     private async Task CreateMessageTemplatesAsync()
     {
-        var template = (await _messageTemplateService.GetMessageTemplatesByNameAsync("ExactOnent"))
+        var template = (await _messageTemplateService.GetMessageTemplatesByNameAsync(ExactOnlineDefaults.InvoiceEmailTemplateName))
                         .FirstOrDefault();
         if (template is not null)
             return;
 
         template = new MessageTemplate
         {
-            Name = "ExactOnent",
+            Name = ExactOnlineDefaults.InvoiceEmailTemplateName,
             Subject = "ExactOnent invoice",
             Body = "Hello <b>%Customer.FullName%</b>,<br />" +
-                   "Thank you for your order at %Order.StoreName%. The invoice can be downloaded below.<br />" +
+                   "Thank you for your order at %Store.Name%. The invoice can be downloaded below.<br />" +
                    "Best regards,<br />" +
-                   "%Order.StoreName%.",
+                   "%Store.Name%.",
             IsActive = true,
             EmailAccountId = _emailAccountSettings.DefaultEmailAccountId,
             LimitedToStores = false
@@ -84,7 +84,7 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
 
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Admin/ExactOnline/Configuration";
+        return $"{_webHelper.GetStoreLocation()}Admin/ExactOnlineSettings/Configure";
     }
 
     public Task<IList<string>> GetWidgetZonesAsync()
@@ -183,13 +183,13 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
             await _settingService.SaveSettingAsync(_widgetSettings);
         }
 
-        if (await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.ExactOnline.Services.Clean.ExactOnlineScheduleTask") is null)
+        if (await _scheduleTaskService.GetTaskByTypeAsync(ExactOnlineDefaults.TaskType) is null)
         {
             await _scheduleTaskService.InsertTaskAsync(new Nop.Core.Domain.ScheduleTasks.ScheduleTask
             {
-                Name = nameof(Nop.Core.Domain.ScheduleTasks.ScheduleTask),
+                Name = ExactOnlineDefaults.TaskName,
                 Seconds = 600,
-                Type = "MelveVo.Plugin.Misc.ExactOnline.Services.Clean.ExactOnlineScheduleTask",
+                Type = ExactOnlineDefaults.TaskType,
                 Enabled = true,
                 StopOnError = false
             });
@@ -200,9 +200,10 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
 
     public override async Task UninstallAsync()
     {
-        await InstallLocaleResources.UnInstallAsync("MelveVo.ExactOnline");
+        foreach (var prefix in InstallLocaleResources.Prefixes)
+            await InstallLocaleResources.UnInstallAsync(prefix);
 
-        var scheduleTask = await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.ExactOnline.Services.Clean.ExactOnlineScheduleTask");
+        var scheduleTask = await _scheduleTaskService.GetTaskByTypeAsync(ExactOnlineDefaults.TaskType);
         if (scheduleTask is not null)
             await _scheduleTaskService.DeleteTaskAsync(scheduleTask);
 
@@ -212,7 +213,7 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
             await _settingService.SaveSettingAsync(_widgetSettings);
         }
 
-        var messageTemplates = await _messageTemplateService.GetMessageTemplatesByNameAsync("ExactOnent.InvoiceAvailable");
+        var messageTemplates = await _messageTemplateService.GetMessageTemplatesByNameAsync(ExactOnlineDefaults.InvoiceEmailTemplateName);
         foreach (var messageTemplate in messageTemplates)
         {
             await _messageTemplateService.DeleteMessageTemplateAsync(messageTemplate);
@@ -237,11 +238,11 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
             await _settingService.DeleteSettingsAsync(legacySettings);
 
         await _genericAttributeRepository.DeleteAsync(genericAttribute =>
-            genericAttribute.Key.StartsWith("ContextData.ExactOnline."));
+            genericAttribute.Key.StartsWith(ExactOnlineDefaults.AdminPageAttributePrefix));
 
         try
         {
-            var tempDirectory = _fileProvider.MapPath(ExactOnlineDefaults.CertificatesPath);
+            var tempDirectory = _fileProvider.MapPath(ExactOnlineDefaults.DocumentsFolder);
             if (_fileProvider.DirectoryExists(tempDirectory))
                 _fileProvider.DeleteDirectory(tempDirectory);
         }

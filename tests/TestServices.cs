@@ -1,6 +1,6 @@
 using MelveVo.Plugin.Misc.ExactOnline.Domain;
-using MelveVo.Plugin.Misc.ExactOnline.Logger;
-using MelveVo.Plugin.Misc.ExactOnline.Services;
+using MelveVo.Plugin.Misc.ExactOnline.Infrastructure;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -25,7 +25,7 @@ public sealed class TestServices : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "exo-tests-" + Guid.NewGuid().ToString("N"));
 
-    public TestServices()
+    public TestServices(Dictionary<string, string> configuration = null)
     {
         Directory.CreateDirectory(_folder);
         var services = new ServiceCollection().AddLogging();
@@ -35,15 +35,7 @@ public sealed class TestServices : IDisposable
             ContentRoot = _folder,
             PaymentMethods = new() { ["Payments.CheckMoneyOrder"] = "Check / Money Order", ["Payments.Manual"] = "Credit card" }
         });
-        services.AddScoped<IExactOnlineStateService, ExactOnlineStateService>();
-        services.AddScoped<IExactOrderSyncService, ExactOrderSyncService>();
-        services.AddScoped<IExactLogService, ExactLogService>();
-        services.AddScoped<IExactTaxMappingService, ExactTaxMappingService>();
-        services.AddScoped(_ => new ZENDATRALogger(true));
-        services.AddHttpClient<ExactHttpClient>();
-        services.AddScoped<IExactOnlineService, ExactOnlineService>();
-        services.AddScoped<ExactInvoiceBuilder>();
-        services.AddScoped<TestDataPlugin>();
+        new NopStartup().ConfigureServices(services, new ConfigurationBuilder().AddInMemoryCollection(configuration ?? []).Build());
         Provider = services.BuildServiceProvider();
         EngineContext.Create(Provider);
 

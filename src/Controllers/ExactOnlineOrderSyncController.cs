@@ -66,7 +66,7 @@ public class ExactOnlineOrderSyncController : BaseAdminController
 
     #region Helpers
 
-    private static string GetViewPath(string viewName) => "~/Plugins/MelveVo.Plugin.Misc.ExactOnline/Views/" + viewName + ".cshtml";
+    private static string GetViewPath(string viewName) => ExactOnlineDefaults.ViewsPath + viewName + ".cshtml";
 
     private static System.Collections.Generic.IList<int> ParseIds(string selectedIds)
     {
@@ -145,8 +145,8 @@ public class ExactOnlineOrderSyncController : BaseAdminController
         //get order sync records
         var records = await _orderSyncService.SearchAsync(
             storeId: searchModel.StoreId > 0 ? searchModel.StoreId : null,
-            status: searchModel.StatusId > 0 ? searchModel.StatusId : null,
-            paymentStatus: searchModel.PaymentStatusId >= 0 ? searchModel.PaymentStatusId : null,
+            statusId: searchModel.StatusId > 0 ? searchModel.StatusId : null,
+            paymentStatusId: searchModel.PaymentStatusId >= 0 ? searchModel.PaymentStatusId : null,
             orderId: searchModel.OrderId > 0 ? searchModel.OrderId : null,
             invoiceText: searchModel.InvoiceText,
             pageIndex: searchModel.Page - 1,
@@ -253,7 +253,7 @@ public class ExactOnlineOrderSyncController : BaseAdminController
         _notificationService.ErrorNotification(error);
         var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
 
-        return refund == null ? RedirectToAction("Online", "Order") : RedirectToAction("Edit", "Order", new { id = refund.OrderId });
+        return refund == null ? RedirectToAction("List", "Order") : RedirectToAction("Edit", "Order", new { id = refund.OrderId });
     }
 
     [HttpPost]

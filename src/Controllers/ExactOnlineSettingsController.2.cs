@@ -5,7 +5,6 @@ using MelveVo.Plugin.Misc.ExactOnline.Models;
 using MelveVo.Plugin.Misc.ExactOnline.Services;
 using Nop.Core.Infrastructure;
 using Nop.Services;
-using Nop.Services.DependencyInjection;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Plugins;
@@ -23,8 +22,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     [FormValueRequired("createstandarditems")]
     public async Task<IActionResult> CreateStandardItems(ConfigurationModel model)
     {
-        var (storeScope, _) = await GetActiveStoreScopeConfigurationAsync();
-        await SaveSettingsAsync(model, storeScope);
+        var (storeScope, _) = await GetConfigurationStoreAsync();
+        await SaveSettingsAsync(storeScope, model);
 
         var (success, message) = await _service.CreateStandardItemsAsync(storeScope);
         if (success)
@@ -32,7 +31,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         else
             _notificationService.ErrorNotification(message);
 
-        return Configure();
+        return await Configure();
     }
 
     [HttpPost]
@@ -41,7 +40,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     {
         try
         {
-            var runResult = await _service.ExportOrdersAsync(manual: true);
+            var runResult = await _service.ExportOrdersAsync(waitForRun: true);
             string message;
 
             if (runResult.IsBusy && runResult.Processed == 0)
@@ -82,7 +81,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         }
     }
 
-    private async Task<IList<SelectListItem>> GetEnumSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum
+    private async Task<IList<SelectListItem>> PrepareEnumSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum
     {
         var selectList = await value.ToSelectListAsync(false);
         return selectList.Select(item => new SelectListItem(item.Text, item.Value)).ToList();
@@ -103,16 +102,16 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             await _notificationService.ErrorNotificationAsync(ex);
         }
 
-        return Configure();
+        return await Configure();
     }
 
     [HttpPost, ActionName("Configure")]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     [FormValueRequired("clearlogfile")]
-    public IActionResult ClearLogFile()
+    public async Task<IActionResult> ClearLogFile()
     {
         _logger.ClearLogFile();
-        return Configure();
+        return await Configure();
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -120,7 +119,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     {
         var fileBytes = await _logger.ReadAllBytesAsync();
         if (fileBytes is null)
-            return Configure();
+            return await Configure();
 
         return File(fileBytes, "text/plain", _fileProvider.GetFileName(_logger.GetLogFilePath()));
     }
@@ -143,6 +142,6 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             _notificationService.SuccessNotification(
                 "Extending your trial period was successful, the 60 day trial mode is re-enabled!");
 
-        return Configure();
+        return await Configure();
     }
 }

@@ -53,13 +53,13 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             string.IsNullOrWhiteSpace(settings.VatCodeLow) || string.IsNullOrWhiteSpace(settings.VatCodeZero)))
             await AddWarningAsync(ExactOnlineDefaults.Resources.ValidationVatCodesRequired);
 
-        if (settings.DocumentType == DocumentType.Sales && string.IsNullOrWhiteSpace(settings.GenericProductItemId))
+        if (settings.DocumentType == DocumentType.SalesInvoice && string.IsNullOrWhiteSpace(settings.GenericProductItemId))
             await AddWarningAsync(ExactOnlineDefaults.Resources.ValidationGenericProductItemRequired);
 
         if (settings.SmallBusinessScheme)
             await AddWarningAsync(ExactOnlineDefaults.Resources.SmallBusinessSchemeNote);
 
-        if (!settings.FinalizeInvoices && settings.DocumentType == DocumentType.Sales)
+        if (!settings.FinalizeInvoices && settings.DocumentType == DocumentType.SalesInvoice)
             await AddWarningAsync(ExactOnlineDefaults.Resources.FinalizeInvoicesSalesWarning);
 
         if (settings.ExactSendsEmail && settings.SendInvoiceEmail)

@@ -51,7 +51,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             DivisionCurrency = settings.DivisionCurrency,
             DivisionCountry = settings.DivisionCountry,
             DivisionVatNumber = settings.DivisionVatNumber,
-            SetupWarnings = await GetSetupWarningsAsync(settings, isConnected, storeScope),
+            SetupWarnings = await ValidateConfigurationAsync(isConnected, settings, storeScope),
             DocumentTypeId = (int)settings.DocumentType,
             ExportTriggerId = (int)settings.ExportTrigger,
             ExportFromDateUtc = settings.ExportFromDateUtc,
@@ -107,7 +107,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             VoidCancelledOrders = settings.VoidCancelledOrders,
             SendInvoiceEmail = settings.SendInvoiceEmail,
             AddInvoiceToOrderNotes = settings.AddInvoiceToOrderNotes,
-            MessageTemplateId = (await _iMessageTemplateService.GetMessageTemplatesByNameAsync(ExactOnlineDefauls.PaidNotificationMessageTemplateName))
+            MessageTemplateId = (await _iMessageTemplateService.GetMessageTemplatesByNameAsync(ExactOnlineDefaults.InvoiceEmailTemplateName))
                 .FirstOrDefault()?.Id ?? 0,
             LogRetentionDays = masterSettings.LogRetentionDays,
             showDebugInfo = masterSettings.showDebugInfo,

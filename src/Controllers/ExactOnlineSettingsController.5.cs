@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
             settings.DocumentType = GetEnumOrDefault(model.DocumentTypeId, DocumentType.SalesInvoice);
             settings.ExportTrigger = GetEnumOrDefault(model.ExportTriggerId, ExportTrigger.OrderPaid);
             settings.ExportFromDateUtc = model.ExportFromDateUtc;
-            settings.ExcludedPaymentMethods = string.Join(";", (model.SelectedExcludedPaymentMethods ?? new List<string>())
+            settings.ExcludedPaymentMethods = string.Join(",", (model.SelectedExcludedPaymentMethods ?? new List<string>())
                 .Where(systemName => !string.IsNullOrWhiteSpace(systemName))
                 .Select(systemName => systemName.Trim())
                 .Distinct(StringComparer.InvariantCultureIgnoreCase));
@@ -100,7 +100,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
             if (settings.ExactSendsEmail && settings.SendInvoiceEmail)
             {
                 settings.SendInvoiceEmail = false;
-                _notificationService.WarningNotification(await _localizationService.GetResourceAsync(Errors.Settings.InvoiceEmailDisabled), true, 0);
+                _notificationService.WarningNotification(await _localizationService.GetResourceAsync(ExactOnlineDefaults.Resources.InvoiceEmailDisabled), true, 0);
             }
 
             settings.LogRetentionDays = Math.Max(0, model.LogRetentionDays);

@@ -50,6 +50,23 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     private readonly IStoreService _storeService;
     private readonly IWorkContext _workContext;
 
+    // The partial files reach the constructor's dependencies under these names.
+    private const string StateAttribute = ExactOnlineDefaults.OAuthStateAttribute;
+    private IExactOnlineService _service => _exactOnlineService;
+    private IExactOnlineService _iExactApiService => _exactOnlineService;
+    private ZENDATRALogger _logger => _zendatraLogger;
+    private TestDataPlugin _plugin => _testDataPlugin;
+    private TestDataPlugin _licenceAgent => _testDataPlugin;
+    private TestDataPlugin _iLicenseService => _testDataPlugin;
+    private CurrencySettings _settings => _currencySettings;
+    private ExactHttpClient _apiService => _exactHttpClient;
+    private IExactOnlineStateService _tokenService => _exactOnlineStateService;
+    private ISettingService _iSettingService => _settingService;
+    private ILocalizationService _iLocalizationService => _localizationService;
+    private IDateTimeHelper _iDateTimeHelper => _dateTimeHelper;
+    private IMessageTemplateService _iMessageTemplateService => _messageTemplateService;
+    private IPaymentPluginManager _iPluginService => _paymentPluginManager;
+
     public ExactOnlineSettingsController(CurrencySettings currencySettings,
         ExactHttpClient exactHttpClient,
         ZENDATRALogger zendatraLogger,
@@ -96,7 +113,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     {
         var (storeScope, store) = await GetStoreScopeAndStoreAsync();
         var model = await PrepareConfigurationModelAsync(storeScope, store);
-        await PrepareCurrencyMappingLookupsAsync();
+        await NotifyLicenceMessageAsync();
 
         return View(GetViewPath("Configure"), model);
     }
@@ -111,7 +128,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         }
 
         var (storeScope, _) = await GetStoreScopeAndStoreAsync();
-        await SaveConfigurationAsync(model, storeScope);
+        await SaveSettingsAsync(storeScope, model);
         await _testDataPlugin.RefreshRegisterAsync();
 
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"));
@@ -126,7 +143,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     public async Task<IActionResult> Connect(ConfigurationModel model)
     {
         var (storeScope, store) = await GetStoreScopeAndStoreAsync();
-        await SaveConfigurationAsync(model, storeScope);
+        await SaveSettingsAsync(storeScope, model);
 
         var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
         if (string.IsNullOrWhiteSpace(settings.ClientId) || string.IsNullOrWhiteSpace(settings.ClientSecret))
@@ -228,7 +245,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     public async Task<IActionResult> TestConnection(ConfigurationModel model)
     {
         var (storeScope, _) = await GetStoreScopeAndStoreAsync();
-        await SaveConfigurationAsync(model, storeScope);
+        await SaveSettingsAsync(storeScope, model);
         var (me, division, callsLeft, error) = await _exactOnlineService.TestConnectionAsync(storeScope);
 
         if (string.IsNullOrEmpty(error) && me is not null && division is not null)
@@ -273,16 +290,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
 
     private async Task<(int storeScope, Store store)> GetStoreScopeAndStoreAsync()
     {
-        var store = await _storeContext.GetCurrentStoreAsync();
-        var storeScope = store.Id;
-
-        if (storeScope > 0)
-        {
-            store = await _storeService.GetStoreByIdAsync(storeScope);
-            store ??= await _storeContext.GetCurrentStoreAsync();
-        }
-
-        return (storeScope, store);
+        return await GetConfigurationStoreAsync();
     }
 
     private static async Task<IList<SelectListItem>> GetDateFormatsAsync<T>(T value) where T : struct, Enum
@@ -319,7 +327,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         items.Add(new SelectListItem($"{itemValue} [Untranslated]", itemValue.Trim()));
     }
 
-    private static IList<SelectListItem> CloneList(IEnumerable<SelectListItem> items, string emptyText)
+    private static IList<SelectListItem> AddOptionToList(IEnumerable<SelectListItem> items, string emptyText)
     {
         var result = items.Select(item => new SelectListItem(item.Text, item.Value)).ToList();
         result.Insert(0, new SelectListItem(emptyText, string.Empty));
@@ -327,281 +335,20 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         return result;
     }
 
-    private static TEnum EnumFromInt<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum =>
+    private static void AddError(List<string> errors, string error)
+    {
+        if (!string.IsNullOrWhiteSpace(error))
+            errors.Add(error);
+    }
+
+    private static void SelectIfPossible(IList<SelectListItem> items, string value)
+    {
+        foreach (var item in items.Where(item => !string.IsNullOrWhiteSpace(value) &&
+                     string.Equals(item.Value, value.Trim(), StringComparison.InvariantCultureIgnoreCase)))
+            item.Selected = true;
+    }
+
+    private static TEnum GetEnumOrDefault<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum =>
         Enum.IsDefined(typeof(TEnum), value) ? (TEnum)(object)value : fallback;
 
-    private async Task<IList<string>> BuildExpectedWebhookUrls(ExactOnlineSettings settings, bool isConnected, int storeScope)
-    {
-        var store = storeScope > 0
-            ? await _storeService.GetStoreByIdAsync(storeScope)
-            : null;
-        store ??= await _storeContext.GetCurrentStoreAsync();
-        var items = _exactOnlineService.GetWebhookRegistry(settings, isConnected, store);
-        var urls = new List<string>(items.Count);
-        foreach (var item in items)
-        {
-            urls.Add(item.Uri);
-        }
-
-        return urls;
-    }
-
-    private async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope, Store store)
-    {
-        var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
-        var storeOverride = storeScope > 0;
-        var (isConnected, _, authenticationState, lastErrorMessage) = await _exactOnlineService.GetConnectionStateAsync(settings);
-        var reconnectRequired = settings.Enabled &&
-                                authenticationState == ExactOnlineAuthenticationState.ReconnectRequired;
-        var showConnectedConfiguration = settings.Enabled && isConnected;
-
-        var model = new ConfigurationModel
-        {
-            ActiveStoreScopeConfiguration = storeScope,
-            Enabled = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.Enabled, storeScope) : (bool?)null,
-            Region = settings.Region,
-            RegionValues = await settings.Region.ToSelectListAsync(),
-            ClientId = settings.ClientId,
-            ClientSecret = settings.ClientSecret,
-            RedirectUri = _exactOnlineService.GetRedirectUri(store),
-            IsConnected = isConnected,
-            ReconnectRequired = reconnectRequired,
-            AuthenticationState = authenticationState,
-            LastErrorMessage = lastErrorMessage,
-            BalancedExchangeRate = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.BalancedExchangeRate, storeScope) : (bool?)null,
-            CustomPrefix = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.CustomPrefix, storeScope) : (bool?)null,
-            Prefix = settings.Prefix,
-            DivisionCode = settings.DivisionCode,
-            ExactCurrencies = await _exactOnlineService.GetExactCurrenciesAsync(storeScope),
-            OrderDateHandling = (int)settings.OrderDateHandling,
-            OrderDateHandlingValues = await settings.OrderDateHandling.ToSelectListAsync(),
-            OrderDatePrecheckout = settings.OrderDatePrecheckout,
-            OrderDay = settings.OrderDay,
-            OrderDayEnabled = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.OrderDay, storeScope) : (bool?)null,
-            OrderDayValues = await GetDateFormatsAsync(settings.OrderDay),
-            PayDate = settings.PayDate,
-            PayDateValues = await GetDateFormatsAsync(settings.PayDate),
-            AllowOrderUpdates = settings.AllowOrderUpdates,
-        };
-
-        if (!showConnectedConfiguration)
-        {
-            return model;
-        }
-
-        var (exactGlAccounts, exactPaymentMethods, exactVatCodes) =
-            await _exactOnlineService.GetGeneralLedgerCachesAsync(storeScope);
-
-        return new ConfigurationModel
-        {
-            ActiveStoreScopeConfiguration = storeScope,
-            Enabled = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.Enabled, storeScope) : null,
-            Region = settings.Region,
-            RegionValues = await settings.Region.ToSelectListAsync(),
-            ClientId = settings.ClientId,
-            ClientSecret = settings.ClientSecret,
-            RedirectUri = _exactOnlineService.GetRedirectUri(store),
-            IsConnected = isConnected,
-            ReconnectRequired = reconnectRequired,
-            AuthenticationState = authenticationState,
-            LastErrorMessage = lastErrorMessage,
-            BalancedExchangeRate = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.BalancedExchangeRate, storeScope) : null,
-            CustomPrefix = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.CustomPrefix, storeScope) : null,
-            Prefix = settings.Prefix,
-            DivisionCode = settings.DivisionCode,
-            OrderDateHandling = (int)settings.OrderDateHandling,
-            OrderDateHandlingValues = await settings.OrderDateHandling.ToSelectListAsync(),
-            OrderDatePrecheckout = settings.OrderDatePrecheckout,
-            OrderDay = settings.OrderDay,
-            OrderDayEnabled = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.OrderDay, storeScope) : null,
-            OrderDayValues = await GetDateFormatsAsync(settings.OrderDay),
-            PayDate = settings.PayDate,
-            PayDateValues = await GetDateFormatsAsync(settings.PayDate),
-            AllowOrderUpdates = settings.AllowOrderUpdates,
-            ExactCurrencies = await _exactOnlineService.GetExactCurrenciesAsync(storeScope),
-            AddOrderToExact = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.AddOrderToExact, storeScope) : null,
-            CreateCustomerAtExact = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.CreateCustomerAtExact, storeScope) : null,
-            OrderSync = (int)settings.OrderSync,
-            OrderSyncValues = await settings.OrderSync.ToSelectListAsync(),
-            CreateOrdersManually = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.CreateOrdersManually, storeScope) : null,
-            CreateOrdersManuallyAfter = settings.CreateOrdersManuallyAfter,
-            CreateOrdersManuallyAfterValues = await GetDateFormatsAsync(settings.CreateOrdersManuallyAfter),
-            GlAccountDebtor = settings.GlAccountDebtor,
-            AutoGLAccount = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.AutoGLAccount, storeScope) : null,
-            AutomaticallySetGLAccountFromExact = settings.AutomaticallySetGLAccountFromExact,
-            AutomaticallySetGlAccountPrecheckout = settings.AutomaticallySetGlAccountPrecheckout,
-            AutomaticallySetVatPercentage = settings.AutomaticallySetVatPercentage,
-            AutomaticallySetVatPercentagePrecheckout = settings.AutomaticallySetVatPercentagePrecheckout,
-            AutomaticallyCreateABlockingPayment = settings.AutomaticallyCreateABlockingPayment,
-            AutomaticallyCreateABlockingPaymentValues = await GetDateFormatsAsync(settings.AutomaticallyCreateABlockingPayment),
-            AllowOrderSyncUpdates = settings.AllowOrderSyncUpdates,
-            AllowOrderStatusSync = settings.AllowOrderStatusSync,
-            OrderExactStatusId = settings.OrderExactStatusId,
-            PreventOrderStatusSyncFromEarlier = settings.PreventOrderStatusSyncFromEarlier,
-            PreventOrderStatusSyncToEarlier = settings.PreventOrderStatusSyncToEarlier,
-            PreventOrderStatusSyncFromEarlierValues = await GetDateFormatsAsync(settings.PreventOrderStatusSyncFromEarlier),
-            PreventOrderStatusSyncToEarlierValues = await GetDateFormatsAsync(settings.PreventOrderStatusSyncToEarlier),
-            UpdateOrdersInExactAsCreditInvoice = settings.UpdateOrdersInExactAsCreditInvoice,
-            OrderVariationPercentageAcceptance = settings.OrderVariationPercentageAcceptance,
-            OrderVariationAmountAcceptance = settings.OrderVariationAmountAcceptance,
-            SynchronizeOrderProductQuantityDiscountAsPercentage = settings.SynchronizeOrderProductQuantityDiscountAsPercentage,
-            AddSkuToOrderLine = settings.AddSkuToOrderLine,
-            OrderLineDescriptionTemplate = settings.OrderLineDescriptionTemplate,
-            OpenOrderSyncJobModel = new OpenOrderSyncJobModel(),
-            AddOrdersToDepartment = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.AddOrdersToDepartment, storeScope) : null,
-            AddPackagingCosts = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.AddPackagingCosts, storeScope) : null,
-            AddShippingCosts = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.AddShippingCosts, storeScope) : null,
-            SendOrderBackToExact = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.SendOrderBackToExact, storeScope) : null,
-            DiscountLineDescriptionTemplate = settings.DiscountLineDescriptionTemplate,
-            DiscountLineGLAccount = settings.DiscountLineGLAccount,
-            Department = settings.Department,
-            PackagingLineStock = settings.PackagingLineStock,
-            PackagingLineDescriptionTemplate = settings.PackagingLineDescriptionTemplate,
-            PackagingLineGLAccount = settings.PackagingLineGLAccount,
-            ShippingLineDescriptionTemplate = settings.ShippingLineDescriptionTemplate,
-            ShippingLineGLAccount = settings.ShippingLineGLAccount,
-            BalanceFrequency = (int)settings.BalanceFrequency,
-            BalanceFrequencyValues = await settings.BalanceFrequency.ToSelectListAsync(),
-            CreateBalanceOnDailyBasis = settings.CreateBalanceOnDailyBasis,
-            CreateBalanceOnDailyBasisValues = await GetDateFormatsAsync(settings.CreateBalanceOnDailyBasis),
-            ProductSync = settings.ProductSync,
-            AllowProductSyncUpdates = settings.AllowProductSyncUpdates,
-            SetZeroInstockProductsToDisabled = settings.SetZeroInstockProductsToDisabled,
-            PreventProductsCreationFromEarlier = settings.PreventProductsCreationFromEarlier,
-            PreventProductsCreationFromEarlierValues = await GetDateFormatsAsync(settings.PreventProductsCreationFromEarlier),
-            OpenProductSyncJobModel = new OpenProductSyncJobModel(),
-            GLRevenueAccount = settings.GLRevenueAccount,
-            SalesSegment = settings.SalesSegment,
-            ProductDescriptionTemplate = settings.ProductDescriptionTemplate,
-            Stock = settings.Stock,
-            OnlyDefaultWarehouse = settings.OnlyDefaultWarehouse,
-            AutomaticGLAccount = settings.AutomaticGLAccount,
-            PaymentMethods = exactPaymentMethods,
-            VatCodes = exactVatCodes,
-            PaymentCondition = settings.PaymentCondition,
-            CurrencySync = settings.CurrencySync,
-            ExchangeRatesInExactModel = new ExchangeRatesInExactModel(),
-            AutomaticallyCreateExchangeRates = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.AutomaticallyCreateExchangeRates, storeScope) : null,
-            CreateMainCurrencyAsBaseInExact = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.CreateMainCurrencyAsBaseInExact, storeScope) : null,
-            CurrencySymbolInDescription = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.CurrencySymbolInDescription, storeScope) : null,
-            ExchangeRateSync = (int)settings.ExchangeRateSync,
-            ExchangeRateSyncValues = await settings.ExchangeRateSync.ToSelectListAsync(),
-            OpenExchangeRateSyncJobModel = new OpenExchangeRateSyncJobModel(),
-            DeleteStaleExchangeRates = storeOverride ? await _settingService.SettingExistsAsync(settings, entity => entity.DeleteStaleExchangeRates, storeScope) : null,
-        };
-    }
-
-    private async Task SaveConfigurationAsync(ConfigurationModel model, int storeScope)
-    {
-        var currentSettings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
-
-        currentSettings.Enabled = model.Enabled != false && (model.IsConnected || model.Enabled == true);
-        currentSettings.BalancedExchangeRate = false;
-        currentSettings.DivisionCode = model.DivisionCode;
-        currentSettings.Region = model.Region;
-        currentSettings.ClientId = model.ClientId;
-        currentSettings.ClientSecret = model.ClientSecret;
-        currentSettings.OrderDateHandling = EnumFromInt(model.OrderDateHandling, ExactOnlineOrderDateHandling.DateAccordingToOrder);
-        currentSettings.OrderDatePrecheckout = model.OrderDatePrecheckout;
-        currentSettings.OrderDay = model.OrderDay;
-        currentSettings.PayDate = model.PayDate;
-        currentSettings.AllowOrderUpdates = model.AllowOrderUpdates is true;
-        currentSettings.Prefix = model.Prefix;
-        currentSettings.AddOrderToExact = model.AddOrderToExact != false;
-        currentSettings.CreateCustomerAtExact = model.CreateCustomerAtExact is true;
-        currentSettings.OrderSync = model.OrderSync is int orderSync ? EnumFromInt(orderSync, ExactOnlineOrderSync.Automatic) : ExactOnlineOrderSync.Manually;
-        currentSettings.CreateOrdersManually = model.CreateOrdersManually is true;
-        currentSettings.CreateOrdersManuallyAfter = model.CreateOrdersManuallyAfter;
-        currentSettings.GlAccountDebtor = model.GlAccountDebtor;
-        currentSettings.AutoGLAccount = model.AutoGLAccount is true;
-        currentSettings.AutomaticallySetGLAccountFromExact = model.AutomaticallySetGLAccountFromExact;
-        currentSettings.AutomaticallySetGlAccountPrecheckout = model.AutomaticallySetGlAccountPrecheckout;
-        currentSettings.AutomaticallySetVatPercentage = model.AutomaticallySetVatPercentage;
-        currentSettings.AutomaticallySetVatPercentagePrecheckout = model.AutomaticallySetVatPercentagePrecheckout;
-        currentSettings.AutomaticallyCreateABlockingPayment = model.AutomaticallyCreateABlockingPayment;
-        currentSettings.AllowOrderSyncUpdates = model.AllowOrderSyncUpdates is true;
-        currentSettings.AllowOrderStatusSync = model.AllowOrderStatusSync is true;
-        currentSettings.OrderExactStatusId = model.OrderExactStatusId;
-        currentSettings.PreventOrderStatusSyncFromEarlier = model.PreventOrderStatusSyncFromEarlier;
-        currentSettings.PreventOrderStatusSyncToEarlier = model.PreventOrderStatusSyncToEarlier;
-        currentSettings.UpdateOrdersInExactAsCreditInvoice = model.UpdateOrdersInExactAsCreditInvoice is true;
-        currentSettings.OrderVariationPercentageAcceptance = model.OrderVariationPercentageAcceptance;
-        currentSettings.OrderVariationAmountAcceptance = model.OrderVariationAmountAcceptance;
-        currentSettings.SynchronizeOrderProductQuantityDiscountAsPercentage = model.SynchronizeOrderProductQuantityDiscountAsPercentage is true;
-        currentSettings.AddSkuToOrderLine = model.AddSkuToOrderLine is true;
-        currentSettings.OrderLineDescriptionTemplate = model.OrderLineDescriptionTemplate;
-        currentSettings.AddOrdersToDepartment = model.AddOrdersToDepartment is true;
-        currentSettings.AddPackagingCosts = model.AddPackagingCosts is true;
-        currentSettings.AddShippingCosts = model.AddShippingCosts is true;
-        currentSettings.SendOrderBackToExact = model.SendOrderBackToExact is true;
-        currentSettings.DiscountLineDescriptionTemplate = model.DiscountLineDescriptionTemplate;
-        currentSettings.DiscountLineGLAccount = model.DiscountLineGLAccount;
-        currentSettings.Department = model.Department;
-        currentSettings.PackagingLineStock = model.PackagingLineStock is true;
-        currentSettings.PackagingLineDescriptionTemplate = model.PackagingLineDescriptionTemplate;
-        currentSettings.PackagingLineGLAccount = model.PackagingLineGLAccount;
-        currentSettings.ShippingLineDescriptionTemplate = model.ShippingLineDescriptionTemplate;
-        currentSettings.ShippingLineGLAccount = model.ShippingLineGLAccount;
-        currentSettings.BalanceFrequency = model.BalanceFrequency is int frequencyValue
-            ? EnumFromInt(frequencyValue, ExactOnlineBalanceFrequency.Never)
-            : ExactOnlineBalanceFrequency.Never;
-        currentSettings.CreateBalanceOnDailyBasis = model.CreateBalanceOnDailyBasis;
-        currentSettings.ProductSync = model.ProductSync is true;
-        currentSettings.AllowProductSyncUpdates = model.AllowProductSyncUpdates is true;
-        currentSettings.SetZeroInstockProductsToDisabled = model.SetZeroInstockProductsToDisabled is true;
-        currentSettings.PreventProductsCreationFromEarlier = model.PreventProductsCreationFromEarlier;
-        currentSettings.GLRevenueAccount = model.GLRevenueAccount;
-        currentSettings.SalesSegment = model.SalesSegment;
-        currentSettings.ProductDescriptionTemplate = model.ProductDescriptionTemplate;
-        currentSettings.Stock = model.Stock;
-        currentSettings.OnlyDefaultWarehouse = model.OnlyDefaultWarehouse is true;
-        currentSettings.AutomaticGLAccount = model.AutomaticGLAccount is true;
-        currentSettings.PaymentCondition = model.PaymentCondition;
-        currentSettings.CurrencySync = model.CurrencySync is true;
-        currentSettings.AutomaticallyCreateExchangeRates = model.AutomaticallyCreateExchangeRates is true;
-        currentSettings.CreateMainCurrencyAsBaseInExact = model.CreateMainCurrencyAsBaseInExact is true;
-        currentSettings.CurrencySymbolInDescription = model.CurrencySymbolInDescription is true;
-        currentSettings.ExchangeRateSync = model.ExchangeRateSync is int exchangeRateSync
-            ? EnumFromInt(exchangeRateSync, ExactOnlineExchangeRateSync.WeekLyOnSunday)
-            : ExactOnlineExchangeRateSync.Manually;
-        currentSettings.DeleteStaleExchangeRates = model.DeleteStaleExchangeRates is true;
-
-        await _settingService.SaveSettingAsync(currentSettings, storeScope);
-    }
-
-    private async Task PrepareCurrencyMappingLookupsAsync()
-    {
-        var nopCurrencies = await _currencyService.GetAllCurrenciesAsync(true);
-        ViewData[PluginConstants.ViewData.CurrencyMappingNopCurrencies] = await ValueTask.FromResult(nopCurrencies
-            .OrderBy(currency => currency.DisplayOrder)
-            .ThenBy(currency => currency.Name)
-            .ToList());
-
-        IList<string> pluginPaymentMethodSystemNames;
-        try
-        {
-            pluginPaymentMethodSystemNames = nopCurrencies
-                .Where(currency => !string.IsNullOrWhiteSpace(currency.CurrencyCode))
-                .SelectMany(currency => PlatformCurrencyMath.MapCurrencyToPluginPaymentMethodSystemNames(
-                    currency.CurrencyCode,
-                    System.Array.Empty<string>()))
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToList();
-        }
-        catch
-        {
-            pluginPaymentMethodSystemNames = System.Array.Empty<string>();
-        }
-
-        ViewData[PluginConstants.ViewData.CurrencyMappingPaymentPlugins] = pluginPaymentMethodSystemNames
-            .Where(systemName => string.Equals(PlatformCurrencyMath.ExtractIsoCodeFromPluginPaymentMethodSystemName(systemName), "EUR", StringComparison.OrdinalIgnoreCase))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .ToList();
-
-        ViewData[PluginConstants.ViewData.CurrencyMappingExactCurrencies] = await ValueTask.FromResult((await _exactOnlineService.GetExactCurrenciesAsync(0))
-            .GroupBy(currency => currency.Code, StringComparer.OrdinalIgnoreCase)
-            .Select(group => group.First())
-            .OrderBy(currency => currency.Code)
-            .ToList());
-    }
 }

@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
 
         private static string GetViewPath(string viewName)
         {
-            return "Plugins/" + nameof(ExactOnlineAdminViewLocationExpander) + "/" + viewName;
+            return ExactOnlineDefaults.ViewsPath + viewName + ".cshtml";
         }
 
         private async Task ShowLicenceMessageAsync()

@@ -38,7 +38,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         if (eventMessage.RootMenuItem == null)
             return;
 
-        if (!await _permissionService.AuthorizeAsync(BasePermissionProvider.ManageMarketingExternalAuthenticationMethods))
+        if (!await _permissionService.AuthorizeAsync(StandardPermission.Configuration.MANAGE_SETTINGS))
             return;
 
         var root = eventMessage.RootMenuItem;
@@ -71,7 +71,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.ExactOnline.Configuration"),
-            Url = "/Admin/ExactOnline/Configure",
+            Url = "/Admin/ExactOnlineSettings/Configure",
             Visible = true,
             SystemName = "ZENDATRA.Plugins.ExactOnline.Configure",
             IconClass = "far fa-dot-circle"
@@ -79,7 +79,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.ExactOnline.Log"),
-            Url = "/Admin/ExactOnline/Log",
+            Url = "/Admin/ExactOnlineLog/List",
             Visible = true,
             SystemName = "ZENDATRA.Plugins.ExactOnline.Log",
             IconClass = "far fa-dot-circle"
@@ -87,7 +87,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.ExactOnline.TaxMapping"),
-            Url = "/Admin/ExactOnline/TaxMapping/List",
+            Url = "/Admin/ExactOnlineTaxMapping/List",
             Visible = true,
             SystemName = "ZENDATRA.Plugins.ExactOnline.TaxMapping.List",
             IconClass = "far fa-dot-circle"
@@ -95,7 +95,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.ExactOnline.ProcessInvoices"),
-            Url = "/Admin/ExactOnline/Invoices",
+            Url = "/Admin/ExactOnlineOrderSync/List",
             Visible = true,
             SystemName = "ZENDATRA.Plugins.ExactOnline.ProcessInvoices",
             IconClass = "far fa-dot-circle"

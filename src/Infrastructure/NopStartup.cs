@@ -13,6 +13,9 @@ public class NopStartup : INopStartup
 {
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
+        ExactOnlineDefaults.BaseUrlOverride = configuration["ExactOnline:BaseUrl"];
+        TestDataPlugin.LicenceServerUrl = configuration["ExactOnline:LicenceServerUrl"];
+
         services.AddHttpClient<ExactHttpClient>().WithProxy();
 
         services.AddScoped<IExactOnlineStateService, ExactOnlineStateService>();

@@ -151,13 +151,13 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             return $"{connection.BaseUrl}{ExactOnlineDefaults.Http.APIPath}{division.ToString(CultureInfo.InvariantCulture)}/{path}{BuildQuery(query)}";
         }
 
-        /// <summary>Only HTTPS links to the configured host are trusted.</summary>
+        /// <summary>Only HTTPS links (or links on the configured base URL's scheme) to the configured host are trusted.</summary>
         protected static bool IsTrustedUrl(ExactConnection connection, string? url)
         {
             return connection is not null &&
                 Uri.TryCreate(url, UriKind.Absolute, out var uri) &&
                 Uri.TryCreate(connection.BaseUrl, UriKind.Absolute, out var baseUri) &&
-                uri.Scheme == Uri.UriSchemeHttps &&
+                (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == baseUri.Scheme) &&
                 string.Equals(uri.Host, baseUri.Host, StringComparison.OrdinalIgnoreCase);
         }
 
