@@ -14,6 +14,10 @@ using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
 using Nop.Data;
 using Nop.StandIn;
+using Xunit;
+
+// The nopCommerce engine context and the plugin's static settings are process-wide, as in nopCommerce.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MelveVo.Plugin.Misc.ExactOnline.Tests;
 

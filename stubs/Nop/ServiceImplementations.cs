@@ -604,8 +604,7 @@ public class LocalizationService(IRepository<LocaleStringResource> resourceRepos
 }
 
 /// <summary>Notifications kept for the next page the host shows (TempData "nop.notifications").</summary>
-public class NotificationService(IHttpContextAccessor httpContextAccessor, ITempDataDictionaryFactory tempDataDictionaryFactory,
-    Nop.Services.Logging.ILogger logger) : INotificationService
+public class NotificationService(IHttpContextAccessor httpContextAccessor, Nop.Services.Logging.ILogger logger) : INotificationService
 {
     public const string TempDataKey = "nop.notifications";
     public List<(string Type, string Message)> Notifications { get; } = new();
@@ -617,7 +616,7 @@ public class NotificationService(IHttpContextAccessor httpContextAccessor, ITemp
         var context = httpContextAccessor.HttpContext;
         if (context == null)
             return;
-        var tempData = tempDataDictionaryFactory.GetTempData(context);
+        var tempData = context.RequestServices.GetRequiredService<ITempDataDictionaryFactory>().GetTempData(context);
         var list = tempData.TryGetValue(TempDataKey, out var stored) && stored is string json
             ? JsonConvert.DeserializeObject<List<string[]>>(json)
             : new List<string[]>();

@@ -133,6 +133,7 @@ public class SeedData
     public List<EmailAccount> EmailAccounts { get; set; } = new();
     public Dictionary<string, string> Settings { get; set; } = new();
     public Dictionary<string, string> PaymentMethods { get; set; } = new();
+    public Dictionary<string, string> Resources { get; set; } = new();
     public List<Address> Addresses { get; set; } = new();
     public List<Customer> Customers { get; set; } = new();
     public List<Product> Products { get; set; } = new();
@@ -170,6 +171,7 @@ public class SeedData
         await InsertAllAsync(provider, Customers);
         await InsertAllAsync(provider, Products);
         await InsertAllAsync(provider, Settings.Select(s => new Setting { Name = s.Key, Value = s.Value }));
+        await provider.GetRequiredService<Nop.Services.Localization.ILocalizationService>().AddOrUpdateLocaleResourceAsync(Resources);
     }
 
     /// <summary>Imports the orders of the seed file not in the store yet, raising the events of a checkout.</summary>

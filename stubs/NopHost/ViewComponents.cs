@@ -18,7 +18,7 @@ public class AdminMenuViewComponent(IEventPublisher eventPublisher) : ViewCompon
         root.ChildNodes.Add(new AdminMenuItem
         {
             SystemName = "Sales", Title = "Sales",
-            ChildNodes = [new AdminMenuItem { SystemName = "Orders", Title = "Orders", Url = "/Admin/Host/Orders" }]
+            ChildNodes = [new AdminMenuItem { SystemName = "Orders", Title = "Orders", Url = "/Admin/Order/List" }]
         });
         root.ChildNodes.Add(new AdminMenuItem
         {

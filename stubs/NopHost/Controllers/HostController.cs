@@ -16,10 +16,9 @@ namespace NopHost.Controllers;
 
 [Area("Admin")]
 [AutoValidateAntiforgeryToken]
-public class HostController(HostPlugins plugins, PluginService pluginService, IOrderService orderService,
-    IOrderProcessingService orderProcessingService, IRepository<Order> orderRepository, IRepository<ScheduleTask> taskRepository,
+public class HostController(HostPlugins plugins, PluginService pluginService, IRepository<ScheduleTask> taskRepository,
     IEventPublisher eventPublisher, INotificationService notificationService, IGenericAttributeService genericAttributeService,
-    IWorkContext workContext, SeedData seed, ILogger<HostController> logger) : Controller
+    IWorkContext workContext, ILogger<HostController> logger) : Controller
 {
     [Route("Admin")]
     public async Task<IActionResult> Index()
@@ -43,54 +42,6 @@ public class HostController(HostPlugins plugins, PluginService pluginService, IO
     {
         await plugins.UninstallAsync(systemName);
         return RedirectToAction(nameof(Plugins));
-    }
-
-    public async Task<IActionResult> Orders() =>
-        View(await orderRepository.Table.Where(o => !o.Deleted).OrderByDescending(o => o.Id).ToListAsync());
-
-    [HttpPost]
-    public async Task<IActionResult> ImportOrders()
-    {
-        var count = await seed.ImportOrdersAsync(HttpContext.RequestServices);
-        notificationService.SuccessNotification($"{count} new order(s) imported from the seed file");
-        return RedirectToAction(nameof(Orders));
-    }
-
-    public async Task<IActionResult> Order(int id)
-    {
-        var order = await orderService.GetOrderByIdAsync(id);
-        if (order == null)
-            return RedirectToAction(nameof(Orders));
-        ViewBag.Notes = await orderService.GetOrderNotesByOrderIdAsync(id);
-        ViewBag.Items = await orderService.GetOrderItemsAsync(id);
-        return View(order);
-    }
-
-    /// <summary>The order buttons of a shop admin, each raising the event nopCommerce raises.</summary>
-    [HttpPost]
-    public async Task<IActionResult> OrderAction(int id, string operation, decimal? amount)
-    {
-        var order = await orderService.GetOrderByIdAsync(id);
-        var processing = (OrderProcessingService)orderProcessingService;
-        try
-        {
-            switch (operation)
-            {
-                case "markpaid": await processing.MarkOrderAsPaidAsync(order); break;
-                case "ship": await processing.ShipAsync(order); break;
-                case "deliver": await processing.DeliverAsync(order); break;
-                case "refund": await processing.RefundAsync(order, order.OrderTotal - order.RefundedAmount); break;
-                case "partialrefund": await processing.RefundAsync(order, amount ?? 0); break;
-                case "cancel": await processing.CancelAsync(order); break;
-                case "complete": await processing.CompleteAsync(order); break;
-            }
-            notificationService.SuccessNotification($"Order {order.CustomOrderNumber}: {operation} done");
-        }
-        catch (NopException exception)
-        {
-            notificationService.ErrorNotification(exception.Message);
-        }
-        return RedirectToAction(nameof(Order), new { id });
     }
 
     public async Task<IActionResult> Tasks() => View(await taskRepository.Table.OrderBy(t => t.Id).ToListAsync());
