@@ -182,8 +182,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             AddError(error, errors3);
 
             model.AvailableVatCodes = vatCodes
-                .Where(code => code.IsBlocked != true && !string.IsNullOrWhiteSpace(code.Code)
-                    && !string.Equals(code.VATTransactionType?.Trim(), "S", StringComparison.InvariantCultureIgnoreCase))
+                .Where(ExactOnlineService.IsSalesVatCode)
                 .OrderBy(code => code.Code.Trim())
                 .Select(code => new SelectListItem
                 {

@@ -95,9 +95,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
             }
 
             return new ValueTuple<IList<SelectListItem>, IList<SelectListItem>>((from code in supportedVatCodes
-                                                                                 where !code.IsBlocked.GetValueOrDefault()
-                                                                                 where !string.IsNullOrWhiteSpace(code.Code)
-                                                                                 where !string.Equals(code.VATTransactionType?.Trim(), "g", StringComparison.InvariantCultureIgnoreCase)
+                                                                                 where ExactOnlineService.IsSalesVatCode(code)
                                                                                  orderby code.Code.Trim()
                                                                                  select code).Select((ExactVatCode code) => new SelectListItem($"{code.Code.Trim()} - {code.Description} ({ExactHttpClient.ToPercent(code.Percentage):0.##}%)" + (string.IsNullOrWhiteSpace(code.OssCountry) ? string.Empty : (" - " + code.OssCountry.Trim() + " OSS")) + (code.Charged.GetValueOrDefault() ? " - Charged" : string.Empty), code.Code.Trim())).ToList(),
                 (from account in glAccounts

@@ -359,7 +359,7 @@ public partial class ExactHttpClient
             new("force_login", "0")
         };
 
-        return $"{ExactOnlineDefaults.GetRegionBaseUrl(region)}/api/oauth2/auth?{BuildQuery(parameters)}";
+        return $"{ExactOnlineDefaults.GetRegionBaseUrl(region)}{ExactOnlineDefaults.AuthorizePath}{BuildQuery(parameters)}";
     }
 
     #endregion

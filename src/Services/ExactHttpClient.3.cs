@@ -89,17 +89,7 @@ public partial class ExactHttpClient
                             return;
                         }
 
-                        var refreshCutoff = DateTime.UtcNow.Add(ExactOnlineDefaults.TokenRefreshWindow);
-
-                        if (!string.IsNullOrEmpty(declinedToken)
-                            && connection.AccessToken?.Trim() == declinedToken
-                            && connection.AccessTokenExpiresOnUtc > refreshCutoff)
-                        {
-                            error = "Exact Online rejected a recently refreshed access token. Please try again.";
-
-                            return;
-                        }
-
+                        // a declined token is refreshed even when it has not expired yet; the request loop asks only once
                         var (tokenData, tokenError, tokenErrorCode) = await RequestTokenAsync(
                             connection.BaseUrl,
                             [

@@ -127,8 +127,8 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
         public virtual async Task<ExactResponse<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>> GetMeAsync(ExactConnection connection)
         {
-            var url = connection.BaseUrl + "/v1/current/Me" + BuildQuery(
-                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "CurrentDivision") });
+            var url = connection.BaseUrl + ExactOnlineDefaults.ApiPath + "current/Me" + BuildQuery(
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "CurrentDivision,FullName,UserName,Email,PackageCode") });
 
             return ToResponse<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>(await SendAsync(connection, HttpMethod.Get, url, null, 0), ReadEntity<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>);
         }
@@ -167,15 +167,15 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>>> GetDivisionsAsync(ExactConnection connection, int division)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>(connection,
-                "/v1/{0}/Users/CurrentDivisions",
-                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "Code,Description,HID") },
+                "system/Divisions",
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "Code,Description,Country,Currency,VATNumber,Status,IsPrimary") },
                 20, division);
         }
 
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactJournal>>> GetSalesJournalsAsync(ExactConnection connection)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactJournal>(connection,
-                "/v1/{0}/financial/Journals",
+                "financial/Journals",
                [
                    new KeyValuePair<string, string>("$filter", $"Type eq {20}"),
                    new KeyValuePair<string, string>("$select", "Code,Description,Type,ReportingSubType")
@@ -186,9 +186,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual async Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>>> GetGLAccountsAsync(ExactConnection connection)
         {
             var response = await GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>(connection,
-                "/v1/{0}/financial/GLAccounts",
+                "financial/GLAccounts",
                [
-                    new KeyValuePair<string, string>("$select", "Code,Description,Status,CategoryDescription"),
+                    new KeyValuePair<string, string>("$select", "ID,Code,Description,IsBlocked,Status"),
                     new KeyValuePair<string, string>("$filter", "Status eq 'A'")
                ],
                20);
@@ -196,7 +196,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (!response.IsSuccess && response.IsValidationError)
             {
                 response = await GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>(connection,
-                "/v1/{0}/financial/GLAccounts",
+                "financial/GLAccounts",
                [
                     new KeyValuePair<string, string>("$filter", "Status eq 'A'")
 
@@ -210,9 +210,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactVatCode>>> GetVatCodesAsync(ExactConnection connection)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactVatCode>(connection,
-                "/v1/{0}/vat/VATCodes",
+                "vat/VATCodes",
                [
-                   new KeyValuePair<string, string>("$select", "Code,Description,Source,Percentage,ValidFrom,ValidTo"),
+                   new KeyValuePair<string, string>("$select", "Code,Description,Percentage,IsBlocked,VATTransactionType,OssCountry,EUSalesListing,Charged"),
                ],
                20);
         }
@@ -220,9 +220,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactPaymentCondition>>> GetPaymentConditionsAsync(ExactConnection connection)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactPaymentCondition>(connection,
-                "/v1/{0}/cashflow/PaymentConditions",
+                "cashflow/PaymentConditions",
                [
-                   new KeyValuePair<string, string>("$select", "Code,Description,SalesCondition"),
+                   new KeyValuePair<string, string>("$select", "Code,Description,PaymentDays"),
                ],
                10);
         }
@@ -230,9 +230,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactLayout>>> GetLayoutsAsync(ExactConnection connection)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactLayout>(connection,
-                "/v1/{0}/reportsandlayouts/Layouts",
+                "reportsandlayouts/Layouts",
                [
-                   new KeyValuePair<string, string>("$select", "ID,Name,Type"),
+                   new KeyValuePair<string, string>("$select", "ID,Description"),
                ],
                10);
         }
@@ -240,7 +240,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDocumentType>>> GetDocumentTypesAsync(ExactConnection connection)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDocumentType>(connection,
-                "/v1/{0}/documents/DocumentTypes",
+                "documents/DocumentTypes",
                 [
                     new KeyValuePair<string, string>("$select", "ID,Description"),
                     new KeyValuePair<string, string>("$filter", "Class eq 'S'"),
@@ -251,10 +251,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>>> FindAccountsByEmailAsync(ExactConnection connection, string email)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>(connection,
-                "/v1/{0}/crm/Accounts",
+                "crm/Accounts",
                 [
                     new KeyValuePair<string, string>("$filter", "Email eq '" + EscapeODataString(email) + "'"),
-                    new KeyValuePair<string, string>("$select", "ID,AccountManager,Code,City,Country,Email,Name,PostalCode,Status"),
+                    new KeyValuePair<string, string>("$select", ExactSelect.Account),
                 ],
                2);
         }
@@ -262,11 +262,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>>> GetSalesAccountsAsync(ExactConnection connection)
         {
             return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>(connection,
-                "/v1/{0}/crm/Accounts",
+                "crm/Accounts",
                 [
                     new KeyValuePair<string, string>("$filter", "Status eq 'C'"),
-                    new KeyValuePair<string, string>("$select", "ID,InvoiceAccount,Status"),
-                    new KeyValuePair<string, string>("$expand", "Status"),
+                    new KeyValuePair<string, string>("$select", "ID,Code,Name,Status"),
                 ],
                5);
         }

@@ -14,14 +14,14 @@ public partial class ExactHttpClient
 
     public virtual Task<ExactResponse<ExactAccount?>> GetAccountAsync(ExactConnection connection, string accountId) =>
         GetEntityAsync<ExactAccount?>(connection,
-            $"{ExactApiPaths.Account}(guid'{GuidLiteral(accountId)}')",
+            $"{ExactApiPaths.Account}({GuidLiteral(accountId)})",
             new List<KeyValuePair<string, string>> { new("$select", ExactSelect.Account) });
 
     public virtual Task<ExactResponse<ExactAccount?>> CreateAccountAsync(ExactConnection connection, ExactAccount account) =>
         PostAsync<ExactAccount?>(connection, ExactApiPaths.Account, account);
 
     public virtual Task<ExactResponse<JToken?>> UpdateAccountVatNumberAsync(ExactConnection connection, string accountId, string? vatNumber) =>
-        PutAsync(connection, $"{ExactApiPaths.Account}(guid'{GuidLiteral(accountId)}')", new ExactAccount { VATNumber = vatNumber });
+        PutAsync(connection, $"{ExactApiPaths.Account}({GuidLiteral(accountId)})", new ExactAccount { VATNumber = vatNumber });
 
     public virtual Task<ExactResponse<ExactContact?>> CreateContactAsync(ExactConnection connection, ExactContact contact) =>
         PostAsync<ExactContact?>(connection, ExactApiPaths.Contact, contact);
@@ -40,7 +40,7 @@ public partial class ExactHttpClient
 
     public virtual Task<ExactResponse<ExactItem?>> GetItemAsync(ExactConnection connection, string itemId) =>
         GetEntityAsync<ExactItem?>(connection,
-            $"{ExactApiPaths.Items}(guid'{GuidLiteral(itemId)}')",
+            $"{ExactApiPaths.Items}({GuidLiteral(itemId)})",
             new List<KeyValuePair<string, string>> { new("$select", ExactSelect.Item) });
 
     public virtual Task<ExactResponse<List<ExactItem>?>> GetSalesItemsAsync(ExactConnection connection) =>
@@ -61,7 +61,7 @@ public partial class ExactHttpClient
 
     public virtual Task<ExactResponse<ExactSalesInvoice?>> GetSalesInvoiceAsync(ExactConnection connection, string invoiceId) =>
         GetEntityAsync<ExactSalesInvoice?>(connection,
-            $"{ExactApiPaths.SalesInvoices}(guid'{GuidLiteral(invoiceId)}')",
+            $"{ExactApiPaths.SalesInvoices}({GuidLiteral(invoiceId)})",
             new List<KeyValuePair<string, string>> { new("$select", ExactSelect.SalesInvoice) });
 
     public virtual Task<ExactResponse<List<ExactSalesInvoice>?>> FindSalesInvoicesByOrderNumberAsync(ExactConnection connection, int orderNumber) =>
@@ -70,7 +70,7 @@ public partial class ExactHttpClient
             {
                 new("$filter", $"OrderNumber eq {orderNumber.ToString(CultureInfo.InvariantCulture)}"),
                 new("$select", ExactSelect.SalesInvoice),
-                new("$orderby", ExactSelect.SalesInvoice)
+                new("$orderby", "InvoiceDate")
             },
             maxPages: 1);
 
@@ -87,7 +87,7 @@ public partial class ExactHttpClient
         PostAsync<ExactSalesInvoiceLine?>(connection, ExactApiPaths.SalesInvoiceLines, line);
 
     public virtual Task<ExactResponse<JToken?>> DeleteSalesInvoiceAsync(ExactConnection connection, string invoiceId) =>
-        DeleteAsync(connection, $"{ExactApiPaths.SalesInvoices}(guid'{GuidLiteral(invoiceId)}')");
+        DeleteAsync(connection, $"{ExactApiPaths.SalesInvoices}({GuidLiteral(invoiceId)})");
 
     public virtual Task<ExactResponse<ExactPrintedSalesInvoice?>> PrintSalesInvoiceAsync(ExactConnection connection, ExactPrintedSalesInvoice print) =>
         PostAsync<ExactPrintedSalesInvoice?>(connection, ExactApiPaths.PrintedSalesInvoices, print);
@@ -97,7 +97,7 @@ public partial class ExactHttpClient
 
     public virtual Task<ExactResponse<ExactSalesEntry?>> GetSalesEntryAsync(ExactConnection connection, string entryId) =>
         GetEntityAsync<ExactSalesEntry?>(connection,
-            $"{ExactApiPaths.SalesEntries}(guid'{GuidLiteral(entryId)}')",
+            $"{ExactApiPaths.SalesEntries}({GuidLiteral(entryId)})",
             new List<KeyValuePair<string, string>> { new("$select", ExactSelect.SalesEntry) });
 
     public virtual Task<ExactResponse<List<ExactSalesEntry>?>> FindSalesEntriesByOrderNumberAsync(
@@ -105,9 +105,9 @@ public partial class ExactHttpClient
         GetListAsync<ExactSalesEntry>(connection, ExactApiPaths.SalesEntries,
             new List<KeyValuePair<string, string>>
             {
-                new("$filter", $"OrderID eq {orderNumber.ToString(CultureInfo.InvariantCulture)}"),
+                new("$filter", $"OrderNumber eq {orderNumber.ToString(CultureInfo.InvariantCulture)}"),
                 new("$select", ExactSelect.SalesEntry),
-                new("$orderby", ExactSelect.SalesEntry)
+                new("$orderby", "EntryDate")
             },
             maxPages: 1);
 

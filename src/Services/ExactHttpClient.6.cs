@@ -54,12 +54,11 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ExactConnection connection,
             string customerId)
         {
-            return GetListAsync<ExactSalesEntry>(connection, "SalesEntries", new List<KeyValuePair<string, string>>
+            return GetListAsync<ExactSalesEntry>(connection, ExactApiPaths.SalesEntries, new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("$filter", $"Customer eq guid{GuidLiteral(customerId)}"),
-                new KeyValuePair<string, string>("$select", "EntryID,AmountFC,CurrencyDescription,Document"),
-                new KeyValuePair<string, string>("$orderby", "InvoiceDate desc"),
-                new KeyValuePair<string, string>("$top", "1")
+                new KeyValuePair<string, string>("$filter", $"Customer eq {GuidLiteral(customerId)}"),
+                new KeyValuePair<string, string>("$select", ExactSelect.SalesEntry),
+                new KeyValuePair<string, string>("$orderby", "EntryDate desc")
             }, 1, null);
         }
 
@@ -67,10 +66,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ExactConnection connection,
             string entryId)
         {
-            return GetListAsync<ExactSalesEntryLine>(connection, "SalesEntryLines", new List<KeyValuePair<string, string>>
+            return GetListAsync<ExactSalesEntryLine>(connection, "salesentry/SalesEntryLines", new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("$filter", $"EntryID eq guid{GuidLiteral(entryId)}"),
-                new KeyValuePair<string, string>("$select", "ID,Item,ItemDescription,AmountFC,Description")
+                new KeyValuePair<string, string>("$filter", $"EntryID eq {GuidLiteral(entryId)}"),
+                new KeyValuePair<string, string>("$select", "ID,LineNumber,GLAccount,VATCode,AmountFC,VATAmountFC,Description")
             }, 10, null);
         }
 
@@ -81,7 +80,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         {
             return PutAsync(
                 connection,
-                $"SalesEntries(guid{GuidLiteral(entryId)})",
+                $"{ExactApiPaths.SalesEntries}({GuidLiteral(entryId)})",
                 new ExactSalesEntry { Document = documentId });
         }
 
@@ -89,24 +88,24 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ExactConnection connection,
             ExactDocument document)
         {
-            return PostAsync<ExactDocument>(connection, "Documents", document);
+            return PostAsync<ExactDocument>(connection, "documents/Documents", document);
         }
 
         public virtual Task<ExactResponse<ExactDocumentAttachment>> CreateDocumentAttachmentAsync(
             ExactConnection connection,
             ExactDocumentAttachment attachment)
         {
-            return PostAsync<ExactDocumentAttachment>(connection, "DocumentAttachments", attachment);
+            return PostAsync<ExactDocumentAttachment>(connection, "documents/DocumentAttachments", attachment);
         }
 
         public virtual Task<ExactResponse<List<ExactDocumentAttachment>>> GetDocumentAttachmentsAsync(
             ExactConnection connection,
             string documentId)
         {
-            return GetListAsync<ExactDocumentAttachment>(connection, "DocumentAttachments", new List<KeyValuePair<string, string>>
+            return GetListAsync<ExactDocumentAttachment>(connection, "documents/DocumentAttachments", new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("$filter", $"Document eq guid{GuidLiteral(documentId)}"),
-                new KeyValuePair<string, string>("$select", "ID,FileName")
+                new KeyValuePair<string, string>("$filter", $"Document eq {GuidLiteral(documentId)}"),
+                new KeyValuePair<string, string>("$select", "ID,FileName,Attachment,Url")
             }, 1, null);
         }
 
@@ -166,10 +165,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ExactConnection connection,
             int invoiceNumber)
         {
-            return GetListAsync<ExactReceivable>(connection, "Receivables", new List<KeyValuePair<string, string>>
+            return GetListAsync<ExactReceivable>(connection, "cashflow/Receivables", new List<KeyValuePair<string, string>>
             {
                 new KeyValuePair<string, string>("$filter", $"InvoiceNumber eq {invoiceNumber.ToString(CultureInfo.InvariantCulture)}"),
-                new KeyValuePair<string, string>("$select", "ID,AmountDC,AmountFC")
+                new KeyValuePair<string, string>("$select", "ID,InvoiceNumber,EntryNumber,IsFullyPaid,Status,LastPaymentDate,AmountDC,TransactionAmountDC,YourRef,Account")
             }, 1, null);
         }
 

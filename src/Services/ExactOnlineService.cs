@@ -287,10 +287,18 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     protected static List<ExactVatCode> GetSalesVatCodes(IList<ExactVatCode> vatCodes)
     {
         return vatCodes
-            .Where(code => !code.IsBlocked.GetValueOrDefault() && !string.IsNullOrWhiteSpace(code.Code)) // no blocked codes
-            .Where(code => !string.Equals(code.VATTransactionType?.Trim(), ExactOnlineDefaults.PurchaseVatTransactionType, StringComparison.InvariantCultureIgnoreCase)) // no purchase VAT
+            .Where(IsSalesVatCode)
             .Where(code => string.IsNullOrWhiteSpace(code.OssCountry)) // no OSS codes
             .ToList();
+    }
+
+    /// <summary>
+    /// A VAT code usable on sales documents: not blocked, with a code, not a purchase VAT code
+    /// </summary>
+    public static bool IsSalesVatCode(ExactVatCode code)
+    {
+        return !code.IsBlocked.GetValueOrDefault() && !string.IsNullOrWhiteSpace(code.Code)
+            && !string.Equals(code.VATTransactionType?.Trim(), ExactOnlineDefaults.PurchaseVatTransactionType, StringComparison.InvariantCultureIgnoreCase);
     }
 
     /// <summary>
