@@ -13,11 +13,18 @@ public static class InstallLocaleResources
     public static readonly string[] Prefixes =
     [
         "Admin.MelveVo.", "Plugins.MelveVo.", "Plugins.Misc.MelveVo.", "Plugins.ZENDATRA.", "ZENDATRA.Exact.", "MelveVo.",
-        "Enums.MelveVo.Plugin.Misc.ExactOnline."
+        "Enums.MelveVo.Plugin.Misc.ExactOnline.", "Exact.Message.", "Exact.Item.", "ExactOnline.VatSetup."
     ];
 
     private static readonly Dictionary<string, string> Resources = new()
     {
+        ["Exact.Message.NotConnected"] = "Connect to Exact Online and choose the administration first.",
+        ["Exact.Message.SalesAccountNotConfigured"] = "Choose the revenue GL account first; the standard items are booked on it.",
+        ["Exact.Item.Notes"] = "Created by the nopCommerce Exact Online plugin.",
+        ["ExactOnline.VatSetup.Message"] = "Proposed settings:",
+        ["ExactOnline.VatSetup.ConnectionWarning"] = "The settings could not be proposed:",
+        ["MelveVo.Exact.Common.Unknown"] = "unknown",
+        ["MelveVo.Exact.Error.Profile"] = "Exact Online returned no user profile.",
         ["Admin.MelveVo.ExactOnline.Settings.Fields.Logging.RestoreDefaultResourcesDone"] = "The default texts of the plugin have been restored.",
         ["Admin.MelveVo.ExactOnline.Settings.Messages.TaskBusy"] = "The orders of a store are being exported already; that store was skipped.",
         ["Admin.MelveVo.ExactOnline.Settings.Messages.TaskCompleted"] = "Export done: {0} processed, {1} uploaded, {2} failed, {3} skipped, {4} documents sent, {5} credit notes created, {6} orders marked paid.",
@@ -140,9 +147,7 @@ public static class InstallLocaleResources
         ["Admin.MelveVo.Plugin.Misc.ExactOnline.TaxMapping.Fields.Store"] = "Store",
         ["Admin.MelveVo.Plugin.Misc.ExactOnline.TaxMapping.Fields.TaxType"] = "Tax type",
         ["Admin.MelveVo.Plugin.Misc.ExactOnline.TaxMapping.Fields.VatCode"] = "Vat code",
-        ["MelveVo.Exact.Common.Unknown"] = "unknown",
         ["MelveVo.Exact.Connection.Success"] = "Connected to Exact Online as {0}, administration {1}.",
-        ["MelveVo.Exact.Error.Profile"] = "Exact Online returned no user profile.",
         ["MelveVo.ExactOnline.ExactOnlineService.FailUpload.Attempt"] = "attempt",
         ["MelveVo.ExactOnline.ExactOnlineService.FailUpload.NoDetail"] = "Exact Online gave no error description.",
         ["MelveVo.ExactOnline.ExactOnlineService.FailUpload.NoteOutcome.Abandoned"] = "No further attempts are made; export the order again from the order page.",

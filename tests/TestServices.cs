@@ -78,6 +78,7 @@ public sealed class TestServices : IDisposable
         }
         await InsertAsync(new Product { Name = "Coffee mug", Sku = "MUG-01" });
         await InsertAsync(new Product { Name = "Cookbook", Sku = "BOOK-01" });
+        await InstallLocaleResources.InstallAsync();
     }
 
     /// <summary>The Dutch order of the host's seed: a mug at 21 %, a book at 9 % and shipping.</summary>

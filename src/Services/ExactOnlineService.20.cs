@@ -71,7 +71,7 @@ public partial class ExactOnlineService : IExactOnlineService
         var me = await _connectionApi.GetMeAsync(connection);
         if (!me.IsSuccess || me.Data == null)
         {
-            error = me.IsSuccess ? "MelveVo.Exact.Error.Profile" : me.Error;
+            error = me.IsSuccess ? T("MelveVo.Exact.Error.Profile") : me.Error;
 
             await _logService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Error, $"[Profile] {error}", me.FormatDetails());
 
@@ -114,7 +114,7 @@ public partial class ExactOnlineService : IExactOnlineService
             divisions.IsSuccess ? null : divisions.FormatDetails());
 
         var connected = await _localizationService.GetResourceAsync("MelveVo.Exact.Connection.Success");
-        return (true, string.Format(connected, settings.ConnectedUserName, selected?.Description ?? selected?.Code.ToString() ?? "MelveVo.Exact.Common.Unknown"));
+        return (true, string.Format(connected, settings.ConnectedUserName, selected?.Description ?? selected?.Code.ToString() ?? T("MelveVo.Exact.Common.Unknown")));
     }
     #endregion
 }

@@ -76,11 +76,11 @@ public partial class ExactOnlineService : IExactOnlineService
             await _settingService.ClearCacheAsync();
 
             if (proposed.Any())
-                await _logService.LogAsync(settings, storeScope, ExactLogType.Tax, ExactLogLevel.Success, "ExactOnline.VatSetup.Message" + string.Join(", ", proposed));
+                await _logService.LogAsync(settings, storeScope, ExactLogType.Tax, ExactLogLevel.Success, T("ExactOnline.VatSetup.Message") + " " + string.Join(", ", proposed));
         }
         catch (Exception exc)
         {
-            await _logService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Warning, "ExactOnline.VatSetup.ConnectionWarning" + exc.Message, exc.ToString());
+            await _logService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Warning, T("ExactOnline.VatSetup.ConnectionWarning") + " " + exc.Message, exc.ToString());
         }
         return proposed;
     }

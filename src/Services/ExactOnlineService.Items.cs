@@ -18,10 +18,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             var settings = await _settings.LoadSettingAsync<ExactOnlineSettings>(storeScope);
 
             if (settings.Division <= 0 || !await IsConnectedAsync(settings, storeScope))
-                return (false, "Exact.Message.NotConnected");
+                return (false, T("Exact.Message.NotConnected"));
 
             if (string.IsNullOrWhiteSpace(settings.SalesAccountId))
-                return (false, "Exact.Message.SalesAccountNotConfigured");
+                return (false, T("Exact.Message.SalesAccountNotConfigured"));
 
             var connection = await CreateConnectionAsync(settings, storeScope);
             var documentLanguage = settings.DocumentLanguage == DocumentLanguage.English ? "en" : "nl";
@@ -34,17 +34,17 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             // (code, description, kind, assign, store property for the id)
             var virtuals = new List<(string Code, string Description, ExactLineKind Kind, Action<string> Assign, System.Linq.Expressions.Expression<Func<ExactOnlineSettings, string>> Property)>
             {
-                (ExactOnlineDefaults.ProductItemCode, "Exact.Search.Item.Generic", ExactLineKind.Product, id => settings.GenericProductItemId = id,
+                (ExactOnlineDefaults.ProductItemCode, ExactDocumentTexts.ItemProduct, ExactLineKind.Product, id => settings.GenericProductItemId = id,
                     s => s.GenericProductItemId),
-                (ExactOnlineDefaults.ShippingItemCode, "Exact.Search.Item.Shipping", ExactLineKind.Shipping, id => settings.ShippingItemId = id,
+                (ExactOnlineDefaults.ShippingItemCode, ExactDocumentTexts.ItemShipping, ExactLineKind.Shipping, id => settings.ShippingItemId = id,
                     s => s.ShippingItemId),
-                (ExactOnlineDefaults.PaymentFeeItemCode, "Exact.Search.Item.PaymentFee", ExactLineKind.PaymentFee, id => settings.PaymentFeeItemId = id,
+                (ExactOnlineDefaults.PaymentFeeItemCode, ExactDocumentTexts.ItemPaymentFee, ExactLineKind.PaymentFee, id => settings.PaymentFeeItemId = id,
                     s => s.PaymentFeeItemId),
-                (ExactOnlineDefaults.DiscountItemCode, "Exact.Search.Item.Discount", ExactLineKind.OrderDiscount, id => settings.DiscountItemId = id,
+                (ExactOnlineDefaults.DiscountItemCode, ExactDocumentTexts.ItemDiscount, ExactLineKind.OrderDiscount, id => settings.DiscountItemId = id,
                     s => s.DiscountItemId),
-                (ExactOnlineDefaults.GiftCardItemCode, "Exact.Search.Item.GiftCard", ExactLineKind.GiftCard, id => settings.GiftCardItemId = id,
+                (ExactOnlineDefaults.GiftCardItemCode, ExactDocumentTexts.ItemGiftCard, ExactLineKind.GiftCard, id => settings.GiftCardItemId = id,
                     s => s.GiftCardItemId),
-                (ExactOnlineDefaults.RoundingItemCode, "Exact.Search.Item.Rounding", ExactLineKind.Rounding, id => settings.RoundingItemId = id,
+                (ExactOnlineDefaults.RoundingItemCode, ExactDocumentTexts.ItemRounding, ExactLineKind.Rounding, id => settings.RoundingItemId = id,
                     s => s.RoundingItemId),
             };
 
@@ -80,7 +80,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                         SalesVatCode = useVatZero
                             ? (string.IsNullOrWhiteSpace(settings.VatCodeZero) ? null : settings.VatCodeZero.Trim())
                             : (string.IsNullOrWhiteSpace(settings.VatCodeHigh) ? null : settings.VatCodeHigh.Trim()),
-                        Notes = "Exact.Item.Notes",
+                        Notes = T("Exact.Item.Notes"),
                     });
 
                     bodies.Add(created.FormatDetails());
