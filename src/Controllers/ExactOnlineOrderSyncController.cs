@@ -181,7 +181,8 @@ public class ExactOnlineOrderSyncController : BaseAdminController
         var (_, result) = await _exactOnlineService.ExportOrderManuallyAsync(orderId);
 
         var succeeded = string.IsNullOrEmpty(result.ErrorMessage)
-            && result.Outcome is ExactUploadResult.UploadOutcome.Uploaded or ExactUploadResult.UploadOutcome.AlreadyUploaded;
+            && result.Outcome is ExactUploadResult.UploadOutcome.Uploaded or ExactUploadResult.UploadOutcome.AlreadyUploaded
+                or ExactUploadResult.UploadOutcome.AlreadyExists;
 
         if (succeeded)
         {

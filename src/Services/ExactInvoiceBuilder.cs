@@ -456,6 +456,7 @@ public class ExactInvoiceBuilder(
         var result = template
             .Replace("%Order.OrderNumber%", order.CustomOrderNumber ?? order.Id.ToString(), StringComparison.InvariantCultureIgnoreCase)
             .Replace("%Order.Id%", order.Id.ToString(), StringComparison.InvariantCultureIgnoreCase)
+            .Replace("%Order.OrderGuid%", order.OrderGuid.ToString(), StringComparison.InvariantCultureIgnoreCase)
             .Replace("%Order.CreatedOn%", ExactDocumentTexts.FormatDate(language, order.CreatedOnUtc.ToLocalDate()), StringComparison.InvariantCultureIgnoreCase)
             .Replace("%Store.Name%", store?.Name ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
             .Replace("%Order.ShippingMethod%", order.ShippingMethod ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
@@ -605,7 +606,7 @@ public class ExactInvoiceBuilder(
             lines.Add(new ExactLineDraft
             {
                 Kind = kind,
-                Description = $"{name} ({ExactDocumentTexts.FormatRate(language, groups[index].Rate)}%)",
+                Description = $"{name} ({ExactDocumentTexts.FormatRate(language, groups[index].Rate)})",
                 AmountExclTax = -amountExclTax,
                 AmountInclTax = -amountInclTax,
                 Rate = groups[index].Rate
@@ -669,7 +670,7 @@ public class ExactInvoiceBuilder(
             {
                 description,
                 attributes,
-                string.IsNullOrWhiteSpace(sku) ? null : ExactDocumentTexts.Get(language, "SKU") + ": " + sku.Trim()
+                string.IsNullOrWhiteSpace(sku) ? null : ExactDocumentTexts.Get(language, ExactDocumentTexts.ArticleNumber) + ": " + sku.Trim()
             }.Where(part => !string.IsNullOrWhiteSpace(part)));
 
             var line = new ExactLineDraft
@@ -717,7 +718,7 @@ public class ExactInvoiceBuilder(
             lines.Add(new ExactLineDraft
             {
                 Kind = ExactLineKind.Attributes,
-                Description = ExactDocumentTexts.Get(language, "Checkout attributes"),
+                Description = ExactDocumentTexts.Get(language, ExactDocumentTexts.CheckoutAttributes),
                 Notes = ToPlainText(order.CheckoutAttributeDescription),
                 AmountExclTax = attributesExclTax,
                 AmountInclTax = attributesInclTax,
@@ -751,7 +752,7 @@ public class ExactInvoiceBuilder(
         if (order.PaymentMethodAdditionalFeeExclTax != decimal.Zero || order.PaymentMethodAdditionalFeeInclTax != decimal.Zero)
         {
             var paymentMethod = await GetPaymentMethodNameAsync(order);
-            var fee = ExactDocumentTexts.Get(language, "Payment method fee");
+            var fee = ExactDocumentTexts.Get(language, ExactDocumentTexts.PaymentFee);
 
             lines.Add(new ExactLineDraft
             {
@@ -780,7 +781,7 @@ public class ExactInvoiceBuilder(
                     : order.OrderDiscount;
             }
 
-            AddSplitDiscount(lines, ExactLineKind.OrderDiscount, ExactDocumentTexts.Get(language, "Order discount"), language,
+            AddSplitDiscount(lines, ExactLineKind.OrderDiscount, ExactDocumentTexts.Get(language, ExactDocumentTexts.OrderDiscount), language,
                 taxFree ? order.OrderDiscount : taxAmount, order.OrderDiscount);
         }
 
@@ -790,7 +791,7 @@ public class ExactInvoiceBuilder(
                 continue;
 
             var giftCard = await giftCardService.GetGiftCardByIdAsync(history.GiftCardId);
-            var name = ExactDocumentTexts.Get(language, "Gift card");
+            var name = ExactDocumentTexts.Get(language, ExactDocumentTexts.GiftCard);
 
             lines.Add(new ExactLineDraft
             {
@@ -811,7 +812,7 @@ public class ExactInvoiceBuilder(
                 lines.Add(new ExactLineDraft
                 {
                     Kind = ExactLineKind.RewardPoints,
-                    Description = $"{ExactDocumentTexts.Get(language, "Reward points")} ({Math.Abs(reward.Points)} punten)",
+                    Description = $"{ExactDocumentTexts.Get(language, ExactDocumentTexts.RewardPoints)} ({Math.Abs(reward.Points)} punten)",
                     AmountExclTax = -reward.UsedAmount,
                     AmountInclTax = -reward.UsedAmount,
                     Rate = 0
@@ -1281,7 +1282,7 @@ public class ExactInvoiceBuilder(
                 VATAmountFC = taxFree ? 0 : Round2(group.Sum(line => line.AmountInclTax - line.AmountExclTax)),
                 Quantity = 1,
                 Description = Cut(group.Select(line => line.Rate).Distinct().Count() == 1 && group.First().Rate > 0
-                    ? orderText + " - " + ExactDocumentTexts.FormatRate(language, group.First().Rate) + "% VAT"
+                    ? orderText + " - " + ExactDocumentTexts.FormatRate(language, group.First().Rate) + " VAT"
                     : orderText, 60)
             })
             .ToList();
@@ -1484,7 +1485,7 @@ public class ExactInvoiceBuilder(
                 lines.Add(new()
                 {
                     Item = settings.GenericProductItemId?.Trim(),
-                    Description = Cut($"{ExactDocumentTexts.Get(language, "Credit invoice")} {ExactDocumentTexts.FormatRate(language, groups[index].Rate)}%", 60),
+                    Description = Cut($"{ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription)} {ExactDocumentTexts.FormatRate(language, groups[index].Rate)}", 60),
                     Quantity = -1,
                     UnitPrice = Round2(share * 100 / (100 + groups[index].Rate)),
                     VATCode = groups[index].VatCode,
@@ -1569,7 +1570,7 @@ public class ExactInvoiceBuilder(
                     AmountFC = -target,
                     VATAmountFC = 0m,
                     Quantity = lineCount,
-                    Description = Cut(ExactDocumentTexts.Get(language, "Credit"), 60)
+                    Description = Cut(ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription), 60)
                 });
             }
             else
@@ -1597,7 +1598,7 @@ public class ExactInvoiceBuilder(
                         AmountFC = -(share - vatShare),
                         VATAmountFC = -vatShare,
                         Quantity = lineCount,
-                        Description = Cut(ExactDocumentTexts.Get(language, "Credit"), 60)
+                        Description = Cut(ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription), 60)
                     });
                 }
             }

@@ -33,7 +33,7 @@ public partial class ExactOnlineService : IExactOnlineService
     {
         10 => "New",
         20 => "Sent",
-        50 => "Paid",
+        50 => "Processed",
         0 or null => null,
         _ => status.Value.ToString()
     };
@@ -157,7 +157,7 @@ public partial class ExactOnlineService : IExactOnlineService
             : default;
 
         var codes = (vatCodes ?? string.Empty)
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         if (ExactInvoiceBuilder.IsTaxFree(taxType) && codes.Length == 1)
             return codes[0];

@@ -343,6 +343,7 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             case ExactUploadResult.UploadOutcome.Uploaded:
             case ExactUploadResult.UploadOutcome.AlreadyUploaded:
+            case ExactUploadResult.UploadOutcome.AlreadyExists:
                 runResult.Succeeded++;
                 break;
             case ExactUploadResult.UploadOutcome.Skipped:
