@@ -1,5 +1,5 @@
 using MelveVo.Plugin.Misc.ExactOnline.Domain;
-using MelveVo.Plugin.Misc.ExactOnline.Infrastructure;
+using NopHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
@@ -22,7 +22,7 @@ using Xunit;
 namespace MelveVo.Plugin.Misc.ExactOnline.Tests;
 
 /// <summary>
-/// The stand-in's services and the plugin's, as the host joins them, over a new SQLite file with the core and the
+/// The stand-in's services and the plugin's, joined by the host's wiring (NopStartup, event consumers), over a new SQLite file with the core and the
 /// plugin's migrations applied.
 /// </summary>
 public sealed class TestServices : IDisposable
@@ -39,7 +39,8 @@ public sealed class TestServices : IDisposable
             ContentRoot = _folder,
             PaymentMethods = new() { ["Payments.CheckMoneyOrder"] = "Check / Money Order", ["Payments.Manual"] = "Credit card" }
         });
-        new NopStartup().ConfigureServices(services, new ConfigurationBuilder().AddInMemoryCollection(configuration ?? []).Build());
+        HostPlugins.AddPluginServices(services, new ConfigurationBuilder().AddInMemoryCollection(configuration ?? []).Build(),
+            typeof(ExactOnlinePlugin).Assembly);
         Provider = services.BuildServiceProvider();
         EngineContext.Create(Provider);
 
