@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 HttpMethod.Get,
                 BuildApiUrl(connection, connection.Division, "CurrentTimestamp", new List<KeyValuePair<string, string>>
                 {
-                    new KeyValuePair<string, string>("modifiedFromTimestamp", $"datetimeoffset'{modifiedFromUtc:yyyy-MM-ddTHH:mm:ssZ}'"),
+                    new KeyValuePair<string, string>("modifiedFromTimestamp", $"datetimeoffset'{modifiedFromUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}'"),
                     new KeyValuePair<string, string>("endPoint", $"'{endPoint}'")
                 }),
                 null,

@@ -267,15 +267,21 @@ public partial class ExactOnlineService : IExactOnlineService
             await l.UpdateAsync(record);
         }
 
-        (string Status, bool CreditNotePaid, DateTime? PaidOnUtc, string Detail) result =
+        (string Warning, bool ConnectionProblem, DateTime? RetryAtUtc, string Detail) result =
             await CompleteCreditNoteAsync(refund, record, settings, connection, expectedTotal, language);
 
         details.Add(result.Detail);
 
+        if (result.ConnectionProblem)
+        {
+            await PostponeRefundAsync(refund, settings, result.Warning, result.RetryAtUtc);
+            return (null, true);
+        }
+
         await CompleteRefundAsync(refund, order, settings,
             $"{DescribeRefund(refund, order)} naar Exact verstuurd: {refund.CreditNoteNumber ?? "(" + refund.CreditNoteStatus + ")"}, totaal {expectedTotal:0.##}",
             JoinDetails(details.ToArray()),
-            string.Join(" | ", new[] { result.Status, "Exact credit memo gecrediteerd" }.Where(text => !string.IsNullOrWhiteSpace(text))));
+            result.Warning);
 
         return (true, false);
     }

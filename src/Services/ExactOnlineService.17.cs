@@ -39,7 +39,7 @@ public partial class ExactOnlineService : IExactOnlineService
         var settingsByStore = new Dictionary<int, ExactOnlineSettings>();
 
         var invoicesKey = $"{ExactOnlineDefaults.SyncTimestampSettingPrefix}.Invoices{division}";
-        var invoicesStart = await GetSyncTimestampAsync(invoicesKey, connection, "invoice");
+        var invoicesStart = await GetSyncTimestampAsync(invoicesKey, connection, "SalesInvoiceSalesInvoices");
         if (invoicesStart == null)
             await _logService.LogAsync(settings, connection.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Warning,
                 "No prior SalesInvoices sync marker found. Defaulting to shallow window. Complete a manual sync to raise it.");
@@ -119,7 +119,7 @@ public partial class ExactOnlineService : IExactOnlineService
         }
 
         var termsKey = $"{ExactOnlineDefaults.SyncTimestampSettingPrefix}.PaymentTerms{division}";
-        var termsStart = await GetSyncTimestampAsync(termsKey, connection, "payment term");
+        var termsStart = await GetSyncTimestampAsync(termsKey, connection, "BulkPaymentRun");
         if (termsStart == null)
             await _logService.LogAsync(settings, connection.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Warning,
                 "No prior PaymentTerms sync marker found. Defaulting to shallow window. Complete a manual sync to raise it.");
