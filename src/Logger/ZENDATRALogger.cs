@@ -35,7 +35,7 @@ public class ZENDATRALogger
 
             _logFilePath = EngineContext.Current
                 .Resolve<INopFileProvider>()
-                .MapPath($"plugins/{folderName}/Log.txt");
+                .MapPath($"Plugins/{folderName}/Log.txt");
         }
 
         return _logFilePath;
@@ -56,6 +56,7 @@ public class ZENDATRALogger
                 var fi = new FileInfo(ResolveLogFilePath());
                 if (fi.Exists && fi.Length > MaxFileSizeBytes)
                     fi.Delete();
+                fi.Directory!.Create();
 
                 await using var fs = new FileStream(fi.FullName, FileMode.Append, FileAccess.Write, FileShare.Read);
                 await using var sw = new StreamWriter(fs);
