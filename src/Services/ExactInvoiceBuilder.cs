@@ -897,7 +897,7 @@ public class ExactInvoiceBuilder(
             Remarks = Cut($"nopCommerce customer: {order.CustomerId}", 255)
         };
 
-        if (asCompany && settings.CreateContactPersons && !string.IsNullOrWhiteSpace(billingAddress?.LastName ?? billingAddress?.FirstName))
+        if (asCompany && settings.CreateContactPersons && !string.IsNullOrWhiteSpace(billingAddress?.LastName + billingAddress?.FirstName))
         {
             draft.ContactPerson = new ExactContact
             {

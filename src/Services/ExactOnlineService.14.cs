@@ -100,7 +100,7 @@ public partial class ExactOnlineService : IExactOnlineService
             : ExactRefundType.Partial;
 
         return (refundType, result,
-            $"Missed refund: nopCommerce RefundedAmount is {order.RefundedAmount:0.00}, the recorded refunds are {result:0.00}");
+            $"Missed refund: nopCommerce RefundedAmount is {order.RefundedAmount:0.00}, the recorded refunds are {bookedRefunds.Sum(refund => refund.Amount):0.00}");
     }
 
     protected virtual async Task AddMissedRefundAsync(Order order, ExactOnlineSettings settings, ExactRefundType refundType,
