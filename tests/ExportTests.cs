@@ -121,4 +121,28 @@ public class ExportTests
         Assert.Equal(ExactUploadResult.UploadOutcome.Uploaded, result.Outcome);
         Assert.Single(await ExactRowsAsync(exact, "salesentry/SalesEntries"));
     }
+
+    [Fact]
+    public async Task An_upload_whose_answer_was_lost_is_looked_up_in_Exact_and_linked_instead_of_sent_twice()
+    {
+        await using var exact = await ExactReplacement.StartAsync();
+        using var services = exact.CreateServices();
+        await PrepareAsync(exact, services, settings => settings.DocumentType = DocumentType.SalesEntry);
+        var order = await services.InsertDutchOrderAsync();
+        var service = services.Get<IExactOnlineService>();
+        var syncService = services.Get<IExactOrderSyncService>();
+        await service.ExportOrdersAsync();
+        var uploaded = await syncService.GetByOrderIdAsync(order.Id);
+        var entryId = uploaded.InvoiceId;
+
+        uploaded.Status = ExactSyncStatus.Pending;
+        uploaded.InvoiceId = uploaded.InvoiceNumber = null;
+        uploaded.UncertainSinceUtc = DateTime.UtcNow;
+        await syncService.UpdateAsync(uploaded);
+        await service.ExportOrdersAsync();
+
+        var linked = await syncService.GetByOrderIdAsync(order.Id);
+        Assert.Equal((ExactSyncStatus.Uploaded, entryId), (linked.Status, linked.InvoiceId));
+        Assert.Single(await ExactRowsAsync(exact, "salesentry/SalesEntries"));
+    }
 }

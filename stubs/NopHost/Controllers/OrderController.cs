@@ -12,8 +12,14 @@ namespace NopHost.Controllers;
 [Area("Admin")]
 [AutoValidateAntiforgeryToken]
 public class OrderController(IOrderService orderService, IOrderProcessingService orderProcessingService, IRepository<Order> orderRepository,
-    INotificationService notificationService, SeedData seed) : Controller
+    IRepository<Nop.Core.Domain.Media.Download> downloadRepository, INotificationService notificationService, SeedData seed) : Controller
 {
+    /// <summary>A download attached to an order note (the invoice PDF).</summary>
+    public async Task<IActionResult> Download(int id) =>
+        await downloadRepository.GetByIdAsync(id) is { } download
+            ? File(download.DownloadBinary, download.ContentType, download.Filename + download.Extension)
+            : NotFound();
+
     public async Task<IActionResult> List() =>
         View(await orderRepository.Table.Where(o => !o.Deleted).OrderByDescending(o => o.Id).ToListAsync());
 
