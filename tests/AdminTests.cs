@@ -31,15 +31,7 @@ public class AdminTests : IDisposable
 
     public void Dispose() => _services.Dispose();
 
-    private async Task<bool> TableExistsAsync(string name)
-    {
-        using var connection = new Microsoft.Data.Sqlite.SqliteConnection(_services.Get<NopDataSettings>().ConnectionString);
-        connection.Open();
-        var command = connection.CreateCommand();
-        command.CommandText = "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = $name";
-        command.Parameters.AddWithValue("$name", name);
-        return (long)(await command.ExecuteScalarAsync())! > 0;
-    }
+    private async Task<bool> TableExistsAsync(string name) => (await _services.SchemaNamesAsync()).Contains(name);
 
     [Fact]
     public async Task Plugin_installs_and_uninstalls_through_the_host()

@@ -22,16 +22,8 @@ public class DataLayerTests : IDisposable
     [Fact]
     public async Task Migrations_create_the_plugin_tables_with_the_unique_order_index()
     {
-        using var connection = new Microsoft.Data.Sqlite.SqliteConnection(_services.Get<NopDataSettings>().ConnectionString);
-        connection.Open();
-        var command = connection.CreateCommand();
-        command.CommandText = "SELECT name FROM sqlite_master WHERE type IN ('table','index')";
-        var names = new List<string>();
-        using (var reader = command.ExecuteReader())
-            while (reader.Read())
-                names.Add(reader.GetString(0));
-
-        Assert.Subset(names.ToHashSet(), new HashSet<string> { "ExactOrderSync", "ExactRefundSync", "ExactLog", "ExactTaxMapping",
+        var names = await _services.SchemaNamesAsync();
+        Assert.Subset(names, new HashSet<string> { "ExactOrderSync", "ExactRefundSync", "ExactLog", "ExactTaxMapping",
             "ExactOnlineState", "IX_ZENDATRA_EXO_OrderSync_OrderId", "IX_ZENDATRA_EXO_State_Name_StoreId" });
 
         var service = _services.Get<IExactOrderSyncService>();

@@ -62,6 +62,20 @@ public sealed class TestServices : IDisposable
         return entity;
     }
 
+    /// <summary>The names of the tables and indexes in the database.</summary>
+    public async Task<HashSet<string>> SchemaNamesAsync()
+    {
+        await using var connection = new Microsoft.Data.Sqlite.SqliteConnection(Get<NopDataSettings>().ConnectionString);
+        connection.Open();
+        var command = connection.CreateCommand();
+        command.CommandText = "SELECT name FROM sqlite_master WHERE type IN ('table','index')";
+        var names = new HashSet<string>();
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+            names.Add(reader.GetString(0));
+        return names;
+    }
+
     /// <summary>A store in the Netherlands with customers in NL, BE, DE and the US, and three products.</summary>
     public async Task SeedStoreAsync()
     {
