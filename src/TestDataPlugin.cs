@@ -9,13 +9,15 @@ namespace MelveVo.Plugin.Misc.ExactOnline;
 
 /// <summary>
 /// The plugin's licence agent: a trial of <see cref="TrialDays"/> days from the first day it sees the plugin
-/// installed, kept in the plugin state; a serial number and a trial renewal are checked by the licence server.
+/// installed, kept in a setting that the uninstall leaves (earlier in the plugin state); a serial number and a trial
+/// renewal are checked by the licence server.
 /// </summary>
 public class TestDataPlugin(IExactOnlineStateService stateService, ISettingService settingService, IWebHelper webHelper,
     IHttpClientFactory httpClientFactory)
 {
     public const int TrialDays = 60;
     public const string TrialStartStateName = "ExactOnlineState.TrialStartUtc";
+    public const string TrialStartSettingName = "ExactOnlineLicence.TrialStartUtc";
 
     /// <summary>The licence server's base URL (the host's configuration); unset, no request is made.</summary>
     public static string LicenceServerUrl { get; set; }
@@ -29,11 +31,11 @@ public class TestDataPlugin(IExactOnlineStateService stateService, ISettingServi
         if (_trialStartUtc.HasValue)
             return _trialStartUtc.Value;
 
-        var trialStart = await stateService.GetValueAsync<DateTime?>(TrialStartStateName);
+        var trialStart = await settingService.GetSettingByKeyAsync<DateTime?>(TrialStartSettingName);
         if (!trialStart.HasValue)
         {
-            trialStart = DateTime.UtcNow.Date;
-            await stateService.SetValueAsync(TrialStartStateName, trialStart);
+            trialStart = await stateService.GetValueAsync<DateTime?>(TrialStartStateName) ?? DateTime.UtcNow.Date;
+            await settingService.SetSettingAsync(TrialStartSettingName, trialStart);
         }
 
         _trialStartUtc = DateTime.SpecifyKind(trialStart.Value, DateTimeKind.Utc);

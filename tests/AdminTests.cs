@@ -34,7 +34,7 @@ public class AdminTests : IDisposable
     private async Task<bool> TableExistsAsync(string name) => (await _services.SchemaNamesAsync()).Contains(name);
 
     [Fact]
-    public async Task Plugin_installs_and_uninstalls_through_the_host()
+    public async Task Plugin_installs_updates_and_uninstalls_through_the_host_and_a_reinstall_keeps_the_trial_start()
     {
         await _services.SeedStoreAsync();
         var descriptor = new PluginDescriptor { SystemName = PluginLog.SystemName, FriendlyName = "Exact Online", PluginType = typeof(ExactOnlinePlugin) };
@@ -52,6 +52,19 @@ public class AdminTests : IDisposable
         Assert.Equal("Exact Online", await _services.Get<ILocalizationService>().GetResourceAsync("Plugins.ZENDATRA.ExactOnline"));
         Assert.True(await TableExistsAsync("ExactLog"));
 
+        var settingService = _services.Get<ISettingService>();
+        var settings = await settingService.LoadSettingAsync<ExactOnlineSettings>();
+        settings.Version = 100;
+        await settingService.SaveSettingAsync(settings, s => s.Version);
+        await _services.Get<ILocalizationService>().DeleteLocaleResourcesAsync("Plugins.ZENDATRA.ExactOnline");
+        descriptor.Version = "1.02";
+        await plugins.UpdateAsync(descriptor);
+        Assert.Equal(101, (await settingService.LoadSettingAsync<ExactOnlineSettings>()).Version);
+        Assert.Equal("Exact Online", await _services.Get<ILocalizationService>().GetResourceAsync("Plugins.ZENDATRA.ExactOnline"));
+        Assert.Equal("1.02", pluginService.GetInstalledVersion(descriptor));
+
+        Assert.Equal(LicenseStatus.Unregistered, await _services.Get<TestDataPlugin>().GetLicenseStatusAsync());
+        await settingService.SetSettingAsync(TestDataPlugin.TrialStartSettingName, DateTime.UtcNow.Date.AddDays(-61));
         await plugins.UninstallAsync(descriptor.SystemName);
 
         Assert.False(descriptor.Installed);
@@ -60,6 +73,10 @@ public class AdminTests : IDisposable
         Assert.False(await TableExistsAsync("ExactLog"));
         Assert.True(await TableExistsAsync("ExactOrderSync"));
         Assert.DoesNotContain(await _services.Get<ISettingService>().GetAllSettingsAsync(), setting => setting.Name.StartsWith("exactonlinesettings."));
+
+        await plugins.InstallAsync(descriptor.SystemName);
+        using var scope = _services.Provider.CreateScope();
+        Assert.Equal(LicenseStatus.TrialExpired, await scope.ServiceProvider.GetRequiredService<TestDataPlugin>().GetLicenseStatusAsync());
     }
 
     private T Controller<T>() where T : class => ActivatorUtilities.CreateInstance<T>(_services.Scope.ServiceProvider);

@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.ExactOnline.Domain;
+using MelveVo.Plugin.Misc.ExactOnline.Factories;
 using MelveVo.Plugin.Misc.ExactOnline.Services;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Messages;
@@ -73,7 +74,7 @@ public class AfterExportTests
     }
 
     [Fact]
-    public async Task Refunds_become_credit_entries_a_partial_one_for_its_amount_and_a_cancellation_voids_the_rest()
+    public async Task Refunds_become_credit_entries_a_partial_one_for_its_amount_and_a_cancellation_voids_the_rest_with_no_credit_note_pdf()
     {
         await using var exact = await ExactReplacement.StartAsync();
         using var services = exact.CreateServices();
@@ -89,7 +90,10 @@ public class AfterExportTests
         Assert.Equal([(ExactRefundType.Partial, ExactRefundStatus.Created), (ExactRefundType.Void, ExactRefundStatus.Created)],
             refunds.Select(refund => (refund.RefundType, refund.Status)));
         Assert.All(refunds, refund => Assert.Null(refund.LastError));
-        Assert.Equal(ExactSyncStatus.Voided, (await services.Get<IExactOrderSyncService>().GetByOrderIdAsync(order.Id)).Status);
+        var record = await services.Get<IExactOrderSyncService>().GetByOrderIdAsync(order.Id);
+        Assert.Equal(ExactSyncStatus.Voided, record.Status);
+        Assert.All((await services.Get<ExactModelFactory>().PrepareSyncModelAsync(record, order, "Test store", refunds)).Refunds,
+            refund => Assert.False(refund.HasPdf));
 
         var entries = (JArray)JObject.Parse(await exact.Http.GetStringAsync($"{exact.BaseUrl}/manual/data/{ExactReplacement.Division}"))["salesentry/SalesEntries"];
         Assert.Equal([52.05m, -10m, -42.05m], entries.Select(entry => (decimal)entry["AmountFC"]));

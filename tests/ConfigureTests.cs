@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.ExactOnline.Controllers;
+using MelveVo.Plugin.Misc.ExactOnline.Domain;
 using MelveVo.Plugin.Misc.ExactOnline.Models;
 using MelveVo.Plugin.Misc.ExactOnline.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -85,24 +86,34 @@ public class ConfigureTests
     }
 
     [Fact]
-    public async Task Create_standard_items_creates_the_missing_items_and_then_finds_them_present()
+    public async Task Standard_items_are_created_from_the_page_shown_selected_and_kept_by_a_save_in_sales_entry_mode()
     {
         await using var exact = await ExactReplacement.StartAsync();
         using var services = exact.CreateServices();
         await services.SeedStoreAsync();
         await exact.ConnectAsync(services);
         var settingService = services.Get<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<ExactOnlineSettings>();
         var service = services.Get<IExactOnlineService>();
 
         Assert.False((await service.CreateStandardItemsAsync(0)).Success);
 
-        settings.SalesAccountId = "8a1f0c2e-0000-4000-8000-000000008000";
-        await settingService.SaveSettingAsync(settings, s => s.SalesAccountId);
-        var (created, message) = await service.CreateStandardItemsAsync(0);
-        Assert.True(created, message);
-        Assert.Contains("WEB-PRODUCT (created)", message);
-        Assert.False(string.IsNullOrEmpty((await settingService.LoadSettingAsync<ExactOnlineSettings>()).GenericProductItemId));
+        var model = await ModelAsync(services);
+        model.SalesAccountId = "8a1f0c2e-0000-4000-8000-000000008000";
+        var result = await Controller(services).CreateStandardItems(model);
+        Assert.Equal("Configure", Assert.IsType<RedirectToActionResult>(result).ActionName);
+        Assert.Contains(services.Get<NotificationService>().Notifications, n => n.Message.Contains("WEB-PRODUCT (created)"));
+        model = await ModelAsync(services);
+        var itemId = model.GenericProductItemId;
+        Assert.Contains(model.AvailableItems, item => item.Value == itemId && !string.IsNullOrEmpty(itemId));
+
+        model.DocumentTypeId = (int)DocumentType.SalesEntry;
+        await Controller(services).Configure(model);
+        model = await ModelAsync(services);
+        Assert.Single(model.AvailableItems);
+        model.GenericProductItemId = model.ShippingItemId = model.PaymentFeeItemId = model.DiscountItemId = model.GiftCardItemId = model.RoundingItemId = string.Empty;
+        model.DocumentTypeId = (int)DocumentType.SalesInvoice;
+        await Controller(services).Configure(model);
+        Assert.Equal(itemId, (await settingService.LoadSettingAsync<ExactOnlineSettings>()).GenericProductItemId);
 
         var (again, present) = await service.CreateStandardItemsAsync(0);
         Assert.True(again);

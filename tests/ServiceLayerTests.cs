@@ -3,6 +3,7 @@ using MelveVo.Plugin.Misc.ExactOnline.Domain;
 using MelveVo.Plugin.Misc.ExactOnline.Services;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
+using Nop.Services.Configuration;
 using Nop.Services.Stores;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -126,7 +127,7 @@ public class ServiceLayerTests : IDisposable
         var service = _services.Get<IExactOnlineService>();
         Assert.Empty((await service.ExportOrdersAsync()).Errors);
 
-        await _services.Get<IExactOnlineStateService>().SetValueAsync(TestDataPlugin.TrialStartStateName, (DateTime?)DateTime.UtcNow.Date.AddDays(-61));
+        await _services.Get<ISettingService>().SetSettingAsync(TestDataPlugin.TrialStartSettingName, DateTime.UtcNow.Date.AddDays(-61));
         using var scope = _services.Provider.CreateScope();
         var result = await scope.ServiceProvider.GetRequiredService<IExactOnlineService>().ExportOrdersAsync();
 

@@ -31,7 +31,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         else
             _notificationService.ErrorNotification(message);
 
-        return await Configure();
+        return RedirectToConfigure();
     }
 
     [HttpPost]

@@ -26,6 +26,8 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
             var code = settings.ClientId?.Trim() ?? string.Empty;
             var region = settings.Region;
             var division = settings.Division;
+            // The page lists the items only for sales invoices; otherwise their fields post nothing to save
+            var itemsListed = settings.DocumentType == DocumentType.SalesInvoice;
 
             settings.Enabled = model.Enabled;
             settings.Region = GetEnumOrDefault(model.RegionId, ExactRegion.Netherlands);
@@ -69,12 +71,15 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
             settings.SyncDeliveryAddress = model.SyncDeliveryAddress;
             settings.ItemSyncMode = GetEnumOrDefault(model.ItemSyncModeId, ItemSyncMode.GenericItem);
             settings.ProductKey = GetEnumOrDefault(model.ProductKeyId, ProductKey.Sku);
-            settings.GenericProductItemId = model.GenericProductItemId?.Trim() ?? string.Empty;
-            settings.ShippingItemId = model.ShippingItemId?.Trim() ?? string.Empty;
-            settings.PaymentFeeItemId = model.PaymentFeeItemId?.Trim() ?? string.Empty;
-            settings.DiscountItemId = model.DiscountItemId?.Trim() ?? string.Empty;
-            settings.GiftCardItemId = model.GiftCardItemId?.Trim() ?? string.Empty;
-            settings.RoundingItemId = model.RoundingItemId?.Trim() ?? string.Empty;
+            if (itemsListed)
+            {
+                settings.GenericProductItemId = model.GenericProductItemId?.Trim() ?? string.Empty;
+                settings.ShippingItemId = model.ShippingItemId?.Trim() ?? string.Empty;
+                settings.PaymentFeeItemId = model.PaymentFeeItemId?.Trim() ?? string.Empty;
+                settings.DiscountItemId = model.DiscountItemId?.Trim() ?? string.Empty;
+                settings.GiftCardItemId = model.GiftCardItemId?.Trim() ?? string.Empty;
+                settings.RoundingItemId = model.RoundingItemId?.Trim() ?? string.Empty;
+            }
             settings.SalesAccountId = model.SalesAccountId?.Trim() ?? string.Empty;
             settings.ShippingAccountId = model.ShippingAccountId?.Trim() ?? string.Empty;
             settings.PaymentFeeAccountId = model.PaymentFeeAccountId?.Trim() ?? string.Empty;

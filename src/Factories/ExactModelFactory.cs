@@ -18,7 +18,7 @@ public class ExactModelFactory(IDateTimeHelper dateTimeHelper, IExactLogService 
     protected async Task<DateTime?> ToUserTimeAsync(DateTime? utc) =>
         utc.HasValue ? await dateTimeHelper.ConvertToUserTimeAsync(utc.Value, DateTimeKind.Utc) : null;
 
-    protected virtual async Task<ExactRefundModel> PrepareRefundModelAsync(ExactRefundSync refund)
+    protected virtual async Task<ExactRefundModel> PrepareRefundModelAsync(ExactRefundSync refund, DocumentType documentType)
     {
         return new ExactRefundModel
         {
@@ -29,7 +29,9 @@ public class ExactModelFactory(IDateTimeHelper dateTimeHelper, IExactLogService 
             Amount = refund.Amount.ToString("F2", CultureInfo.InvariantCulture),
             CreditNoteNumber = refund.CreditNoteNumber,
             CreditNoteStatus = refund.CreditNoteStatus,
-            HasPdf = refund.Status == ExactRefundStatus.Created && !string.IsNullOrEmpty(refund.CreditNoteId),
+            HasPdf = refund.Status == ExactRefundStatus.Created && !string.IsNullOrEmpty(refund.CreditNoteId) &&
+                documentType == DocumentType.SalesInvoice && (!string.IsNullOrEmpty(refund.DocumentId) ||
+                refund.CreditNoteStatus == ExactOnlineService.GetStatusText(ExactOnlineDefaults.InvoiceStatusProcessed)),
             CreditNoteUrl = $"/Admin/ExactOnlineOrderSync/DownloadCreditNote?refundId={refund.Id}",
             Attempts = refund.Attempts,
             LastError = refund.LastError,
@@ -91,7 +93,7 @@ public class ExactModelFactory(IDateTimeHelper dateTimeHelper, IExactLogService 
         };
 
         foreach (var refund in refunds ?? [])
-            model.Refunds.Add(await PrepareRefundModelAsync(refund));
+            model.Refunds.Add(await PrepareRefundModelAsync(refund, record.DocumentType));
 
         model.RefundsSummary = string.Join(", ", model.Refunds.Select(refund =>
             $"{refund.Amount} ({refund.Status}{(string.IsNullOrEmpty(refund.CreditNoteNumber) ? string.Empty : " " + refund.CreditNoteNumber)})"));

@@ -216,6 +216,16 @@ public class SettingService(IRepository<Setting> settingRepository) : ISettingSe
         return await settingRepository.Table.AnyAsync(s => s.Name == key && s.StoreId == storeId);
     }
 
+    public async Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0)
+    {
+        key = key.Trim().ToLowerInvariant();
+        var row = await settingRepository.Table.FirstOrDefaultAsync(s => s.Name == key && s.StoreId == storeId);
+        return row == null ? defaultValue : (T)FromText(typeof(T), row.Value);
+    }
+
+    public Task SetSettingAsync<T>(string key, T value, int storeId = 0) =>
+        SetSettingAsync(key.Trim().ToLowerInvariant(), ToText(typeof(T), value), storeId);
+
     public async Task DeleteSettingAsync<T>() where T : ISettings, new()
     {
         var prefix = typeof(T).Name.ToLowerInvariant() + ".";
@@ -748,24 +758,35 @@ public class PaymentPluginManager(NopStandInOptions options) : IPaymentPluginMan
         Task.FromResult(All.FirstOrDefault(method => method.PluginDescriptor.SystemName == systemName));
 }
 
-/// <summary>The plugins the host found, with the installed ones kept in App_Data/installedPlugins.json.</summary>
+/// <summary>The plugins the host found, with the installed ones and the version each was installed with kept in App_Data/installedPlugins.json.</summary>
 public class PluginService(NopStandInOptions options) : IPluginService
 {
     public List<PluginDescriptor> Descriptors { get; } = new();
     private string InstalledFile => Path.Combine(options.ContentRoot, "App_Data", "installedPlugins.json");
 
+    private Dictionary<string, string> ReadInstalled() => File.Exists(InstalledFile)
+        ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(InstalledFile))
+        : new Dictionary<string, string>();
+
     public void Register(PluginDescriptor descriptor)
     {
-        var installed = File.Exists(InstalledFile) ? JsonConvert.DeserializeObject<List<string>>(File.ReadAllText(InstalledFile)) : new List<string>();
-        descriptor.Installed = installed.Contains(descriptor.SystemName);
+        descriptor.Installed = ReadInstalled().ContainsKey(descriptor.SystemName);
         Descriptors.Add(descriptor);
     }
+
+    /// <summary>The version recorded when the plugin was installed or last updated; null when it is not installed.</summary>
+    public string GetInstalledVersion(PluginDescriptor descriptor) => ReadInstalled().GetValueOrDefault(descriptor.SystemName);
 
     public void SetInstalled(PluginDescriptor descriptor, bool installed)
     {
         descriptor.Installed = installed;
+        var recorded = ReadInstalled();
+        if (installed)
+            recorded[descriptor.SystemName] = descriptor.Version;
+        else
+            recorded.Remove(descriptor.SystemName);
         Directory.CreateDirectory(Path.GetDirectoryName(InstalledFile)!);
-        File.WriteAllText(InstalledFile, JsonConvert.SerializeObject(Descriptors.Where(d => d.Installed).Select(d => d.SystemName)));
+        File.WriteAllText(InstalledFile, JsonConvert.SerializeObject(recorded));
     }
 
     public Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,

@@ -105,6 +105,8 @@ namespace Nop.Services.Configuration
         Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true) where T : ISettings, new();
         Task SaveSettingOverridablePerStoreAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, bool overrideForStore, int storeId = 0, bool clearCache = true) where T : ISettings, new();
         Task<bool> SettingExistsAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
+        Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0);
+        Task SetSettingAsync<T>(string key, T value, int storeId = 0);
         Task DeleteSettingAsync<T>() where T : ISettings, new();
         Task DeleteSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
         Task<IList<Setting>> GetAllSettingsAsync();

@@ -65,7 +65,7 @@ public class HostPlugins(IServiceProvider services, HostPluginList descriptors, 
         }
     }
 
-    /// <summary>Core tables and seed; the plugins installed on first start, their migrations run on every start.</summary>
+    /// <summary>Core tables and seed; the plugins installed on first start, their migrations and updates run on every start.</summary>
     public static async Task StartAsync(IServiceProvider provider)
     {
         var migrationManager = provider.GetRequiredService<NopMigrationManager>();
@@ -84,7 +84,10 @@ public class HostPlugins(IServiceProvider services, HostPluginList descriptors, 
             if (firstStart)
                 await plugins.InstallAsync(descriptor.SystemName);
             else if (descriptor.Installed)
+            {
                 migrationManager.ApplyUpMigrations(descriptor.PluginType.Assembly);
+                await plugins.UpdateAsync(descriptor);
+            }
         }
         await seed.ImportOrdersAsync(scope.ServiceProvider);
     }
@@ -108,6 +111,16 @@ public class HostPlugins(IServiceProvider services, HostPluginList descriptors, 
         await CreatePlugin(descriptor).InstallAsync();
         pluginService.SetInstalled(descriptor, true);
         notificationService.SuccessNotification($"The plugin {descriptor.FriendlyName} has been installed");
+    }
+
+    /// <summary>As nopCommerce at start: an installed plugin whose plugin.json version differs from the recorded one is updated.</summary>
+    public async Task UpdateAsync(PluginDescriptor descriptor)
+    {
+        var installedVersion = pluginService.GetInstalledVersion(descriptor);
+        if (installedVersion == descriptor.Version)
+            return;
+        await CreatePlugin(descriptor).UpdateAsync(installedVersion, descriptor.Version);
+        pluginService.SetInstalled(descriptor, true);
     }
 
     public async Task UninstallAsync(string systemName)
