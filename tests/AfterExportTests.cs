@@ -19,7 +19,7 @@ public class AfterExportTests
     private const string SeededItem = "7c2d4e6f-0000-4000-8000-000000000001";
 
     private static async Task<(Order Order, IExactOnlineService Service)> ExportAsync(ExactReplacement exact, TestServices services,
-        DocumentType documentType, PaymentStatus paymentStatus = PaymentStatus.Paid)
+        DocumentType documentType, PaymentStatus paymentStatus = PaymentStatus.Paid, bool finalize = true)
     {
         await services.SeedStoreAsync();
         await exact.ConnectAsync(services);
@@ -27,7 +27,8 @@ public class AfterExportTests
         var settings = await settingService.LoadSettingAsync<ExactOnlineSettings>();
         settings.SalesAccountId = "8a1f0c2e-0000-4000-8000-000000008000";
         settings.DocumentType = documentType;
-        settings.FinalizeInvoices = settings.MarkOrdersPaid = settings.SyncRefunds = settings.VoidCancelledOrders = true;
+        settings.MarkOrdersPaid = settings.SyncRefunds = settings.VoidCancelledOrders = true;
+        settings.FinalizeInvoices = finalize;
         settings.SendInvoiceEmail = settings.AddInvoiceToOrderNotes = true;
         settings.GenericProductItemId = settings.ShippingItemId = SeededItem;
         settings.MaxUploadAttempts = 5;
@@ -71,6 +72,22 @@ public class AfterExportTests
         await exact.Http.PostAsync($"{exact.BaseUrl}/manual/delete?division={ExactReplacement.Division}&invoiceNumber={record.InvoiceNumber}", null);
         await service.RefreshStatusManuallyAsync(order.Id);
         Assert.Equal(ExactSyncStatus.Voided, (await services.Get<IExactOrderSyncService>().GetByOrderIdAsync(order.Id)).Status);
+    }
+
+    [Fact]
+    public async Task An_invoice_processed_in_Exact_is_read_from_the_sync_feed_and_its_document_queued()
+    {
+        await using var exact = await ExactReplacement.StartAsync();
+        using var services = exact.CreateServices();
+        var (order, service) = await ExportAsync(exact, services, DocumentType.SalesInvoice, finalize: false);
+        var record = await services.Get<IExactOrderSyncService>().GetByOrderIdAsync(order.Id);
+        Assert.Equal(20, record.ExactStatusId);
+
+        await exact.Http.PostAsync($"{exact.BaseUrl}/manual/process?division={ExactReplacement.Division}&invoiceNumber={record.InvoiceNumber}", null);
+        await service.ExportOrdersAsync();
+        record = await services.Get<IExactOrderSyncService>().GetByOrderIdAsync(order.Id);
+        Assert.Equal((50, ExactPaymentStatus.Open), (record.ExactStatusId, record.PaymentStatus));
+        Assert.NotEqual(ExactDocumentStatus.None, record.DocumentStatus);
     }
 
     [Fact]

@@ -139,10 +139,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ExactConnection connection,
             long timestamp)
         {
-            var url = BuildApiUrl(connection, connection.Division, "CurrentTimestamp", new List<KeyValuePair<string, string>>
+            var url = BuildApiUrl(connection, connection.Division, "sync/SalesInvoice/SalesInvoices", new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("modifiedFromTimestamp", $"'{Math.Max(1L, timestamp).ToString(CultureInfo.InvariantCulture)}L'"),
-                new KeyValuePair<string, string>("endPoint", "'SalesInvoiceSalesInvoices'")
+                new KeyValuePair<string, string>("$filter", $"Timestamp gt {Math.Max(1L, timestamp).ToString(CultureInfo.InvariantCulture)}L"),
+                new KeyValuePair<string, string>("$select", "Timestamp,InvoiceID,LineNumber,InvoiceNumber,Status,Type,AmountFC,Document,OrderNumber,YourRef,Modified")
             });
 
             return ToResponse(await SendAsync(connection, HttpMethod.Get, url, null, null), ReadList<ExactSyncSalesInvoiceRow>);
@@ -152,10 +152,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             ExactConnection connection,
             long timestamp)
         {
-            var url = BuildApiUrl(connection, connection.Division, "CurrentTimestamp", new List<KeyValuePair<string, string>>
+            var url = BuildApiUrl(connection, connection.Division, "sync/Cashflow/PaymentTerms", new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("modifiedFromTimestamp", $"'{Math.Max(1L, timestamp).ToString(CultureInfo.InvariantCulture)}L'"),
-                new KeyValuePair<string, string>("endPoint", "'BulkPaymentRun'")
+                new KeyValuePair<string, string>("$filter", $"Timestamp gt {Math.Max(1L, timestamp).ToString(CultureInfo.InvariantCulture)}L"),
+                new KeyValuePair<string, string>("$select", "Timestamp,ID,LineType,Status,IsFullyPaid,EndDate,LastPaymentDate,InvoiceNumber,EntryNumber,Journal,TransactionEntryID,TransactionAmountDC,AmountDC,Account,YourRef")
             });
 
             return ToResponse(await SendAsync(connection, HttpMethod.Get, url, null, null), ReadList<ExactSyncPaymentTermRow>);

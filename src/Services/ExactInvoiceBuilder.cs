@@ -463,7 +463,7 @@ public class ExactInvoiceBuilder(
             .Replace("%Order.Email%", billingAddress?.Email ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
             .Replace("%Order.CustomerName%", (billingAddress?.FirstName + " " + billingAddress?.LastName).Trim(), StringComparison.InvariantCultureIgnoreCase)
             .Replace("%Order.CaptureTransactionId%", order.CaptureTransactionId ?? order.AuthorizationTransactionId ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
-            .Replace(@"\r\n", "\n");
+            .Replace("\r\n", "\n");
 
         //the payment method name is only loaded from the payment plugin when the template
         //actually asks for it

@@ -202,7 +202,6 @@ public partial class ExactOnlineService : IExactOnlineService
         if (isEntry)
         {
             var entriesResponse = await _exactClient.FindSalesEntriesByOrderNumberAsync(connection, order.Id);
-            var byOrderNumber = entriesResponse.IsSuccess;
 
             if (!entriesResponse.IsSuccess && entriesResponse.IsValidationError && !string.IsNullOrWhiteSpace(customerId))
                 entriesResponse = await _exactClient.FindSalesEntriesByCustomerAsync(connection, customerId);
@@ -210,7 +209,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (!entriesResponse.IsSuccess)
                 return lookup.Fail(entriesResponse);
 
-            if (byOrderNumber && (entriesResponse.Data?.Count ?? 0) >= 60)
+            if ((entriesResponse.Data?.Count ?? 0) >= 60)
                 return lookup.Incomplete();
 
             var entryIds = (entriesResponse.Data ?? new List<ExactSalesEntry>())

@@ -119,7 +119,7 @@ public partial class ExactOnlineService : IExactOnlineService
         }
 
         var termsKey = $"{ExactOnlineDefaults.SyncTimestampSettingPrefix}.PaymentTerms{division}";
-        var termsStart = await GetSyncTimestampAsync(termsKey, connection, "BulkPaymentRun");
+        var termsStart = await GetSyncTimestampAsync(termsKey, connection, "CashflowPaymentTerms");
         if (termsStart == null)
             await _logService.LogAsync(settings, connection.StoreId, ExactLogType.PaymentStatus, ExactLogLevel.Warning,
                 "No prior PaymentTerms sync marker found. Defaulting to shallow window. Complete a manual sync to raise it.");

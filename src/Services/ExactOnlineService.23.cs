@@ -122,8 +122,10 @@ public partial class ExactOnlineService : IExactOnlineService
                     if (record.ExactStatusId == 50)
                         record.PaymentStatus = ExactPaymentStatus.Open;
                     await _recordRepository.UpdateAsync(record);
+                    warnings.Add("Read the existing Exact invoice back in full.");
                 }
-                warnings.Add("Read the existing Exact invoice back in full.");
+                else
+                    warnings.Add($"Could not read back the Exact invoice: {invoiceResult.Error}");
             }
             else
             {
@@ -165,7 +167,7 @@ public partial class ExactOnlineService : IExactOnlineService
             {
                 Outcome = alreadyExisted ? ExactUploadResult.UploadOutcome.AlreadyExists : ExactUploadResult.UploadOutcome.Uploaded,
                 InvoiceId = record.InvoiceId,
-                InvoiceNumber = numberLabel,
+                InvoiceNumber = record.InvoiceNumber,
                 InvoiceStatus = record.InvoiceStatus,
                 InvoiceTotal = record.InvoiceTotal,
                 AccountId = record.AccountId,

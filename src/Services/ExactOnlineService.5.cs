@@ -185,7 +185,6 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             {
                 // When Exact rejects the order number filter, the customer's entries are searched instead.
                 var entries = await _http.FindSalesEntriesByOrderNumberAsync(connection, order.Id);
-                var byOrderNumber = entries.IsSuccess;
                 if (!entries.IsSuccess && entries.IsValidationError && !string.IsNullOrWhiteSpace(accountId))
                 {
                     entries = await _http.FindSalesEntriesByCustomerAsync(connection, accountId);
@@ -194,7 +193,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 {
                     return lookup.Fail<List<ExactSalesEntry>>(entries);
                 }
-                if (byOrderNumber && (entries.Data?.Count ?? 0) >= 60)
+                if ((entries.Data?.Count ?? 0) >= 60)
                 {
                     return lookup.Incomplete();
                 }

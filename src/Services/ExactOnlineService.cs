@@ -378,14 +378,14 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     #region Connection probes
 
     /// <summary>
-    /// The active administrations of the connected Exact account (cached per client account)
+    /// The active administrations of the connected Exact account (cached per client account and store)
     /// </summary>
     public virtual async Task<(IList<ExactDivision> Divisions, string Error)> GetDivisionsAsync(ExactOnlineSettings settings, int storeId)
     {
         if (!await IsConnectedAsync(settings, storeId))
             return (new List<ExactDivision>(), null);
 
-        var cacheKey = staticCacheManager.PrepareKeyForDefaultCache(ExactCacheKeys.DivisionsCacheKey, ExactHttpClient.GetHash(settings.ClientId));
+        var cacheKey = staticCacheManager.PrepareKeyForDefaultCache(ExactCacheKeys.DivisionsCacheKey, ExactHttpClient.GetHash(settings.ClientId), storeId);
         cacheKey.CacheTime = 60;
 
         var cached = await staticCacheManager.GetAsync(cacheKey, default(List<ExactDivision>));

@@ -30,6 +30,7 @@ public static class ExactServer
         app.Map("/licence/{**path}", () => Results.Json(new { error = "The licence server refuses every request." }, statusCode: 403));
         app.MapPost("/manual/pay", store.Pay);
         app.MapPost("/manual/delete", store.Delete);
+        app.MapPost("/manual/process", store.Process);
         app.MapGet("/manual/data/{division:int}", (int division) => Results.Text(store.Dump(division), "application/json"));
         return app;
     }
@@ -315,7 +316,9 @@ public class ExactStore
             try
             {
                 if (setName.Equals("CurrentTimestamp", StringComparison.OrdinalIgnoreCase))
-                    return ChangeFeed(context, sets);
+                    return SyncTimestamp(context, sets);
+                if (SyncFeeds.TryGetValue(setName, out var feed))
+                    return SyncRows(context, sets[feed]);
                 if (!Resources.TryGetValue(setName, out var resource) || !sets.TryGetValue(setName, out var rows))
                     return Error(404, $"The resource {setName} does not exist.");
                 var row = key == null ? null : rows.FirstOrDefault(r => Matches(r, resource.Key, key));
@@ -543,27 +546,40 @@ public class ExactStore
         }
     }
 
+    /// <summary>The sync feeds and the rows each reads: invoices, and the receivables as payment terms.</summary>
+    private static readonly Dictionary<string, string> SyncFeeds = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["sync/SalesInvoice/SalesInvoices"] = "salesinvoice/SalesInvoices", ["sync/Cashflow/PaymentTerms"] = "cashflow/Receivables"
+    };
+
+    private static readonly Regex TimestampFilter = new(@"^\s*Timestamp\s+gt\s+(?<value>\d+)L?\s*$", RegexOptions.IgnoreCase);
+
     /// <summary>
-    /// CurrentTimestamp: with modifiedFromTimestamp=datetimeoffset'…' the timestamp to start a feed from; with '&lt;n&gt;L'
-    /// the rows of the feed (SalesInvoiceSalesInvoices or BulkPaymentRun) changed after n.
+    /// CurrentTimestamp with modifiedFromTimestamp=datetimeoffset'…': the timestamp to start a sync feed from, given by its
+    /// endPoint name (SalesInvoiceSalesInvoices or CashflowPaymentTerms).
     /// </summary>
-    private IResult ChangeFeed(HttpContext context, Dictionary<string, List<JObject>> sets)
+    private IResult SyncTimestamp(HttpContext context, Dictionary<string, List<JObject>> sets)
     {
         var from = context.Request.Query["modifiedFromTimestamp"].ToString();
         var endPoint = context.Request.Query["endPoint"].ToString().Trim('\'');
-        var rows = endPoint.Equals("BulkPaymentRun", StringComparison.OrdinalIgnoreCase) ? sets["cashflow/Receivables"]
-            : endPoint.Equals("SalesInvoiceSalesInvoices", StringComparison.OrdinalIgnoreCase) ? sets["salesinvoice/SalesInvoices"]
-            : throw new FormatException($"The end point '{endPoint}' is not known.");
+        var feed = SyncFeeds.Keys.FirstOrDefault(path => path[5..].Replace("/", "").Equals(endPoint, StringComparison.OrdinalIgnoreCase))
+            ?? throw new FormatException($"The end point '{endPoint}' is not known.");
+        if (!from.StartsWith("datetimeoffset'", StringComparison.OrdinalIgnoreCase))
+            throw new FormatException($"The timestamp '{from}' is not supported.");
 
-        if (from.StartsWith("datetimeoffset'", StringComparison.OrdinalIgnoreCase))
-        {
-            var since = DateTime.Parse(Literal(from[14..]), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
-            var before = rows.Where(row => DateTime.Parse((string)row["Modified"], CultureInfo.InvariantCulture) < since)
-                .Select(row => (long)row["Timestamp"]).DefaultIfEmpty(1).Max();
-            return Entity(new JObject { ["CurrentTimestamp"] = before });
-        }
+        var since = DateTime.Parse(Literal(from[14..]), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+        var before = sets[SyncFeeds[feed]].Where(row => DateTime.Parse((string)row["Modified"], CultureInfo.InvariantCulture) < since)
+            .Select(row => (long)row["Timestamp"]).DefaultIfEmpty(1).Max();
+        return Entity(new JObject { ["CurrentTimestamp"] = before });
+    }
 
-        var after = long.Parse(Literal(from).TrimEnd('L'), CultureInfo.InvariantCulture);
+    /// <summary>A sync feed: the rows changed after the timestamp of $filter=Timestamp gt &lt;n&gt;L, oldest change first.</summary>
+    private IResult SyncRows(HttpContext context, List<JObject> rows)
+    {
+        var filter = TimestampFilter.Match(context.Request.Query["$filter"].ToString());
+        if (!filter.Success)
+            throw new FormatException($"A sync feed needs the filter 'Timestamp gt <n>L', not '{context.Request.Query["$filter"]}'.");
+        var after = long.Parse(filter.Groups["value"].Value, CultureInfo.InvariantCulture);
         return Collection(context, rows.Where(row => (long)row["Timestamp"] > after).OrderBy(row => (long)row["Timestamp"]));
     }
 
@@ -584,6 +600,18 @@ public class ExactStore
             receivable["LastPaymentDate"] = Now();
             Touch(receivable);
             return Entity(receivable);
+        }
+    }
+
+    /// <summary>An open invoice is processed in Exact, as printing it there does.</summary>
+    public IResult Process(HttpContext context, int division, int invoiceNumber)
+    {
+        lock (_lock)
+        {
+            var sets = _data.GetValueOrDefault(division);
+            var invoice = sets?["salesinvoice/SalesInvoices"].FirstOrDefault(row => (int)row["InvoiceNumber"] == invoiceNumber);
+            return invoice == null ? Error(404, $"Invoice {invoiceNumber} was not found in division {division}.")
+                : Print(context, division, sets, new JObject { ["InvoiceID"] = invoice["InvoiceID"] });
         }
     }
 

@@ -11,7 +11,7 @@ public static class ExactCacheKeys
     public const string TaxMappingPrefix = "MelveVo.ExactOnline.TaxMapping.";
 
     //Cache keys for main exact read functionalities
-    public static CacheKey DivisionsCacheKey => new("MelveVo.ExactOnline.Exact.Divisions.{0}");
+    public static CacheKey DivisionsCacheKey => new("MelveVo.ExactOnline.Exact.Divisions.{0}.{1}");
     public static CacheKey JournalsCacheKey => new("MelveVo.ExactOnline.Exact.Journals.{0}.{1}");
     public static CacheKey GLAccountsCacheKey => new("MelveVo.ExactOnline.Exact.GLAccounts.{0}.{1}");
     public static CacheKey VatCodesCacheKey => new("MelveVo.ExactOnline.Exact.VatCodes.{0}.{1}");
