@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
     /// </summary>
     public partial class ExactHttpClient
     {
-        #region ~
+        #region Deserializers
 
         /// <summary>
         /// Cached deserializer of a single record.

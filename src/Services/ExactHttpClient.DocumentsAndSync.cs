@@ -32,18 +32,18 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         };
 
         // access tokens, refresh tokens, the token lock, the division throttles, blocked-until and flags
-        private static readonly ConcurrentDictionary<string, (string, DateTime)> wp = new ConcurrentDictionary<string, (string, DateTime)>();
-        private static readonly ConcurrentDictionary<string, string> b = new ConcurrentDictionary<string, string>();
-        private static readonly SemaphoreSlim c = new SemaphoreSlim(1, 1);
-        private static readonly ConcurrentDictionary<int, a> d = new ConcurrentDictionary<int, a>();
-        private static readonly ConcurrentDictionary<int, DateTime> e = new ConcurrentDictionary<int, DateTime>();
-        private static readonly ConcurrentDictionary<int, bool> f = new ConcurrentDictionary<int, bool>();
+        private static readonly ConcurrentDictionary<string, (string AccessToken, DateTime ExpiresOnUtc)> _accessTokens = new ConcurrentDictionary<string, (string AccessToken, DateTime ExpiresOnUtc)>();
+        private static readonly ConcurrentDictionary<string, string> _rotatedRefreshTokens = new ConcurrentDictionary<string, string>();
+        private static readonly SemaphoreSlim _tokenLock = new SemaphoreSlim(1, 1);
+        private static readonly ConcurrentDictionary<int, DivisionThrottle> _divisionThrottles = new ConcurrentDictionary<int, DivisionThrottle>();
+        private static readonly ConcurrentDictionary<int, DateTime> _dailyLimitResets = new ConcurrentDictionary<int, DateTime>();
+        private static readonly ConcurrentDictionary<int, bool> _dailyLimitsLoaded = new ConcurrentDictionary<int, bool>();
 
         // a division throttle: its lock and the next free request slot
-        private class a
+        private class DivisionThrottle
         {
-            public readonly object wq = new object();
-            public DateTime b = DateTime.MinValue;
+            public readonly object Lock = new object();
+            public DateTime NextSlotUtc = DateTime.MinValue;
         }
 
         #endregion

@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 }, null, null);
             }
 
-            var declinedToken = null as string;
+            string declinedToken = null;
             var attempt = 1;
             while (true)
             {
@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                     Division = connection?.Division ?? 0,
                 };
 
-                (var token, var error) = await GetAccessTokenAsync(connection, declinedToken);
+                var (token, error) = await GetAccessTokenAsync(connection, declinedToken);
                 if (string.IsNullOrEmpty(token))
                 {
                     result.Error = error;
@@ -56,10 +56,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/*+json"));
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("*/*", 0.5));
 
-                    using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+                    using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(ExactOnlineDefaults.RequestTimeoutSeconds)))
                     {
                         byte[] content = null;
-                        var contentType = null as string;
+                        string contentType = null;
                         var retry = false;
 
                         var stopwatch = Stopwatch.StartNew();
@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                                 result.StatusCode = (int)response.StatusCode;
                                 result.IsSuccess = response.IsSuccessStatusCode;
 
-                                ReadRateLimits<object>(result, response);
+                                ReadRateLimits(result, response);
                                 if (response.StatusCode == HttpStatusCode.Unauthorized && declinedToken == null)
                                 {
                                     declinedToken = token;
@@ -93,7 +93,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                         }
                         catch (OperationCanceledException)
                         {
-                            result.Error = "The call to Exact timed out after " + 60 + " seconds.";
+                            result.Error = "The call to Exact timed out after " + ExactOnlineDefaults.RequestTimeoutSeconds + " seconds.";
                             result.IsTimeout = true;
                             retry = true;
                         }
@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                         await LogMessageAsync($"API GET attempt {attempt} on {url} : {result.StatusCode} in {result.DurationMs} ms with token {Mask(token)}{Environment.NewLine}. {Truncate(result.Body, 2000)}"
                             + (string.IsNullOrEmpty(result.Error) ? string.Empty : Environment.NewLine + "Error: " + result.Error));
 
-                        if (!retry || attempt >= 3)
+                        if (!retry || attempt >= ExactOnlineDefaults.MaxAttemptsPerRequest)
                         {
                             return (result, content, contentType);
                         }
@@ -125,12 +125,12 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             }
         }
 
-        public virtual async Task<ExactResponse<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>> GetMeAsync(ExactConnection connection)
+        public virtual async Task<ExactResponse<ExactMe>> GetMeAsync(ExactConnection connection)
         {
             var url = connection.BaseUrl + ExactOnlineDefaults.ApiPath + "current/Me" + BuildQuery(
                 new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "CurrentDivision,FullName,UserName,Email,PackageCode") });
 
-            return ToResponse<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>(await SendAsync(connection, HttpMethod.Get, url, null, 0), ReadEntity<MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe>);
+            return ToResponse(await SendAsync(connection, HttpMethod.Get, url, null, 0), ReadEntity<ExactMe>);
         }
 
         /// <summary>The signed-in user and administration, for the settings' app credentials and the shared tokens</summary>
@@ -160,32 +160,32 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
         public class ExactCurrentConnection
         {
-            public MelveVo.Plugin.Misc.ExactOnline.Api.ExactMe Me { get; set; }
+            public ExactMe Me { get; set; }
             public int? CurrentDivision { get; set; }
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>>> GetDivisionsAsync(ExactConnection connection, int division)
+        public virtual Task<ExactResponse<List<ExactDivision>>> GetDivisionsAsync(ExactConnection connection, int division)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDivision>(connection,
+            return GetListAsync<ExactDivision>(connection,
                 "system/Divisions",
                 new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("$select", "Code,Description,Country,Currency,VATNumber,Status,IsPrimary") },
                 20, division);
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactJournal>>> GetSalesJournalsAsync(ExactConnection connection)
+        public virtual Task<ExactResponse<List<ExactJournal>>> GetSalesJournalsAsync(ExactConnection connection)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactJournal>(connection,
+            return GetListAsync<ExactJournal>(connection,
                 "financial/Journals",
                [
-                   new KeyValuePair<string, string>("$filter", $"Type eq {20}"),
+                   new KeyValuePair<string, string>("$filter", $"Type eq {ExactOnlineDefaults.SalesJournalType}"),
                    new KeyValuePair<string, string>("$select", "Code,Description,Type,ReportingSubType")
                ],
                10);
         }
 
-        public virtual async Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>>> GetGLAccountsAsync(ExactConnection connection)
+        public virtual async Task<ExactResponse<List<ExactGLAccount>>> GetGLAccountsAsync(ExactConnection connection)
         {
-            var response = await GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>(connection,
+            var response = await GetListAsync<ExactGLAccount>(connection,
                 "financial/GLAccounts",
                [
                     new KeyValuePair<string, string>("$select", "ID,Code,Description,IsBlocked,Status"),
@@ -195,7 +195,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
             if (!response.IsSuccess && response.IsValidationError)
             {
-                response = await GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactGLAccount>(connection,
+                response = await GetListAsync<ExactGLAccount>(connection,
                 "financial/GLAccounts",
                [
                     new KeyValuePair<string, string>("$filter", "Status eq 'A'")
@@ -207,9 +207,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             return response;
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactVatCode>>> GetVatCodesAsync(ExactConnection connection)
+        public virtual Task<ExactResponse<List<ExactVatCode>>> GetVatCodesAsync(ExactConnection connection)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactVatCode>(connection,
+            return GetListAsync<ExactVatCode>(connection,
                 "vat/VATCodes",
                [
                    new KeyValuePair<string, string>("$select", "Code,Description,Percentage,IsBlocked,VATTransactionType,OssCountry,EUSalesListing,Charged"),
@@ -217,9 +217,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                20);
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactPaymentCondition>>> GetPaymentConditionsAsync(ExactConnection connection)
+        public virtual Task<ExactResponse<List<ExactPaymentCondition>>> GetPaymentConditionsAsync(ExactConnection connection)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactPaymentCondition>(connection,
+            return GetListAsync<ExactPaymentCondition>(connection,
                 "cashflow/PaymentConditions",
                [
                    new KeyValuePair<string, string>("$select", "Code,Description,PaymentDays"),
@@ -227,9 +227,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                10);
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactLayout>>> GetLayoutsAsync(ExactConnection connection)
+        public virtual Task<ExactResponse<List<ExactLayout>>> GetLayoutsAsync(ExactConnection connection)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactLayout>(connection,
+            return GetListAsync<ExactLayout>(connection,
                 "reportsandlayouts/Layouts",
                [
                    new KeyValuePair<string, string>("$select", "ID,Description"),
@@ -237,9 +237,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                10);
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDocumentType>>> GetDocumentTypesAsync(ExactConnection connection)
+        public virtual Task<ExactResponse<List<ExactDocumentType>>> GetDocumentTypesAsync(ExactConnection connection)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactDocumentType>(connection,
+            return GetListAsync<ExactDocumentType>(connection,
                 "documents/DocumentTypes",
                 [
                     new KeyValuePair<string, string>("$select", "ID,Description"),
@@ -248,9 +248,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                10);
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>>> FindAccountsByEmailAsync(ExactConnection connection, string email)
+        public virtual Task<ExactResponse<List<ExactAccount>>> FindAccountsByEmailAsync(ExactConnection connection, string email)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>(connection,
+            return GetListAsync<ExactAccount>(connection,
                 "crm/Accounts",
                 [
                     new KeyValuePair<string, string>("$filter", "Email eq '" + EscapeODataString(email) + "'"),
@@ -259,9 +259,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                2);
         }
 
-        public virtual Task<ExactResponse<List<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>>> GetSalesAccountsAsync(ExactConnection connection)
+        public virtual Task<ExactResponse<List<ExactAccount>>> GetSalesAccountsAsync(ExactConnection connection)
         {
-            return GetListAsync<MelveVo.Plugin.Misc.ExactOnline.Api.ExactAccount>(connection,
+            return GetListAsync<ExactAccount>(connection,
                 "crm/Accounts",
                 [
                     new KeyValuePair<string, string>("$filter", "Status eq 'C'"),

@@ -62,7 +62,7 @@ public partial class ExactHttpClient
         if (TryGetValidToken(connection, declinedToken, out var access))
             return (access, null);
 
-        await c.WaitAsync();
+        await _tokenLock.WaitAsync();
         try
         {
             for (var attempt = 0; attempt < 10; attempt++)
@@ -110,19 +110,19 @@ public partial class ExactHttpClient
                             return;
                         }
 
-                        var expiresIn = tokenData.ExpiresIn > 0 ? tokenData.ExpiresIn : 600;
+                        var expiresIn = tokenData.ExpiresIn > 0 ? tokenData.ExpiresIn : ExactOnlineDefaults.DefaultAccessTokenLifetimeSeconds;
                         var expiresOnUtc = DateTime.UtcNow.AddSeconds(expiresIn);
                         var oldToken = connection.RefreshToken.Trim();
                         var newToken = string.IsNullOrWhiteSpace(tokenData.RefreshToken)
                             ? oldToken
                             : tokenData.RefreshToken.Trim();
 
-                        wp[GetTokenKey(connection, newToken)] = (tokenData.AccessToken, expiresOnUtc);
+                        _accessTokens[GetTokenKey(connection, newToken)] = (tokenData.AccessToken, expiresOnUtc);
 
                         if (newToken != oldToken)
                         {
-                            b[GetTokenKey(connection, oldToken)] = newToken;
-                            wp.TryRemove(GetTokenKey(connection, oldToken), out _);
+                            _rotatedRefreshTokens[GetTokenKey(connection, oldToken)] = newToken;
+                            _accessTokens.TryRemove(GetTokenKey(connection, oldToken), out _);
                         }
 
                         connection.RefreshToken = newToken;
@@ -147,7 +147,7 @@ public partial class ExactHttpClient
         }
         finally
         {
-            c.Release();
+            _tokenLock.Release();
         }
     }
 

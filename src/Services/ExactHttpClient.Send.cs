@@ -30,7 +30,7 @@ public partial class ExactHttpClient
         var effectiveDivision = division ?? connection?.Division ?? 0;
 
         string forceToken = null;
-        var authRetries = 0;
+        var errorRetries = 0;
         var rateRetries = 0;
 
         if (!IsTrustedUrl(connection, url))
@@ -91,7 +91,7 @@ public partial class ExactHttpClient
             if (json != null)
                 httpRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(ExactOnlineDefaults.RequestTimeoutSeconds));
 
             HttpResponseMessage response = null;
             var retryAfterError = false;
@@ -187,7 +187,7 @@ public partial class ExactHttpClient
                         // rate limited, stop waiting and give control back to the caller.
                         rateRetries++;
 
-                        if (rateRetries < 3 && reset <= ExactOnlineDefaults.MaxMinutelyWait)
+                        if (rateRetries < ExactOnlineDefaults.MaxRateLimitAttempts && reset <= ExactOnlineDefaults.MaxMinutelyWait)
                         {
                             retryAfterError = true;
                         }
@@ -204,8 +204,8 @@ public partial class ExactHttpClient
 
                     if (retryAfterError)
                     {
-                        authRetries++;
-                        retryWait = GetRetryDelay(authRetries);
+                        errorRetries++;
+                        retryWait = GetRetryDelay(errorRetries);
                     }
                 }
             }
@@ -213,7 +213,7 @@ public partial class ExactHttpClient
             {
                 stopwatch.Stop();
 
-                result.Error = $"The server did not respond within {60} seconds.";
+                result.Error = $"The server did not respond within {ExactOnlineDefaults.RequestTimeoutSeconds} seconds.";
                 result.IsTimeout = true;
                 result.IsUncertain = !isGet;
 
@@ -221,8 +221,8 @@ public partial class ExactHttpClient
 
                 if (retryAfterError)
                 {
-                    authRetries++;
-                    retryWait = GetRetryDelay(authRetries);
+                    errorRetries++;
+                    retryWait = GetRetryDelay(errorRetries);
                 }
             }
             catch (HttpRequestException ex)
@@ -238,8 +238,8 @@ public partial class ExactHttpClient
 
                 if (retryAfterError)
                 {
-                    authRetries++;
-                    retryWait = GetRetryDelay(authRetries);
+                    errorRetries++;
+                    retryWait = GetRetryDelay(errorRetries);
                 }
             }
 
@@ -252,7 +252,7 @@ public partial class ExactHttpClient
 
             response?.Dispose();
 
-            if (!retryAfterError || authRetries >= 3)
+            if (!retryAfterError || errorRetries >= ExactOnlineDefaults.MaxAttemptsPerRequest)
                 return result;
 
             if (retryWait > TimeSpan.Zero)

@@ -58,10 +58,10 @@ public partial class ExactHttpClient
 
         connection.RefreshToken = newest;
 
-        if (wp.TryGetValue(GetTokenKey(connection, newest), out var cached))
+        if (_accessTokens.TryGetValue(GetTokenKey(connection, newest), out var cached))
         {
-            connection.AccessToken = cached.Item1;
-            connection.AccessTokenExpiresOnUtc = cached.Item2;
+            connection.AccessToken = cached.AccessToken;
+            connection.AccessTokenExpiresOnUtc = cached.ExpiresOnUtc;
         }
 
         if (save && connection.AccessTokenExpiresOnUtc.HasValue)
@@ -78,11 +78,11 @@ public partial class ExactHttpClient
         var limit = DateTime.UtcNow.Add(ExactOnlineDefaults.TokenRefreshWindow);
         var cacheKey = GetTokenKey(connection, connection.RefreshToken);
 
-        if (wp.TryGetValue(cacheKey, out var cached)
-            && cached.Item2 > limit
-            && cached.Item1 != declinedToken)
+        if (_accessTokens.TryGetValue(cacheKey, out var cached)
+            && cached.ExpiresOnUtc > limit
+            && cached.AccessToken != declinedToken)
         {
-            token = cached.Item1;
+            token = cached.AccessToken;
             return true;
         }
 
@@ -92,7 +92,7 @@ public partial class ExactHttpClient
             && connection.AccessToken != declinedToken)
         {
             token = connection.AccessToken.Trim();
-            wp[cacheKey] = (token, connection.AccessTokenExpiresOnUtc.Value);
+            _accessTokens[cacheKey] = (token, connection.AccessTokenExpiresOnUtc.Value);
             return true;
         }
 
@@ -193,16 +193,16 @@ public partial class ExactHttpClient
                 //Flat error body: {"error":"...","code":"..."}
                 if (error is JValue scalar)
                 {
-                    var legacyCode = ((JToken)doc).Value<string>("code");
+                    var legacyCode = doc.Value<string>("code");
 
                     return ($"{message} {scalar} {legacyCode}".TrimEnd(), scalar.ToString());
                 }
 
                 if (error is JObject errorObject)
                 {
-                    var code = ((JToken)errorObject).Value<string>("code");
+                    var code = errorObject.Value<string>("code");
 
-                    var value = error["message"] is JObject messageObject ? ((JToken)messageObject).Value<string>("value") : error["message"] is JValue textValue ? textValue.ToString() : null;
+                    var value = error["message"] is JObject messageObject ? messageObject.Value<string>("value") : error["message"] is JValue textValue ? textValue.ToString() : null;
 
                     //The inner message of Exact error bodies so often just repeats the outer message, so duplicates are removed.
                     var text = string.Join(" ", new[] { value, error["innererror"]?["message"]?.ToString() }.Where(part => !string.IsNullOrWhiteSpace(part)).Distinct());
@@ -212,7 +212,7 @@ public partial class ExactHttpClient
                 }
 
                 //Other provider-/proxy-style bodies (e.g. {"message":"..."} or {"detail":"..."}).
-                var fallback = ((JToken)doc).Value<string>("message") ?? ((JToken)doc).Value<string>("detail");
+                var fallback = doc.Value<string>("message") ?? doc.Value<string>("detail");
                 if (!string.IsNullOrWhiteSpace(fallback))
                     return ($"{message} {fallback}", null);
             }
@@ -234,7 +234,7 @@ public partial class ExactHttpClient
         using var reader = new JsonTextReader(new StringReader(json))
         {
             FloatParseHandling = FloatParseHandling.Decimal,
-            DateParseHandling = Newtonsoft.Json.DateParseHandling.None
+            DateParseHandling = DateParseHandling.None
         };
 
         return JToken.ReadFrom(reader);
@@ -371,9 +371,9 @@ public partial class ExactHttpClient
     /// </summary>
     public static void ClearAccessTokens()
     {
-        wp.Clear();
-        e.Clear();
-        f.Clear();
+        _accessTokens.Clear();
+        _dailyLimitResets.Clear();
+        _dailyLimitsLoaded.Clear();
     }
 
     /// <summary>
@@ -384,7 +384,7 @@ public partial class ExactHttpClient
         if (connection is null || string.IsNullOrEmpty(accessToken) || string.IsNullOrWhiteSpace(connection.RefreshToken))
             return;
 
-        wp[GetTokenKey(connection, connection.RefreshToken)] = (accessToken, expiresOnUtc);
+        _accessTokens[GetTokenKey(connection, connection.RefreshToken)] = (accessToken, expiresOnUtc);
     }
 
     /// <summary>

@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             var current = refreshToken?.Trim();
             for (var i = 0; i < 1000 && !string.IsNullOrEmpty(current); i++)
             {
-                if (!b.TryGetValue(GetTokenKey(connection, current), out var next) ||
+                if (!_rotatedRefreshTokens.TryGetValue(GetTokenKey(connection, current), out var next) ||
                     string.IsNullOrEmpty(next) || next == current)
                     break;
 
@@ -171,14 +171,14 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         protected static async Task WaitForSlotAsync(int division)
         {
-            var state = d.GetOrAdd(division, _ => new a());
+            var state = _divisionThrottles.GetOrAdd(division, _ => new DivisionThrottle());
             TimeSpan delay;
 
-            lock (state.wq)
+            lock (state.Lock)
             {
                 var now = DateTime.UtcNow;
-                var slot = state.b > now ? state.b : now;
-                state.b = slot.Add(ExactOnlineDefaults.MinRequestInterval);
+                var slot = state.NextSlotUtc > now ? state.NextSlotUtc : now;
+                state.NextSlotUtc = slot.Add(ExactOnlineDefaults.MinRequestInterval);
                 delay = slot - now;
             }
 
@@ -189,13 +189,13 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// <summary>Defers the next slot.</summary>
         protected static void DelaySlots(int division, TimeSpan delay)
         {
-            var state = d.GetOrAdd(division, _ => new a());
+            var state = _divisionThrottles.GetOrAdd(division, _ => new DivisionThrottle());
 
-            lock (state.wq)
+            lock (state.Lock)
             {
                 var until = DateTime.UtcNow.Add(delay);
-                if (until > state.b)
-                    state.b = until;
+                if (until > state.NextSlotUtc)
+                    state.NextSlotUtc = until;
             }
         }
 
@@ -205,9 +205,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         public virtual async Task<DateTime?> GetDailyLimitResetAsync(int division)
         {
-            if (!f.ContainsKey(division))
+            if (!_dailyLimitsLoaded.ContainsKey(division))
             {
-                f[division] = true;
+                _dailyLimitsLoaded[division] = true;
                 try
                 {
                     var stored = await _stateService.GetValueAsync($"DailyLimitReset_{division}", 0, false);
@@ -215,18 +215,18 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                     {
                         var until = new DateTime(ticks, DateTimeKind.Utc);
                         if (until > DateTime.UtcNow)
-                            e[division] = until;
+                            _dailyLimitResets[division] = until;
                     }
                 }
                 catch { }
             }
 
-            if (e.TryGetValue(division, out var resetUtc))
+            if (_dailyLimitResets.TryGetValue(division, out var resetUtc))
             {
                 if (resetUtc > DateTime.UtcNow)
                     return resetUtc;
 
-                e.TryRemove(division, out _);
+                _dailyLimitResets.TryRemove(division, out _);
             }
 
             return null;
@@ -234,8 +234,8 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
         protected virtual async Task SetDailyLimitReachedAsync(int division, DateTime untilUtc)
         {
-            e[division] = untilUtc;
-            f[division] = true;
+            _dailyLimitResets[division] = untilUtc;
+            _dailyLimitsLoaded[division] = true;
 
             try
             {

@@ -37,8 +37,8 @@ public class ExactLogService : IExactLogService
             var threshold = settings?.LogMode ?? IntegrationLogMode.All;
             var skip = threshold switch
             {
-                IntegrationLogMode.WarningsAndErrors => (int)logLevel < 20,
-                IntegrationLogMode.ErrorsOnly => (int)logLevel < 30,
+                IntegrationLogMode.WarningsAndErrors => logLevel < ExactLogLevel.Warning,
+                IntegrationLogMode.ErrorsOnly => logLevel < ExactLogLevel.Error,
                 _ => false,
             };
 
@@ -53,7 +53,7 @@ public class ExactLogService : IExactLogService
                 OrderId = orderId,
                 Sku = CommonHelper.EnsureMaximumLength(sku, 400),
                 Message = CommonHelper.EnsureMaximumLength(message, 4000),
-                Details = CommonHelper.EnsureMaximumLength(details, 100000),
+                Details = CommonHelper.EnsureMaximumLength(details, ExactOnlineDefaults.MaxLoggedDetailsLength),
                 CreatedOnUtc = DateTime.UtcNow,
             });
         }

@@ -198,7 +198,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                     return lookup.Incomplete();
                 }
                 var newest = (entries.Data ?? new List<ExactSalesEntry>())
-                    .Where(entry => entry.Type.GetValueOrDefault(20) == 20 && entry.AmountFC.GetValueOrDefault() >= 0m)
+                    .Where(entry => entry.Type.GetValueOrDefault(ExactOnlineDefaults.EntryTypeInvoice) == ExactOnlineDefaults.EntryTypeInvoice && entry.AmountFC.GetValueOrDefault() >= 0m)
                     .Where(entry => entry.OrderNumber == order.Id
                         && string.Equals(entry.YourRef?.Trim(), yourRef, StringComparison.InvariantCultureIgnoreCase))
                     .Select(entry => entry.EntryID);
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             {
                 return lookup.Incomplete();
             }
-            var ids = invoices.Where(invoice => invoice.Type.GetValueOrDefault(8020) == 8020 && invoice.AmountFC.GetValueOrDefault() >= 0m)
+            var ids = invoices.Where(invoice => invoice.Type.GetValueOrDefault(ExactOnlineDefaults.InvoiceTypeInvoice) == ExactOnlineDefaults.InvoiceTypeInvoice && invoice.AmountFC.GetValueOrDefault() >= 0m)
                 .Where(invoice => string.Equals(invoice.YourRef?.Trim(), yourRef, StringComparison.InvariantCultureIgnoreCase))
                 .OrderBy(invoice => ExactHttpClient.ParseDate(invoice.Created) ?? DateTime.MaxValue)
                 .Select(invoice => invoice.InvoiceID);

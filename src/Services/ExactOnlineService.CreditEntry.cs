@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             refund.Division = connection.Division;
             var createdInvoiceNumber = created?.EntryNumber ?? created?.InvoiceNumber;
             refund.CreditNoteNumber = createdInvoiceNumber > 0 ? createdInvoiceNumber.ToString() : refund.CreditNoteNumber;
-            refund.CreditNoteStatus = GetStatusText(created?.Status) ?? GetStatusText(20);
+            refund.CreditNoteStatus = GetStatusText(created?.Status) ?? GetStatusText(ExactOnlineDefaults.InvoiceStatusOpen);
             await _exactSyncService.UpdateRefundAsync(refund);
 
             if (refund.RefundType == ExactRefundType.Void)

@@ -59,7 +59,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (refund.RefundType == ExactRefundType.Void)
         {
             //delete an unprocessed invoice when no other refund was credited yet
-            if (exactInvoice.Status != 50 && !orderRefunds.Any(item =>
+            if (exactInvoice.Status != ExactOnlineDefaults.InvoiceStatusProcessed && !orderRefunds.Any(item =>
                     item.Id != refund.Id && HasCredited(item)))
             {
                 ExactResponse<JToken> deleteResponse =
@@ -221,7 +221,7 @@ public partial class ExactOnlineService : IExactOnlineService
             //retry with document type 8021 when Exact rejects the credit note
             if (!createResponse.IsSuccess && createResponse.IsValidationError)
             {
-                creditNote.Type = 8021;
+                creditNote.Type = ExactOnlineDefaults.InvoiceTypeCreditNote;
                 createResponse = await c.CreateSalesInvoiceAsync(connection, creditNote);
                 details.Add(createResponse.FormatDetails());
             }
@@ -257,7 +257,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         refund.CreditNoteId = CommonHelper.EnsureMaximumLength(persistedCreditNoteId, 100);
         refund.Division = connection.Division;
-        refund.CreditNoteStatus = GetStatusText(20);
+        refund.CreditNoteStatus = GetStatusText(ExactOnlineDefaults.InvoiceStatusOpen);
         await l.UpdateRefundAsync(refund);
 
         //void refunds are finished when their own credit memo is confirmed

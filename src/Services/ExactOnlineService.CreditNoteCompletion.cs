@@ -30,7 +30,7 @@ public partial class ExactOnlineService : IExactOnlineService
         SetCreditNoteNumberAndStatus(existing.Data, refund);
 
         //al definitief verstuurd — verdere stappen overslaan, geen dubbelemail prikkelen
-        if (existing.Data.Status == 50)
+        if (existing.Data.Status == ExactOnlineDefaults.InvoiceStatusProcessed)
         {
             return (null, false, null, null);
         }
@@ -87,7 +87,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (definitive.IsSuccess && definitive.Data != null)
             SetCreditNoteNumberAndStatus(definitive.Data, refund);
         else
-            refund.CreditNoteStatus = GetStatusText(50);
+            refund.CreditNoteStatus = GetStatusText(ExactOnlineDefaults.InvoiceStatusProcessed);
 
         return (null, false, null, JoinDetails([.. details]));
     }

@@ -193,7 +193,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (!response.IsSuccess || response.Data is null)
                 return (null, null, response.Error ?? ExactOnlineDefaults.Resources.Messages.RetrievingCreditNoteStatusError);
 
-            if (response.Data.Status.GetValueOrDefault() != 50)
+            if (response.Data.Status.GetValueOrDefault() != ExactOnlineDefaults.InvoiceStatusProcessed)
                 return (null, null, ExactOnlineDefaults.Resources.Messages.CreditNoteNotBooked);
 
             if (string.IsNullOrWhiteSpace(response.Data.Document))

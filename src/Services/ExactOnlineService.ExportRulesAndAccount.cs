@@ -191,7 +191,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (!string.IsNullOrWhiteSpace(invoice.Currency))
             record.CurrencyCode = invoice.Currency.Trim();
 
-        if (record.ExactStatusId == 50)
+        if (record.ExactStatusId == ExactOnlineDefaults.InvoiceStatusProcessed)
             record.ProcessedOnUtc ??= DateTime.UtcNow;
     }
 

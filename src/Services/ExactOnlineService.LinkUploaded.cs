@@ -61,7 +61,7 @@ public partial class ExactOnlineService : IExactOnlineService
             record.NextAttemptOnUtc = null;
             record.UncertainSinceUtc = null;
             record.InvoiceTotal = draft?.ExpectedTotal ?? ExactInvoiceBuilder.Round2(order.OrderTotal);
-            record.ExactStatusId = 20;
+            record.ExactStatusId = ExactOnlineDefaults.InvoiceStatusOpen;
             record.InvoiceStatus = GetStatusText(record.ExactStatusId);
             record.DocumentStatus = ExactDocumentStatus.None;
             await _recordRepository.UpdateAsync(record);
@@ -119,7 +119,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 if (invoiceResult.IsSuccess && invoiceResult.Data is not null)
                 {
                     ApplyInvoice(record, invoiceResult.Data);
-                    if (record.ExactStatusId == 50)
+                    if (record.ExactStatusId == ExactOnlineDefaults.InvoiceStatusProcessed)
                         record.PaymentStatus = ExactPaymentStatus.Open;
                     await _recordRepository.UpdateAsync(record);
                     warnings.Add("Read the existing Exact invoice back in full.");

@@ -321,7 +321,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         {
             var fileName = GetPdfFileName(ExactDocumentTexts.Get(language, ExactDocumentTexts.InvoicePdf), record.InvoiceNumber, record.OrderId);
 
-            if (record.ExactStatusId != 50)
+            if (record.ExactStatusId != ExactOnlineDefaults.InvoiceStatusProcessed)
             {
                 // Invoice not yet processed in Exact: not an error, try again later.
                 return new PdfFile { FileName = fileName, NotProcessed = true, Error = "Invoice not yet processed in Exact" };

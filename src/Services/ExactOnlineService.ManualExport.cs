@@ -40,7 +40,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (orderSync.Status == ExactSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(orderSync.InvoiceId))
         {
             if (orderSync.DocumentType == DocumentType.SalesInvoice
-                && orderSync.ExactStatusId == 20
+                && orderSync.ExactStatusId == ExactOnlineDefaults.InvoiceStatusOpen
                 && settings.FinalizeInvoices
                 && orderSync.Division == settings.Division)
             {

@@ -82,7 +82,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     rearmed = true;
                 }
 
-                if (sync.DocumentType == 0 && sync.ExactStatusId == 20 && store.Item1.FinalizeInvoices &&
+                if (sync.DocumentType == 0 && sync.ExactStatusId == ExactOnlineDefaults.InvoiceStatusOpen && store.Item1.FinalizeInvoices &&
                     !sync.NextAttemptOnUtc.HasValue && !string.IsNullOrWhiteSpace(sync.LastError))
                 {
                     sync.Attempts = 0;

@@ -213,7 +213,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 return lookup.Incomplete();
 
             var entryIds = (entriesResponse.Data ?? new List<ExactSalesEntry>())
-                .Where(entry => entry.Type == 21 || entry.AmountFC < 0)
+                .Where(entry => entry.Type == ExactOnlineDefaults.EntryTypeCreditNote || entry.AmountFC < 0)
                 .Where(entry => MatchesRefund(entry.Description, entry.YourRef, description, yourRef, entry.Created, entry.OrderNumber, order.Id))
                 .Select(entry => entry.EntryID);
 
@@ -231,7 +231,7 @@ public partial class ExactOnlineService : IExactOnlineService
             return lookup.Incomplete();
 
         var invoiceIds = invoices
-            .Where(invoice => invoice.Type == 8021 || invoice.AmountFC < 0)
+            .Where(invoice => invoice.Type == ExactOnlineDefaults.InvoiceTypeCreditNote || invoice.AmountFC < 0)
             .Where(invoice => MatchesRefund(invoice.Description, invoice.YourRef, description, yourRef, invoice.InvoiceDate, invoice.OrderNumber, order.Id))
             .Select(invoice => invoice.InvoiceID);
 

@@ -129,7 +129,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
                 if (relevant.Any())
                 {
-                    var allPaid = relevant.All(item => item.IsFullyPaid == true || item.Status == 50);
+                    var allPaid = relevant.All(item => item.IsFullyPaid == true || item.Status == ExactOnlineDefaults.PaymentTermStatusMatched);
                     var lastPayment = relevant
                         .Select(item => ExactHttpClient.ParseDate(item.LastPaymentDate))
                         .Where(date => date.HasValue)

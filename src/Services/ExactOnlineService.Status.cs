@@ -15,8 +15,6 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
     {
         #region Fields
 
-        private const int ProcessedInvoiceStatusId = 50;
-
         private static readonly ConcurrentDictionary<int, SemaphoreSlim> _refundLocks = new();
         private static readonly ConcurrentDictionary<string, int> _timestampRetryCounts = new();
 
@@ -32,7 +30,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             var initialDocId = record.DocumentId;
 
             ApplyInvoice(record, invoice);
-            var processedNow = initialStatusId != ProcessedInvoiceStatusId && record.ExactStatusId == ProcessedInvoiceStatusId;
+            var processedNow = initialStatusId != ExactOnlineDefaults.InvoiceStatusProcessed && record.ExactStatusId == ExactOnlineDefaults.InvoiceStatusProcessed;
             if (!processedNow && initialStatusId == record.ExactStatusId && initialInvoice == record.InvoiceNumber && initialTotal == record.InvoiceTotal && initialDocId == record.DocumentId)
                 return false;
 
@@ -92,12 +90,12 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var storedTimestamp) && storedTimestamp > 0)
                 return storedTimestamp;
 
-            var resolved = await _httpClient.GetSyncTimestampAsync(connection, endPoint, DateTime.UtcNow.AddDays(-30));
+            var resolved = await _httpClient.GetSyncTimestampAsync(connection, endPoint, DateTime.UtcNow.AddDays(-ExactOnlineDefaults.StatusCheckInitialDays));
 
             if (!resolved.HasValue)
             {
                 var retries = _timestampRetryCounts.AddOrUpdate(settingKey, 1, (_, count) => count + 1);
-                if (retries < 3)
+                if (retries < ExactOnlineDefaults.SyncTimestampAttempts)
                     return null;
 
                 resolved = 1;

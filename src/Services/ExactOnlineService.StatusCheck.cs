@@ -46,7 +46,7 @@ public partial class ExactOnlineService : IExactOnlineService
         var timestamp = invoicesStart ?? 0;
         var page = 0;
 
-        while (invoicesStart != null && page < 20)
+        while (invoicesStart != null && page < ExactOnlineDefaults.MaxSyncPages)
         {
             var response = await _httpClient.GetSalesInvoiceChangesAsync(connection, timestamp);
             if (!response.IsSuccess)
@@ -126,7 +126,7 @@ public partial class ExactOnlineService : IExactOnlineService
         timestamp = termsStart ?? 0;
         page = 0;
 
-        while (termsStart != null && page < 20)
+        while (termsStart != null && page < ExactOnlineDefaults.MaxSyncPages)
         {
             var response = await _httpClient.GetPaymentTermChangesAsync(connection, timestamp);
             if (!response.IsSuccess)
@@ -179,7 +179,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     if (record is not { Status: ExactSyncStatus.Uploaded })
                         continue;
 
-                    var isPaid = row.IsFullyPaid == true || row.Status == 50;
+                    var isPaid = row.IsFullyPaid == true || row.Status == ExactOnlineDefaults.PaymentTermStatusMatched;
                     var paidOn = ExactHttpClient.ParseDate(row.LastPaymentDate) ?? ExactHttpClient.ParseDate(row.EndDate);
 
                     var settingsInner = await GetSettingsForStoreAsync(record.StoreId);

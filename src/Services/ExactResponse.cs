@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
     /// </summary>
     public class ExactResponse<TResult>
     {
-        #region ~
+        #region Properties
 
         /// <summary>
         /// Value indicating whether the request was completed successfully.
