@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (account.Created && draft.ContactPerson != null)
             {
                 draft.ContactPerson.Account = account.AccountId;
-                var contact = await _http.CreateContactAsync(connection, draft.ContactPerson);
+                var contact = await _exactHttpClient.CreateContactAsync(connection, draft.ContactPerson);
                 if (contact.IsSuccess && !string.IsNullOrWhiteSpace(contact.Data?.ID))
                 {
                     contactId = contact.Data.ID;
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 else
                 {
                     draft.Warnings.Add("Contact person was not created: " + contact.Error);
-                    await _log.LogAsync(settings, order.StoreId, ExactLogType.Contact, ExactLogLevel.Warning,
+                    await _logService.LogAsync(settings, order.StoreId, ExactLogType.Contact, ExactLogLevel.Warning,
                         "Contact for order " + order.CustomOrderNumber + " was not created: " + contact.Error, contact.FormatDetails(), order.Id);
                 }
             }
@@ -57,7 +57,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (draft.DeliveryAddress != null && settings.DocumentType == DocumentType.SalesInvoice)
             {
                 draft.DeliveryAddress.Account = account.AccountId;
-                var address = await _http.CreateAddressAsync(connection, draft.DeliveryAddress);
+                var address = await _exactHttpClient.CreateAddressAsync(connection, draft.DeliveryAddress);
                 if (address.IsSuccess && !string.IsNullOrWhiteSpace(address.Data?.ID))
                 {
                     addressId = address.Data.ID;
@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 else
                 {
                     draft.Warnings.Add("Delivery address was not created: " + address.Error);
-                    await _log.LogAsync(settings, order.StoreId, ExactLogType.Contact, ExactLogLevel.Warning,
+                    await _logService.LogAsync(settings, order.StoreId, ExactLogType.Contact, ExactLogLevel.Warning,
                         "Delivery address for order " + order.CustomOrderNumber + " was not created: " + address.Error, address.FormatDetails(), order.Id);
                 }
             }
@@ -90,12 +90,12 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             foreach (var group in draft.Lines.Where(line => !string.IsNullOrWhiteSpace(line.ItemCode)).GroupBy(line => line.ItemCode, StringComparer.InvariantCultureIgnoreCase))
             {
                 var candidate = group.First();
-                var cacheKey = _cache.PrepareKeyForDefaultCache(ExactCacheKeys.ItemIdCacheKey, clientHash, connection.Division, group.Key.ToLowerInvariant());
-                var itemId = await _cache.GetAsync<string>(cacheKey);
+                var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ExactCacheKeys.ItemIdCacheKey, clientHash, connection.Division, group.Key.ToLowerInvariant());
+                var itemId = await _staticCacheManager.GetAsync<string>(cacheKey);
 
                 if (string.IsNullOrEmpty(itemId))
                 {
-                    var item = await _http.FindItemsByCodeAsync(connection, group.Key);
+                    var item = await _exactHttpClient.FindItemsByCodeAsync(connection, group.Key);
                     if (!item.IsSuccess)
                     {
                         draft.Warnings.Add("Item lookup failed for '" + group.Key + "'. Fallback was used: " + item.Error);
@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                     }
                     else if (settings.ItemSyncMode == ItemSyncMode.MatchAndCreate)
                     {
-                        var created = await _http.CreateItemAsync(connection, new ExactItem
+                        var created = await _exactHttpClient.CreateItemAsync(connection, new ExactItem
                         {
                             Code = group.Key,
                             Description = candidate.ItemDescription ?? group.Key,
@@ -127,12 +127,12 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                         if (!created.IsSuccess || string.IsNullOrWhiteSpace(created.Data?.ID))
                         {
                             draft.Warnings.Add("Item '" + group.Key + "' was not found and could not be created. Fallback was used: " + created.Error);
-                            await _log.LogAsync(settings, order.StoreId, ExactLogType.Item, ExactLogLevel.Warning,
+                            await _logService.LogAsync(settings, order.StoreId, ExactLogType.Item, ExactLogLevel.Warning,
                                 "Item '" + group.Key + "' for order " + order.CustomOrderNumber + " could not be created: " + created.Error, created.FormatDetails(), order.Id, group.Key);
                             continue;
                         }
                         itemId = created.Data.ID;
-                        await _log.LogAsync(settings, order.StoreId, ExactLogType.Item, ExactLogLevel.Success,
+                        await _logService.LogAsync(settings, order.StoreId, ExactLogType.Item, ExactLogLevel.Success,
                             "Item '" + group.Key + "' was created for order " + order.CustomOrderNumber, created.FormatDetails(), order.Id, group.Key);
                     }
                     else
@@ -141,7 +141,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                         continue;
                     }
 
-                    await _cache.SetAsync(cacheKey, itemId);
+                    await _staticCacheManager.SetAsync(cacheKey, itemId);
                 }
 
                 foreach (var line in group)
@@ -162,10 +162,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 return ids;
             }
 
-            var records = await _sync.GetByInvoiceIdsAsync(ids.ToArray());
+            var records = await _orderSyncService.GetByInvoiceIdsAsync(ids.ToArray());
             // A GUID that belongs to a different order, or that is already a refund's credit note, is never a candidate.
             var owned = records.Where(record => record.OrderId != orderId).Select(record => record.InvoiceId).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-            var refunds = await _sync.GetRefundsByCreditNoteIdsAsync(ids.ToArray());
+            var refunds = await _orderSyncService.GetRefundsByCreditNoteIdsAsync(ids.ToArray());
             var credited = refunds.Select(refund => refund.CreditNoteId).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
             return ids.Where(id => !owned.Contains(id) && !credited.Contains(id)).ToList();
         }
@@ -184,10 +184,10 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (settings.DocumentType == DocumentType.SalesEntry)
             {
                 // When Exact rejects the order number filter, the customer's entries are searched instead.
-                var entries = await _http.FindSalesEntriesByOrderNumberAsync(connection, order.Id);
+                var entries = await _exactHttpClient.FindSalesEntriesByOrderNumberAsync(connection, order.Id);
                 if (!entries.IsSuccess && entries.IsValidationError && !string.IsNullOrWhiteSpace(accountId))
                 {
-                    entries = await _http.FindSalesEntriesByCustomerAsync(connection, accountId);
+                    entries = await _exactHttpClient.FindSalesEntriesByCustomerAsync(connection, accountId);
                 }
                 if (!entries.IsSuccess)
                 {
@@ -207,7 +207,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             }
 
             // Sales invoices are matched by order number, type, non-negative amount and YourRef; the oldest match wins.
-            var sales = await _http.FindSalesInvoicesByOrderNumberAsync(connection, order.Id);
+            var sales = await _exactHttpClient.FindSalesInvoicesByOrderNumberAsync(connection, order.Id);
             if (!sales.IsSuccess)
             {
                 return lookup.Fail<List<ExactSalesInvoice>>(sales);

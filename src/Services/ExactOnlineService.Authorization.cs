@@ -40,7 +40,7 @@ public partial class ExactOnlineService : IExactOnlineService
         var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
 
         //get tokens with code
-        var (tokens, error) = await _connectionApi.ExchangeCodeAsync(settings.Region, settings.ClientId, settings.ClientSecret, code, GetRedirectUri(store));
+        var (tokens, error) = await _exactHttpClient.ExchangeCodeAsync(settings.Region, settings.ClientId, settings.ClientSecret, code, GetRedirectUri(store));
         if (tokens == null)
         {
             //log and notify
@@ -59,7 +59,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         settings.ConnectedOnUtc = DateTime.UtcNow;
         var overrideStore = storeScope != 0;
-        await _tokenService.SaveTokensAsync(storeScope, tokens.RefreshToken.Trim(), accessToken, expirationDate);
+        await _stateService.SaveTokensAsync(storeScope, tokens.RefreshToken.Trim(), accessToken, expirationDate);
         await _settingService.SaveSettingOverridablePerStoreAsync(settings, p => p.ConnectedOnUtc, overrideStore, storeScope, false);
         await _settingService.ClearCacheAsync();
 
@@ -68,7 +68,7 @@ public partial class ExactOnlineService : IExactOnlineService
         ExactHttpClient.RememberAccessToken(connection, accessToken, expirationDate);
 
         //get authenticated account
-        var me = await _connectionApi.GetMeAsync(connection);
+        var me = await _exactHttpClient.GetMeAsync(connection);
         if (!me.IsSuccess || me.Data == null)
         {
             error = me.IsSuccess ? T("MelveVo.Exact.Error.Profile") : me.Error;
@@ -90,7 +90,7 @@ public partial class ExactOnlineService : IExactOnlineService
         //Save default division
         var currentDivision = me.Data.CurrentDivision ?? settings.Division;
 
-        var divisions = await _connectionApi.GetDivisionsAsync(connection, currentDivision);
+        var divisions = await _exactHttpClient.GetDivisionsAsync(connection, currentDivision);
         var active = divisions.Data?.Where(item => item.Status == null || item.Status == 1).ToList() ?? new List<ExactDivision>();
 
         var selected = active.FirstOrDefault(item => item.Code == me.Data.CurrentDivision) ?? active.FirstOrDefault(item => item.IsPrimary == true) ?? active.FirstOrDefault();

@@ -70,7 +70,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (difference != 0m)
         {
             var isSignificant = Math.Abs(difference) > 0.05m;
-            var language = await _exactInvoiceBuilder.GetDocumentLanguageAsync(order, settings);
+            var language = await _invoiceBuilder.GetDocumentLanguageAsync(order, settings);
 
             var roundingLineResult = await _exactHttpClient.CreateSalesInvoiceLineAsync(connection,
                 new ExactSalesInvoiceLine

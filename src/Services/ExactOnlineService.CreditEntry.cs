@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         protected virtual async Task<(bool?, bool)> SendCreditEntryAsync(ExactRefundSync refund, ExactOrderSync record,
             Order order, ExactOnlineSettings settings, ExactConnection connection, IList<ExactRefundSync> orderRefunds)
         {
-            var originalResponse = await _httpClient.GetSalesEntryAsync(connection, record.InvoiceId);
+            var originalResponse = await _exactHttpClient.GetSalesEntryAsync(connection, record.InvoiceId);
             var originalEntry = originalResponse.Data;
             if (!originalResponse.IsSuccess || originalEntry == null)
             {
@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                     record.Status = ExactSyncStatus.Voided;
                     record.InvoiceStatus = "Removed in Exact Online";
                     record.PaymentStatus = ExactPaymentStatus.Voided;
-                    await _exactSyncService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                     await SkipRefundAsync(refund, order, settings,
                         "Credit note not sent: invoice " + (record.InvoiceNumber ?? record.InvoiceId) + " is no longer in Exact Online.");
 
@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 }
             }
 
-            var linesResponse = await _httpClient.GetSalesEntryLinesAsync(connection, record.InvoiceId);
+            var linesResponse = await _exactHttpClient.GetSalesEntryLinesAsync(connection, record.InvoiceId);
             if (!linesResponse.IsSuccess)
             {
                 if (linesResponse.IsConnectionProblem)
@@ -118,13 +118,13 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (string.IsNullOrWhiteSpace(existingEntryId))
             {
                 refund.UncertainSinceUtc = DateTime.UtcNow;
-                await _exactSyncService.UpdateRefundAsync(refund);
-                var response = await _httpClient.CreateSalesEntryAsync(connection, creditEntry);
+                await _orderSyncService.UpdateRefundAsync(refund);
+                var response = await _exactHttpClient.CreateSalesEntryAsync(connection, creditEntry);
                 details.Add(response.FormatDetails());
                 if (!response.IsSuccess && response.IsValidationError)
                 {
                     creditEntry.Type = null;
-                    response = await _httpClient.CreateSalesEntryAsync(connection, creditEntry);
+                    response = await _exactHttpClient.CreateSalesEntryAsync(connection, creditEntry);
                     details.Add(response.FormatDetails());
                 }
 
@@ -153,12 +153,12 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             var createdInvoiceNumber = created?.EntryNumber ?? created?.InvoiceNumber;
             refund.CreditNoteNumber = createdInvoiceNumber > 0 ? createdInvoiceNumber.ToString() : refund.CreditNoteNumber;
             refund.CreditNoteStatus = GetStatusText(created?.Status) ?? GetStatusText(ExactOnlineDefaults.InvoiceStatusOpen);
-            await _exactSyncService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
             if (refund.RefundType == ExactRefundType.Void)
             {
                 record.Status = ExactSyncStatus.Voided;
-                await _exactSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
             }
 
             await CompleteRefundAsync(refund, order, settings,

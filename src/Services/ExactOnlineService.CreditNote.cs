@@ -19,7 +19,7 @@ public partial class ExactOnlineService : IExactOnlineService
         IList<ExactRefundSync> orderRefunds)
     {
         //validate the original Exact invoice before selecting or creating the credit note
-        ExactResponse<ExactSalesInvoice> invoiceLookup = await c.GetSalesInvoiceAsync(connection, record.InvoiceId);
+        ExactResponse<ExactSalesInvoice> invoiceLookup = await _exactHttpClient.GetSalesInvoiceAsync(connection, record.InvoiceId);
         ExactSalesInvoice exactInvoice = invoiceLookup.Data;
 
         if (!invoiceLookup.IsSuccess || exactInvoice == null)
@@ -38,7 +38,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 record.InvoiceStatus = "Verwijderd in Exact";
                 record.PaymentStatus = ExactPaymentStatus.Voided;
 
-                await l.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 await SkipRefundAsync(refund, order, settings,
                     $"Exact factuur {record.InvoiceNumber ?? record.InvoiceId} bestaat niet meer in Exact. Exact-creditering overgeslagen.");
 
@@ -53,7 +53,7 @@ public partial class ExactOnlineService : IExactOnlineService
         }
 
         ApplyInvoice(record, exactInvoice);
-        await l.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         //recheck the invoice status before each attempt because Exact can change it outside nopCommerce
         if (refund.RefundType == ExactRefundType.Void)
@@ -63,7 +63,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     item.Id != refund.Id && HasCredited(item)))
             {
                 ExactResponse<JToken> deleteResponse =
-                    await c.DeleteSalesInvoiceAsync(connection, record.InvoiceId);
+                    await _exactHttpClient.DeleteSalesInvoiceAsync(connection, record.InvoiceId);
 
                 if (!deleteResponse.IsSuccess)
                 {
@@ -87,7 +87,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 record.PaymentStatus = ExactPaymentStatus.Voided;
                 record.NextAttemptOnUtc = null;
                 record.DocumentStatus = ExactDocumentStatus.None;
-                await l.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 refund.CreditNoteStatus = "Verwijderd in Exact";
                 refund.Division = connection.Division;
@@ -135,7 +135,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         //load the original lines before building the credit note
         ExactResponse<List<ExactSalesInvoiceLine>> linesResponse =
-            await c.GetSalesInvoiceLinesAsync(connection, record.InvoiceId);
+            await _exactHttpClient.GetSalesInvoiceLinesAsync(connection, record.InvoiceId);
 
         if (!linesResponse.IsSuccess)
         {
@@ -154,14 +154,14 @@ public partial class ExactOnlineService : IExactOnlineService
         }
 
         //build the document language
-        string language = await d.GetDocumentLanguageAsync(order, settings);
+        string language = await _invoiceBuilder.GetDocumentLanguageAsync(order, settings);
 
         //build the credit note that matches this refund mode
         int creditNoteIndex = orderRefunds
             .Select(item => item.Id)
             .ToList()
             .IndexOf(refund.Id) + 1;
-        (ExactSalesInvoice CreditNote, decimal expectedTotal) creditNoteData = d.BuildCreditNote(order, settings,
+        (ExactSalesInvoice CreditNote, decimal expectedTotal) creditNoteData = _invoiceBuilder.BuildCreditNote(order, settings,
             exactInvoice, linesResponse.Data, refund, Math.Max(1, creditNoteIndex), remainingAmount,
             language);
 
@@ -213,16 +213,16 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             //mark the foreseeable uncertain outcome before Exact can generate a document number
             refund.UncertainSinceUtc = DateTime.UtcNow;
-            await l.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
-            ExactResponse<ExactSalesInvoice> createResponse = await c.CreateSalesInvoiceAsync(connection, creditNote);
+            ExactResponse<ExactSalesInvoice> createResponse = await _exactHttpClient.CreateSalesInvoiceAsync(connection, creditNote);
             details.Add(createResponse.FormatDetails());
 
             //retry with document type 8021 when Exact rejects the credit note
             if (!createResponse.IsSuccess && createResponse.IsValidationError)
             {
                 creditNote.Type = ExactOnlineDefaults.InvoiceTypeCreditNote;
-                createResponse = await c.CreateSalesInvoiceAsync(connection, creditNote);
+                createResponse = await _exactHttpClient.CreateSalesInvoiceAsync(connection, creditNote);
                 details.Add(createResponse.FormatDetails());
             }
 
@@ -258,13 +258,13 @@ public partial class ExactOnlineService : IExactOnlineService
         refund.CreditNoteId = CommonHelper.EnsureMaximumLength(persistedCreditNoteId, 100);
         refund.Division = connection.Division;
         refund.CreditNoteStatus = GetStatusText(ExactOnlineDefaults.InvoiceStatusOpen);
-        await l.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         //void refunds are finished when their own credit memo is confirmed
         if (refund.RefundType == ExactRefundType.Void)
         {
             record.Status = ExactSyncStatus.Voided;
-            await l.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
         }
 
         (string Warning, bool ConnectionProblem, DateTime? RetryAtUtc, string Detail) result =

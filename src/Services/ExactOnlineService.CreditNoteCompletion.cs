@@ -23,7 +23,7 @@ public partial class ExactOnlineService : IExactOnlineService
         List<string> details = [];
 
         //toestand van de aanwezige nota ophalen om verder te gaan buiten waar het bleef
-        ExactResponse<ExactSalesInvoice> existing = await c.GetSalesInvoiceAsync(connection, refund.CreditNoteId);
+        ExactResponse<ExactSalesInvoice> existing = await _exactHttpClient.GetSalesInvoiceAsync(connection, refund.CreditNoteId);
         if (!existing.IsSuccess || existing.Data == null)
             return ($"Could not read the credit note in Exact: {existing.Error}", existing.IsConnectionProblem, existing.RetryAtUtc, existing.FormatDetails());
 
@@ -49,7 +49,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         if (difference != 0)
         {
-            ExactResponse<ExactSalesInvoiceLine> rounding = await c.CreateSalesInvoiceLineAsync(connection, new ExactSalesInvoiceLine
+            ExactResponse<ExactSalesInvoiceLine> rounding = await _exactHttpClient.CreateSalesInvoiceLineAsync(connection, new ExactSalesInvoiceLine
             {
                 InvoiceID = refund.CreditNoteId,
                 Item = ExactInvoiceBuilder.GetStandardItem(settings, ExactLineKind.Rounding),
@@ -69,7 +69,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         //printen = definitief en mailen in Exact zelf: daarna zien we het niet meer
         //dat kan dus alleen als het verschil al verwerkt is en het totaal dan klopt
-        ExactResponse<ExactPrintedSalesInvoice> printed = await c.PrintSalesInvoiceAsync(connection, new ExactPrintedSalesInvoice
+        ExactResponse<ExactPrintedSalesInvoice> printed = await _exactHttpClient.PrintSalesInvoiceAsync(connection, new ExactPrintedSalesInvoice
         {
             InvoiceID = refund.CreditNoteId,
             DocumentLayout = string.IsNullOrWhiteSpace(settings.InvoiceLayoutId) ? null : settings.InvoiceLayoutId.Trim(),
@@ -83,7 +83,7 @@ public partial class ExactOnlineService : IExactOnlineService
             refund.DocumentId = CommonHelper.EnsureMaximumLength(printed.Data.Document, 100);
 
         //na het printen opnieuw ophalen voor het definitieve nummer en de status
-        ExactResponse<ExactSalesInvoice> definitive = await c.GetSalesInvoiceAsync(connection, refund.CreditNoteId);
+        ExactResponse<ExactSalesInvoice> definitive = await _exactHttpClient.GetSalesInvoiceAsync(connection, refund.CreditNoteId);
         if (definitive.IsSuccess && definitive.Data != null)
             SetCreditNoteNumberAndStatus(definitive.Data, refund);
         else
@@ -98,7 +98,7 @@ public partial class ExactOnlineService : IExactOnlineService
         string details = null;
         if (record.DocumentType == DocumentType.SalesInvoice)
         {
-            string language = await d.GetDocumentLanguageAsync(order, settings);
+            string language = await _invoiceBuilder.GetDocumentLanguageAsync(order, settings);
             (warning, bool connectionProblem, DateTime? retryAtUtc, details) = await CompleteCreditNoteAsync(
                 refund, record, settings, connection, -ExactInvoiceBuilder.Round2(refund.Amount), language);
 
@@ -110,7 +110,7 @@ public partial class ExactOnlineService : IExactOnlineService
         }
         else
         {
-            ExactResponse<ExactSalesEntry> entry = await c.GetSalesEntryAsync(connection, refund.CreditNoteId);
+            ExactResponse<ExactSalesEntry> entry = await _exactHttpClient.GetSalesEntryAsync(connection, refund.CreditNoteId);
             if (entry.IsSuccess && entry.Data != null)
             {
                 //soms is entrynummer leeg maar factuurnummer ingevuld — we pakken wat er is
@@ -123,7 +123,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (refund.RefundType == ExactRefundType.Void && record.Status != ExactSyncStatus.Voided)
         {
             record.Status = ExactSyncStatus.Voided;
-            await l.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
         }
 
         await CompleteRefundAsync(refund, order, settings,

@@ -9,7 +9,7 @@ public partial class ExactOnlineService : IExactOnlineService
     {
         // Get a strongly typed settings object based on the current store selected in the administration area
         var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
-        var id = await _tokenStore.GetTokenStoreIdAsync(storeScope);
+        var id = await _stateService.GetTokenStoreIdAsync(storeScope);
         if (storeScope > 0 && id == 0)
             return (false, "There aren't any tokens store to disconnect");
 
@@ -17,7 +17,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (storeScope == 0)
         {
             // delete tokens when disconnect from the default window
-            await _tokenStore.SaveTokensAsync(0, string.Empty, string.Empty, null);
+            await _stateService.SaveTokensAsync(0, string.Empty, string.Empty, null);
 
             settings.ConnectedUserName = string.Empty;
             settings.ConnectedUserEmail = string.Empty;
@@ -34,7 +34,7 @@ public partial class ExactOnlineService : IExactOnlineService
         }
         else
         {
-            await _tokenStore.DeleteTokensAsync(storeScope);
+            await _stateService.DeleteTokensAsync(storeScope);
 
             await _settingService.DeleteSettingAsync(settings, x => x.ConnectedUserName, storeScope);
             await _settingService.DeleteSettingAsync(settings, x => x.ConnectedUserEmail, storeScope);
@@ -54,7 +54,7 @@ public partial class ExactOnlineService : IExactOnlineService
         await ClearCacheAsync();
 
         // Log the disconnect action.
-        await _exactLogService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Success,
+        await _logService.LogAsync(settings, storeScope, ExactLogType.Connection, ExactLogLevel.Success,
             storeScope == 0 ? "Disconnected from Exact Online." : "Disconnected from Exact Online for this store.");
 
         return (true, null);

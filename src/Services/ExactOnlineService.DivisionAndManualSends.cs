@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
         protected async Task<(ExactOrderSync? Record, string Error)> SendDocumentManuallyCoreAsync(int orderId, ExactOnlineSettings settings)
         {
-            var sync = await _orderSyncRepository.GetByOrderIdAsync(orderId);
+            var sync = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (sync == null || sync.Status != ExactSyncStatus.Uploaded || string.IsNullOrWhiteSpace(sync.InvoiceId))
                 return (sync, "Order was not uploaded.");
 
@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
         protected async Task<(ExactRefundSync? Record, string Error)> SendRefundManuallyCoreAsync(int refundId, ExactOnlineSettings settings)
         {
-            var sync = await _orderSyncRepository.GetRefundByIdAsync(refundId);
+            var sync = await _orderSyncService.GetRefundByIdAsync(refundId);
             if (sync == null)
                 return (null, "Refund sync not found.");
             if (sync.Status == ExactRefundStatus.Created)

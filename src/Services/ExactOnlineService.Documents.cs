@@ -34,7 +34,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (order is null || order.Deleted)
         {
             record.DocumentStatus = ExactDocumentStatus.Skipped;
-            await _exactOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             return (false, false, ExactOnlineDefaults.Resources.Messages.StatusDeletedManual);
         }
@@ -45,12 +45,12 @@ public partial class ExactOnlineService : IExactOnlineService
         if (!sendEmail && !addNote)
         {
             record.DocumentStatus = ExactDocumentStatus.None;
-            await _exactOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             return (false, false, null);
         }
 
-        var documentLanguage = await _exactInvoiceBuilder.GetDocumentLanguageAsync(order, settings);
+        var documentLanguage = await _invoiceBuilder.GetDocumentLanguageAsync(order, settings);
         var pdf = await GetInvoicePdfAsync(record, connection, documentLanguage);
 
         if (pdf.Content is null)
@@ -58,7 +58,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (pdf.StopRun)
             {
                 record.NextAttemptOnUtc = GetPostponeUntilUtc(pdf.RetryAtUtc);
-                await _exactOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 return (false, true, pdf.Error);
             }
@@ -66,7 +66,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (pdf.NotProcessed)
             {
                 record.DocumentStatus = ExactDocumentStatus.Pending;
-                await _exactOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 return (false, false, ExactOnlineDefaults.Resources.Messages.PdfNotProcessed);
             }
@@ -95,7 +95,7 @@ public partial class ExactOnlineService : IExactOnlineService
             await _downloadService.InsertDownloadAsync(download);
 
             record.OrderNoteId = await AddOrderNoteAsync(order.Id, ExactDocumentTexts.Format(documentLanguage, ExactOnlineDefaults.Resources.Messages.OrderNoteInvoiceFormat, record.InvoiceNumber), true, download.Id);
-            await _exactOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             messages.Add(ExactOnlineDefaults.Resources.Messages.OrderNoteInvoiceAdded);
         }
@@ -115,7 +115,7 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             record.DocumentSentOnUtc = DateTime.UtcNow;
 
-            await _exactLogService.LogAsync(settings, record.StoreId, ExactLogType.Document, ExactLogLevel.Success, $"{ExactOnlineDefaults.Resources.Prefixes.InvoicePrefix} {record.InvoiceNumber}, {ExactOnlineDefaults.Resources.Prefixes.OrderNumberPrefix} {order.CustomOrderNumber}: {ExactOnlineDefaults.Resources.Messages.StatusCompleted} {string.Join(", ", messages)}", orderId: order.Id);
+            await _logService.LogAsync(settings, record.StoreId, ExactLogType.Document, ExactLogLevel.Success, $"{ExactOnlineDefaults.Resources.Prefixes.InvoicePrefix} {record.InvoiceNumber}, {ExactOnlineDefaults.Resources.Prefixes.OrderNumberPrefix} {order.CustomOrderNumber}: {ExactOnlineDefaults.Resources.Messages.StatusCompleted} {string.Join(", ", messages)}", orderId: order.Id);
             await AddOrderNoteAsync(order.Id, $"{ExactOnlineDefaults.Resources.Prefixes.InvoicePrefix} {record.InvoiceNumber} {ExactOnlineDefaults.Resources.Messages.StatusCompleted} {string.Join(", ", messages)}");
         }
 
@@ -129,7 +129,7 @@ public partial class ExactOnlineService : IExactOnlineService
         record.DocumentStatus = ExactDocumentStatus.Sent;
         record.Attempts = 0;
         record.NextAttemptOnUtc = null;
-        await _exactOrderSyncService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         return (messages.Any(), false, null);
     }
@@ -141,7 +141,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// <returns>PDF content, file name and error message</returns>
     public virtual async Task<(byte[] Content, string FileName, string Error)> GetInvoicePdfAsync(int orderId)
     {
-        var record = await _exactOrderSyncService.GetByOrderIdAsync(orderId);
+        var record = await _orderSyncService.GetByOrderIdAsync(orderId);
         if (record is null || string.IsNullOrWhiteSpace(record.InvoiceId))
             return (null, null, ExactOnlineDefaults.Resources.Messages.InvoiceNotFound);
 
@@ -168,11 +168,11 @@ public partial class ExactOnlineService : IExactOnlineService
     /// <returns>PDF content, file name and error message</returns>
     public virtual async Task<(byte[] Content, string FileName, string Error)> GetCreditNotePdfAsync(int refundId)
     {
-        var refund = await _exactOrderSyncService.GetRefundByIdAsync(refundId);
+        var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
         if (refund is null || string.IsNullOrWhiteSpace(refund.CreditNoteId))
             return (null, null, ExactOnlineDefaults.Resources.Messages.CreditNoteNotFound);
 
-        var order = await _exactOrderSyncService.GetByOrderIdAsync(refund.OrderId);
+        var order = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
         if (order?.DocumentType == DocumentType.SalesEntry)
             return (null, null, ExactOnlineDefaults.Resources.Messages.DocumentNotCreditNote);
 
@@ -200,7 +200,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 return (null, null, ExactOnlineDefaults.Resources.Messages.CreditNoteNoDocument);
 
             refund.DocumentId = CommonHelper.EnsureMaximumLength(response.Data.Document, 100);
-            await _exactOrderSyncService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
         }
 
         var path = GetPdfPath(refund.DocumentId, fileName);
@@ -227,7 +227,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// <returns>Updated sync record and error message</returns>
     public virtual async Task<(ExactOrderSync Record, string Error)> SendDocumentManuallyAsync(int orderId)
     {
-        var record = await _exactOrderSyncService.GetByOrderIdAsync(orderId);
+        var record = await _orderSyncService.GetByOrderIdAsync(orderId);
         if (record is null || record.Status != ExactSyncStatus.Uploaded || string.IsNullOrWhiteSpace(record.InvoiceId))
             return (record, ExactOnlineDefaults.Resources.Messages.DocumentNotProcessed);
 

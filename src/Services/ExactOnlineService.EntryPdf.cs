@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 var documentResponse = await _exactHttpClient.CreateDocumentAsync(connection, new ExactDocument
                 {
                     Type = settings.SalesInvoiceDocumentType > 0 ? settings.SalesInvoiceDocumentType : 10,
-                    Subject = ExactInvoiceBuilder.Cut(ExactDocumentTexts.Get(await _exactInvoiceBuilder.GetDocumentLanguageAsync(order, settings), ExactDocumentTexts.InvoicePdf) + " " + order.CustomOrderNumber, 200),
+                    Subject = ExactInvoiceBuilder.Cut(ExactDocumentTexts.Get(await _invoiceBuilder.GetDocumentLanguageAsync(order, settings), ExactDocumentTexts.InvoicePdf) + " " + order.CustomOrderNumber, 200),
                     Account = accountId,
                     DocumentDate = ExactHttpClient.FormatDate(documentDate)
                 });

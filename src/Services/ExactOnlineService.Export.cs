@@ -17,14 +17,14 @@ public partial class ExactOnlineService : IExactOnlineService
     protected virtual async Task<string?> FinishOpenInvoicesAsync(Store store, ExactOnlineSettings settings, ExactConnection connection)
     {
         //invoices started on an earlier run (checkout, document or shipment still to come)
-        foreach (var record in await _syncService.GetUnfinishedAsync(store.Id, DateTime.UtcNow, 50))
+        foreach (var record in await _orderSyncService.GetUnfinishedAsync(store.Id, DateTime.UtcNow, 50))
         {
             //the open invoice lives in one division — a divisional change makes it dead for good
             if (record.Division > 0 && record.Division != connection.Division)
             {
                 record.NextAttemptOnUtc = null;
                 record.LastError = $"The Exact division of this store changed from {record.Division} to {connection.Division}; the open invoice cannot be finished anymore.";
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 continue;
             }
@@ -33,7 +33,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (order is null)
             {
                 record.NextAttemptOnUtc = null;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 continue;
             }
 
@@ -107,7 +107,7 @@ public partial class ExactOnlineService : IExactOnlineService
         //connect once up front — every synced order gets undone/created under the same Exact division
         var connection = await CreateConnectionAsync(settings, store.Id);
         var utcNow = DateTime.UtcNow;
-        foreach (var record in await _syncService.GetDueAsync(store.Id, utcNow, 50))
+        foreach (var record in await _orderSyncService.GetDueAsync(store.Id, utcNow, 50))
         {
             runResult.Processed++;
             var source = (record.LastSource == UploadSource.Manual || record.LastSource == UploadSource.Bulk)
@@ -156,7 +156,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         runResult.OrdersMarkedPaid += await RetryMarkOrdersPaidAsync(store.Id, settings);
 
-        foreach (var record in await _syncService.GetDueDocumentsAsync(store.Id, DateTime.UtcNow, 50))
+        foreach (var record in await _orderSyncService.GetDueDocumentsAsync(store.Id, DateTime.UtcNow, 50))
         {
             try
             {
@@ -176,7 +176,7 @@ public partial class ExactOnlineService : IExactOnlineService
             }
         }
 
-        foreach (var refund in await _syncService.GetDueRefundsAsync(store.Id, DateTime.UtcNow, 50))
+        foreach (var refund in await _orderSyncService.GetDueRefundsAsync(store.Id, DateTime.UtcNow, 50))
         {
             try
             {
@@ -219,12 +219,12 @@ public partial class ExactOnlineService : IExactOnlineService
                 return;
             }
 
-            var record = await _syncService.GetByOrderIdAsync(order.Id);
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (record == null)
             {
                 //only qualifying orders become records — otherwise every order of the webshop would pile up as "skipped" rows
                 if (GetExportBlocker(order, settings, UploadSource.Event) == null)
-                    await _syncService.GetOrCreateAsync(order, ExactSyncStatus.Pending, UploadSource.Event);
+                    await _orderSyncService.GetOrCreateAsync(order, ExactSyncStatus.Pending, UploadSource.Event);
 
                 return;
             }
@@ -236,7 +236,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 record.Attempts = 0;
                 record.NextAttemptOnUtc = null;
                 record.LastSource = UploadSource.Event;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
             }
         }
         catch (Exception exception)

@@ -38,14 +38,14 @@ public partial class ExactOnlineService : IExactOnlineService
             !string.IsNullOrWhiteSpace(record.InvoiceId))
             return GetExistingResult(record);
 
-        order ??= await u.GetOrderByIdAsync(record.OrderId);
+        order ??= await _orderService.GetOrderByIdAsync(record.OrderId);
 
         if (order != null && !string.IsNullOrWhiteSpace(record.InvoiceId))
         {
             record.Status = ExactSyncStatus.Uploaded;
             record.LastError = null;
             record.NextAttemptOnUtc = null;
-            await l.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
             return GetExistingResult(record);
         }
 
@@ -53,7 +53,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (blocker != null && (order == null || record.UncertainSinceUtc == null))
             return await SkipRecordAsync(record, order, settings, blocker);
 
-        store ??= await y.GetStoreByIdAsync(order.StoreId);
+        store ??= await _storeService.GetStoreByIdAsync(order.StoreId);
         if (store == null)
             return await FailUploadAsync(record, order, settings,
                 $"Order {order.CustomOrderNumber} store {order.StoreId} not found", null, ExactLogType.OrderUpload, false);
@@ -70,14 +70,14 @@ public partial class ExactOnlineService : IExactOnlineService
         if (blocker != null)
             return await SkipUncertainRecordAsync(record, order, settings, connection, blocker);
 
-        var draft = await d.BuildAsync(order, settings, store);
+        var draft = await _invoiceBuilder.BuildAsync(order, settings, store);
         if (!string.IsNullOrEmpty(draft.Error))
             return await FailUploadAsync(record, order, settings, draft.Error, draft.FormatSummary(),
                 draft.FailedStep, draft.Retryable, draft.Sku);
 
         var (vatCodes, vatError, vatPostpone, vatRetryAt) = await LoadCachedListAsync(settings, order.StoreId,
             ExactCacheKeys.VatCodesCacheKey,
-            vatConnection => c.GetVatCodesAsync(vatConnection), connection);
+            vatConnection => _exactHttpClient.GetVatCodesAsync(vatConnection), connection);
         if (vatPostpone)
             return await PostponeAsync(record, order, settings, vatError, vatRetryAt, draft.FormatSummary());
 
@@ -86,7 +86,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 "Exact Online tax codes could not be loaded: " + vatError, draft.FormatSummary(),
                 ExactLogType.Tax, true);
 
-        if (!d.AssignCodes(draft, settings, vatCodes))
+        if (!_invoiceBuilder.AssignCodes(draft, settings, vatCodes))
             return await FailUploadAsync(record, order, settings, draft.Error, draft.FormatSummary(),
                 draft.FailedStep, draft.Retryable, draft.Sku);
 
@@ -157,19 +157,19 @@ public partial class ExactOnlineService : IExactOnlineService
                     string.Equals(item.Code?.Trim(), draft.PaymentCondition, StringComparison.InvariantCultureIgnoreCase))
                   ?.PaymentDays;
 
-            if (d.BuildEntry(draft, settings, order, account.AccountId, paymentConditionDays,
+            if (_invoiceBuilder.BuildEntry(draft, settings, order, account.AccountId, paymentConditionDays,
                     singleAccount) == null)
                 return await FailUploadAsync(record, order, settings, draft.Error, draft.FormatSummary(),
                     draft.FailedStep, draft.Retryable, draft.Sku);
         }
         else
-            d.BuildInvoice(draft, settings, order, account.AccountId, standardName,
+            _invoiceBuilder.BuildInvoice(draft, settings, order, account.AccountId, standardName,
                 originalName, singleAccount);
 
         record.UncertainSinceUtc = DateTime.UtcNow;
         record.AccountId = account.AccountId;
         record.AccountCode = account.AccountCode;
-        await l.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         ExactSalesEntry createdEntry = null;
         ExactResponse<object> failure;
@@ -177,7 +177,7 @@ public partial class ExactOnlineService : IExactOnlineService
         string uploadedId;
         if (settings.DocumentType == DocumentType.SalesEntry)
         {
-            var response = await c.CreateSalesEntryAsync(connection, draft.Entry);
+            var response = await _exactHttpClient.CreateSalesEntryAsync(connection, draft.Entry);
             uploadedId = response.Data?.EntryID;
             createdEntry = response.Data;
             requestDetails = response.FormatDetails();
@@ -187,7 +187,7 @@ public partial class ExactOnlineService : IExactOnlineService
         }
         else
         {
-            var response = await c.CreateSalesInvoiceAsync(connection, draft.Invoice);
+            var response = await _exactHttpClient.CreateSalesInvoiceAsync(connection, draft.Invoice);
             uploadedId = response.Data?.InvoiceID;
             requestDetails = response.FormatDetails();
             failure = response is { IsSuccess: true } && !string.IsNullOrWhiteSpace(uploadedId)
@@ -211,7 +211,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 JoinDetails(requestDetails, draft.FormatSummary()));
 
         if (account.CacheKey != null)
-            await x.RemoveAsync(account.CacheKey);
+            await _staticCacheManager.RemoveAsync(account.CacheKey);
 
         var message = failure.IsSuccess ? "Exact Online accepted the operation but its identifier is missing" : failure.Error ?? "Upload failed";
         if (uncertain)
@@ -292,12 +292,12 @@ public partial class ExactOnlineService : IExactOnlineService
         var pageIndex = 0;
         while (true)
         {
-            var orders = await u.SearchOrdersAsync(storeId: store.Id,
+            var orders = await _orderService.SearchOrdersAsync(storeId: store.Id,
                 createdFromUtc: createdFromUtc, createdToUtc: createdToUtc,
                 osIds: orderStatusIds, psIds: paymentStatusIds, ssIds: shippingStatusIds,
                 pageIndex: pageIndex, pageSize: 200);
 
-            var records = (await l.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray()))
+            var records = (await _orderSyncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray()))
                 .ToDictionary(record => record.OrderId);
 
             foreach (var order in orders)
@@ -305,7 +305,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 {
                     if (GetExportBlocker(order, settings, UploadSource.Scheduled) == null)
                     {
-                        await l.GetOrCreateAsync(order, ExactSyncStatus.Pending, source);
+                        await _orderSyncService.GetOrCreateAsync(order, ExactSyncStatus.Pending, source);
                         queued++;
                     }
 
@@ -317,7 +317,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     record.Status = ExactSyncStatus.Pending;
                     record.NextAttemptOnUtc = null;
                     record.LastSource = source;
-                    await l.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                     queued++;
                 }
                 else

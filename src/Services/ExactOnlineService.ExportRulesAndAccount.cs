@@ -263,7 +263,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     {
                         matchingAccount = vatlessAccount;
 
-                        await _exactLogService.LogAsync(settings, order.StoreId, ExactLogType.Contact,
+                        await _logService.LogAsync(settings, order.StoreId, ExactLogType.Contact,
                             ExactLogLevel.Success,
                             $"The VAT number {draft.Account.VATNumber} has been added for order {order.CustomOrderNumber} to account {vatlessAccount.Name}.",
                             enrichResponse.FormatDetails(), order.Id);
@@ -315,7 +315,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     $"{outcome.AccountId}|{outcome.AccountCode}");
             }
 
-            await _exactLogService.LogAsync(settings, order.StoreId, ExactLogType.Contact, ExactLogLevel.Success,
+            await _logService.LogAsync(settings, order.StoreId, ExactLogType.Contact, ExactLogLevel.Success,
                 $"Exact contact {draft.Account.Name} has been created for order {order.CustomOrderNumber}",
                 createResponse.FormatDetails(), order.Id);
 

@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
     {
         public async Task<(bool Success, string Error)> CreateStandardItemsAsync(int storeScope)
         {
-            var settings = await _settings.LoadSettingAsync<ExactOnlineSettings>(storeScope);
+            var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
 
             if (settings.Division <= 0 || !await IsConnectedAsync(settings, storeScope))
                 return (false, T("Exact.Message.NotConnected"));
@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
             foreach (var (code, description, kind, assign, property) in virtuals)
             {
-                var existing = await _client.FindItemsByCodeAsync(connection, code);
+                var existing = await _exactHttpClient.FindItemsByCodeAsync(connection, code);
                 if (!existing.IsSuccess)
                 {
                     failedCodes.Add($"{code}: {existing.Error}");
@@ -71,7 +71,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 else
                 {
                     var useVatZero = kind == ExactLineKind.GiftCard || kind == ExactLineKind.Rounding;
-                    var created = await _client.CreateItemAsync(connection, new ExactItem
+                    var created = await _exactHttpClient.CreateItemAsync(connection, new ExactItem
                     {
                         Code = code,
                         Description = ExactDocumentTexts.Get(documentLanguage, description),
@@ -99,16 +99,16 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
                 assign(id);
 
-                await _settings.SaveSettingOverridablePerStoreAsync(settings, property, overrideForStore: isStore, storeId: storeScope, clearCache: false);
+                await _settingService.SaveSettingOverridablePerStoreAsync(settings, property, overrideForStore: isStore, storeId: storeScope, clearCache: false);
             }
 
             // Force re-resolution of the stored ids next time
-            await _settings.ClearCacheAsync();
-            await _cache.RemoveByPrefixAsync(ExactCacheKeys.ExactPrefix);
+            await _settingService.ClearCacheAsync();
+            await _staticCacheManager.RemoveByPrefixAsync(ExactCacheKeys.ExactPrefix);
 
             var success = !failedCodes.Any();
 
-            await _log.LogAsync(settings, storeScope, ExactLogType.Item,
+            await _logService.LogAsync(settings, storeScope, ExactLogType.Item,
                 success ? ExactLogLevel.Success : ExactLogLevel.Warning,
                 success
                     ? "Item synchronisation: " + string.Join(", ", createdCodes)

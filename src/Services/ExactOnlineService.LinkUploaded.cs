@@ -64,7 +64,7 @@ public partial class ExactOnlineService : IExactOnlineService
             record.ExactStatusId = ExactOnlineDefaults.InvoiceStatusOpen;
             record.InvoiceStatus = GetStatusText(record.ExactStatusId);
             record.DocumentStatus = ExactDocumentStatus.None;
-            await _recordRepository.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             string? id = null;
 
@@ -73,7 +73,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 var entry = createdEntry;
                 if (entry?.EntryNumber is null)
                 {
-                    var entryResult = await _api.GetSalesEntryAsync(connection, documentId);
+                    var entryResult = await _exactHttpClient.GetSalesEntryAsync(connection, documentId);
                     if (entryResult.IsSuccess)
                         entry = entryResult.Data;
                     else
@@ -96,7 +96,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 }
 
                 record.PaymentStatus = ExactPaymentStatus.Open;
-                await _recordRepository.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 if (settings.AttachPdfToEntry && !alreadyExisted)
                 {
@@ -107,7 +107,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     if (!string.IsNullOrEmpty(pdfDocumentId))
                     {
                         record.DocumentId = CommonHelper.EnsureMaximumLength(pdfDocumentId, 100);
-                        await _recordRepository.UpdateAsync(record);
+                        await _orderSyncService.UpdateAsync(record);
                     }
                     if (!string.IsNullOrEmpty(pdfError))
                         warnings.Add(pdfError);
@@ -115,13 +115,13 @@ public partial class ExactOnlineService : IExactOnlineService
             }
             else if (draft is null)
             {
-                var invoiceResult = await _api.GetSalesInvoiceAsync(connection, documentId);
+                var invoiceResult = await _exactHttpClient.GetSalesInvoiceAsync(connection, documentId);
                 if (invoiceResult.IsSuccess && invoiceResult.Data is not null)
                 {
                     ApplyInvoice(record, invoiceResult.Data);
                     if (record.ExactStatusId == ExactOnlineDefaults.InvoiceStatusProcessed)
                         record.PaymentStatus = ExactPaymentStatus.Open;
-                    await _recordRepository.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                     warnings.Add("Read the existing Exact invoice back in full.");
                 }
                 else

@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 Division = division.Code
             };
 
-            var result = await _httpClient.GetCurrentConnectionAsync(withDivision);
+            var result = await _exactHttpClient.GetCurrentConnectionAsync(withDivision);
 
             SetConnectionState(settings, result.Data?.Me, result.Data?.CurrentDivision ?? division.Code);
             await _settingService.SaveSettingAsync(settings, storeScope);
@@ -90,42 +90,42 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         public virtual Task<(IList<ExactJournal> Journals, string Error)> GetJournalsAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.JournalsCacheKey, connection => _httpClient.GetSalesJournalsAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.JournalsCacheKey, connection => _exactHttpClient.GetSalesJournalsAsync(connection));
         }
 
         public virtual Task<(IList<ExactGLAccount> Accounts, string Error)> GetGLAccountsAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.GLAccountsCacheKey, connection => _httpClient.GetGLAccountsAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.GLAccountsCacheKey, connection => _exactHttpClient.GetGLAccountsAsync(connection));
         }
 
         public virtual Task<(IList<ExactVatCode> VatCodes, string Error)> GetVatCodesAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.VatCodesCacheKey, connection => _httpClient.GetVatCodesAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.VatCodesCacheKey, connection => _exactHttpClient.GetVatCodesAsync(connection));
         }
 
         public virtual Task<(IList<ExactPaymentCondition> PaymentConditions, string Error)> GetPaymentConditionsAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.PaymentConditionsCacheKey, connection => _httpClient.GetPaymentConditionsAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.PaymentConditionsCacheKey, connection => _exactHttpClient.GetPaymentConditionsAsync(connection));
         }
 
         public virtual Task<(IList<ExactLayout> Layouts, string Error)> GetLayoutsAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.LayoutsCacheKey, connection => _httpClient.GetLayoutsAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.LayoutsCacheKey, connection => _exactHttpClient.GetLayoutsAsync(connection));
         }
 
         public virtual Task<(IList<ExactDocumentType> DocumentTypes, string Error)> GetDocumentTypesAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.DocumentTypesCacheKey, connection => _httpClient.GetDocumentTypesAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.DocumentTypesCacheKey, connection => _exactHttpClient.GetDocumentTypesAsync(connection));
         }
 
         public virtual Task<(IList<ExactItem> Items, string Error)> GetSalesItemsAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.StandardItemsCacheKey, connection => _httpClient.GetSalesItemsAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.StandardItemsCacheKey, connection => _exactHttpClient.GetSalesItemsAsync(connection));
         }
 
         public virtual Task<(IList<ExactAccount> Accounts, string Error)> GetSalesAccountsAsync(ExactOnlineSettings settings, int storeId)
         {
-            return GetCachedListAsync(settings, storeId, ExactCacheKeys.SalesAccountsCacheKey, connection => _httpClient.GetSalesAccountsAsync(connection));
+            return GetCachedListAsync(settings, storeId, ExactCacheKeys.SalesAccountsCacheKey, connection => _exactHttpClient.GetSalesAccountsAsync(connection));
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         protected virtual async Task<PdfFile> DownloadDocumentAsync(ExactConnection connection, string documentId)
         {
             var result = new PdfFile();
-            var attachments = await _httpClient.GetDocumentAttachmentsAsync(connection, documentId);
+            var attachments = await _exactHttpClient.GetDocumentAttachmentsAsync(connection, documentId);
             if (!attachments.IsSuccess)
             {
                 result.Error = attachments.Error;
@@ -285,7 +285,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 requestUrl += requestUrl.Contains('?') ? "&" : "?";
                 requestUrl += "$select=FileName,Attachment";
 
-                var (response, downloadContent, contentType) = await _httpClient.DownloadAsync(connection, requestUrl);
+                var (response, downloadContent, contentType) = await _exactHttpClient.DownloadAsync(connection, requestUrl);
                 if (!response.IsSuccess)
                 {
                     result.Error = response.Error;
@@ -329,12 +329,12 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
             if (string.IsNullOrWhiteSpace(record.DocumentId))
             {
-                var invoice = await _httpClient.GetSalesInvoiceAsync(connection, record.InvoiceId);
+                var invoice = await _exactHttpClient.GetSalesInvoiceAsync(connection, record.InvoiceId);
                 if (!invoice.IsSuccess)
                     return new PdfFile { FileName = fileName, Error = invoice.Error, StopRun = invoice.IsConnectionProblem, RetryAtUtc = invoice.RetryAtUtc };
 
                 ApplyInvoice(record, invoice.Data);
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 if (string.IsNullOrWhiteSpace(record.DocumentId))
                     return new PdfFile { FileName = fileName, Error = "No document found in Exact" };
@@ -367,7 +367,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             var finalError = RegisterFailedAttempt(record, settings, error, retryable);
             record.DocumentStatus = finalError ? ExactDocumentStatus.Abandoned : ExactDocumentStatus.Failed;
 
-            await _syncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
             await _logService.LogAsync(settings, record.StoreId, ExactLogType.Document, ExactLogLevel.Error,
                 $"Document {record.InvoiceNumber} for order {GetOrderNumber(order, record)} rejected ({record.Attempts}/{maxAttempts}): {error}",
                 details, record.OrderId, null);

@@ -36,7 +36,7 @@ public partial class ExactOnlineService : IExactOnlineService
         if (order == null || order.Deleted)
             return (null, ErrorResult($"Order {orderId} not found."));
 
-        var orderSync = await _persistence.GetOrCreateAsync(order, ExactSyncStatus.Pending, UploadSource.Manual);
+        var orderSync = await _orderSyncService.GetOrCreateAsync(order, ExactSyncStatus.Pending, UploadSource.Manual);
         if (orderSync.Status == ExactSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(orderSync.InvoiceId))
         {
             if (orderSync.DocumentType == DocumentType.SalesInvoice

@@ -59,7 +59,7 @@ public partial class ExactOnlineService : IExactOnlineService
             // remaining.
             if (!store.Item2) continue;
 
-            var sync = await _syncService.GetByOrderIdAsync(order.Id);
+            var sync = await _orderSyncService.GetByOrderIdAsync(order.Id);
 
             // Already uploaded with an invoice: only the follow-up steps are re-armed.
             // - A failed or abandoned document step gets a fresh attempt.
@@ -78,7 +78,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     sync.Attempts = 0;
                     sync.NextAttemptOnUtc = null;
                     sync.LastSource = source;
-                    await _syncService.UpdateAsync(sync);
+                    await _orderSyncService.UpdateAsync(sync);
                     rearmed = true;
                 }
 
@@ -89,12 +89,12 @@ public partial class ExactOnlineService : IExactOnlineService
                     // Setting the time to now makes the finalize attempt due at once rather than
                     // leaving it unscheduled.
                     sync.NextAttemptOnUtc = DateTime.UtcNow;
-                    await _syncService.UpdateAsync(sync);
+                    await _orderSyncService.UpdateAsync(sync);
                     rearmed = true;
                 }
 
                 // Failed, abandoned or skipped refunds of the order are queued again.
-                var reArmedHangingRefunds = await _syncService.GetRefundsByOrderIdAsync(order.Id);
+                var reArmedHangingRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
                 foreach (var hr in reArmedHangingRefunds)
                 {
                     if (hr.Status != ExactRefundStatus.Failed && hr.Status != ExactRefundStatus.Abandoned && hr.Status != ExactRefundStatus.Skipped)
@@ -103,7 +103,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     hr.Status = ExactRefundStatus.Pending;
                     hr.Attempts = 0;
                     hr.NextAttemptOnUtc = null;
-                    await _syncService.UpdateRefundAsync(hr);
+                    await _orderSyncService.UpdateRefundAsync(hr);
                     rearmed = true;
                 }
 
@@ -118,7 +118,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (sync?.Status == ExactSyncStatus.Voided && !string.IsNullOrWhiteSpace(sync.InvoiceId) ||
                 GetExportBlocker(order, store.Item1, source) is not null) continue;
             // Creates a sync row only when none exists; an existing row is reused.
-            sync ??= await _syncService.GetOrCreateAsync(order, ExactSyncStatus.Pending, source);
+            sync ??= await _orderSyncService.GetOrCreateAsync(order, ExactSyncStatus.Pending, source);
             // Abandoned + Skipped must be reactivatable: otherwise
             // some rows never get through.
             if (sync.Status == ExactSyncStatus.Abandoned || sync.Status == ExactSyncStatus.Skipped)
@@ -128,7 +128,7 @@ public partial class ExactOnlineService : IExactOnlineService
             sync.Status = ExactSyncStatus.Pending;
             sync.NextAttemptOnUtc = null;
             sync.LastSource = source;
-            await _syncService.UpdateAsync(sync);
+            await _orderSyncService.UpdateAsync(sync);
             processed++;
         }
 

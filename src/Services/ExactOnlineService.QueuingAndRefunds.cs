@@ -105,7 +105,7 @@ public partial class ExactOnlineService : IExactOnlineService
         refund.NextAttemptOnUtc = null;
         await _orderSyncService.UpdateRefundAsync(refund);
 
-        await _exactLogService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote, ExactLogLevel.Warning,
+        await _logService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote, ExactLogLevel.Warning,
             $"{DescribeRefund(refund, order)} skipped: {reason}", null, refund.OrderId);
     }
 
@@ -120,7 +120,7 @@ public partial class ExactOnlineService : IExactOnlineService
         await _orderSyncService.UpdateRefundAsync(refund);
 
         var description = DescribeRefund(refund, order);
-        await _exactLogService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote, ExactLogLevel.Error,
+        await _logService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote, ExactLogLevel.Error,
             $"{description} failed (attempt {refund.Attempts}/{maxAttempts}): {error}", details, refund.OrderId);
 
         await AddOrderNoteAsync(refund.OrderId, $"{description} to Exact Online failed (attempt {refund.Attempts}/{maxAttempts}): {error}" +
@@ -133,7 +133,7 @@ public partial class ExactOnlineService : IExactOnlineService
         refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
         await _orderSyncService.UpdateRefundAsync(refund);
 
-        await _exactLogService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote, ExactLogLevel.Error,
+        await _logService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote, ExactLogLevel.Error,
             $"{error} Postponed until {refund.NextAttemptOnUtc:u}.", null, refund.OrderId);
     }
 
@@ -147,7 +147,7 @@ public partial class ExactOnlineService : IExactOnlineService
         refund.CompletedOnUtc = DateTime.UtcNow;
         await _orderSyncService.UpdateRefundAsync(refund);
 
-        await _exactLogService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote,
+        await _logService.LogAsync(settings, refund.StoreId, ExactLogType.CreditNote,
             string.IsNullOrEmpty(warning) ? ExactLogLevel.Success : ExactLogLevel.Warning,
             message + (string.IsNullOrEmpty(warning) ? string.Empty : $" {warning}"), details, refund.OrderId);
 
@@ -201,10 +201,10 @@ public partial class ExactOnlineService : IExactOnlineService
 
         if (isEntry)
         {
-            var entriesResponse = await _exactClient.FindSalesEntriesByOrderNumberAsync(connection, order.Id);
+            var entriesResponse = await _exactHttpClient.FindSalesEntriesByOrderNumberAsync(connection, order.Id);
 
             if (!entriesResponse.IsSuccess && entriesResponse.IsValidationError && !string.IsNullOrWhiteSpace(customerId))
-                entriesResponse = await _exactClient.FindSalesEntriesByCustomerAsync(connection, customerId);
+                entriesResponse = await _exactHttpClient.FindSalesEntriesByCustomerAsync(connection, customerId);
 
             if (!entriesResponse.IsSuccess)
                 return lookup.Fail(entriesResponse);
@@ -222,7 +222,7 @@ public partial class ExactOnlineService : IExactOnlineService
             return lookup;
         }
 
-        var invoicesResponse = await _exactClient.FindSalesInvoicesByOrderNumberAsync(connection, order.Id);
+        var invoicesResponse = await _exactHttpClient.FindSalesInvoicesByOrderNumberAsync(connection, order.Id);
         if (!invoicesResponse.IsSuccess)
             return lookup.Fail(invoicesResponse);
 

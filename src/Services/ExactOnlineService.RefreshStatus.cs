@@ -33,7 +33,7 @@ public partial class ExactOnlineService : IExactOnlineService
 {
     public async Task<(ExactOrderSync, string)> RefreshStatusManuallyAsync(int orderId)
     {
-        var mapping    = await _exactOrderSyncService.GetByOrderIdAsync(orderId);
+        var mapping    = await _orderSyncService.GetByOrderIdAsync(orderId);
         var invoiceNum = mapping?.InvoiceId;
         if (mapping == null || string.IsNullOrWhiteSpace(invoiceNum))
             return (mapping, $"No Exact Online mapping found for order {orderId}.");
@@ -51,7 +51,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         if (mapping.DocumentType == DocumentType.SalesEntry)
         {
-            var entryResponse = await _exactApiClient.GetSalesEntryAsync(conn, mapping.InvoiceId);
+            var entryResponse = await _exactHttpClient.GetSalesEntryAsync(conn, mapping.InvoiceId);
             if (!entryResponse.IsSuccess || entryResponse.Data == null)
             {
                 if (entryResponse.IsNotFound)
@@ -59,8 +59,8 @@ public partial class ExactOnlineService : IExactOnlineService
                     mapping.Status   = ExactSyncStatus.Voided;
                     mapping.InvoiceStatus = "Void";
                     mapping.PaymentStatus = ExactPaymentStatus.Voided;
-                    await _exactOrderSyncService.UpdateAsync(mapping);
-                    await _exactLogService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
+                    await _orderSyncService.UpdateAsync(mapping);
+                    await _logService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
                         ExactLogLevel.Warning, $"Exact no longer has SalesEntry '{mapping.InvoiceNumber}' for order {mapping.OrderId}.",
                         entryResponse.FormatDetails(), mapping.OrderId);
                     return (mapping, "Mapping marked voided.");
@@ -77,11 +77,11 @@ public partial class ExactOnlineService : IExactOnlineService
                 mapping.InvoiceStatus     = GetStatusText(entryResponse.Data.Status) ?? mapping.InvoiceStatus;
             }
 
-            await _exactOrderSyncService.UpdateAsync(mapping);
+            await _orderSyncService.UpdateAsync(mapping);
         }
         else
         {
-            var invResponse = await _exactApiClient.GetSalesInvoiceAsync(conn, mapping.InvoiceId);
+            var invResponse = await _exactHttpClient.GetSalesInvoiceAsync(conn, mapping.InvoiceId);
             if (!invResponse.IsSuccess || invResponse.Data == null)
             {
                 if (invResponse.IsNotFound)
@@ -90,9 +90,9 @@ public partial class ExactOnlineService : IExactOnlineService
                     mapping.InvoiceStatus    = "Void";
                     mapping.PaymentStatus    = ExactPaymentStatus.Voided;
                     mapping.NextAttemptOnUtc = null;
-                    await _exactOrderSyncService.UpdateAsync(mapping);
+                    await _orderSyncService.UpdateAsync(mapping);
 
-                    await _exactLogService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
+                    await _logService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
                         ExactLogLevel.Warning,
                         $"Exact no longer has the mapped invoice '{mapping.InvoiceNumber ?? mapping.InvoiceId}' for order {mapping.OrderId}.",
                         invResponse.FormatDetails(), mapping.OrderId);
@@ -110,7 +110,7 @@ public partial class ExactOnlineService : IExactOnlineService
             && invoiceNumber > 0
             && mapping.Status == ExactSyncStatus.Uploaded)
         {
-            var recResponse = await _exactApiClient.GetReceivablesAsync(conn, invoiceNumber);
+            var recResponse = await _exactHttpClient.GetReceivablesAsync(conn, invoiceNumber);
             if (recResponse.IsSuccess)
             {
                 var allForInvoice = recResponse.Data ?? new List<ExactReceivable>();
@@ -121,7 +121,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
                 if (!relevant.Any() && allForInvoice.Any())
                 {
-                    await _exactLogService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
+                    await _logService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
                         ExactLogLevel.Warning,
                         $"Receivables lookup for invoice #{invoiceNumber}: no match on AccountID '{allForInvoice[0].Account ?? "-"}' or YourRef '{allForInvoice[0].YourRef ?? "-"}'; this Exact account is {mapping.AccountId ?? "-"}.",
                         recResponse.FormatDetails(), mapping.OrderId);
@@ -140,7 +140,7 @@ public partial class ExactOnlineService : IExactOnlineService
             }
             else
             {
-                await _exactLogService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
+                await _logService.LogAsync(settings, mapping.StoreId, ExactLogType.PaymentStatus,
                     ExactLogLevel.Warning, $"Could not read receivables for invoice #{mapping.InvoiceNumber}: {recResponse.Error}",
                     recResponse.FormatDetails(), mapping.OrderId);
             }

@@ -12,14 +12,14 @@ public partial class ExactOnlineService : IExactOnlineService
     protected virtual async Task<(bool? Handled, bool DataChanged)> SendRefundAsync(ExactRefundSync refund,
         ExactOnlineSettings settings, ExactConnection connection, UploadSource source)
     {
-        var order = await u.GetOrderByIdAsync(refund.OrderId);
+        var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
         if (order == null)
         {
             await SkipRefundAsync(refund, null, settings, "Order no longer exists.");
             return (null, false);
         }
 
-        var record = await l.GetByOrderIdAsync(refund.OrderId);
+        var record = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
         if (record != null && !string.IsNullOrWhiteSpace(refund.CreditNoteId))
             return await CompleteKnownCreditNoteAsync(refund, record, order, settings, connection);
 
@@ -32,7 +32,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 {
                     refund.LastError = "Waiting for the sales invoice sync to finish.";
                     refund.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(10);
-                    await l.UpdateRefundAsync(refund);
+                    await _orderSyncService.UpdateRefundAsync(refund);
                     return (null, false);
                 }
             }
@@ -69,7 +69,7 @@ public partial class ExactOnlineService : IExactOnlineService
             return (null, false);
         }
 
-        var orderRefunds = await l.GetRefundsByOrderIdAsync(order.Id);
+        var orderRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
         return record.DocumentType == DocumentType.SalesEntry
             ? await SendCreditEntryAsync(refund, record, order, settings, connection, orderRefunds)
             : await SendCreditNoteAsync(refund, record, order, settings, connection, orderRefunds);
@@ -119,9 +119,9 @@ public partial class ExactOnlineService : IExactOnlineService
             UpdatedOnUtc = now
         };
 
-        await l.InsertRefundAsync(refund);
+        await _orderSyncService.InsertRefundAsync(refund);
 
-        await j.LogAsync(settings, order.StoreId, ExactLogType.CreditNote, ExactLogLevel.Warning,
+        await _logService.LogAsync(settings, order.StoreId, ExactLogType.CreditNote, ExactLogLevel.Warning,
             $"{DescribeRefund(refund, order)}. {refund.LastError}", null, order.Id);
 
         await AddOrderNoteAsync(order.Id, $"{DescribeRefund(refund, order)}. {refund.LastError}");
@@ -144,13 +144,13 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             for (var pageIndex = 0; ; pageIndex++)
             {
-                var orders = await u.SearchOrdersAsync(store.Id, createdFromUtc: createdFromUtc,
+                var orders = await _orderService.SearchOrdersAsync(store.Id, createdFromUtc: createdFromUtc,
                     osIds: orderStatusIds, psIds: paymentStatusIds,
                     pageIndex: pageIndex, pageSize: 200, getOnlyTotalCount: false);
 
                 var orderIds = orders.Select(order => order.Id).ToArray();
-                var records = (await l.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);
-                var refunds = (await l.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
+                var records = (await _orderSyncService.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);
+                var refunds = (await _orderSyncService.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
 
                 foreach (var order in orders)
                 {
@@ -165,14 +165,14 @@ public partial class ExactOnlineService : IExactOnlineService
                         continue;
 
                     // A refund which was just recorded by nopCommerce is usually already being exported
-                    if ((await u.GetOrderNotesByOrderIdAsync(order.Id))
+                    if ((await _orderService.GetOrderNotesByOrderIdAsync(order.Id))
                         .Any(note => note.CreatedOnUtc > DateTime.UtcNow.AddMinutes(-10)))
                     {
                         continue;
                     }
 
                     // Read the refunds again, they may have been recorded in the meantime
-                    if (GetMissedRefund(order, record, await l.GetRefundsByOrderIdAsync(order.Id), cancellation) is { } missed)
+                    if (GetMissedRefund(order, record, await _orderSyncService.GetRefundsByOrderIdAsync(order.Id), cancellation) is { } missed)
                         await AddMissedRefundAsync(order, settings, missed.Item1, missed.Item2, missed.Item3);
                 }
 

@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 if (checkedVersion == version)
                     continue;
 
-                var itemResponse = await _httpClient.GetItemAsync(connection, itemId);
+                var itemResponse = await _exactHttpClient.GetItemAsync(connection, itemId);
 
                 if (!itemResponse.IsSuccess)
                 {

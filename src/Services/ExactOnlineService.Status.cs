@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                     record.PaymentStatus = ExactPaymentStatus.Open;
             }
 
-            await _syncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             if (processedNow)
             {
@@ -67,7 +67,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 if (record.PaymentStatus != ExactPaymentStatus.Open)
                 {
                     record.PaymentStatus = ExactPaymentStatus.Open;
-                    await _syncService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                 }
 
                 return false;
@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             {
                 record.PaymentStatus = ExactPaymentStatus.Paid;
                 record.PaidOnUtc = paidOnUtc ?? DateTime.UtcNow;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
             }
 
             var marked = await TryMarkOrderPaidAsync(record, settings);
@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
             if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var storedTimestamp) && storedTimestamp > 0)
                 return storedTimestamp;
 
-            var resolved = await _httpClient.GetSyncTimestampAsync(connection, endPoint, DateTime.UtcNow.AddDays(-ExactOnlineDefaults.StatusCheckInitialDays));
+            var resolved = await _exactHttpClient.GetSyncTimestampAsync(connection, endPoint, DateTime.UtcNow.AddDays(-ExactOnlineDefaults.StatusCheckInitialDays));
 
             if (!resolved.HasValue)
             {

@@ -48,7 +48,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         while (invoicesStart != null && page < ExactOnlineDefaults.MaxSyncPages)
         {
-            var response = await _httpClient.GetSalesInvoiceChangesAsync(connection, timestamp);
+            var response = await _exactHttpClient.GetSalesInvoiceChangesAsync(connection, timestamp);
             if (!response.IsSuccess)
             {
                 if (response.IsConnectionProblem)
@@ -110,7 +110,7 @@ public partial class ExactOnlineService : IExactOnlineService
             }
 
             timestamp = Math.Max(timestamp, rows.Max(row => row.Timestamp));
-            await _syncStateService.SetValueAsync(invoicesKey, timestamp.ToString(CultureInfo.InvariantCulture), 0);
+            await _stateService.SetValueAsync(invoicesKey, timestamp.ToString(CultureInfo.InvariantCulture), 0);
 
             if (string.IsNullOrEmpty(response.NextUrl))
                 break;
@@ -128,7 +128,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         while (termsStart != null && page < ExactOnlineDefaults.MaxSyncPages)
         {
-            var response = await _httpClient.GetPaymentTermChangesAsync(connection, timestamp);
+            var response = await _exactHttpClient.GetPaymentTermChangesAsync(connection, timestamp);
             if (!response.IsSuccess)
             {
                 if (response.IsConnectionProblem)
@@ -192,7 +192,7 @@ public partial class ExactOnlineService : IExactOnlineService
                 break;
 
             timestamp = Math.Max(timestamp, (response.Data ?? new()).Max(row => row.Timestamp));
-            await _syncStateService.SetValueAsync(termsKey, timestamp.ToString(CultureInfo.InvariantCulture), 0);
+            await _stateService.SetValueAsync(termsKey, timestamp.ToString(CultureInfo.InvariantCulture), 0);
 
             if (string.IsNullOrEmpty(response.NextUrl))
                 break;

@@ -25,13 +25,13 @@ public partial class ExactOnlineService : IExactOnlineService
 
         var connection = await CreateConnectionAsync(settings, storeScope);
 
-        var meResponse = await _client.GetMeAsync(connection);
+        var meResponse = await _exactHttpClient.GetMeAsync(connection);
 
         if (meResponse is not { IsSuccess: true, Data: not null })
         {
             var error = meResponse.IsSuccess ? "Authentication failed: The API returned successful but no user data." : meResponse.Error;
 
-            await _exactLogService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Error, $"Authentication failed: {error}", meResponse.FormatDetails());
+            await _logService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Error, $"Authentication failed: {error}", meResponse.FormatDetails());
 
             return (null, null, null, error);
         }
@@ -41,11 +41,11 @@ public partial class ExactOnlineService : IExactOnlineService
         // if a division is selected, use it; otherwise use the current division
         var divisionCode = settings.Division > 0 ? settings.Division : me.CurrentDivision ?? 0;
 
-        var divisionsResponse = await _client.GetDivisionsAsync(connection, divisionCode);
+        var divisionsResponse = await _exactHttpClient.GetDivisionsAsync(connection, divisionCode);
 
         if (!divisionsResponse.IsSuccess)
         {
-            await _exactLogService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Error, $"Authentication failed: {divisionsResponse.Error}", divisionsResponse.FormatDetails());
+            await _logService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Error, $"Authentication failed: {divisionsResponse.Error}", divisionsResponse.FormatDetails());
 
             return (me, null, divisionsResponse.DailyRemaining, divisionsResponse.Error);
         }
@@ -56,7 +56,7 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             var error = $"Authentication failed: Division {divisionCode} not found.";
 
-            await _exactLogService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Error, $"Authentication failed: {error}", divisionsResponse.FormatDetails());
+            await _logService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Error, $"Authentication failed: {error}", divisionsResponse.FormatDetails());
 
             return (me, null, divisionsResponse.DailyRemaining, error);
         }
@@ -68,7 +68,7 @@ public partial class ExactOnlineService : IExactOnlineService
             await SaveDivisionAsync(divisionValue, division, divisionValue > 0);
         }
 
-        var tokenStoreId = await _exactTokenService.GetTokenStoreIdAsync(storeScope);
+        var tokenStoreId = await _stateService.GetTokenStoreIdAsync(storeScope);
 
         settings.ConnectedUserName = me.FullName?.Trim() ?? me.UserName?.Trim() ?? string.Empty;
         settings.ConnectedUserEmail = me.Email?.Trim() ?? me.UserName?.Trim() ?? string.Empty;
@@ -82,7 +82,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         await _settingService.ClearCacheAsync();
 
-        await _exactLogService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Success,
+        await _logService.LogAsync(settings, storeScope, ExactDomain.ExactLogType.Connection, ExactDomain.ExactLogLevel.Success,
             $"Authentication connected. User: {me.FullName} ({me.UserName}), package: {me.PackageCode}, division: {division.Code} ({division.Description}), country: {division.Country}, currency: {division.Currency}, VAT: {division.VATNumber}, daily API remaining: {divisionsResponse.DailyRemaining?.ToString() ?? "unknown"}",
             divisionsResponse.FormatDetails());
 

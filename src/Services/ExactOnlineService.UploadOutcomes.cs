@@ -57,8 +57,8 @@ public partial class ExactOnlineService : IExactOnlineService
         record.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         record.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
 
-        await l.UpdateAsync(record);
-        await j.LogAsync(settings, record.StoreId, ExactLogType.OrderUpload, ExactLogLevel.Warning,
+        await _orderSyncService.UpdateAsync(record);
+        await _logService.LogAsync(settings, record.StoreId, ExactLogType.OrderUpload, ExactLogLevel.Warning,
             $"{T("MelveVo.ExactOnline.ExactOnlineService.Postpone")}: {error} [{GetOrderNumber(order, record)}] {T("MelveVo.ExactOnline.ExactOnlineService.Postpone.Next")} {record.NextAttemptOnUtc:yyyy-MM-dd HH:mm:ss}.",
             details, orderId: record.OrderId, sku: null);
 
@@ -90,8 +90,8 @@ public partial class ExactOnlineService : IExactOnlineService
 
         record.Status = abandoned ? ExactSyncStatus.Abandoned : ExactSyncStatus.Pending;
 
-        await l.UpdateAsync(record);
-        await j.LogAsync(settings, record.StoreId, logType, ExactLogLevel.Warning,
+        await _orderSyncService.UpdateAsync(record);
+        await _logService.LogAsync(settings, record.StoreId, logType, ExactLogLevel.Warning,
             $"{T("MelveVo.ExactOnline.ExactOnlineService.FailUpload.Prefix")} [{GetOrderNumber(order, record)}] ({T("MelveVo.ExactOnline.ExactOnlineService.FailUpload.Attempt")} {record.Attempts}/{maxAttempts}): {error}",
             details, orderId: record.OrderId, sku: sku);
 

@@ -57,61 +57,29 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
 
     private bool? _isDebug;
 
-    // The partial files reach the constructor's dependencies under these names.
-    private static System.Collections.Concurrent.ConcurrentDictionary<int, SemaphoreSlim> a => _orderLocks;
-    private ExactHttpClient _exactHttpClient => exactHttpClient;
-    private ExactHttpClient _httpClient => exactHttpClient;
-    private ExactHttpClient _http => exactHttpClient;
-    private ExactHttpClient c => exactHttpClient;
-    private ExactHttpClient _client => exactHttpClient;
-    private ExactHttpClient _exactClient => exactHttpClient;
-    private ExactHttpClient _exactApiClient => exactHttpClient;
-    private ExactHttpClient _connectionApi => exactHttpClient;
-    private ExactHttpClient _api => exactHttpClient;
-    private ExactInvoiceBuilder _invoiceBuilder => invoiceBuilder;
-    private ExactInvoiceBuilder _exactInvoiceBuilder => invoiceBuilder;
-    private ExactInvoiceBuilder d => invoiceBuilder;
-    private IExactLogService _logService => logService;
-    private IExactLogService _log => logService;
-    private IExactLogService _exactLogService => logService;
-    private IExactLogService j => logService;
-    private IExactOrderSyncService _orderSyncService => orderSyncService;
-    private IExactOrderSyncService _syncService => orderSyncService;
-    private IExactOrderSyncService _sync => orderSyncService;
-    private IExactOrderSyncService _exactOrderSyncService => orderSyncService;
-    private IExactOrderSyncService _exactSyncService => orderSyncService;
-    private IExactOrderSyncService l => orderSyncService;
-    private IExactOrderSyncService _recordRepository => orderSyncService;
-    private IExactOrderSyncService _persistence => orderSyncService;
-    private IExactOrderSyncService _orderSyncRepository => orderSyncService;
-    private IExactOnlineStateService _stateService => stateService;
-    private IExactOnlineStateService _syncStateService => stateService;
-    private IExactOnlineStateService _tokenStore => stateService;
-    private IExactOnlineStateService _tokenService => stateService;
-    private IExactOnlineStateService _exactTokenService => stateService;
-    private IStaticCacheManager _staticCacheManager => staticCacheManager;
-    private IStaticCacheManager _cache => staticCacheManager;
-    private IStaticCacheManager x => staticCacheManager;
-    private ISettingService _settingService => settingService;
-    private ISettingService _settings => settingService;
-    private IOrderService _orderService => orderService;
-    private IOrderService u => orderService;
-    private IStoreService _storeService => storeService;
-    private IStoreService y => storeService;
-    private INopFileProvider _fileProvider => fileProvider;
-    private ILogger _logger => logger;
-    private ILocalizationService _localizationService => localizationService;
-    private ILanguageService _languageService => languageService;
-    private IPdfService _pdfService => pdfService;
-    private IDownloadService _downloadService => downloadService;
-    private IOrderProcessingService _orderProcessingService => orderProcessingService;
-    private IMessageTemplateService _messageTemplateService => messageTemplateService;
-    private IMessageTokenProvider _messageTokenProvider => messageTokenProvider;
-    private IEmailAccountService _emailAccountService => emailAccountService;
-    private EmailAccountSettings _emailAccountSettings => emailAccountSettings;
-    private IWorkflowMessageService _workflowMessageService => workflowMessageService;
-    private IAddressService _addressService => addressService;
-    private ICustomerService _customerService => customerService;
+    private readonly ExactHttpClient _exactHttpClient = exactHttpClient;
+    private readonly ExactInvoiceBuilder _invoiceBuilder = invoiceBuilder;
+    private readonly IExactLogService _logService = logService;
+    private readonly IExactOrderSyncService _orderSyncService = orderSyncService;
+    private readonly IExactOnlineStateService _stateService = stateService;
+    private readonly IStaticCacheManager _staticCacheManager = staticCacheManager;
+    private readonly ISettingService _settingService = settingService;
+    private readonly IOrderService _orderService = orderService;
+    private readonly IStoreService _storeService = storeService;
+    private readonly INopFileProvider _fileProvider = fileProvider;
+    private readonly ILogger _logger = logger;
+    private readonly ILocalizationService _localizationService = localizationService;
+    private readonly ILanguageService _languageService = languageService;
+    private readonly IPdfService _pdfService = pdfService;
+    private readonly IDownloadService _downloadService = downloadService;
+    private readonly IOrderProcessingService _orderProcessingService = orderProcessingService;
+    private readonly IMessageTemplateService _messageTemplateService = messageTemplateService;
+    private readonly IMessageTokenProvider _messageTokenProvider = messageTokenProvider;
+    private readonly IEmailAccountService _emailAccountService = emailAccountService;
+    private readonly EmailAccountSettings _emailAccountSettings = emailAccountSettings;
+    private readonly IWorkflowMessageService _workflowMessageService = workflowMessageService;
+    private readonly IAddressService _addressService = addressService;
+    private readonly ICustomerService _customerService = customerService;
 
     #endregion
 
@@ -122,7 +90,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// </summary>
     protected async Task LogMessageAsync(string message)
     {
-        _isDebug ??= (await settingService.LoadSettingAsync<ExactOnlineSettings>()).showDebugInfo;
+        _isDebug ??= (await _settingService.LoadSettingAsync<ExactOnlineSettings>()).showDebugInfo;
 
         if ((bool)_isDebug)
             await zendatraLogger.LogMessageAsync(message);
@@ -133,7 +101,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// </summary>
     protected static SemaphoreSlim GetStoreLock(int storeId)
     {
-        return a.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
+        return _orderLocks.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
     }
 
     /// <summary>
@@ -189,7 +157,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
                 CreatedOnUtc = DateTime.UtcNow
             };
 
-            await orderService.InsertOrderNoteAsync(orderNote);
+            await _orderService.InsertOrderNoteAsync(orderNote);
 
             return orderNote.Id;
         }
@@ -206,7 +174,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// </summary>
     protected async Task<int> GetSettingStoreAsync<TPropType>(ExactOnlineSettings settings, Expression<Func<ExactOnlineSettings, TPropType>> keySelector, int storeId)
     {
-        var storeScope = storeId > 0 && await settingService.SettingExistsAsync(settings, keySelector, storeId) ? storeId : 0;
+        var storeScope = storeId > 0 && await _settingService.SettingExistsAsync(settings, keySelector, storeId) ? storeId : 0;
 
         return storeScope;
     }
@@ -216,9 +184,9 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// </summary>
     protected virtual async Task SaveTokensAsync(int storeId, string refreshToken, string accessToken, DateTime expiresOnUtc)
     {
-        var tokenStoreId = await stateService.GetTokenStoreIdAsync(storeId);
+        var tokenStoreId = await _stateService.GetTokenStoreIdAsync(storeId);
 
-        await stateService.SaveTokensAsync(tokenStoreId, refreshToken, accessToken, expiresOnUtc);
+        await _stateService.SaveTokensAsync(tokenStoreId, refreshToken, accessToken, expiresOnUtc);
     }
 
     /// <summary>
@@ -227,7 +195,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// </summary>
     protected virtual Task<(string refreshToken, string accessToken, DateTime? expiresOnUtc)> ReloadTokensAsync(int storeId)
     {
-        return stateService.GetTokensAsync(storeId);
+        return _stateService.GetTokensAsync(storeId);
     }
 
     /// <summary>
@@ -241,10 +209,10 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
         if (settings.Division <= 0 || !(connection?.CanAuthorize ?? await IsConnectedAsync(settings, storeId)))
             return (new List<T>(), null, false, null);
 
-        var key = staticCacheManager.PrepareKeyForDefaultCache(cacheKey, ExactHttpClient.GetHash(settings.ClientId), settings.Division);
+        var key = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, ExactHttpClient.GetHash(settings.ClientId), settings.Division);
         key.CacheTime = 60;
 
-        var cached = await staticCacheManager.GetAsync(key, default(List<T>));
+        var cached = await _staticCacheManager.GetAsync(key, default(List<T>));
         if (cached is not null)
             return (cached, null, false, null);
 
@@ -256,10 +224,10 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
 
         var items = response.Data ?? new List<T>();
 
-        await staticCacheManager.SetAsync(key, items);
+        await _staticCacheManager.SetAsync(key, items);
 
         if (!response.IsComplete)
-            await logService.LogAsync(settings, storeId, ExactLogType.Connection, ExactLogLevel.Warning,
+            await _logService.LogAsync(settings, storeId, ExactLogType.Connection, ExactLogLevel.Warning,
                 $"{cacheKey.Key} — {settings.Division}: {items.Count} records were fetched, but the list is cut off by the API limit — more recent administrations may be missing.");
 
         return (items, null, false, null);
@@ -321,7 +289,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
         if (settings is null || string.IsNullOrWhiteSpace(settings.ClientId) || string.IsNullOrWhiteSpace(settings.ClientSecret))
             return false;
 
-        var (refreshToken, _, _) = await stateService.GetTokensAsync(storeId);
+        var (refreshToken, _, _) = await _stateService.GetTokensAsync(storeId);
 
         return !string.IsNullOrWhiteSpace(refreshToken);
     }
@@ -339,7 +307,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// </summary>
     public virtual async Task<ExactConnection> CreateConnectionAsync(ExactOnlineSettings settings, int storeId)
     {
-        var (refreshToken, accessToken, expiresOnUtc) = await stateService.GetTokensAsync(storeId);
+        var (refreshToken, accessToken, expiresOnUtc) = await _stateService.GetTokensAsync(storeId);
 
         return new ExactConnection
         {
@@ -385,10 +353,10 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
         if (!await IsConnectedAsync(settings, storeId))
             return (new List<ExactDivision>(), null);
 
-        var cacheKey = staticCacheManager.PrepareKeyForDefaultCache(ExactCacheKeys.DivisionsCacheKey, ExactHttpClient.GetHash(settings.ClientId), storeId);
+        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ExactCacheKeys.DivisionsCacheKey, ExactHttpClient.GetHash(settings.ClientId), storeId);
         cacheKey.CacheTime = 60;
 
-        var cached = await staticCacheManager.GetAsync(cacheKey, default(List<ExactDivision>));
+        var cached = await _staticCacheManager.GetAsync(cacheKey, default(List<ExactDivision>));
         if (cached is not null)
             return (cached, null);
 
@@ -399,14 +367,14 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
         var division = settings.Division;
         if (division <= 0)
         {
-            var me = await exactHttpClient.GetMeAsync(connection);
+            var me = await _exactHttpClient.GetMeAsync(connection);
             if (!me.IsSuccess || me.Data?.CurrentDivision is null)
                 return (new List<ExactDivision>(), me.Error ?? "Unable to get the current administration for the connected Exact account.");
 
             division = me.Data.CurrentDivision.Value;
         }
 
-        var response = await exactHttpClient.GetDivisionsAsync(connection, division);
+        var response = await _exactHttpClient.GetDivisionsAsync(connection, division);
         if (!response.IsSuccess)
             return (new List<ExactDivision>(), response.Error);
 
@@ -415,7 +383,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
             .OrderBy(item => item.Description)
             .ToList();
 
-        await staticCacheManager.SetAsync(cacheKey, divisions);
+        await _staticCacheManager.SetAsync(cacheKey, divisions);
 
         return (divisions, null);
     }
