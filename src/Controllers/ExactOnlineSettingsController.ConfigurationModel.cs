@@ -25,12 +25,12 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     /// </returns>
     protected async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope, Store store)
     {
-        var settings = await _iSettingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
+        var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
         var masterSettings = storeScope > 0
-            ? await _iSettingService.LoadSettingAsync<ExactOnlineSettings>(0)
+            ? await _settingService.LoadSettingAsync<ExactOnlineSettings>(0)
             : settings;
-        var placeholder = await _iLocalizationService.GetResourceAsync("Admin.Configuration.Settings.GeneralCommon.BlankPasswordParameter");
-        var isConnected = await _iExactApiService.IsConnectedAsync(settings, storeScope);
+        var placeholder = await _localizationService.GetResourceAsync("Admin.Configuration.Settings.GeneralCommon.BlankPasswordParameter");
+        var isConnected = await _exactOnlineService.IsConnectedAsync(settings, storeScope);
         var model = new ConfigurationModel
         {
             ActiveStoreScopeConfiguration = storeScope,
@@ -38,13 +38,13 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             RegionId = (int)settings.Region,
             ClientId = settings.ClientId,
             HasClientSecret = !string.IsNullOrWhiteSpace(settings.ClientSecret),
-            RedirectUri = _iExactApiService.GetRedirectUri(store),
+            RedirectUri = _exactOnlineService.GetRedirectUri(store),
             IsConnected = isConnected,
             ConnectedUserName = settings.ConnectedUserName,
             ConnectedUserEmail = settings.ConnectedUserEmail,
             PackageCode = settings.PackageCode,
             ConnectedOn = settings.ConnectedOnUtc.HasValue
-                ? await _iDateTimeHelper.ConvertToUserTimeAsync(settings.ConnectedOnUtc.Value, DateTimeKind.Utc)
+                ? await _dateTimeHelper.ConvertToUserTimeAsync(settings.ConnectedOnUtc.Value, DateTimeKind.Utc)
                 : null,
             Division = settings.Division,
             DivisionName = settings.DivisionName,
@@ -107,7 +107,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             VoidCancelledOrders = settings.VoidCancelledOrders,
             SendInvoiceEmail = settings.SendInvoiceEmail,
             AddInvoiceToOrderNotes = settings.AddInvoiceToOrderNotes,
-            MessageTemplateId = (await _iMessageTemplateService.GetMessageTemplatesByNameAsync(ExactOnlineDefaults.InvoiceEmailTemplateName))
+            MessageTemplateId = (await _messageTemplateService.GetMessageTemplatesByNameAsync(ExactOnlineDefaults.InvoiceEmailTemplateName))
                 .FirstOrDefault()?.Id ?? 0,
             LogRetentionDays = masterSettings.LogRetentionDays,
             showDebugInfo = masterSettings.showDebugInfo,
@@ -130,14 +130,14 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         model.AvailableProductKeys = await PrepareEnumSelectListAsync<ProductKey>(settings.ProductKey);
         model.AvailableLogModes = await PrepareEnumSelectListAsync<IntegrationLogMode>(settings.LogMode);
 
-        var error = new List<string>();
+        var errors = new List<string>();
 
         #region Connect
 
         if (isConnected)
         {
-            var (divisions, errors) = await _iExactApiService.GetDivisionsAsync(settings, storeScope);
-            AddError(error, errors);
+            var (divisions, divisionsError) = await _exactOnlineService.GetDivisionsAsync(settings, storeScope);
+            AddError(errors, divisionsError);
 
             model.AvailableDivisions = divisions
                 .Select(division => new SelectListItem
@@ -152,8 +152,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
 
         if (isConnected && settings.Division > 0)
         {
-            var (journals, errors1) = await _iExactApiService.GetJournalsAsync(settings, storeScope);
-            AddError(error, errors1);
+            var (journals, journalsError) = await _exactOnlineService.GetJournalsAsync(settings, storeScope);
+            AddError(errors, journalsError);
 
             model.AvailableJournals = journals
                 .Where(journal => !string.IsNullOrWhiteSpace(journal.Code))
@@ -165,8 +165,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
                 })
                 .ToList();
 
-            var (accounts, errors2) = await _iExactApiService.GetGLAccountsAsync(settings, storeScope);
-            AddError(error, errors2);
+            var (accounts, accountsError) = await _exactOnlineService.GetGLAccountsAsync(settings, storeScope);
+            AddError(errors, accountsError);
 
             model.AvailableGLAccounts = accounts
                 .Where(account => account.IsBlocked != true && !string.IsNullOrWhiteSpace(account.ID))
@@ -178,8 +178,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
                 })
                 .ToList();
 
-            var (vatCodes, errors3) = await _iExactApiService.GetVatCodesAsync(settings, storeScope);
-            AddError(error, errors3);
+            var (vatCodes, vatCodesError) = await _exactOnlineService.GetVatCodesAsync(settings, storeScope);
+            AddError(errors, vatCodesError);
 
             model.AvailableVatCodes = vatCodes
                 .Where(ExactOnlineService.IsSalesVatCode)
@@ -193,8 +193,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
                 })
                 .ToList();
 
-            var (conditions, errors4) = await _iExactApiService.GetPaymentConditionsAsync(settings, storeScope);
-            AddError(error, errors4);
+            var (conditions, conditionsError) = await _exactOnlineService.GetPaymentConditionsAsync(settings, storeScope);
+            AddError(errors, conditionsError);
 
             model.AvailablePaymentConditions = conditions
                 .Where(condition => !string.IsNullOrWhiteSpace(condition.Code))
@@ -208,8 +208,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
                 .ToList();
 
 
-            var (layouts, errors5) = await _iExactApiService.GetLayoutsAsync(settings, storeScope);
-            model.LayoutsAvailable = string.IsNullOrEmpty(errors5);
+            var (layouts, layoutsError) = await _exactOnlineService.GetLayoutsAsync(settings, storeScope);
+            model.LayoutsAvailable = string.IsNullOrEmpty(layoutsError);
 
             model.AvailableLayouts = layouts
                 .Where(layout => !string.IsNullOrWhiteSpace(layout.ID))
@@ -223,8 +223,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
 
             if (settings.DocumentType == DocumentType.SalesEntry)
             {
-                var (types, errors6) = await _iExactApiService.GetDocumentTypesAsync(settings, storeScope);
-                AddError(error, errors6);
+                var (types, typesError) = await _exactOnlineService.GetDocumentTypesAsync(settings, storeScope);
+                AddError(errors, typesError);
 
                 model.AvailableExactDocumentTypes = types
                     .OrderBy(type => type.ID)
@@ -238,8 +238,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
 
             if (settings.DocumentType == DocumentType.SalesInvoice)
             {
-                var (items, errors7) = await _iExactApiService.GetSalesItemsAsync(settings, storeScope);
-                AddError(error, errors7);
+                var (items, itemsError) = await _exactOnlineService.GetSalesItemsAsync(settings, storeScope);
+                AddError(errors, itemsError);
 
                 model.AvailableItems = items
                     .Where(item => !string.IsNullOrWhiteSpace(item.ID))
@@ -253,8 +253,8 @@ public partial class ExactOnlineSettingsController : BaseAdminController
 
             if (settings.ContactMode == ContactMode.SingleAccount)
             {
-                var (salesAccounts, errors8) = await _iExactApiService.GetSalesAccountsAsync(settings, storeScope);
-                AddError(error, errors8);
+                var (salesAccounts, salesAccountsError) = await _exactOnlineService.GetSalesAccountsAsync(settings, storeScope);
+                AddError(errors, salesAccountsError);
 
                 model.AvailableAccounts = salesAccounts
                     .Where(account => !string.IsNullOrWhiteSpace(account.ID))
@@ -325,77 +325,77 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         model.AvailablePaymentConditions = AddOptionToList(model.AvailablePaymentConditions, placeholder);
         model.AvailableLayouts = AddOptionToList(model.AvailableLayouts, placeholder);
         model.AvailableAccounts = AddOptionToList(model.AvailableAccounts, placeholder);
-        foreach (var method in (await _iPluginService.LoadAllPluginsAsync()))
+        foreach (var method in (await _paymentPluginManager.LoadAllPluginsAsync()))
             model.AvailablePaymentMethods.Add(new SelectListItem(method.PluginDescriptor.FriendlyName, method.PluginDescriptor.SystemName));
         foreach (var code in model.SelectedExcludedPaymentMethods)
             SelectIfPossible(model.AvailablePaymentMethods, code);
 
-        if (error.Distinct().Any()) model.ListsError = string.Join("<br>", error.Distinct());
+        if (errors.Distinct().Any()) model.ListsError = string.Join("<br>", errors.Distinct());
 
         #endregion
 
         if (storeScope > 0)
         {
-            model.Enabled_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.Enabled, storeScope);
-            model.RegionId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.Region, storeScope);
-            model.ClientId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ClientId, storeScope);
-            model.ClientSecret_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ClientSecret, storeScope);
-            model.Division_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.Division, storeScope);
-            model.DocumentTypeId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.DocumentType, storeScope);
-            model.ExportTriggerId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ExportTrigger, storeScope);
-            model.ExportFromDateUtc_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ExportFromDateUtc, storeScope);
-            model.ExcludedPaymentMethods_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ExcludedPaymentMethods, storeScope);
-            model.SkipZeroTotalOrders_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SkipZeroTotalOrders, storeScope);
-            model.MaxUploadAttempts_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.MaxUploadAttempts, storeScope);
-            model.FinalizeInvoices_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.FinalizeInvoices, storeScope);
-            model.ExactSendsEmail_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ExactSendsEmail, storeScope);
-            model.InvoiceLayoutId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.InvoiceLayoutId, storeScope);
-            model.InvoiceDateSourceId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.InvoiceDateSource, storeScope);
-            model.ShippingDateSourceId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ShippingDateSource, storeScope);
-            model.SalesTypeId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SalesType, storeScope);
-            model.DocumentLanguageId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.DocumentLanguage, storeScope);
-            model.InvoiceDescription_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.InvoiceDescription, storeScope);
-            model.InvoiceRemarks_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.InvoiceRemarks, storeScope);
-            model.SalesJournalCode_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SalesJournalCode, storeScope);
-            model.PaidPaymentCondition_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.PaidPaymentCondition, storeScope);
-            model.UnpaidPaymentCondition_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.UnpaidPaymentCondition, storeScope);
-            model.UnitCode_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.UnitCode, storeScope);
-            model.AttachPdfToEntry_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.AttachPdfToEntry, storeScope);
-            model.SalesInvoiceDocumentType_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SalesInvoiceDocumentType, storeScope);
-            model.ContactModeId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ContactMode, storeScope);
-            model.SingleAccountId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SingleAccountId, storeScope);
-            model.UseCompanyAsAccountName_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.UseCompanyAsAccountName, storeScope);
-            model.CreateContactPersons_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.CreateContactPersons, storeScope);
-            model.SyncDeliveryAddress_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SyncDeliveryAddress, storeScope);
-            model.ItemSyncModeId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ItemSyncMode, storeScope);
-            model.ProductKeyId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ProductKey, storeScope);
-            model.GenericProductItemId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.GenericProductItemId, storeScope);
-            model.ShippingItemId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ShippingItemId, storeScope);
-            model.PaymentFeeItemId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.PaymentFeeItemId, storeScope);
-            model.DiscountItemId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.DiscountItemId, storeScope);
-            model.GiftCardItemId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.GiftCardItemId, storeScope);
-            model.RoundingItemId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.RoundingItemId, storeScope);
-            model.SalesAccountId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SalesAccountId, storeScope);
-            model.ShippingAccountId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.ShippingAccountId, storeScope);
-            model.PaymentFeeAccountId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.PaymentFeeAccountId, storeScope);
-            model.DiscountAccountId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.DiscountAccountId, storeScope);
-            model.GiftCardAccountId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.GiftCardAccountId, storeScope);
-            model.RoundingAccountId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.RoundingAccountId, storeScope);
-            model.VatCodeHigh_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VatCodeHigh, storeScope);
-            model.VatCodeLow_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VatCodeLow, storeScope);
-            model.VatCodeZero_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VatCodeZero, storeScope);
-            model.VatCodeIntraCommunityGoods_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VatCodeIntraCommunityGoods, storeScope);
-            model.VatCodeIntraCommunityServices_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VatCodeIntraCommunityServices, storeScope);
-            model.VatCodeExport_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VatCodeExport, storeScope);
-            model.VatCodeExempt_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VatCodeExempt, storeScope);
-            model.UseOss_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.UseOss, storeScope);
-            model.SmallBusinessScheme_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SmallBusinessScheme, storeScope);
-            model.MarkOrdersPaid_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.MarkOrdersPaid, storeScope);
-            model.SyncRefunds_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SyncRefunds, storeScope);
-            model.VoidCancelledOrders_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.VoidCancelledOrders, storeScope);
-            model.SendInvoiceEmail_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.SendInvoiceEmail, storeScope);
-            model.AddInvoiceToOrderNotes_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.AddInvoiceToOrderNotes, storeScope);
-            model.LogModeId_OverrideForStore = await _iSettingService.SettingExistsAsync(settings, s => s.LogMode, storeScope);
+            model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.Enabled, storeScope);
+            model.RegionId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.Region, storeScope);
+            model.ClientId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ClientId, storeScope);
+            model.ClientSecret_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ClientSecret, storeScope);
+            model.Division_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.Division, storeScope);
+            model.DocumentTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.DocumentType, storeScope);
+            model.ExportTriggerId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ExportTrigger, storeScope);
+            model.ExportFromDateUtc_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ExportFromDateUtc, storeScope);
+            model.ExcludedPaymentMethods_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ExcludedPaymentMethods, storeScope);
+            model.SkipZeroTotalOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SkipZeroTotalOrders, storeScope);
+            model.MaxUploadAttempts_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.MaxUploadAttempts, storeScope);
+            model.FinalizeInvoices_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.FinalizeInvoices, storeScope);
+            model.ExactSendsEmail_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ExactSendsEmail, storeScope);
+            model.InvoiceLayoutId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.InvoiceLayoutId, storeScope);
+            model.InvoiceDateSourceId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.InvoiceDateSource, storeScope);
+            model.ShippingDateSourceId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ShippingDateSource, storeScope);
+            model.SalesTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SalesType, storeScope);
+            model.DocumentLanguageId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.DocumentLanguage, storeScope);
+            model.InvoiceDescription_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.InvoiceDescription, storeScope);
+            model.InvoiceRemarks_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.InvoiceRemarks, storeScope);
+            model.SalesJournalCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SalesJournalCode, storeScope);
+            model.PaidPaymentCondition_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.PaidPaymentCondition, storeScope);
+            model.UnpaidPaymentCondition_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.UnpaidPaymentCondition, storeScope);
+            model.UnitCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.UnitCode, storeScope);
+            model.AttachPdfToEntry_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.AttachPdfToEntry, storeScope);
+            model.SalesInvoiceDocumentType_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SalesInvoiceDocumentType, storeScope);
+            model.ContactModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ContactMode, storeScope);
+            model.SingleAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SingleAccountId, storeScope);
+            model.UseCompanyAsAccountName_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.UseCompanyAsAccountName, storeScope);
+            model.CreateContactPersons_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.CreateContactPersons, storeScope);
+            model.SyncDeliveryAddress_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SyncDeliveryAddress, storeScope);
+            model.ItemSyncModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ItemSyncMode, storeScope);
+            model.ProductKeyId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ProductKey, storeScope);
+            model.GenericProductItemId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.GenericProductItemId, storeScope);
+            model.ShippingItemId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ShippingItemId, storeScope);
+            model.PaymentFeeItemId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.PaymentFeeItemId, storeScope);
+            model.DiscountItemId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.DiscountItemId, storeScope);
+            model.GiftCardItemId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.GiftCardItemId, storeScope);
+            model.RoundingItemId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.RoundingItemId, storeScope);
+            model.SalesAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SalesAccountId, storeScope);
+            model.ShippingAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.ShippingAccountId, storeScope);
+            model.PaymentFeeAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.PaymentFeeAccountId, storeScope);
+            model.DiscountAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.DiscountAccountId, storeScope);
+            model.GiftCardAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.GiftCardAccountId, storeScope);
+            model.RoundingAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.RoundingAccountId, storeScope);
+            model.VatCodeHigh_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VatCodeHigh, storeScope);
+            model.VatCodeLow_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VatCodeLow, storeScope);
+            model.VatCodeZero_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VatCodeZero, storeScope);
+            model.VatCodeIntraCommunityGoods_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VatCodeIntraCommunityGoods, storeScope);
+            model.VatCodeIntraCommunityServices_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VatCodeIntraCommunityServices, storeScope);
+            model.VatCodeExport_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VatCodeExport, storeScope);
+            model.VatCodeExempt_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VatCodeExempt, storeScope);
+            model.UseOss_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.UseOss, storeScope);
+            model.SmallBusinessScheme_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SmallBusinessScheme, storeScope);
+            model.MarkOrdersPaid_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.MarkOrdersPaid, storeScope);
+            model.SyncRefunds_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SyncRefunds, storeScope);
+            model.VoidCancelledOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.VoidCancelledOrders, storeScope);
+            model.SendInvoiceEmail_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.SendInvoiceEmail, storeScope);
+            model.AddInvoiceToOrderNotes_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.AddInvoiceToOrderNotes, storeScope);
+            model.LogModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.LogMode, storeScope);
         }
 
         return model;

@@ -25,7 +25,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         var (storeScope, _) = await GetConfigurationStoreAsync();
         await SaveSettingsAsync(storeScope, model);
 
-        var (success, message) = await _service.CreateStandardItemsAsync(storeScope);
+        var (success, message) = await _exactOnlineService.CreateStandardItemsAsync(storeScope);
         if (success)
             _notificationService.SuccessNotification(message);
         else
@@ -40,7 +40,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     {
         try
         {
-            var runResult = await _service.ExportOrdersAsync(waitForRun: true);
+            var runResult = await _exactOnlineService.ExportOrdersAsync(waitForRun: true);
             string message;
 
             if (runResult.IsBusy && runResult.Processed == 0)
@@ -110,18 +110,18 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     [FormValueRequired("clearlogfile")]
     public async Task<IActionResult> ClearLogFile()
     {
-        _logger.ClearLogFile();
+        _zendatraLogger.ClearLogFile();
         return await Configure();
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> GetLogFile()
     {
-        var fileBytes = await _logger.ReadAllBytesAsync();
+        var fileBytes = await _zendatraLogger.ReadAllBytesAsync();
         if (fileBytes is null)
             return await Configure();
 
-        return File(fileBytes, "text/plain", _fileProvider.GetFileName(_logger.GetLogFilePath()));
+        return File(fileBytes, "text/plain", _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
     }
 
     [HttpPost, ActionName("Configure")]

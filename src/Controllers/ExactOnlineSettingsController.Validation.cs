@@ -65,21 +65,21 @@ public partial class ExactOnlineSettingsController : BaseAdminController
         if (settings.ExactSendsEmail && settings.SendInvoiceEmail)
             await AddWarningAsync(ExactOnlineDefaults.Resources.ValidationDuplicateEmail);
 
-        var currency = (await _currencyService.GetCurrencyByIdAsync(_settings.PrimaryStoreCurrencyId))?.CurrencyCode?.Trim();
+        var currency = (await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId))?.CurrencyCode?.Trim();
 
         if (!string.IsNullOrWhiteSpace(settings.DivisionCurrency) && !string.IsNullOrWhiteSpace(currency) &&
             !string.Equals(currency, settings.DivisionCurrency.Trim(), StringComparison.InvariantCultureIgnoreCase))
             await AddWarningAsync(ExactOnlineDefaults.Resources.ValidationCurrencyMismatch, currency, settings.DivisionCurrency);
 
-        var dailyLimitReset = await _apiService.GetDailyLimitResetAsync(settings.Division);
+        var dailyLimitReset = await _exactHttpClient.GetDailyLimitResetAsync(settings.Division);
 
         if (dailyLimitReset.HasValue)
             await AddWarningAsync(ExactOnlineDefaults.Resources.ValidationDailyLimit, dailyLimitReset.Value.ToString("HH:mm"));
 
-        if (storeScope > 0 && await _tokenService.GetTokenStoreIdAsync(storeScope) == storeScope)
+        if (storeScope > 0 && await _exactOnlineStateService.GetTokenStoreIdAsync(storeScope) == storeScope)
         {
             var storedSettings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(0);
-            var (storedClientId, _, _) = await _tokenService.GetTokensAsync(0);
+            var (storedClientId, _, _) = await _exactOnlineStateService.GetTokensAsync(0);
 
             if (!string.IsNullOrWhiteSpace(storedClientId) && string.Equals(storedSettings.ClientId?.Trim(), settings.ClientId?.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 await AddWarningAsync(ExactOnlineDefaults.Resources.ValidationCredentialsChanged);

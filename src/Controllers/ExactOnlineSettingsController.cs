@@ -50,22 +50,10 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     private readonly IStoreService _storeService;
     private readonly IWorkContext _workContext;
 
-    // The partial files reach the constructor's dependencies under these names.
-    private const string StateAttribute = ExactOnlineDefaults.OAuthStateAttribute;
-    private IExactOnlineService _service => _exactOnlineService;
-    private IExactOnlineService _iExactApiService => _exactOnlineService;
-    private ZENDATRALogger _logger => _zendatraLogger;
+    // The licence agent, under the names its callers use.
     private TestDataPlugin _plugin => _testDataPlugin;
     private TestDataPlugin _licenceAgent => _testDataPlugin;
     private TestDataPlugin _iLicenseService => _testDataPlugin;
-    private CurrencySettings _settings => _currencySettings;
-    private ExactHttpClient _apiService => _exactHttpClient;
-    private IExactOnlineStateService _tokenService => _exactOnlineStateService;
-    private ISettingService _iSettingService => _settingService;
-    private ILocalizationService _iLocalizationService => _localizationService;
-    private IDateTimeHelper _iDateTimeHelper => _dateTimeHelper;
-    private IMessageTemplateService _iMessageTemplateService => _messageTemplateService;
-    private IPaymentPluginManager _iPluginService => _paymentPluginManager;
 
     public ExactOnlineSettingsController(CurrencySettings currencySettings,
         ExactHttpClient exactHttpClient,
@@ -111,7 +99,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
-        var (storeScope, store) = await GetStoreScopeAndStoreAsync();
+        var (storeScope, store) = await GetConfigurationStoreAsync();
         var model = await PrepareConfigurationModelAsync(storeScope, store);
         await NotifyLicenceMessageAsync();
 
@@ -127,7 +115,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
             return await Configure();
         }
 
-        var (storeScope, _) = await GetStoreScopeAndStoreAsync();
+        var (storeScope, _) = await GetConfigurationStoreAsync();
         await SaveSettingsAsync(storeScope, model);
         await _testDataPlugin.RefreshRegisterAsync();
 
@@ -142,7 +130,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Connect(ConfigurationModel model)
     {
-        var (storeScope, store) = await GetStoreScopeAndStoreAsync();
+        var (storeScope, store) = await GetConfigurationStoreAsync();
         await SaveSettingsAsync(storeScope, model);
 
         var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
@@ -154,7 +142,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
 
         var state = ExactHttpClient.CreateState();
         await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(),
-            StateAttribute,
+            ExactOnlineDefaults.OAuthStateAttribute,
             $"{state}|{storeScope}|{DateTime.UtcNow.Ticks}");
         
         return Redirect(ExactHttpClient.BuildAuthorizationUrl(settings.Region, settings.ClientId, _exactOnlineService.GetRedirectUri(store), state));
@@ -164,7 +152,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     public async Task<IActionResult> CallbackAuth(string code, string state, string error)
     {
         var customer = await _workContext.GetCurrentCustomerAsync();
-        var storedState = await _genericAttributeService.GetAttributeAsync<string>(customer, StateAttribute);
+        var storedState = await _genericAttributeService.GetAttributeAsync<string>(customer, ExactOnlineDefaults.OAuthStateAttribute);
         var parts = (storedState ?? string.Empty).Split('|');
         var stateMatches = parts.Length == 3 && !string.IsNullOrWhiteSpace(state) &&
                            string.Equals(parts[0], state, StringComparison.Ordinal);
@@ -174,7 +162,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
 
         if (stateMatches || expired)
         {
-            await _genericAttributeService.SaveAttributeAsync<string>(customer, StateAttribute, null);
+            await _genericAttributeService.SaveAttributeAsync<string>(customer, ExactOnlineDefaults.OAuthStateAttribute, null);
         }
 
         if (!string.IsNullOrWhiteSpace(error))
@@ -220,7 +208,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Disconnect()
     {
-        var (storeScope, _) = await GetStoreScopeAndStoreAsync();
+        var (storeScope, _) = await GetConfigurationStoreAsync();
         var (success, message) = await _exactOnlineService.DisconnectAsync(storeScope);
 
         if (!success)
@@ -244,7 +232,7 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> TestConnection(ConfigurationModel model)
     {
-        var (storeScope, _) = await GetStoreScopeAndStoreAsync();
+        var (storeScope, _) = await GetConfigurationStoreAsync();
         await SaveSettingsAsync(storeScope, model);
         var (me, division, callsLeft, error) = await _exactOnlineService.TestConnectionAsync(storeScope);
 
@@ -286,11 +274,6 @@ public partial class ExactOnlineSettingsController : BaseAdminController
     private IActionResult RedirectToConfigure()
     {
         return RedirectToAction(nameof(Configure), "ExactOnlineSettings", new { area = AreaNames.ADMIN });
-    }
-
-    private async Task<(int storeScope, Store store)> GetStoreScopeAndStoreAsync()
-    {
-        return await GetConfigurationStoreAsync();
     }
 
     private static async Task<IList<SelectListItem>> GetDateFormatsAsync<T>(T value) where T : struct, Enum
