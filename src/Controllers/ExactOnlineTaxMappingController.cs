@@ -74,27 +74,23 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
             return await localizationService.GetResourceAsync("MelveVo.Plugin.Misc.ExactOnline.TaxMappings.Automatic");
         }
 
-        private async Task<ValueTuple<IList<SelectListItem>, IList<SelectListItem>>> GetSelectListsAsync()
+        private async Task<(IList<SelectListItem> VatCodes, IList<SelectListItem> GLAccounts)> GetSelectListsAsync()
         {
             int storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
             ExactOnlineSettings settings = await settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
-            ValueTuple<IList<ExactVatCode>, string> vatResult = await exactOnlineService.GetVatCodesAsync(settings, storeScope);
-            IList<ExactVatCode> supportedVatCodes = vatResult.Item1;
-            string text = vatResult.Item2;
-            if (!string.IsNullOrEmpty(text))
+            var (supportedVatCodes, vatCodesError) = await exactOnlineService.GetVatCodesAsync(settings, storeScope);
+            if (!string.IsNullOrEmpty(vatCodesError))
             {
-                notificationService.ErrorNotification(text);
+                notificationService.ErrorNotification(vatCodesError);
             }
 
-            ValueTuple<IList<ExactGLAccount>, string> vatResult2 = await exactOnlineService.GetGLAccountsAsync(settings, storeScope);
-            IList<ExactGLAccount> glAccounts = vatResult2.Item1;
-            string text2 = vatResult2.Item2;
-            if (!string.IsNullOrEmpty(text2))
+            var (glAccounts, glAccountsError) = await exactOnlineService.GetGLAccountsAsync(settings, storeScope);
+            if (!string.IsNullOrEmpty(glAccountsError))
             {
-                notificationService.ErrorNotification(text2);
+                notificationService.ErrorNotification(glAccountsError);
             }
 
-            return new ValueTuple<IList<SelectListItem>, IList<SelectListItem>>((from code in supportedVatCodes
+            return ((from code in supportedVatCodes
                                                                                  where ExactOnlineService.IsSalesVatCode(code)
                                                                                  orderby code.Code.Trim()
                                                                                  select code).Select((ExactVatCode code) => new SelectListItem($"{code.Code.Trim()} - {code.Description} ({ExactHttpClient.ToPercent(code.Percentage):0.##}%)" + (string.IsNullOrWhiteSpace(code.OssCountry) ? string.Empty : (" - " + code.OssCountry.Trim() + " OSS")) + (code.Charged.GetValueOrDefault() ? " - Charged" : string.Empty), code.Code.Trim())).ToList(),
@@ -108,93 +104,84 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
         private async Task PrepareModelAsync(ExactTaxMappingModel model)
         {
             string anyText = await localizationService.GetResourceAsync("MelveVo.Plugin.Misc.ExactOnline.Admin.Common.Any");
-            string text = await localizationService.GetResourceAsync("MelveVo.Plugin.Misc.ExactOnline.Admin.Common.Automatic");
+            string automaticText = await localizationService.GetResourceAsync("MelveVo.Plugin.Misc.ExactOnline.Admin.Common.Automatic");
             model.AvailableStores.Add(new SelectListItem(anyText, "0"));
-            foreach (Store item in await storeService.GetAllStoresAsync())
+            foreach (Store store in await storeService.GetAllStoresAsync())
             {
-                IList<SelectListItem> availableStores = model.AvailableStores;
-                string text2 = item.Name;
-                int num = item.Id;
-                availableStores.Add(new SelectListItem(text2, num.ToString()));
+                model.AvailableStores.Add(new SelectListItem(store.Name, store.Id.ToString()));
             }
 
             model.AvailableCountries.Add(new SelectListItem(anyText, "0"));
-            foreach (Country item2 in await countryService.GetAllCountriesAsync(showHidden: true))
+            foreach (Country country in await countryService.GetAllCountriesAsync(showHidden: true))
             {
-                IList<SelectListItem> availableCountries = model.AvailableCountries;
-                string text3 = item2.Name;
-                int num = item2.Id;
-                availableCountries.Add(new SelectListItem(text3, num.ToString()));
+                model.AvailableCountries.Add(new SelectListItem(country.Name, country.Id.ToString()));
             }
 
             model.AvailableCustomerTypes = (from item in await CustomerType.Any.ToSelectListAsync(markCurrentAsSelected: false)
                                             select new SelectListItem(item.Text, item.Value)).ToList();
-            model.AvailableTaxTypes.Add(new SelectListItem(text, string.Empty));
+            model.AvailableTaxTypes.Add(new SelectListItem(automaticText, string.Empty));
             ExactTaxType[] values = Enum.GetValues<ExactTaxType>();
             foreach (ExactTaxType exactTaxType in values)
             {
                 model.AvailableTaxTypes.Add(new SelectListItem(await localizationService.GetLocalizedEnumAsync(exactTaxType, null), exactTaxType.ToString()));
             }
 
-            ValueTuple<IList<SelectListItem>, IList<SelectListItem>> valueTuple = await GetSelectListsAsync();
-            IList<SelectListItem> availableVatCodes = valueTuple.Item1;
-            IList<SelectListItem> availableGLAccounts = valueTuple.Item2;
+            var (availableVatCodes, availableGLAccounts) = await GetSelectListsAsync();
             model.AvailableVatCodes = availableVatCodes;
             if (!string.IsNullOrWhiteSpace(model.VatCode) && !model.AvailableVatCodes.Any((SelectListItem item) => item.Value == model.VatCode))
             {
                 model.AvailableVatCodes.Add(new SelectListItem(model.VatCode, model.VatCode));
             }
 
-            model.AvailableVatCodes.Insert(0, new SelectListItem(text, string.Empty));
+            model.AvailableVatCodes.Insert(0, new SelectListItem(automaticText, string.Empty));
             model.AvailableGLAccounts = availableGLAccounts;
             if (!string.IsNullOrWhiteSpace(model.GLAccountId) && !model.AvailableGLAccounts.Any((SelectListItem item) => item.Value == model.GLAccountId))
             {
                 model.AvailableGLAccounts.Add(new SelectListItem(model.GLAccountId, model.GLAccountId));
             }
 
-            model.AvailableGLAccounts.Insert(0, new SelectListItem(text, string.Empty));
+            model.AvailableGLAccounts.Insert(0, new SelectListItem(automaticText, string.Empty));
         }
 
         private async Task<ExactTaxMappingModel> PrepareMappingModelAsync(ExactTaxMapping entity, string anyText, string automaticText, IList<SelectListItem> vatCodes, IList<SelectListItem> glAccounts)
         {
-            var arg = entity;
             var model = new ExactTaxMappingModel();
-            model.Id = arg.Id;
-            model.StoreId = arg.StoreId;
+            model.Id = entity.Id;
+            model.StoreId = entity.StoreId;
             string storeName;
-            if (arg.StoreId == 0)
+            if (entity.StoreId == 0)
             {
                 storeName = anyText;
             }
             else
             {
-                Store storeByIdAsync = await storeService.GetStoreByIdAsync(arg.StoreId);
-                storeName = storeByIdAsync?.Name ?? anyText;
+                Store store = await storeService.GetStoreByIdAsync(entity.StoreId);
+                storeName = store?.Name ?? anyText;
             }
 
             model.StoreName = storeName;
-            model.CountryId = arg.CountryId;
+            model.CountryId = entity.CountryId;
             string countryName;
-            if (arg.CountryId == 0)
+            if (entity.CountryId == 0)
             {
                 countryName = anyText;
             }
             else
             {
-                Country countryByIdAsync = await countryService.GetCountryByIdAsync(arg.CountryId);
-                countryName = countryByIdAsync?.Name ?? anyText;
+                Country country = await countryService.GetCountryByIdAsync(entity.CountryId);
+                countryName = country?.Name ?? anyText;
             }
 
             model.CountryName = countryName;
-            model.CustomerTypeId = arg.CustomerTypeId;
-            model.CustomerTypeName = await localizationService.GetLocalizedEnumAsync(arg.CustomerType);
-            model.TaxType = arg.TaxType;
-            model.TaxTypeName = await GetTaxTypeNameAsync(arg.TaxType);
-            model.VatCode = arg.VatCode;
-            model.VatCodeName = (string.IsNullOrWhiteSpace(arg.VatCode) ? automaticText : (vatCodes.FirstOrDefault((SelectListItem item) => item.Value == arg.VatCode)?.Text ?? arg.VatCode));
-            model.GLAccountId = arg.GLAccountId;
-            model.GLAccountName = (string.IsNullOrWhiteSpace(arg.GLAccountId) ? automaticText : (glAccounts.FirstOrDefault((SelectListItem item) => item.Value == arg.GLAccountId)?.Text ?? arg.GLAccountId));
-            model.DisplayOrder = arg.DisplayOrder;
+            model.CustomerTypeId = entity.CustomerTypeId;
+            model.CustomerTypeName = await localizationService.GetLocalizedEnumAsync(entity.CustomerType);
+            model.TaxType = entity.TaxType;
+            model.TaxTypeName = await GetTaxTypeNameAsync(entity.TaxType);
+            model.VatCode = entity.VatCode;
+            model.VatCodeName = (string.IsNullOrWhiteSpace(entity.VatCode) ? automaticText : (vatCodes.FirstOrDefault((SelectListItem item) => item.Value == entity.VatCode)?.Text ?? entity.VatCode));
+            model.GLAccountId = entity.GLAccountId;
+            model.GLAccountName = (string.IsNullOrWhiteSpace(entity.GLAccountId) ? automaticText : (glAccounts.FirstOrDefault((SelectListItem item) => item.Value == entity.GLAccountId)?.Text ?? entity.GLAccountId));
+            model.DisplayOrder = entity.DisplayOrder;
             return model;
         }
 
@@ -229,9 +216,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Controllers
         {
             string anyText = await localizationService.GetResourceAsync("MelveVo.Plugin.Misc.ExactOnline.Admin.Common.Any");
             string automaticText = await localizationService.GetResourceAsync("MelveVo.Plugin.Misc.ExactOnline.Admin.Common.Automatic");
-            ValueTuple<IList<SelectListItem>, IList<SelectListItem>> valueTuple = await GetSelectListsAsync();
-            IList<SelectListItem> vatCodes = valueTuple.Item1;
-            IList<SelectListItem> glAccounts = valueTuple.Item2;
+            var (vatCodes, glAccounts) = await GetSelectListsAsync();
             IPagedList<ExactTaxMapping> mappings = await taxMappingService.GetAllAsync(searchModel.Page - 1, searchModel.PageSize);
             ExactTaxMappingListModel model = await new ExactTaxMappingListModel().PrepareToGridAsync(searchModel, mappings, () => mappings.SelectAwait(async (ExactTaxMapping mapping) => await PrepareMappingModelAsync(mapping, anyText, automaticText, vatCodes, glAccounts)));
             return Json(model);
