@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline
             try
             {
                 // Verify whether the plugin is installed.
-                var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<Nop.Services.Plugins.IPlugin>(
+                var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(
                     PluginLog.SystemName, LoadPluginsMode.InstalledOnly);
                 if (pluginDescriptor == null || !pluginDescriptor.Installed)
                     return;
@@ -60,7 +60,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync(PluginLog.SystemName2, ex);
+                await _logger.ErrorAsync(PluginLog.DataSystemName, ex);
             }
         }
     }

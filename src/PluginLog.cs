@@ -8,9 +8,9 @@ namespace MelveVo.Plugin.Misc.ExactOnline
         public const int ReleaseVersion = 101;
 
         public static string SystemName => ExactOnlineDefaults.PluginSystemName;
-        public static string SystemName2 => $"ExactOnline.Data";
-        public static string SystemName2All => $"{SystemName2}.";
-        public static string SystemName3 => $"ExactOnline.Import";
+        public static string DataSystemName => $"ExactOnline.Data";
+        public static string DataSystemNamePrefix => $"{DataSystemName}.";
+        public static string ImportSystemName => $"ExactOnline.Import";
 
         public static string Folder => $"ExactOnline";
 

@@ -32,7 +32,7 @@ public class ExactConnection
     /// <summary>
     /// Re-reads the store's settings and returns the tokens currently stored there.
     /// </summary>
-    public Func<Task<(string ClientId, string ClientSecret, DateTime? AccessTokenExpiresOnUtc)>> ReloadTokensAsync { get; set; }
+    public Func<Task<(string RefreshToken, string AccessToken, DateTime? ExpiresOnUtc)>> ReloadTokensAsync { get; set; }
 
     /// <summary>True when the store has the OAuth2 client credentials (client id / secret) the authorize step needs.</summary>
     public bool HasCredentials => !string.IsNullOrWhiteSpace(ClientId) && !string.IsNullOrWhiteSpace(ClientSecret);

@@ -153,7 +153,7 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             int? paymentConditionDays = null;
             if (!draft.IsPaid && !string.IsNullOrWhiteSpace(draft.PaymentCondition))
-                paymentConditionDays = (await GetPaymentConditionsAsync(settings, order.StoreId)).Item1.FirstOrDefault(item =>
+                paymentConditionDays = (await GetPaymentConditionsAsync(settings, order.StoreId)).PaymentConditions.FirstOrDefault(item =>
                     string.Equals(item.Code?.Trim(), draft.PaymentCondition, StringComparison.InvariantCultureIgnoreCase))
                   ?.PaymentDays;
 

@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services;
 /// </summary>
 public partial class ExactOnlineService : IExactOnlineService
 {
-    #region Push.A: Order Confirmation notification
+    #region Invoice e-mail
 
     /// <inheritdoc/>
     public async Task<(string ErrorMessage, bool NotificationMissingReportedError)>

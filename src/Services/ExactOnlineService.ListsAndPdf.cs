@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Orders;
@@ -57,7 +58,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
             var division = settings.Division > 0 ? divisions.FirstOrDefault(item => item.Code == settings.Division) : null;
             if (division == null)
-                return (null, null, null, ExactOnlineService.GetString("Select a valid division and save the settings first", "Selecteer eerst een geldige divisie en sla de instellingen op"));
+                return (null, null, null, GetString("Select a valid division and save the settings first", "Selecteer eerst een geldige divisie en sla de instellingen op"));
 
             var withDivision = new ExactOnlineSettings
             {
@@ -79,7 +80,6 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         /// </summary>
         public virtual async Task<(bool Success, string Error)> DisconnectStoreAsync(int storeScope)
         {
-            var settings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(storeScope);
             await DisconnectAsync(storeScope);
 
             return (true, null);
@@ -129,7 +129,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         }
 
         /// <summary>
-        /// Proposes defaults for nog-niet-gekozen Exact-configuratiewaarden and stores them directly. Used after
+        /// Proposes defaults for the Exact configuration values not chosen yet and stores them directly. Used after
         /// connection and at upload time; the admin has set up Exact the way they want but may not have
         /// filled in every setting. Existing values are not overwritten.
         /// </summary>
@@ -147,7 +147,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 {
                     settings.InvoiceLayoutId = layout.ID;
                     await _settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.InvoiceLayoutId, storeScope > 0, storeScope, false);
-                    changed.Add(ExactOnlineService.GetString("Layout", "Lay-out"));
+                    changed.Add(GetString("Layout", "Lay-out"));
                 }
             }
 
@@ -170,7 +170,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
                 return (false, error);
 
             var existing = (items ?? new List<ExactItem>()).Select(item => item.Code).ToHashSet();
-            var missing = System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(ExactOnlineDefaults))
+            var missing = typeof(ExactOnlineDefaults).GetTypeInfo()
                 .DeclaredFields
                 .Where(field => field.Name.EndsWith("ItemCode"))
                 .Select(field => field.GetRawConstantValue() as string)
@@ -179,16 +179,15 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
 
             foreach (var key in missing)
             {
-                var reference = key;
-                var itemError = await EnsureStandardItemAsync(settings, storeScope, reference);
+                var itemError = await EnsureStandardItemAsync(settings, storeScope, key);
                 if (itemError != null)
                     return (false, itemError);
             }
 
             if (missing.Count > 0)
-                return (true, string.Format(ExactOnlineService.GetString("Added {0} items in Exact Online.", "{0} artikel/artikelen aangemaakt in Exact Online."), missing.Count));
+                return (true, string.Format(GetString("Added {0} items in Exact Online.", "{0} artikel/artikelen aangemaakt in Exact Online."), missing.Count));
 
-            return (true, ExactOnlineService.GetString("All items are present in Exact Online.", "Alle wareartikelen staan al in Exact Online."));
+            return (true, GetString("All items are present in Exact Online.", "Alle wareartikelen staan al in Exact Online."));
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
         var processed = 0;
         // store id -> (settings, enabled): cache the settings/enabled lookup per store for the whole run.
-        var storeCache = new Dictionary<int, (ExactOnlineSettings, bool)>();
+        var storeCache = new Dictionary<int, (ExactOnlineSettings Settings, bool Enabled)>();
 
         // Ids with no matching order never raise processed, so they end up in Remaining.
         var orders = await _orderService.GetOrdersByIdsAsync(ids);
@@ -51,13 +51,13 @@ public partial class ExactOnlineService : IExactOnlineService
         {
             if (!storeCache.TryGetValue(order.StoreId, out var store))
             {
-                var s = await _settingService.LoadSettingAsync<ExactOnlineSettings>(order.StoreId);
-                store = (s, await IsEnabledAndConfiguredAsync(s, order.StoreId));
+                var storeSettings = await _settingService.LoadSettingAsync<ExactOnlineSettings>(order.StoreId);
+                store = (storeSettings, await IsEnabledAndConfiguredAsync(storeSettings, order.StoreId));
                 storeCache[order.StoreId] = store;
             }
             // Orders of a store that is not enabled and configured are left untouched and count as
             // remaining.
-            if (!store.Item2) continue;
+            if (!store.Enabled) continue;
 
             var sync = await _orderSyncService.GetByOrderIdAsync(order.Id);
 
@@ -82,7 +82,7 @@ public partial class ExactOnlineService : IExactOnlineService
                     rearmed = true;
                 }
 
-                if (sync.DocumentType == 0 && sync.ExactStatusId == ExactOnlineDefaults.InvoiceStatusOpen && store.Item1.FinalizeInvoices &&
+                if (sync.DocumentType == 0 && sync.ExactStatusId == ExactOnlineDefaults.InvoiceStatusOpen && store.Settings.FinalizeInvoices &&
                     !sync.NextAttemptOnUtc.HasValue && !string.IsNullOrWhiteSpace(sync.LastError))
                 {
                     sync.Attempts = 0;
@@ -94,16 +94,16 @@ public partial class ExactOnlineService : IExactOnlineService
                 }
 
                 // Failed, abandoned or skipped refunds of the order are queued again.
-                var reArmedHangingRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
-                foreach (var hr in reArmedHangingRefunds)
+                var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
+                foreach (var refund in refunds)
                 {
-                    if (hr.Status != ExactRefundStatus.Failed && hr.Status != ExactRefundStatus.Abandoned && hr.Status != ExactRefundStatus.Skipped)
+                    if (refund.Status != ExactRefundStatus.Failed && refund.Status != ExactRefundStatus.Abandoned && refund.Status != ExactRefundStatus.Skipped)
                         continue;
 
-                    hr.Status = ExactRefundStatus.Pending;
-                    hr.Attempts = 0;
-                    hr.NextAttemptOnUtc = null;
-                    await _orderSyncService.UpdateRefundAsync(hr);
+                    refund.Status = ExactRefundStatus.Pending;
+                    refund.Attempts = 0;
+                    refund.NextAttemptOnUtc = null;
+                    await _orderSyncService.UpdateRefundAsync(refund);
                     rearmed = true;
                 }
 
@@ -116,7 +116,7 @@ public partial class ExactOnlineService : IExactOnlineService
             // Because && binds tighter than ||, the order is skipped when it is voided with an
             // invoice, or whenever an export blocker is reported.
             if (sync?.Status == ExactSyncStatus.Voided && !string.IsNullOrWhiteSpace(sync.InvoiceId) ||
-                GetExportBlocker(order, store.Item1, source) is not null) continue;
+                GetExportBlocker(order, store.Settings, source) is not null) continue;
             // Creates a sync row only when none exists; an existing row is reused.
             sync ??= await _orderSyncService.GetOrCreateAsync(order, ExactSyncStatus.Pending, source);
             // Abandoned + Skipped must be reactivatable: otherwise

@@ -78,7 +78,7 @@ public partial class ExactOnlineService : IExactOnlineService
     /// <summary>
     /// Matches the missing refund records with the refunded amount and the missing void
     /// </summary>
-    protected static (ExactRefundType, decimal, string)? GetMissedRefund(Order order, ExactOrderSync record,
+    protected static (ExactRefundType RefundType, decimal Amount, string Reason)? GetMissedRefund(Order order, ExactOrderSync record,
         IList<ExactRefundSync> orderRefunds, bool cancellation)
     {
         if (cancellation)
@@ -173,7 +173,7 @@ public partial class ExactOnlineService : IExactOnlineService
 
                     // Read the refunds again, they may have been recorded in the meantime
                     if (GetMissedRefund(order, record, await _orderSyncService.GetRefundsByOrderIdAsync(order.Id), cancellation) is { } missed)
-                        await AddMissedRefundAsync(order, settings, missed.Item1, missed.Item2, missed.Item3);
+                        await AddMissedRefundAsync(order, settings, missed.RefundType, missed.Amount, missed.Reason);
                 }
 
                 if (!orders.HasNextPage)

@@ -37,7 +37,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (string.IsNullOrWhiteSpace(settings.SalesJournalCode))
             {
                 var journals = await GetJournalsAsync(settings, storeScope);
-                var firstJournal = journals.Item1.FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Code));
+                var firstJournal = journals.Journals.FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Code));
 
                 if (firstJournal != null)
                 {
@@ -48,7 +48,7 @@ public partial class ExactOnlineService : IExactOnlineService
             }
 
             var vatCodes = await GetVatCodesAsync(settings, storeScope);
-            var sales = GetSalesVatCodes(vatCodes.Item1);
+            var sales = GetSalesVatCodes(vatCodes.VatCodes);
             var domestic = sales.Where(code => code.Charged != true && string.IsNullOrWhiteSpace(code.EUSalesListing)).ToList();
             var highPercent = domestic.Where(code => GetPercent(code) > decimal.Zero).Select(GetPercent).DefaultIfEmpty(decimal.Zero).Max();
 
@@ -63,7 +63,7 @@ public partial class ExactOnlineService : IExactOnlineService
             if (string.IsNullOrWhiteSpace(settings.PaidPaymentCondition))
             {
                 var conditions = await GetPaymentConditionsAsync(settings, storeScope);
-                var firstCondition = conditions.Item1.FirstOrDefault(item => item.PaymentDays == 0 && !string.IsNullOrWhiteSpace(item.Code));
+                var firstCondition = conditions.PaymentConditions.FirstOrDefault(item => item.PaymentDays == 0 && !string.IsNullOrWhiteSpace(item.Code));
 
                 if (firstCondition != null)
                 {
