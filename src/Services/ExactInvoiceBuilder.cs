@@ -496,9 +496,9 @@ public class ExactInvoiceBuilder(
         var computed = tax / amountExclTax * 100;
 
         //the rate closest to the one computed from the amounts, otherwise the rate itself
-        return System.Math.Round(orderRates.Where(rate => rate > decimal.Zero).ToList() is { Count: > 0 } positive
-            ? positive.OrderBy(candidate => System.Math.Abs(candidate - computed)).First()
-            : System.Math.Round(computed, 1, MidpointRounding.AwayFromZero), 2, MidpointRounding.AwayFromZero);
+        return Math.Round(orderRates.Where(rate => rate > decimal.Zero).ToList() is { Count: > 0 } positive
+            ? positive.OrderBy(candidate => Math.Abs(candidate - computed)).First()
+            : Math.Round(computed, 1, MidpointRounding.AwayFromZero), 2, MidpointRounding.AwayFromZero);
     }
 
     /// <summary>
@@ -664,7 +664,7 @@ public class ExactInvoiceBuilder(
             //names longer than 60 characters are repeated in full in the notes
             var sku = await productService.FormatSkuAsync(product, item.AttributesXml);
             var attributes = ToPlainText(item.AttributeDescription);
-            var description = name.Length > 60 ? name : null;
+            var description = name.Length > ExactOnlineDefaults.MaxDescriptionLength ? name : null;
 
             var notes = string.Join("\n", new[]
             {
@@ -697,14 +697,14 @@ public class ExactInvoiceBuilder(
                 {
                     draft.Warnings.Add($"Product '{product.Name}' heeft geen {settings.ProductKey} en wordt met het standaardproduct verzonden.");
                 }
-                else if (code.Length > 30)
+                else if (code.Length > ExactOnlineDefaults.MaxItemCodeLength)
                 {
                     draft.Warnings.Add($"{settings.ProductKey} '{code}' van product '{product.Name}' is langer dan 30 tekens en wordt met het standaardproduct verzonden.");
                 }
                 else
                 {
                     line.ItemCode = code;
-                    line.ItemDescription = Cut(name, 60);
+                    line.ItemDescription = Cut(name, ExactOnlineDefaults.MaxDescriptionLength);
                 }
             }
         }
@@ -917,7 +917,7 @@ public class ExactInvoiceBuilder(
         {
             draft.DeliveryAddress = new ExactAddress
             {
-                Type = 4,
+                Type = ExactOnlineDefaults.DeliveryAddressType,
                 AddressLine1 = Cut(shippingAddress.Address1, 100),
                 AddressLine2 = Cut(shippingAddress.Address2, 100),
                 Postcode = Cut(shippingAddress.ZipPostalCode, 20),
@@ -1021,7 +1021,7 @@ public class ExactInvoiceBuilder(
             return draft;
         }
 
-        if (draft.Lines.Count + 1 > 300)
+        if (draft.Lines.Count + 1 > ExactOnlineDefaults.MaxLineItems)
         {
             draft.Error = $"De order heeft {draft.Lines.Count} regels, de limiet is 300. " +
                 "Het factuurbedrag klopt niet meer zodra de regels zijn ingekort.";
@@ -1058,8 +1058,8 @@ public class ExactInvoiceBuilder(
             description = string.IsNullOrWhiteSpace(description) ? stamp : stamp + " - " + description;
         }
 
-        draft.Description = Cut(description.Replace("\n", " "), 60);
-        draft.Remarks = Cut(await FormatTemplateAsync(settings.InvoiceRemarks, order, store, draft.Language), 1000);
+        draft.Description = Cut(description.Replace("\n", " "), ExactOnlineDefaults.MaxDescriptionLength);
+        draft.Remarks = Cut(await FormatTemplateAsync(settings.InvoiceRemarks, order, store, draft.Language), ExactOnlineDefaults.MaxRemarksLength);
 
         var paymentCondition = draft.IsPaid ? settings.PaidPaymentCondition : settings.UnpaidPaymentCondition;
         draft.PaymentCondition = string.IsNullOrWhiteSpace(paymentCondition) ? null : paymentCondition.Trim();
@@ -1227,7 +1227,7 @@ public class ExactInvoiceBuilder(
             InvoiceToContactPerson = string.IsNullOrWhiteSpace(contactId) ? null : contactId,
             Journal = settings.SalesJournalCode?.Trim(),
             OrderNumber = order.Id,
-            YourRef = Cut(order.CustomOrderNumber ?? order.Id.ToString(), 30),
+            YourRef = Cut(order.CustomOrderNumber ?? order.Id.ToString(), ExactOnlineDefaults.MaxYourRefLength),
             Description = draft.Description,
             Remarks = remarks,
             OrderDate = ExactHttpClient.FormatDate(order.CreatedOnUtc.ToLocalDate()),
@@ -1238,7 +1238,7 @@ public class ExactInvoiceBuilder(
             SalesInvoiceLines = draft.Lines.Select(line => new ExactSalesInvoiceLine
             {
                 Item = line.ItemId,
-                Description = Cut(string.IsNullOrWhiteSpace(line.Description) ? "." : line.Description.Replace("\n", " "), 60),
+                Description = Cut(string.IsNullOrWhiteSpace(line.Description) ? "." : line.Description.Replace("\n", " "), ExactOnlineDefaults.MaxDescriptionLength),
                 Quantity = line.Quantity,
                 UnitPrice = line.UnitPrice,
                 UnitCode = line.Kind == ExactLineKind.Product ? unitCode : null,
@@ -1321,7 +1321,7 @@ public class ExactInvoiceBuilder(
                     AmountFC = difference,
                     VATAmountFC = 0,
                     Quantity = 1,
-                    Description = Cut(orderText + " (" + ExactDocumentTexts.Get(language, "Rounding") + ")", 60)
+                    Description = Cut(orderText + " (" + ExactDocumentTexts.Get(language, "Rounding") + ")", ExactOnlineDefaults.MaxDescriptionLength)
                 });
             }
         }
@@ -1344,17 +1344,17 @@ public class ExactInvoiceBuilder(
         var description = draft.Description;
 
         if (singleAccount && !string.IsNullOrWhiteSpace(draft.BuyerText))
-            description = Cut($"{description} - {draft.BuyerText}", 60);
+            description = Cut($"{description} - {draft.BuyerText}", ExactOnlineDefaults.MaxDescriptionLength);
 
         draft.Entry = new()
         {
             Customer = accountId,
             Journal = settings.SalesJournalCode?.Trim(),
-            Type = 20,
+            Type = ExactOnlineDefaults.EntryTypeInvoice,
             EntryDate = ExactHttpClient.FormatDate(draft.DocumentDate),
             DueDate = draft.IsPaid ? ExactHttpClient.FormatDate(draft.DocumentDate) : (paymentDays.HasValue
                 ? ExactHttpClient.FormatDate(draft.DocumentDate.AddDays(paymentDays.Value)) : null),
-            YourRef = Cut(order.CustomOrderNumber ?? order.Id.ToString(), 30),
+            YourRef = Cut(order.CustomOrderNumber ?? order.Id.ToString(), ExactOnlineDefaults.MaxYourRefLength),
             OrderNumber = order.Id,
             Description = description,
             PaymentCondition = draft.PaymentCondition,
@@ -1381,7 +1381,7 @@ public class ExactInvoiceBuilder(
         var template = refund.RefundType == ExactRefundType.Void ? "Void of invoice %1 of order %2" : "Credit invoice %1 of order %2";
         var description = ExactDocumentTexts.Format(language, template, invoiceNumber, orderNumber);
 
-        return Cut(sequence <= 1 ? description : description + " " + sequence, 60);
+        return Cut(sequence <= 1 ? description : description + " " + sequence, ExactOnlineDefaults.MaxDescriptionLength);
     }
 
     /// <summary>
@@ -1395,7 +1395,7 @@ public class ExactInvoiceBuilder(
     public static string GetCreditYourRef(string invoiceNumber, string orderNumber, int sequence)
     {
         return Cut(invoiceNumber + ExactOnlineDefaults.ReferenceSeparator + orderNumber +
-            (sequence <= 1 ? string.Empty : $"\\{sequence}"), 30);
+            (sequence <= 1 ? string.Empty : $"\\{sequence}"), ExactOnlineDefaults.MaxYourRefLength);
     }
 
     /// <summary>
@@ -1430,7 +1430,7 @@ public class ExactInvoiceBuilder(
                 lines.Add(new()
                 {
                     Item = line.Item,
-                    Description = Cut(line.Description, 60) ?? ".",
+                    Description = Cut(line.Description, ExactOnlineDefaults.MaxDescriptionLength) ?? ".",
                     Quantity = -(line.Quantity ?? 1),
                     UnitPrice = line.UnitPrice,
                     UnitCode = string.IsNullOrWhiteSpace(line.UnitCode) ? null : line.UnitCode.Trim(),
@@ -1457,9 +1457,9 @@ public class ExactInvoiceBuilder(
                     var rate = group.Select(line => ExactHttpClient.ToPercent(line.VATPercentage)).FirstOrDefault(value => value != 0m);
 
                     if (rate == 0m && excluding != 0m && tax != 0m)
-                        rate = System.Math.Round(tax / excluding * 100, 2);
+                        rate = Math.Round(tax / excluding * 100, 2);
 
-                    var glAccount = group.GroupBy(line => line.GLAccount).OrderByDescending(item => item.Sum(line => System.Math.Abs(line.AmountFC ?? 0m))).First().Key;
+                    var glAccount = group.GroupBy(line => line.GLAccount).OrderByDescending(item => item.Sum(line => Math.Abs(line.AmountFC ?? 0m))).First().Key;
 
                     return (VatCode: group.Key, Rate: rate, Total: excluding + tax, GLAccount: glAccount);
                 })
@@ -1485,7 +1485,7 @@ public class ExactInvoiceBuilder(
                 lines.Add(new()
                 {
                     Item = settings.GenericProductItemId?.Trim(),
-                    Description = Cut($"{ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription)} {ExactDocumentTexts.FormatRate(language, groups[index].Rate)}", 60),
+                    Description = Cut($"{ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription)} {ExactDocumentTexts.FormatRate(language, groups[index].Rate)}", ExactOnlineDefaults.MaxDescriptionLength),
                     Quantity = -1,
                     UnitPrice = Round2(share * 100 / (100 + groups[index].Rate)),
                     VATCode = groups[index].VatCode,
@@ -1546,7 +1546,7 @@ public class ExactInvoiceBuilder(
                 AmountFC = -(line.AmountFC ?? 0m),
                 VATAmountFC = -(line.VATAmountFC ?? 0m),
                 Quantity = lineCount,
-                Description = Cut(line.Description, 60)
+                Description = Cut(line.Description, ExactOnlineDefaults.MaxDescriptionLength)
             }));
 
             amount = lines.Sum(line => (line.AmountFC ?? 0m) + (line.VATAmountFC ?? 0m));
@@ -1570,7 +1570,7 @@ public class ExactInvoiceBuilder(
                     AmountFC = -target,
                     VATAmountFC = 0m,
                     Quantity = lineCount,
-                    Description = Cut(ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription), 60)
+                    Description = Cut(ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription), ExactOnlineDefaults.MaxDescriptionLength)
                 });
             }
             else
@@ -1598,7 +1598,7 @@ public class ExactInvoiceBuilder(
                         AmountFC = -(share - vatShare),
                         VATAmountFC = -vatShare,
                         Quantity = lineCount,
-                        Description = Cut(ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription), 60)
+                        Description = Cut(ExactDocumentTexts.Get(language, ExactDocumentTexts.CreditNoteDescription), ExactOnlineDefaults.MaxDescriptionLength)
                     });
                 }
             }
@@ -1615,7 +1615,7 @@ public class ExactInvoiceBuilder(
         {
             Customer = entry.Customer,
             Journal = string.IsNullOrWhiteSpace(entry.Journal) ? settings.SalesJournalCode?.Trim() : entry.Journal.Trim(),
-            Type = 21,
+            Type = ExactOnlineDefaults.EntryTypeCreditNote,
             EntryDate = ExactHttpClient.FormatDate(ExactHttpClient.GetToday()),
             YourRef = GetCreditYourRef(entry.EntryNumber?.ToString() ?? entry.InvoiceNumber?.ToString() ?? string.Empty, order.CustomOrderNumber, sequence),
             OrderNumber = order.Id,

@@ -179,7 +179,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services
         protected virtual async Task<DocumentLookup> FindCreatedDocumentAsync(ExactOrderSync record, Order order, ExactOnlineSettings settings, ExactConnection connection, string accountId)
         {
             var lookup = new DocumentLookup();
-            var yourRef = ExactInvoiceBuilder.Cut((order.CustomOrderNumber ?? order.Id.ToString()), 30);
+            var yourRef = ExactInvoiceBuilder.Cut(order.CustomOrderNumber ?? order.Id.ToString(), ExactOnlineDefaults.MaxYourRefLength);
 
             if (settings.DocumentType == DocumentType.SalesEntry)
             {
