@@ -23,7 +23,7 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
         ILanguageService languageService,
         ILocalizedEntityService localizedEntityService,
         IMessageTemplateService messageTemplateService,
-        Nop.Core.Infrastructure.INopFileProvider fileProvider,
+        INopFileProvider fileProvider,
         ISettingService settingService,
         IScheduleTaskService scheduleTaskService,
         IWebHelper webHelper,
@@ -36,7 +36,7 @@ public class ExactOnlinePlugin(EmailAccountSettings emailAccountSettings,
     private readonly ILanguageService _languageService = languageService;
     private readonly ILocalizedEntityService _localizedEntityService = localizedEntityService;
     private readonly IMessageTemplateService _messageTemplateService = messageTemplateService;
-    private readonly Nop.Core.Infrastructure.INopFileProvider _fileProvider = fileProvider;
+    private readonly INopFileProvider _fileProvider = fileProvider;
     private readonly ISettingService _settingService = settingService;
     private readonly IScheduleTaskService _scheduleTaskService = scheduleTaskService;
     private readonly IWebHelper _webHelper = webHelper;

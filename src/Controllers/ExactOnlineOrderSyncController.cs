@@ -68,10 +68,10 @@ public class ExactOnlineOrderSyncController : BaseAdminController
 
     private static string GetViewPath(string viewName) => ExactOnlineDefaults.ViewsPath + viewName + ".cshtml";
 
-    private static System.Collections.Generic.IList<int> ParseIds(string selectedIds)
+    private static IList<int> ParseIds(string selectedIds)
     {
         return (selectedIds ?? string.Empty)
-            .Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(id => int.TryParse(id, out var i) ? i : 0)
             .Where(id => id > 0)
             .Distinct()
@@ -97,8 +97,8 @@ public class ExactOnlineOrderSyncController : BaseAdminController
         searchModel.AvailablePaymentStatuses.Insert(0, new SelectListItem(allResource, "-1"));
         searchModel.PaymentStatusId = -1;
 
-        searchModel.MissingFrom = System.DateTime.Today.AddDays(-30);
-        searchModel.MissingTo = System.DateTime.Today;
+        searchModel.MissingFrom = DateTime.Today.AddDays(-30);
+        searchModel.MissingTo = DateTime.Today;
     }
 
     private async Task<IActionResult> HandleResultAsync(string error, string successResource, params object[] args)

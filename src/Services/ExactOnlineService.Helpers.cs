@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Misc.ExactOnline.Services;
 public partial class ExactOnlineService
 {
     /// <summary>The prefix of the order event names</summary>
-    protected const string Key = "ExactOnline.Event.";
+    protected const string EventNamePrefix = "ExactOnline.Event.";
 
     /// <summary>A resource text of the plugin</summary>
     protected string T(string resourceKey) => _localizationService.GetResourceAsync(resourceKey).GetAwaiter().GetResult();

@@ -48,16 +48,16 @@ public partial class ExactOnlineService : IExactOnlineService
     #region Event queuing
 
     public virtual Task HandleOrderPlacedAsync(Order order) =>
-        QueueOnEventAsync(order, ExportTrigger.OrderPlaced, $"{Key}OrderPlaced");
+        QueueOnEventAsync(order, ExportTrigger.OrderPlaced, $"{EventNamePrefix}OrderPlaced");
 
     public virtual Task HandleOrderPaidAsync(Order order) =>
-        QueueOnEventAsync(order, ExportTrigger.OrderPaid, $"{Key}OrderPaid");
+        QueueOnEventAsync(order, ExportTrigger.OrderPaid, $"{EventNamePrefix}OrderPaid");
 
     public virtual Task HandleOrderShippedAsync(Order order) =>
-        QueueOnEventAsync(order, ExportTrigger.OrderShipped, $"{Key}OrderShipped");
+        QueueOnEventAsync(order, ExportTrigger.OrderShipped, $"{EventNamePrefix}OrderShipped");
 
     public virtual Task HandleOrderCompletedAsync(Order order) =>
-        QueueOnEventAsync(order, ExportTrigger.OrderCompleted, $"{Key}OrderCompleted");
+        QueueOnEventAsync(order, ExportTrigger.OrderCompleted, $"{EventNamePrefix}OrderCompleted");
 
     #endregion
 

@@ -202,7 +202,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// Loads a reference list from cache or from Exact.
     /// A result cut off by the API limit is cached too, but logged with a warning.
     /// </summary>
-    protected virtual async Task<(IList<T> items, string error, bool transient, DateTime? retryAt)> LoadCachedListAsync<T>(ExactOnlineSettings settings, int storeId, Nop.Core.Caching.CacheKey cacheKey,
+    protected virtual async Task<(IList<T> items, string error, bool transient, DateTime? retryAt)> LoadCachedListAsync<T>(ExactOnlineSettings settings, int storeId, CacheKey cacheKey,
         Func<ExactConnection, Task<ExactResponse<List<T>>>> request, ExactConnection connection = null)
     {
         // not linked yet or no administration chosen
@@ -236,7 +236,7 @@ public partial class ExactOnlineService(EmailAccountSettings emailAccountSetting
     /// <summary>
     /// Loads a reference list from cache or from Exact
     /// </summary>
-    protected virtual async Task<(IList<T> items, string error)> GetCachedListAsync<T>(ExactOnlineSettings settings, int storeId, Nop.Core.Caching.CacheKey cacheKey,
+    protected virtual async Task<(IList<T> items, string error)> GetCachedListAsync<T>(ExactOnlineSettings settings, int storeId, CacheKey cacheKey,
         Func<ExactConnection, Task<ExactResponse<List<T>>>> request)
     {
         var (items, error, _, _) = await LoadCachedListAsync(settings, storeId, cacheKey, request);
